@@ -8,6 +8,8 @@
  * or Refresh part way through. Card clicks change app state and then call Refresh, so the
  * highlight and stars follow.
  */
+using System.Windows.Controls;
+using System.Windows.Media;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
 

@@ -32,7 +32,7 @@ using MessageBox = System.Windows.MessageBox;
 using Point = System.Windows.Point;
 using TextBox = System.Windows.Controls.TextBox;
 using ToolTip = System.Windows.Controls.ToolTip;
-using Vector = System.Windows.Media.Vector;
+using Vector = System.Windows.Vector;
 
 namespace CompanionDock;
 
