@@ -24,8 +24,6 @@ public enum DockKind { Personal, Arcade, Battle, Solo }
 /// </summary>
 public enum DockRegion { Bag, Boombox, ArcadeLeft, ArcadeRight, Reminder, Clipboard, Menu, Platform, Mailbox, Voice }
 
-public enum FileDropOperation { Copy, Move }
-
 public enum Layer { Front, Desktop }
 
 /// <summary>

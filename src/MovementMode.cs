@@ -1,5 +1,5 @@
 /*
- * Defines the three movement modes and a JSON converter for them. A read accepts a
+ * Defines the JSON converter for the three movement modes (the enum stands in Enums.cs). A read accepts a
  * case-insensitive name or a defined number and turns anything else into BesideDock; a write
  * always emits the name.
  */
@@ -7,17 +7,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace CompanionDock;
-
-// How the companion moves between resting poses.
-public enum MovementMode
-{
-	// Stays where the user dropped it. Resting poses still show.
-	Stationary,
-	// Between the dock's edges and the ends of the monitor.
-	BesideDock,
-	// The whole span of the bottom of the screen, over the dock.
-	Anywhere
-}
 
 // Reads the mode by name, or by value for a config written before it was
 // changed to a string. Anything else keeps the default rather than failing
