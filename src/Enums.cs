@@ -31,7 +31,15 @@ public enum Layer { Front, Desktop }
 /// default enum handling.
 /// </summary>
 [JsonConverter(typeof(MovementModeConverter))]
-public enum MovementMode { Stationary, BesideDock, EntireBottom }
+public enum MovementMode
+{
+	// Stays where the user dropped it. Resting poses still show.
+	Stationary,
+	// Between the dock's edges and the ends of the monitor.
+	BesideDock,
+	// The whole span of the bottom of the screen, over the dock.
+	EntireBottom
+}
 
 public enum ReminderRepeat { Once, Daily, Weekly }
 
