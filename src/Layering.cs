@@ -222,3 +222,6 @@ internal static class Layering
         return members.Count;
     }
 }
+
+/// <summary>Marks a window that Layering keeps in its order with the dock and companions.</summary>
+public interface ILayered { }

@@ -24,7 +24,7 @@ namespace CompanionDock
             app.State.Dock.BattleSpeed = 2;
             app.SetDockDesign("guardians-battle", persist: false);
             await Pause(1.5);
-            CompanionDock.Dock? packDock = app.Dock;
+            DockWindow? packDock = app.Dock;
             packDock.UseEntirePack(0, "Wildwood Wardens");
             packDock.UseEntirePack(1, "Prism Prowlers");
             await Pause(2);
@@ -119,7 +119,7 @@ namespace CompanionDock
         /// appended each round. Events keeps only the last reading.
         /// </summary>
         private static async Task<(HashSet<string> art, HashSet<string> seen, bool low, List<string> fainted, string? outcome, int events)>
-            RunGuardianBattle(CompanionDock.Dock packDock, string name)
+            RunGuardianBattle(DockWindow packDock, string name)
         {
             packDock.BattleRequest(forced: true);
             var seen = new HashSet<string>();

@@ -22,6 +22,11 @@ namespace CompanionDock;
 
 internal static partial class SelfTest
 {
+    // The locals that the helpers below share with the test that calls them, passed by ref.
+    internal struct rc { public ScrollViewer scroller; public FrameworkElement content; public Window settings; public string output; }
+    internal struct rk { public string output; }
+    internal struct rp { public DockWindow dock; public DockWindow haunted; public nint front; }
+    internal struct rt { public DockWindow dock; public List<(double X, double Y)> feet; }
     /// <summary>
     /// Builds report lines for two cases: visible labels and controls whose right edge passes the
     /// viewport by more than one unit, and NoWrap labels whose text needs more width than their
@@ -34,7 +39,7 @@ internal static partial class SelfTest
         // width.
         double viewport = a.scroller.ViewportWidth;
         List<string> flagged = new();
-        foreach (TextBlock label in avo(a.content).OfType<TextBlock>().Where(
+        foreach (TextBlock label in AllElements(a.content).OfType<TextBlock>().Where(
             t => t.IsVisible && t.ActualWidth > 0 && !string.IsNullOrEmpty(t.Text)))
         {
             // Translating the top-right corner gives the label's right edge relative to a.content,
@@ -63,7 +68,7 @@ internal static partial class SelfTest
         }
         // TextBlock is not a Control, so labels handled above are not counted again here; any
         // visible Control subclass is checked, not only buttons.
-        foreach (System.Windows.Controls.Control button in avo(a.content).OfType<System.Windows.Controls.Control>().Where(
+        foreach (System.Windows.Controls.Control button in AllElements(a.content).OfType<System.Windows.Controls.Control>().Where(
             c => c.IsVisible && c.ActualWidth > 0))
         {
             double right = button.TranslatePoint(new Point(button.ActualWidth, 0), a.content).X;
@@ -107,11 +112,6 @@ internal static partial class SelfTest
     /// </summary>
     internal static Task Wait(double seconds) => Task.Delay(TimeSpan.FromSeconds(seconds));
 
-    /// <summary>
-    /// The bound is inclusive: Near(1.0, 1.5, 0.5) is true.
-    /// </summary>
-    internal static bool Near(double a, double b, double tolerance)
-        => Math.Abs(a - b) <= tolerance;
 
     // Button labels, in the order the buttons sit in the launcher.
     internal static List<string> Labels(LauncherWindow l) => l.Buttons.Select(b => b.Label).ToList();

@@ -19,15 +19,6 @@ using System.Windows.Media.Imaging;
 
 internal static partial class SelfTest
 {
-    /// <summary>
-    /// The tolerance is inclusive, so Near(10, 10.5, 0.5) is true.
-    /// </summary>
-    internal static bool Near(double a, double b, double e) => Math.Abs(a - b) <= e;
-    /// <summary>
-    /// Reports ActualWidth/ActualHeight, which WPF leaves at 0 until the window has been laid out,
-    /// so early calls can show 0x0.
-    /// </summary>
-    internal static string Where(Window w) => $"{w.Left:F0},{w.Top:F0} {w.ActualWidth:F0}x{w.ActualHeight:F0}";
     internal static IntPtr Hwnd(Window w) => Native.Handle(w);
     internal static bool Higher(Window upper, Window lower) => Native.Above(Hwnd(upper), Hwnd(lower));
     internal static string Stacking(IEnumerable<Window> windows) =>
@@ -408,16 +399,11 @@ internal static partial class SelfTest
             }
         return hits;
     }
-    internal static Task Wait(double seconds) => Task.Delay(TimeSpan.FromSeconds(seconds));
     internal static Task Delay9(double seconds)
     {
         return Task.Delay(TimeSpan.FromSeconds(seconds));
     }
 
-    internal static Task Pause(double seconds)
-    {
-        return Task.Delay(TimeSpan.FromSeconds(seconds));
-    }
     internal static bool Near6(double a, double b, double e) => Math.Abs(a - b) <= e;
     /// <summary>
     /// Sends a preview key-down then a preview key-up through the input manager to the active

@@ -69,11 +69,6 @@ namespace CompanionDock
 
         internal static Task SizeWait(double seconds) => Task.Delay(TimeSpan.FromSeconds(seconds));
 
-        /// <summary>
-        /// Absolute tolerance: with e 0.5, 100.4 against 100 passes but 100.6 does not.
-        /// </summary>
-        internal static bool SizeNear(double a, double b, double e) => Math.Abs(a - b) <= e;
-
         internal static void PressKey(Key key)
         {
             // Input needs a PresentationSource; with no active source the press is skipped without

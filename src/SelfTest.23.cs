@@ -78,7 +78,9 @@ static partial class SelfTest
     /// more in total, for example 20+15+5. Pixel x=100, y=200 reads offset 704400 and maps to point
     /// (50, 265.2), which is tested against the toy box called with Inset(-45,-45).
     /// </summary>
-    sealed class vi { public DockRegion kind; public vi() { } internal (int, int) ghn(double age, ref vh a, ref vj b) { var current = SelfTest.bce(a.r, k => k == this.kind ? age : null); int outside = 0, inside = 0; for (int y = 0; y < 732; y += 2) for (int x = 0; x < 880; x += 2) { int o = (y * 880 + x) * 4; if (System.Math.Abs(current[o] - a.rest[o]) + System.Math.Abs(current[o + 1] - a.rest[o + 1]) + System.Math.Abs(current[o + 2] - a.rest[o + 2]) >= 40) { if (b.toy.Inset(-45, -45).Contains(x / 2.0, 365.2 - y / 2.0)) inside++; else outside++; } } return (inside, outside); } }
+    struct vh { public RevisedDock r; public byte[] rest; }
+    struct vj { public Box toy; }
+    sealed class vi { public DockRegion kind; public vi() { } internal (int, int) ghn(double age, ref vh a, ref vj b) { var current = SelfTest.Paint(a.r, k => k == this.kind ? age : null); int outside = 0, inside = 0; for (int y = 0; y < 732; y += 2) for (int x = 0; x < 880; x += 2) { int o = (y * 880 + x) * 4; if (System.Math.Abs(current[o] - a.rest[o]) + System.Math.Abs(current[o + 1] - a.rest[o + 1]) + System.Math.Abs(current[o + 2] - a.rest[o + 2]) >= 40) { if (b.toy.Inset(-45, -45).Contains(x / 2.0, 365.2 - y / 2.0)) inside++; else outside++; } } return (inside, outside); } }
     /// <summary>
     /// gia updates last on every frame but adds a gap only while measuring and when time has
     /// advanced, so a repeated timestamp is skipped. Frames at 100 and 116.7 ms add a 16.7 gap. gid

@@ -9,7 +9,6 @@
  */
 using System.Windows;
 using System.Windows.Media;
-using CompanionDock.MarkSource;
 
 namespace CompanionDock;
 

@@ -16,7 +16,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using CompanionDock.Shared;
 using Media = System.Windows.Media;
 
 namespace CompanionDock;
