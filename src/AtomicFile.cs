@@ -3,6 +3,8 @@
  * with it. If the replace throws, the temporary file is deleted where possible and the original
  * exception is rethrown.
  */
+using System.IO;
+
 namespace CompanionDock;
 
 public static partial class AtomicFile
@@ -27,4 +29,21 @@ public static partial class AtomicFile
     public static int Attempts { get; set; } = 10;
 
     public static TimeSpan Pause { get; set; } = TimeSpan.FromMilliseconds(50);
+
+    /// <summary>
+    /// Moves source over target in one step. A target that another process holds open fails the
+    /// move for a moment, so the move is tried up to Attempts times, Pause apart, before the last
+    /// failure is thrown.
+    /// </summary>
+    public static void Replace(string source, string target, bool overwrite = true)
+    {
+        for (int attempt = 1; ; attempt++)
+        {
+            try { File.Move(source, target, overwrite); return; }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException && attempt < Attempts)
+            {
+                Thread.Sleep(Pause);
+            }
+        }
+    }
 }

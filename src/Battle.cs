@@ -11,7 +11,7 @@ using System.Collections.Generic;
 
 namespace CompanionDock;
 
-public enum MoveArt { Guardian, Jewel, Toybox, Sided }
+public enum MoveArt { Guardian, Jewel, Toybox, Sided, Numbered }
 
 /// <summary>
 /// The static caches here are plain dictionaries filled lazily from Draw, and no shown code removes

@@ -44,9 +44,9 @@ internal static class BattlePaint {
         if (d.Jurassic) { JurassicPaint.Draw(dc, dock, false); return; }
         bool moving = Math.Abs(dock.Offset.X) > 0.05; double now = dock.Now; bool reduced = dock.Reduced;
         var pieces = new List<ToyPiece>();
-        // Unless motion is reduced, collects the animated pieces of the horn and drum regions,
+        // Unless motion is reduced, collects the animated pieces of the reminder and clipboard regions,
         // each aged by the time since that region's UtilityAt entry.
-        if (!reduced) for (int i = 0; i < 2; i++) pieces.AddRange(d.UtilityPieces(i == 0 ? DockRegion.BeatHorn : DockRegion.BeatDrum, now - dock.UtilityAt[i]));
+        if (!reduced) for (int i = 0; i < 2; i++) pieces.AddRange(d.UtilityPieces(i == 0 ? DockRegion.Reminder : DockRegion.Clipboard, now - dock.UtilityAt[i]));
         double fixedY = d.UnitHeight - 365.2;
         var mechanism = dock.Mechanisms;
         var clips = MechanismPaint.Cutouts(d.Resource, mechanism, reduced);

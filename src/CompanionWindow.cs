@@ -10,6 +10,7 @@
  * changes, and UpdateMovement re-arms the stroll and pose timers when those conditions change.
  */
 using System.Diagnostics;
+using System.IO;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Automation;
@@ -669,7 +670,7 @@ public sealed class CompanionWindow : Window, ILayered
             var (offset, left) = LowHealthReaction.HaloPace(t, Width, animate);
             var pose = left ? "low-hp-left" : "low-hp-right";
             if (!Catalog.HasPose(Profile, pose)) { StepAside(); return; }
-            image.Source = Catalog.Pose(Profile, pose, Width).Bitmap;
+            image.Source = Catalog.Pose(Profile, pose, Width).Image;
             image.RenderTransform = new TransformGroup { Children =
             {
                 new ScaleTransform(0.84, 0.84),
@@ -684,7 +685,7 @@ public sealed class CompanionWindow : Window, ILayered
         var (x, y, turn) = LowHealthReaction.Offset(profile!.Value.Motion, phase, Width);
         var body = profile.Value.Pose + (Facing < 0 ? "-left" : "-right");
         image.Source = Catalog.Pose(Profile, Catalog.HasPose(Profile, body) ? body
-            : "neutral" + (Facing < 0 ? "-left" : "-right"), Width).Bitmap;
+            : "neutral" + (Facing < 0 ? "-left" : "-right"), Width).Image;
         image.RenderTransform = new TransformGroup { Children =
         {
             new RotateTransform(animate ? -turn * 180 / Math.PI : 0),
@@ -891,10 +892,10 @@ public sealed class CompanionWindow : Window, ILayered
     }
 
     /// <summary>
-    /// The emoter region plays its sequence for .9 s, the others for DanceSeconds, without looping.
+    /// The voice region plays its sequence for .9 s, the others for DanceSeconds, without looping.
     /// </summary>
     internal bool PlayPackToy(DockRegion kind) => RevisedDock.SequenceName(kind) is { } name
-        ? PlaySequence(name, kind == DockRegion.Emoter ? .9 : DanceSeconds, false) : false;
+        ? PlaySequence(name, kind == DockRegion.Voice ? .9 : DanceSeconds, false) : false;
 
     /// <summary>
     /// Astra only. The summon role comes from how steep the aim is: with dx 100, up 300 gives
@@ -1040,7 +1041,7 @@ public sealed class CompanionWindow : Window, ILayered
         if (Characters.Find(Profile.Name) is not { } info) return false;
         // URL shortcuts use the absolute form of the web address when ShortcutCatalog can make
         // one, and the raw destination otherwise.
-        var destination = item.Kind == ShortcutKind.Url ? ShortcutCatalog.WebUrl(item.Destination)?.AbsoluteUri
+        var destination = item.Kind == ShortcutKind.Web ? ShortcutCatalog.WebUrl(item.Destination)?.AbsoluteUri
             ?? item.Destination : item.Destination;
         // A robot's own row of reactions, with the one-liners coming off the recognised services; a pack
         // character keeps to its reaction set, which names one role per action kind.
@@ -1652,7 +1653,7 @@ public sealed class CompanionWindow : Window, ILayered
         double poseSeconds = Pacing.PoseWait(app.State.PoseFrequency);
         // The stroll wait restarts from its full length on each call, and only when not already
         // walking.
-        if (travelSeconds > 0 && app.State.Movement != MovementMode.Off && !IsWalking)
+        if (travelSeconds > 0 && app.State.Movement != MovementMode.Stationary && !IsWalking)
         { strollWait.Interval = TimeSpan.FromSeconds(travelSeconds); strollWait.Start(); }
         if (poseSeconds <= 0) { restWait.Stop(); restLength = 0; }
         else if (!IsWalking && (!restWait.IsEnabled || restLength != poseSeconds))
@@ -1688,7 +1689,7 @@ public sealed class CompanionWindow : Window, ILayered
     /// </summary>
     internal bool BeginWalk(double? roll = null, int? direction = null)
     {
-        if (IsWalking || Held || app.State.Movement == MovementMode.Off) return false;
+        if (IsWalking || Held || app.State.Movement == MovementMode.Stationary) return false;
         var body = Body;
         double bodyLeft = body.X * Width, bodyRight = body.MaxX * Width, bodyWidth = Math.Max(1, body.W * Width);
         var blocks = new List<(double Start, double End)>();
@@ -1700,7 +1701,7 @@ public sealed class CompanionWindow : Window, ILayered
         var range = Pacing.Range(Left, bodyLeft, bodyRight, startLimit, endLimit, blocks);
         // Half a unit of room or less means no walk, and the same holds for a target within half a
         // unit.
-        if (range.End - range.Start <= .5) return false;
+        if (range.Right - range.Left <= .5) return false;
         var target = Pacing.Target(Left, bodyWidth, range, Pacing.Steps(roll ?? random.NextDouble()), direction ?? (random.NextDouble() < .5 ? -1 : 1));
         if (Math.Abs(target - Left) <= .5) return false;
         walkFrom = Left;
@@ -1762,7 +1763,7 @@ public sealed class CompanionWindow : Window, ILayered
             var flight = direction < 0 ? "flight-left" : "flight-right";
             if (Catalog.HasPose(Profile, flight)) ShowPose(flight);
             else Rest(direction);
-            walkMirrored = Catalog.Pose(Profile, pose, Width).Mirrored;
+            walkMirrored = Catalog.Pose(Profile, pose, Width).Left;
         }
     }
 
@@ -2223,7 +2224,7 @@ public sealed class CompanionWindow : Window, ILayered
             string next = actionFrame(elapsed);
             // Only a drawn pose that differs from the current one replaces the picture; the
             // transform is left to the motion.
-            if (next != pose && Catalog.HasPose(Profile, next)) image.Source = Catalog.Pose(Profile, pose = next, Width).Bitmap;
+            if (next != pose && Catalog.HasPose(Profile, next)) image.Source = Catalog.Pose(Profile, pose = next, Width).Image;
         }
         else ShowPose(actionFrame(elapsed));
         if (actionOpacity != null) image.Opacity = actionOpacity(elapsed);

@@ -204,7 +204,7 @@ internal sealed class DockGalleryWindow : Window
         // Only the companions tab is grouped. The battle tab uses one section with an empty
         // heading, so it adds no title and Headings stays empty.
         var sections = Tab == 0 ? DockDesign.Sections(shown) : [new("", shown)];
-        Headings = [.. sections.Where(x => x.Heading.Length > 0).Select(x => x.Heading)];
+        Headings = [.. sections.Where(x => x.Crew.Length > 0).Select(x => x.Crew)];
         foreach (var (heading, designs) in sections)
         {
             if (heading.Length > 0)

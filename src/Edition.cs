@@ -156,7 +156,7 @@ public sealed class Collection
     /// </summary>
     public bool DockAvailable(DockDesign d) =>
         !Customer || d.Key is "team" or "nika" ||
-        (DockListed(d) && (d.Kind == DockKind.Companion
+        (DockListed(d) && (d.Kind == DockKind.Personal
             ? Available(d.Companion!)
             : (d.Key switch
             {

@@ -15,7 +15,7 @@ public enum CastAt { Caster, Target, Allies, Enemies }
 
 public enum CatalogProblem { Version, Invalid, Conflict, Unavailable }
 
-public enum CharacterKind { Robot, Guardian, Jewel, Toybox, Ghost, Anime, Candy, Haunted, Dinosaur, Culinary, Sea }
+public enum CharacterKind { Robot, Guardian, Jewel, Toybox, Ghost, Anime, Candy, Haunted, Dinosaur, Culinary, Sea, Knight, Archer, Winged, Catgirl, Robed, Fox, Pixel, Phantom, Cloud, Mushroom, Plush }
 
 public enum DockKind { Personal, Arcade, Battle, Solo }
 

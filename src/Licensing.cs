@@ -140,6 +140,34 @@ public static partial class Licensing
             Kind(jStatus));
     }
 
+    /// <summary>
+    /// Reads a receipt <c>{ "payload": base64, "signature": base64 }</c> and returns its grant when
+    /// the Ed25519 signature over the exact payload bytes checks out against
+    /// <paramref name="publicKey"/>, the grant names this store as its issuer, and it was not
+    /// issued after <paramref name="now"/>. Anything else, malformed text included, gives null.
+    /// Whether the grant still earns is left to <see cref="PackGrant.EffectiveGrants"/>.
+    /// </summary>
+    public static PackGrant? Verify(string text, byte[] publicKey, double now)
+    {
+        try
+        {
+            using var doc = System.Text.Json.JsonDocument.Parse(text);
+            var root = doc.RootElement;
+            if (root.ValueKind != System.Text.Json.JsonValueKind.Object
+                || Text(root, "payload") is not { } p || Text(root, "signature") is not { } s
+                || Base64(p) is not { } payload || Base64(s) is not { } signature
+                || publicKey.Length != Org.BouncyCastle.Crypto.Parameters.Ed25519PublicKeyParameters.KeySize
+                || signature.Length != Org.BouncyCastle.Math.EC.Rfc8032.Ed25519.SignatureSize) return null;
+            var verifier = new Org.BouncyCastle.Crypto.Signers.Ed25519Signer();
+            verifier.Init(false, new Org.BouncyCastle.Crypto.Parameters.Ed25519PublicKeyParameters(publicKey));
+            verifier.BlockUpdate(payload, 0, payload.Length);
+            if (!verifier.VerifySignature(signature)) return null;
+            var grant = Parse(payload);
+            return grant is not null && grant.Issuer == Issuer && !(grant.IssuedAt > now) ? grant : null;
+        }
+        catch (System.Text.Json.JsonException) { return null; }
+    }
+
     /// <summary>Every pack in order: its id and its display name.</summary>
     public static readonly IReadOnlyList<(string Id, string Pack)> Packs =
     [

@@ -9,6 +9,7 @@
 global using System.Globalization;
 global using System.Net;
 global using System.Windows;
+using System.IO;
 
 namespace CompanionDock;
 

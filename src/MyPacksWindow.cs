@@ -164,8 +164,8 @@ public sealed class MyPacksWindow : Window {
 	private void ShowSelected() {
 		var c = app.Collection;
 		var id = Selected;
-		// If the id is not found, the default tuple yields a null Title.
-		var title = Licensing.Packs.FirstOrDefault(p => p.Pack == id).Title;
+		// If the id is not found, the default tuple yields a null name.
+		var title = Licensing.Packs.FirstOrDefault(p => p.Id == id).Pack;
 		install.Visibility = remove.Visibility = Visibility.Collapsed;
 		cancel.Visibility = IsBusy ? Visibility.Visible : Visibility.Collapsed;
 		// Returning while busy leaves the detail text alone, so Install's progress text stays
@@ -265,7 +265,7 @@ public sealed class MyPacksWindow : Window {
 	}
 	private void RemoveSelected() {
 		var id = Selected;
-		var title = Licensing.Packs.FirstOrDefault(p => p.Pack == id).Title;
+		var title = Licensing.Packs.FirstOrDefault(p => p.Id == id).Pack;
 		// Asks only when the pack has a download entry and nothing is running. Declining leaves
 		// everything unchanged.
 		if (id is null || IsBusy || app.Collection.Download(id) is null || !Ask("Remove " + title + " artwork?", "This frees its disk space. Your purchase and shortcuts stay saved, and you can download it again.\n\nCompanion Dock will restart after removal so no active companion loses its artwork.")) return;

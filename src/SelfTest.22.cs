@@ -111,7 +111,7 @@ static partial class SelfTest
         /// </summary>
         internal bool StillSeated(CompanionWindow w)
         {
-            var (l, t, wd) = Placement(w);
+            var (l, t, wd) = Geometry(w);
             var (al, at, aw) = seatedAt[w];
             return l == al && t == at && wd == aw;
         }
@@ -176,7 +176,7 @@ static partial class SelfTest
         {
             if (w.Landings == desk[w] + 1)
             {
-                var (l, t, wd) = Placement(w);
+                var (l, t, wd) = Geometry(w);
                 var (al, at, aw) = spots[w];
                 if (l == al && t == at && wd == aw)
                     return w.CurrentPose != w.LandingRest;
@@ -230,7 +230,7 @@ static partial class SelfTest
         {
             // First throws if no seat window carries the recorded name, so every name in the tuple
             // must be seated in arena.
-            var (l, t, wd) = SeatPlacement(arena.SeatWindows.First(w => w.Profile.Name == o.Item1));
+            var (l, t, wd) = Geometry(arena.SeatWindows.First(w => w.Profile.Name == o.Item1));
             var (al, at, aw) = o.Item2;
             return l == al && t == at && wd == aw;
         }
@@ -301,9 +301,9 @@ static partial class SelfTest
                 var comet = dancers.FirstOrDefault(w => w.Profile.Name == "Comet");
                 // The lead is the gap between the two dancers' Tab positions; it stays 0 if either
                 // dancer is absent or either pose has a negative Tab.
-                var lead = astra != null && comet != null && SelfTest.Tab(astra.CurrentPose) >= 0
-                    && SelfTest.Tab(comet.CurrentPose) >= 0
-                        ? Math.Abs(SelfTest.Tab(astra.CurrentPose) - SelfTest.Tab(comet.CurrentPose))
+                var lead = astra != null && comet != null && SelfTest.MusicRank(astra.CurrentPose) >= 0
+                    && SelfTest.MusicRank(comet.CurrentPose) >= 0
+                        ? Math.Abs(SelfTest.MusicRank(astra.CurrentPose) - SelfTest.MusicRank(comet.CurrentPose))
                         : 0;
                 // A gap of 2 or more fails at once, and a gap of 1 fails only on two samples in a
                 // row. For example, gaps 0,1,0,1 stay in step with ahead = 2, while gaps 1,1 do
@@ -323,7 +323,7 @@ static partial class SelfTest
 
         internal bool SeenOnce(string n)
         {
-            return SelfTest.Occurrences(still, n) == 1;
+            return SelfTest.Unique(still, n) == 1;
         }
 
         /// <summary>
@@ -390,7 +390,7 @@ static partial class SelfTest
             {
                 // Facing is read right after BeginWalk, so it records the direction the walk
                 // actually took.
-                c.BeginWalk(walk: .1, direction: direction);
+                c.BeginWalk(roll: .1, direction: direction);
                 way[c.Profile.Name] = c.Facing;
             }
 
@@ -661,7 +661,7 @@ static partial class SelfTest
         internal void Pick(string name)
         {
             // Does nothing when there is no choice by that name or the choice is disabled.
-            var choice = Choice(app.Dock, name);
+            var choice = ChoiceNamed(app.Dock, name);
             if (choice is { Enabled: true }) choice.Choose();
         }
 

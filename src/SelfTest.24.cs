@@ -24,6 +24,11 @@ internal static partial class SelfTest
     /// settle before they are measured; output is only used as the parent of the side folder for
     /// the old settings file.
     /// </summary>
+    /// <summary>Visible body height of a companion, the size the dock's formulas give.</summary>
+    static double Width(CompanionWindow c) => FormHeight(c);
+    /// <summary>Left, top and width, compared exactly to tell whether a window moved or resized.</summary>
+    static (double X, double Y, double W) Plan(CompanionWindow c) => Geometry(c);
+
     public static async Task RunAsync(App app, string output, Checker check, Action<string, Window[]> save)
     {
         // An older settings.json held one On Dock Size for the whole dock and one desktop size;
@@ -52,7 +57,7 @@ internal static partial class SelfTest
         // Every character is expected to report copy side 1 because nothing in the old file names
         // a side, and the own-size dictionaries and every profile Size must stay empty or null.
         check("a settings file saved with one On Dock Size (60%) and one desktop size (190) loads with every companion, and a second copy, at 60% on a dock and 190 off it; nobody has a size of their own yet",
-              loaded.Dock.CompanionScale == 0.6 && loaded.Dock.Sizes.Count == 0 && loaded.Dock.CopySizes.Count == 0 && Characters.All.All(ch => loaded.Dock.CopySideOf(ch.Name) == 1) && loaded.Companions.All(s => s.Size == null),
+              loaded.Dock.CompanionScale == 0.6 && loaded.Dock.Sizes.Count == 0 && loaded.Dock.CopySizes.Count == 0 && Characters.All.All(ch => loaded.Dock.CopySide(ch.Name) == 1) && loaded.Companions.All(s => s.Size == null),
               $"dock-wide {loaded.Dock.CompanionScale}, desktop {loaded.Size}, own sizes {loaded.Dock.Sizes.Count}");
         // Start from a known layout: no own sizes, no copies, Torq's dock at the old 60% with
         // Comet on it, and the robots at the old 190 on the desktop.
@@ -92,26 +97,26 @@ internal static partial class SelfTest
         // carry over the old 190: a second companion on the dock resizes nothing else.
         save("120-sizes-carried-over", []);
         check("on the dock Torq and Comet stand at exactly the old dock-wide 60%, and the robots on the desktop at the old 190: nothing jumps",
-              torq.Dock == dockWindow && comet.Dock == dockWindow && Near(Width(torq), OldSize(torq, 0.6))
-                  && Near(Width(comet), OldSize(comet, 0.6)) && desk.Count == 3
-                  && desk.All(c => Near(c.Width, 190)),
+              torq.Dock == dockWindow && comet.Dock == dockWindow && Near(Width(torq), OldSize(torq, 0.6), 0.5)
+                  && Near(Width(comet), OldSize(comet, 0.6), 0.5) && desk.Count == 3
+                  && desk.All(c => Near(c.Width, 190, 0.5)),
               $"Torq {Width(torq):F1} (old {OldSize(torq, 0.6):F1}), Comet {Width(comet):F1} (old {OldSize(comet, 0.6):F1}); desktop {string.Join(", ", desk.Select(c => $"{c.Profile.Name} {c.Width:F0}"))}");
         // Choosing Small on Torq's own menu takes only Torq down, his feet where they were;
         // Comet keeps his size and spot, and the saved dock-wide value stays where it was.
-        var torqMenu = Menu(torq);
+        var torqMenu = Open(torq);
         var cometBefore = Plan(comet);
         var feetBefore = dockWindow.FeetOf(torq);
         double torqBefore = Width(torq);
         MenuItem? small = torqMenu?.Items.OfType<MenuItem>().FirstOrDefault(i => i.Header as string == "Small");
-        Press(small);
+        ClickItem(small);
         await Wait(0.5);
         double torqAfter = Width(torq);
         save("121-torq-small-comet-medium", []);
         // Presets map to Small 0.4, Medium 0.6 and Large 1, so a Torq 150 DIP wide at 60% should
         // end near 150 × 40 / 60 = 100 DIP, within 1 DIP.
         check("Torq's own menu, Change Companion Size › On Dock Size · Torq › Small (40%): only Torq shrinks, feet where they were; Comet doesn't move or change size; the old saved value stays",
-              Names(torqMenu) is ["On Dock Size · Torq", "Small", "Medium", "Large", "Adjust On Dock Size…"] && Size(torqMenu) is ["Medium"]
-                  && Near(torqAfter, torqBefore * 40 / 60, 1) && Feet(feetBefore, dockWindow.FeetOf(torq), 0.6)
+              SubHeaders(torqMenu) is ["On Dock Size · Torq", "Small", "Medium", "Large", "Adjust On Dock Size…"] && Ticked(torqMenu) is ["Medium"]
+                  && Near(torqAfter, torqBefore * 40 / 60, 1) && AtSpot(feetBefore, dockWindow.FeetOf(torq), 0.6)
                   && Plan(comet) == cometBefore && dock.SizeFor("Torq") == 0.4 && dock.SizeFor("Comet") == 0.6
                   && dock.CompanionScale == 0.6,
               $"Torq {torqBefore:F1} → {torqAfter:F1} DIP, feet {feetBefore} → {dockWindow.FeetOf(torq)}; Comet {cometBefore} → {Plan(comet)}");
@@ -119,11 +124,11 @@ internal static partial class SelfTest
         // with its own presets.
         var torqPresets = Item(dockWindow.DockMenu(), "Change Companion Size")?.Items.OfType<MenuItem>().ToList() ?? [];
         check("each menu checks its own companion's size, and the dock's menu has each companion with its own presets",
-              Size(Menu(torq)) is ["Small"] && Size(Menu(comet)) is ["Medium"]
+              Ticked(Open(torq)) is ["Small"] && Ticked(Open(comet)) is ["Medium"]
                   && torqPresets.Select(i => i.Header as string).SequenceEqual(["Torq", "Comet"])
-                  && Names(torqPresets[0]).First() == "On Dock Size · Torq"
-                  && Size(torqPresets[0]) is ["Small"] && Size(torqPresets[1]) is ["Medium"],
-              string.Join("; ", torqPresets.Select(i => $"{i.Header}: {string.Join(",", Size(i))}")));
+                  && SubHeaders(torqPresets[0]).First() == "On Dock Size · Torq"
+                  && Ticked(torqPresets[0]) is ["Small"] && Ticked(torqPresets[1]) is ["Medium"],
+              string.Join("; ", torqPresets.Select(i => $"{i.Header}: {string.Join(",", Ticked(i))}")));
         // Visit the boombox so one companion is out of his pod: resizing the other leaves the
         // visit alone, resizing the visitor ends the visit.
         dockWindow.VisitToy(DockRegion.Boombox, () => { });
@@ -174,12 +179,12 @@ internal static partial class SelfTest
               $"from Comet: {deskFrom}, {posesFrom}, {dockSizeFrom}; from Halo: {deskTo}, {posesTo}; engaged Comet {fromComet}, Halo {toHalo}");
         // Adjust On Dock Size… on a second companion's menu opens Settings on that companion, the
         // picker showing his own size; Large (100%) is his alone — Torq keeps his own size.
-        Press(Item(Menu(comet), "Adjust On Dock Size…"));
+        ClickItem(Item(Open(comet), "Adjust On Dock Size…"));
         await Wait(0.8);
         var dockSettings = app.Windows.OfType<SettingsWindow>().First();
         ComboBox dockSizes = dockSettings.DockSizeChooserForTest!, dockPicker = dockSettings.DockSizePickerForTest!;
         string[] listed = dockSizes.Items.OfType<ComboBoxItem>().Select(i => i.Content as string).ToArray()!;
-        (string who, string size) beforeSizing = (Sel(dockSizes), Sel(dockPicker));
+        (string who, string size) beforeSizing = (Picked(dockSizes), Picked(dockPicker));
         dockPicker.BringIntoView();
         await Wait(0.3);
         save("125-settings-on-dock-size", [dockSettings]);
@@ -198,11 +203,11 @@ internal static partial class SelfTest
         // Switching who to resize shows that companion's own size.
         dockSizes.SelectedItem = dockSizes.Items.OfType<ComboBoxItem>().First(i => i.Content as string == "Torq");
         await Wait(0.2);
-        check("choosing Torq there shows his own Small", Sel(dockPicker) == "Small" && dock.SizeFor("Torq") == 0.4, Sel(dockPicker) ?? "");
+        check("choosing Torq there shows his own Small", Picked(dockPicker) == "Small" && dock.SizeFor("Torq") == 0.4, Picked(dockPicker) ?? "");
         // A size between the three (75%) shows as the nearest choice, and showing it changes nothing.
         dock.Sizes["Torq"] = 0.75;
         dockSettings.RefreshDock();
-        string nearest = Sel(dockPicker);
+        string nearest = Picked(dockPicker);
         // Showing the nearest preset must not round the stored value; it has to read 0.75 before
         // the reset on the next line.
         bool kept = dock.SizeFor("Torq") == 0.75;
@@ -217,9 +222,9 @@ internal static partial class SelfTest
         var novaBefore = Plan(nova);
         // Halo's desktop feet position is the anchor the resize must keep, compared within 1 DIP
         // after Large and again after Small.
-        var haloFeet = DeskFeet(halo);
-        var haloMenu = Menu(halo);
-        Press(haloMenu?.Items.OfType<MenuItem>().FirstOrDefault(i => i.Header as string == "Large"));
+        var haloFeet = BodyBase(halo);
+        var haloMenu = Open(halo);
+        ClickItem(haloMenu?.Items.OfType<MenuItem>().FirstOrDefault(i => i.Header as string == "Large"));
         await Wait(0.5);
         var haloProfile = app.State.Companions.First(p => p.Name == "Halo");
         save("122-halo-desktop-large", []);
@@ -227,14 +232,14 @@ internal static partial class SelfTest
         // 0.6, and the old shared desktop size to stay at 190 while only his profile gets
         // DesktopSize(100).
         check("a desktop companion's menu has its own Off-dock Size, Small, Medium and Large (CD-020): Halo at Large grows about his feet; Nova and the docked companions stay as they were, and the old shared size isn't written",
-              Names(haloMenu) is ["Off-dock Size · this companion", "Small", "Medium", "Large", "Adjust Size…"] && Size(haloMenu) is []
-                  && Near(halo.Width, CompanionSize.DesktopSize(100)) && Feet(haloFeet, DeskFeet(halo), 1)
-                  && Plan(nova) == novaBefore && Near(Width(torq), torqAfter)
+              SubHeaders(haloMenu) is ["Off-dock Size · this companion", "Small", "Medium", "Large", "Adjust Size…"] && Ticked(haloMenu) is []
+                  && Near(halo.Width, CompanionSize.DesktopSize(100), 0.5) && AtSpot(haloFeet, BodyBase(halo), 1)
+                  && Plan(nova) == novaBefore && Near(Width(torq), torqAfter, 0.5)
                   && haloProfile.Size == CompanionSize.DesktopSize(100) && app.State.Size == 190 && dock.SizeFor("Halo") == 0.6
-                  && Size(Menu(halo)) is ["Large"],
-              $"Halo {halo.Width:F1} DIP, feet {haloFeet} → {DeskFeet(halo)}; Nova {novaBefore} → {Plan(nova)}");
+                  && Ticked(Open(halo)) is ["Large"],
+              $"Halo {halo.Width:F1} DIP, feet {haloFeet} → {BodyBase(halo)}; Nova {novaBefore} → {Plan(nova)}");
         // Adjust Size… opens Settings on that companion's off-dock size.
-        Press(Item(Menu(halo), "Adjust Size…"));
+        ClickItem(Item(Open(halo), "Adjust Size…"));
         await Wait(0.8);
         dockSettings = app.Windows.OfType<SettingsWindow>().First();
         // The desktop chooser and picker are the off-dock counterparts of the dock ones above; the
@@ -243,20 +248,20 @@ internal static partial class SelfTest
         deskPicker.BringIntoView();
         await Wait(0.3);
         save("126-settings-off-dock-size", [dockSettings]);
-        (string who, string size) shownDesk = (Sel(deskSizes), Sel(deskPicker));
+        (string who, string size) shownDesk = (Picked(deskSizes), Picked(deskPicker));
         Pick(deskPicker, "Small");
         await Wait(0.4);
         // Small maps to DesktopSize(25), and both Halo's feet and Nova's placement must stay as
         // they were after the change.
         check("Adjust Size… opens Settings on Halo at Large; Small there resizes only him, feet where they were",
-              shownDesk.who == "Halo" && shownDesk.size == "Large" && Near(halo.Width, CompanionSize.DesktopSize(25))
-                  && Feet(haloFeet, DeskFeet(halo), 1) && Plan(nova) == novaBefore
+              shownDesk.who == "Halo" && shownDesk.size == "Large" && Near(halo.Width, CompanionSize.DesktopSize(25), 0.5)
+                  && AtSpot(haloFeet, BodyBase(halo), 1) && Plan(nova) == novaBefore
                   && AutomationProperties.GetName(deskPicker) == "Off-dock size, this companion",
               $"shown {shownDesk}; Halo {halo.Width:F1}");
         // Choosing Medium for Comet while he is on the dock leaves him as he is there.
         deskSizes.SelectedItem = deskSizes.Items.OfType<ComboBoxItem>().First(i => i.Content as string == "Comet");
         await Wait(0.2);
-        string cometShown = Sel(deskPicker);
+        string cometShown = Picked(deskPicker);
         double cometOnDock = Width(comet);
         // The dropdown is opened around the pick so the choice goes through the open list, then
         // closed before measuring.
@@ -266,7 +271,7 @@ internal static partial class SelfTest
         deskPicker.IsDropDownOpen = false;
         await Wait(0.4);
         // Comet is still docked here, so his off-dock pick must leave his dock width unchanged.
-        bool cometStays = Near(Width(comet), cometOnDock);
+        bool cometStays = Near(Width(comet), cometOnDock, 0.5);
         dockSettings.Close();
         await Wait(0.3);
         // Taking Comet off the dock is what shows the off-dock pick: he should come out at
@@ -274,7 +279,7 @@ internal static partial class SelfTest
         app.SetDockMember("Comet", false);
         await Wait(0.8);
         check("Comet's old size shows as Medium; choosing Medium while he is on the dock leaves him as he is there, and leaving the dock he comes out at his own Medium",
-              cometShown == "Medium" && cometStays && comet.Dock == null && comet.IsVisible && Near(comet.Width, CompanionSize.DesktopSize(50)) && Near(nova.Width, 190) && dock.SizeFor("Comet") == 1,
+              cometShown == "Medium" && cometStays && comet.Dock == null && comet.IsVisible && Near(comet.Width, CompanionSize.DesktopSize(50), 0.5) && Near(nova.Width, 190, 0.5) && dock.SizeFor("Comet") == 1,
               $"shown {cometShown}; Comet {comet.Width:F1} DIP on the desktop");
         // Two teams: Astra on both, so her own window takes the left seat and a second copy
         // joins on the right. The two are separate copies, each with its own size.
@@ -289,23 +294,23 @@ internal static partial class SelfTest
         var astra = app.Companion("Astra")!;
         // SeatOf's last argument is the side: 0 for left and 1 for right, as the menu headers in
         // the check confirm.
-        var astraLeft = SeatOf(arena, "Astra", 0)!;
-        var astraRight = SeatOf(arena, "Astra", 1)!;
+        var astraLeft = SeatWindow(arena, "Astra", 0)!;
+        var astraRight = SeatWindow(arena, "Astra", 1)!;
         var leftBefore = Width(astraLeft);
         var rightBefore = Width(astraRight);
-        var rightMenu = Menu(astraRight);
-        var leftMenu = Menu(astraLeft);
+        var rightMenu = Open(astraRight);
+        var leftMenu = Open(astraLeft);
         check("Astra on both teams: her own window on the left as herself, a dock-only guest on the right as her second copy, both at the old 60% to begin with",
               astraLeft == astra && !arena.IsGuest(astraLeft) && arena.IsGuest(astraRight)
-                  && Near(leftBefore, rightBefore) && Names(leftMenu).First() == "On Dock Size · Astra · Left"
-                  && Names(rightMenu).First() == "On Dock Size · Astra · Right"
-                  && Size(rightMenu) is ["Medium"],
+                  && Near(leftBefore, rightBefore, 0.5) && SubHeaders(leftMenu).First() == "On Dock Size · Astra · Left"
+                  && SubHeaders(rightMenu).First() == "On Dock Size · Astra · Right"
+                  && Ticked(rightMenu) is ["Medium"],
               $"left {leftBefore:F1}, right {rightBefore:F1} DIP");
         // The other seats keep their sizes and spots.
         var restBefore = arena.SeatWindows.Where(w => w.Profile.Name != "Astra")
             .Select(w => (w.Profile.Name, Now: Plan(w))).ToList();
         // The right copy's menu is searched for Small by header; both copies start at Medium, 0.6.
-        Press(rightMenu != null ? rightMenu.Items.OfType<MenuItem>().FirstOrDefault(i => i.Header as string == "Small") : null);
+        ClickItem(rightMenu != null ? rightMenu.Items.OfType<MenuItem>().FirstOrDefault(i => i.Header as string == "Small") : null);
         await Wait(0.5);
         save("123-two-astras", []);
         // The copy's size lives apart from Astra's own: SizeFor with true should read 0.4, with
@@ -320,7 +325,7 @@ internal static partial class SelfTest
         // Simulates a drag by hand: start it, move the window to where the design's team spot
         // would put it, then end it at that position.
         arena.BeginResidentDrag(astraLeft);
-        var spot = arena.Design!.TeamSpot(1, 0, 1);
+        var spot = arena.Design!.TeamSpot(1, 0, 1, null);
         var (lx, ly) = DockDesign.ResidentOrigin(arena.Left, arena.Top, arena.Scale, spot,
             astraLeft.Width, astraLeft.Body, arena.Design!.UnitHeight);
         astraLeft.Left = lx; astraLeft.Top = ly;
@@ -332,8 +337,8 @@ internal static partial class SelfTest
         // side and the copy's menu header must both follow the swap.
         check("dropped on the right half, Astra trades sides with her copy and each keeps its size: she is still 60%, the copy (now on the left) still 40%",
               arena.SideOf(astraLeft) == 1 && arena.SideOf(astraRight) == 0
-                  && Near(Width(astraLeft), leftSize) && Near(Width(astraRight), rightSize)
-                  && dock.CopySide("Astra") == 0 && Names(Menu(astraRight)).First() == "On Dock Size · Astra · Left",
+                  && Near(Width(astraLeft), leftSize, 0.5) && Near(Width(astraRight), rightSize, 0.5)
+                  && dock.CopySide("Astra") == 0 && SubHeaders(Open(astraRight)).First() == "On Dock Size · Astra · Left",
               $"sides {arena.SideOf(astraLeft)}/{arena.SideOf(astraRight)}; {Width(astraLeft):F1} and {Width(astraRight):F1} DIP");
         // Close the dock and open it again: sides and sizes are kept.
         app.SetDockEnabled(false);
@@ -343,19 +348,19 @@ internal static partial class SelfTest
         // The dock is read again after reopening, so the checks look at whatever window app.Dock
         // now holds.
         arena = app.Dock!;
-        var left2 = SeatOf(arena, "Astra", 0)!;
-        var right2 = SeatOf(arena, "Astra", 1)!;
+        var left2 = SeatWindow(arena, "Astra", 0)!;
+        var right2 = SeatWindow(arena, "Astra", 1)!;
         save("124-two-astras-reopened", []);
         // Widths are compared crosswise: the guest now on the left should keep the copy's earlier
         // width, and Astra on the right her own.
         check("after the dock closes and reopens, the small copy is still on the left (a guest) and Astra herself on the right, each at its own size",
-              arena.IsGuest(left2) && right2 == astra && Near(Width(left2), rightSize) && Near(Width(right2), leftSize),
+              arena.IsGuest(left2) && right2 == astra && Near(Width(left2), rightSize, 0.5) && Near(Width(right2), leftSize, 0.5),
               $"left {Width(left2):F1} guest {arena.IsGuest(left2)}, right {Width(right2):F1}");
         // A battle freezes every size choice: the presets grey out and Settings' picker is
         // disabled, so nothing changes a size.
         arena.StartDuel();
         await Wait(0.5);
-        var teamMenus = new[] { Menu(left2)!, Menu(right2)! };
+        var teamMenus = new[] { Open(left2)!, Open(right2)! };
         // Gathers the two seat menus plus each companion entry in the dock menu's size submenu,
         // flattens them one level, and keeps only the preset items by header.
         var sizes = teamMenus
@@ -376,7 +381,7 @@ internal static partial class SelfTest
         openSettings.Close();
         check("during a battle every size choice is off, Settings' picker too, and nothing changes a size",
               arena.Dueling && sizes.Count >= 12 && sizes.All(i => !i.IsEnabled) && picker && dock.SizeFor("Astra") == 0.6
-                  && Near(Width(right2), rightBeforeDuel),
+                  && Near(Width(right2), rightBeforeDuel, 0.5),
               $"{sizes.Count} presets, {sizes.Count(i => i.IsEnabled)} on; picker locked {picker}; Astra {dock.SizeFor("Astra")}");
         // The duel is ended before the team change so the change is not refused like the size
         // request.
@@ -390,7 +395,7 @@ internal static partial class SelfTest
         // and the count of other home seats, and scaled by her body height.
         check("back on one team, there is one Astra, herself, at her own 60%",
               astras.Count == 1 && astras[0] == astra && Near(Width(astra), DockDesign.TeamResidentSize(
-                  arena.Scale, 0.6, astra.Body, arena.SeatWindows.Count(w => w.Profile.Name != "Astra" && arena.IsHome(w.Profile.Name, true)), "Astra") * astra.Body.H),
+                  arena.Scale, 0.6, astra.Body, arena.SeatWindows.Count(w => w.Profile.Name != "Astra" && arena.IsHome(w.Profile.Name, true)), "Astra") * astra.Body.H, 0.5),
               $"{astras.Count} Astra(s), {Width(astra):F1} DIP");
         // Back to the default sizes for whatever the rest of the app does afterwards.
         dock.Sizes.Clear();
@@ -410,8 +415,8 @@ internal static partial class SelfTest
         // Torq should be the only seat, at the default dock size worked out by the design's
         // formula at scale 1, and every desktop companion at the restored shared size.
         check("back on Torq's dock, everyone at the default sizes",
-              app.Dock?.Resident?.Profile.Name == "Torq" && app.Dock!.SeatWindows.Count == 1 && Near(Width(app.Dock.Resident), DockDesign.ResidentSize(app.Dock.Scale, 1, app.Dock.Resident.Body, "Torq", false) * app.Dock.Resident.Body.H)
-                  && app.Companions.Where(c => c.Dock == null).All(c => Near(c.Width, sharedSize)),
+              app.Dock?.Resident?.Profile.Name == "Torq" && app.Dock!.SeatWindows.Count == 1 && Near(Width(app.Dock.Resident), DockDesign.ResidentSize(app.Dock.Scale, 1, app.Dock.Resident.Body, "Torq", false) * app.Dock.Resident.Body.H, 0.5)
+                  && app.Companions.Where(c => c.Dock == null).All(c => Near(c.Width, sharedSize, 0.5)),
               "");
     }
 }

@@ -14,6 +14,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 
 namespace CompanionDock;
 
@@ -28,12 +29,12 @@ internal static partial class SelfTest
     private static async Task GroupDanceTestAsync(App app, string output, Action<string, Window[]> save, Checker check)
     {
         app.SetDockDesign("torq-companion", false);
-        await DelayTest(1.5);
+        await Delay(1.5);
 
         // Astra, Comet and the T-Rex board Torq's dock.
         foreach (var who in new[] { "Astra", "Comet", "T-Rex" })
             app.SetDockMember(who, true);
-        await DelayTest(1.8);
+        await Delay(1.8);
         var dock = app.Dock!;
         var opened = new List<(string File, string Target)>();
         // Records every shortcut the dock opens, so the first check can require exactly one
@@ -45,21 +46,22 @@ internal static partial class SelfTest
         // here.
         var dancers = dock.SeatWindows.ToList();
         var names = dancers.Select(w => w.Profile.Name).ToList();
-        var (dance, together, peak, dancing, watched) = await SampleDancersAsync("107-group-dance");
+        var watch = new DanceChecks { dock = dock, dancers = dancers, save = save };
+        var (dance, together, peak, dancing, watched) = await watch.WatchDance("107-group-dance");
         check("the music sends a companion over, and on arrival everyone on the dock dances together: Torq, Astra, Comet and the T-Rex",
             names.Count == 4 && peak == 1 && dancing == 4 && opened.Count(o => o.File == "music") == 1,
             $"{string.Join(",", names)}; {dancing} dancing; opened {opened.Count}");
         // SightingsOf must give five for Astra and Comet and one each for Torq and the T-Rex, and
         // the sample must also report them in step.
         check("Astra and Comet dance through their five real frames, in step; Torq and the T-Rex hold their one",
-            SightingsOf(dance, "Astra") == 5 && SightingsOf(dance, "Comet") == 5
-                && SightingsOf(dance, "Torq") == 1 && SightingsOf(dance, "T-Rex") == 1 && together,
+            Unique(dance, "Astra") == 5 && Unique(dance, "Comet") == 5
+                && Unique(dance, "Torq") == 1 && Unique(dance, "T-Rex") == 1 && together,
             $"{Describe(dance)}; a tick apart at {watched} of 26 samples");
 
         // With reduced motion, everyone holds their first frame.
         app.State.ReducedMotion = true;
-        await DelayTest(1.0);
-        var (still, _, _, stillDancing, _) = await SampleDancersAsync("107b-group-dance-reduced");
+        await Delay(1.0);
+        var (still, _, _, stillDancing, _) = await watch.WatchDance("107b-group-dance-reduced");
         // Reduced motion goes back off right after its sample, so every later step sees normal
         // motion.
         app.State.ReducedMotion = false;
@@ -99,7 +101,7 @@ internal static partial class SelfTest
                     .Select(x => Catalog.Pose(member, x + "-right", 100).Image).ToList();
                 var shared = Catalog.Sequence(member, "dance", 100);
                 // A shared dance sequence, when present, replaces the pose frames entirely.
-                if (shared != null) frames = shared.Cast<ImageSource>().ToList();
+                if (shared != null) frames = shared.ToList();
                 counts[member.Name] = frames.Count;
                 pixels.DrawText(new FormattedText(member.Name + $" · {frames.Count} of {limit}",
                     System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight,
@@ -137,7 +139,7 @@ internal static partial class SelfTest
         }
 
         // The two newest kinds are counted apart from the earlier companions.
-        var newCrews = Characters.All.Where(c => c.Kind is CharacterKind.OctopusMage or CharacterKind.AnglerfishRogue)
+        var newCrews = Characters.All.Where(c => c.Name is "Octopus Mage" or "Anglerfish Rogue")
             .Select(c => c.Name).ToHashSet();
         // Of 182 missing cells, 172 must belong to the earlier companions and 10 to the two
         // newest. Distinct keeps first-seen order, so Octopus Mage's cells must come before
@@ -157,25 +159,25 @@ internal static partial class SelfTest
         // The previous teams are kept in teams and put back once the check has run.
         app.State.Dock.Teams = new[] { new[] { "Astra" }, new[] { "Comet" } };
         app.SetDockDesign("astra-companion", false);
-        await DelayTest(1.5);
+        await Delay(1.5);
         var astra = app.Companions.First(c => c.Profile.Name == "Astra");
         // Hopping is read immediately after the reaction and before the dock changes, so the check
         // can show the hop was still going at the switch.
         astra.React("action-app");
         var hopping = astra.Hopping;
         app.SetDockDesign("robot-battle", false);
-        await DelayTest(1.5);
+        await Delay(1.5);
         var feet = app.Dock?.FeetOf(astra);
         // Passing needs the hop to have ended and the feet to lie within 1.5 of (136, 85) on both
         // axes.
         check("a hop still going when the dock changes leaves the companion seated on the new dock (Astra at the Bolt Brigade Battle Dock's left spot)",
-            hopping && !astra.Hopping && feet != null && Approximately(feet.Value.Item1, 136, 1.5)
-                && Approximately(feet.Value.Item2, 85, 1.5),
+            hopping && !astra.Hopping && feet != null && Near(feet.Value.Item1, 136, 1.5)
+                && Near(feet.Value.Item2, 85, 1.5),
             $"hopping {hopping}; feet {feet}");
         // Teardown restores the teams, returns to Torq's dock and removes the three boarders.
         app.State.Dock.Teams = teams;
         app.SetDockDesign("torq-companion", false);
-        await DelayTest(1.5);
+        await Delay(1.5);
         foreach (var who in new[] { "Astra", "Comet", "T-Rex" })
             app.SetDockMember(who, false);
         app.SetDockDesign("torq-companion", false);
@@ -183,7 +185,7 @@ internal static partial class SelfTest
         foreach (var p in app.State.Companions)
             p.Enabled = Characters.Find(p.Name).Robot == true;
         app.RebuildCompanions();
-        await DelayTest(1.5);
+        await Delay(1.5);
         // After the rebuild, Torq must be the only seated companion and every live companion must
         // be a robot.
         check("back on Torq's dock with only Torq on it", app.Dock is { } attached

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace CompanionDock;
+
+public sealed class ClipboardFavoritesStore
+{
+}

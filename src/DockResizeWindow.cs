@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace CompanionDock;
+
+internal sealed class DockResizeWindow : Window, ILayered
+{
+}

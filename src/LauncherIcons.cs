@@ -1,0 +1,31 @@
+/*
+ * Names the picture of a launcher shortcut: its reference is the icon it names, or else its own
+ * id. A reference picks the built-in symbol that stands for it when no bundled art exists, and an
+ * optional 0xRRGGBB tint. No brand colours or full-colour art ship with this build, so Colors and
+ * FullColor start empty and every reference uses the default label tint.
+ */
+namespace CompanionDock;
+
+public static class LauncherIcons
+{
+    /// <summary>Brand tints packed as 0xRRGGBB, keyed by reference.</summary>
+    public static readonly IReadOnlyDictionary<string, int> Colors = new Dictionary<string, int>(StringComparer.Ordinal);
+
+    /// <summary>References whose SVG art keeps its own colours instead of being tinted.</summary>
+    public static readonly IReadOnlySet<string> FullColor = new HashSet<string>(StringComparer.Ordinal);
+
+    /// <summary>The shortcut's chosen icon, or its id when it has none.</summary>
+    public static string Reference(Shortcut item) => item.Icon ?? item.Id;
+
+    public static int? Tint(Shortcut item) => Colors.TryGetValue(Reference(item), out int rgb) ? rgb : null;
+
+    /// <summary>The starter folders and apps get the folder, photo and app symbols; any other
+    /// reference falls back to the globe.</summary>
+    public static string Symbol(string reference) => reference switch
+    {
+        "images" => "photo",
+        "documents" or "desktop" or "videos" or "music-folder" or "downloads" => "folder",
+        "calculator" or "notepad" or "system-settings" => "app",
+        _ => "globe",
+    };
+}
