@@ -97,8 +97,8 @@ public sealed record Reminder
     /// <summary>Which animation the reminder plays.</summary>
     public string Animation { get; set; }
     /// <summary>An optional action the reminder plays, with its display label.</summary>
-    public string ActionId { get; set; }
-    public string ActionLabel { get; set; }
+    public string? ActionId { get; set; }
+    public string? ActionLabel { get; set; }
     public bool Paused { get; set; }
 
     // Explicit, so nothing in the shape stays on the compiler's generated default.
