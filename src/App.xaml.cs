@@ -54,9 +54,9 @@ public sealed class ShortcutRepository(string directory) {
         var primary = Read(Primary);
         if (primary is not null) {
             try {
-                var catalog = ShortcutCatalog.Decode(primary);
+                var decoded = ShortcutCatalog.Decode(primary);
                 expected = primary; loaded = true;
-                return new Loaded(catalog, null);
+                return new Loaded(decoded, null);
             } catch (CatalogException error) when (error.Problem == CatalogProblem.Version) { throw; }
             catch (CatalogException) {
                 var previous = Read(Previous);

@@ -51,7 +51,7 @@ public static class LauncherArt
     public static string Describe(Shortcut item, ShortcutImageStore? images = null)
     {
         if (Custom(item, images) is not null) return "custom";
-        if (item.Kind != ShortcutKind.WebURL && Exists(item.Destination)) return "shell";
+        if (item.Kind != ShortcutKind.Web && Exists(item.Destination)) return "shell";
         if (File.Exists(Path.Combine(Folder, LauncherIcons.Reference(item) + ".png"))) return "png";
         if (File.Exists(Path.Combine(Folder, LauncherIcons.Reference(item) + ".svg")))
             return "svg";
@@ -76,7 +76,7 @@ public static class LauncherArt
         if (custom is not null) return custom;
         // Web links never use the shell icon, even when their destination happens to name a local
         // path.
-        if (item.Kind != ShortcutKind.WebURL && Exists(item.Destination))
+        if (item.Kind != ShortcutKind.Web && Exists(item.Destination))
         {
             // If the shell gives no image, the null is cached under this key and later calls go
             // straight on to the brand or symbol art.

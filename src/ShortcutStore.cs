@@ -22,7 +22,7 @@ public sealed class ShortcutStore
     /// </summary>
     private ShortcutCatalog catalog = new();
 
-    public ShortcutStore(ShortcutRepository repository, Func<List<Shortcut>> seed, byte[]? legacyData)
+    public ShortcutStore(ShortcutRepository repository, Func<List<Shortcut>> seed, byte[]? legacyData = null)
     {
         this.repository = repository;
         Images = new ShortcutImageStore(repository.Directory);
