@@ -1097,7 +1097,7 @@ public sealed class App : Application
         reminderList.Show();
     }
 
-    public void ShowReminderEditor(Reminder reminder)
+    public void ShowReminderEditor(Reminder? reminder = null)
     {
         if (reminderEditor != null) { reminderEditor.Activate(); return; }
         reminderEditor = new ReminderEditorWindow(this, reminder);
