@@ -22,7 +22,7 @@ using System.Windows.Threading;
 
 namespace CompanionDock;
 
-public sealed class App : Application
+public sealed partial class App : Application
 {
     private Forms.NotifyIcon? tray;
     private Forms.ToolStripMenuItem? dockItem;
@@ -149,6 +149,7 @@ public sealed class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        AddStyles();
         // For customers the development collection is replaced by one built from the data folder
         // and licence key and applied before anything reads it. Outside self-tests, startup stops
         // here if OpenCollection reports nothing usable.
@@ -310,7 +311,7 @@ public sealed class App : Application
         // Only one My Packs window exists; a second request just activates it, and the Closed
         // handler clears the field so the next request builds a fresh one.
         if (myPacks != null) { myPacks.Activate(); return; }
-        myPacks = new MyPacksWindow(this);
+        myPacks = new MyPacksWindow(this, false);
         myPacks.Closed += (_, _) => myPacks = null;
         myPacks.Show();
     }

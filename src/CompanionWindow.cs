@@ -276,6 +276,128 @@ public sealed class CompanionWindow : Window, ILayered
     private int sleepFrame;
 
     /// <summary>
+    /// Builds the borderless, transparent window at the profile's size and spot (or its default
+    /// spot, given its place in the row), layers the body, health and focus ring, and wires every
+    /// timer, the mouse, keys, menu and file drops to the handlers above.
+    /// </summary>
+    public CompanionWindow(App app, Profile profile, int index = 0)
+    {
+        this.app = app;
+        Profile = profile;
+        this.index = index;
+        Title = $"Companion Dock — {profile.Name}";
+        WindowStyle = WindowStyle.None;
+        AllowsTransparency = true;
+        Background = Brushes.Transparent;
+        Topmost = Layering.Front;
+        ShowInTaskbar = false;
+        ShowActivated = false;
+        ResizeMode = ResizeMode.NoResize;
+        AllowDrop = true;
+        Layering.Track(this);
+        Width = Height = app.DesktopSize(profile);
+        image = new Image { Stretch = Stretch.Uniform };
+        fadeImage = new Image { Stretch = Stretch.Uniform, IsHitTestVisible = false };
+        boosters = new BoosterLayer { Owner = this, IsHitTestVisible = false };
+        health = new HealthBar { Visibility = Visibility.Collapsed, VerticalAlignment = VerticalAlignment.Top };
+        symbols = new TextBlock { Visibility = Visibility.Collapsed, IsHitTestVisible = false,
+            HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Top };
+        focusRing = new Border { BorderBrush = new SolidColorBrush(Color.FromRgb(255, 204, 0)),
+            BorderThickness = new Thickness(2), CornerRadius = new CornerRadius(8),
+            Visibility = Visibility.Collapsed, IsHitTestVisible = false };
+        // Breath and lean act on the body layer, so they compose with the image's own transforms.
+        breath = new ScaleTransform(1, 1);
+        var body = new Grid { RenderTransformOrigin = new Point(0.5, 0.5),
+            RenderTransform = new TransformGroup { Children = { breath, leanScale, leanTurn, leanMove } } };
+        body.Children.Add(boosters);
+        body.Children.Add(image);
+        body.Children.Add(fadeImage);
+        face = new CompanionFace(this) { Background = Brushes.Transparent, ContextMenu = menu };
+        face.Children.Add(body);
+        face.Children.Add(symbols);
+        face.Children.Add(health);
+        face.Children.Add(dropOutline);
+        face.Children.Add(focusRing);
+        clipHost = new Grid();
+        clipHost.Children.Add(face);
+        Content = clipHost;
+
+        DispatcherTimer Timer(double seconds, Action tick)
+        {
+            var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(seconds) };
+            timer.Tick += (_, _) => tick();
+            return timer;
+        }
+        action = Timer(1 / 60.0, TickAction);
+        blinkTimer = Timer(1, BlinkTick);
+        lowHealth = Timer(1 / 30.0, TickLowHealth);
+        hop = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1 / 60.0) };
+        hop.Tick += HopTick;
+        windowPoseTimer = Timer(1, AdvanceWindowPose);
+        boosterTick = Timer(1 / 30.0, TickBoosters);
+        strollWait = Timer(1, () => { strollWait.Stop(); BeginWalk(); });
+        restWait = Timer(1, () => { restWait.Stop(); AdvancePose(); UpdateMovement(); });
+        walkTick = Timer(1 / 60.0, WalkStep);
+        winkReturn = Timer(WinkSeconds, EndWink);
+        carryTimer = Timer(1 / 30.0, TickCarry);
+        restTick = Timer(1 / 30.0, TickRest);
+
+        if (profile.X is { } x && profile.Y is { } y) { Left = x; Top = y; }
+        else ResetPosition();
+
+        // A press records where it began and whether the launcher was open, because losing focus to
+        // the press may already have closed it; a move past the drag distance carries the
+        // companion, and a release without a drag toggles the shortcuts.
+        MouseLeftButtonDown += (_, e) => { down = ScreenAt(e); dragged = false; launcherWasOpen = ShortcutsOpen; };
+        MouseMove += (_, e) =>
+        {
+            if (e.LeftButton != MouseButtonState.Pressed || dragged || dragging || dock?.Dueling == true) return;
+            var at = ScreenAt(e);
+            if (Math.Abs(at.X - down.X) < SystemParameters.MinimumHorizontalDragDistance
+                && Math.Abs(at.Y - down.Y) < SystemParameters.MinimumVerticalDragDistance) return;
+            dragged = true;
+            Drag();
+        };
+        MouseLeftButtonUp += (_, _) =>
+        {
+            if (dragged) return;
+            if (launcherWasOpen) app.CloseLauncher(); else app.OpenLauncher(this);
+        };
+        MouseEnter += (_, _) => UpdateMovement();
+        MouseLeave += (_, _) => UpdateMovement();
+        face.ContextMenuOpening += (_, _) => FillMenu();
+        menu.Opened += (_, _) => { menuOpen = true; UpdateMovement(); };
+        menu.Closed += (_, _) => { menuOpen = false; UpdateMovement(); };
+        face.KeyDown += (_, e) => OnKey(e);
+        face.GotKeyboardFocus += (_, _) => focusRing.Visibility = Visibility.Visible;
+        face.LostKeyboardFocus += (_, _) => focusRing.Visibility = Visibility.Collapsed;
+        DragEnter += (_, e) => FileDrag(e);
+        DragOver += (_, e) => FileDrag(e);
+        DragLeave += (_, e) => { if (!Within(this, e) && dropSurface == null) SetFileDragHover(false); };
+        Drop += (_, e) =>
+        {
+            e.Handled = true;
+            SetFileDragHover(false);
+            if (DroppedFiles(e) is { } files) app.FilesDropped(this, files);
+        };
+        Loaded += (_, _) =>
+        {
+            Rest(Facing);
+            UpdateMovement();
+            UpdateSidekick();
+            AnnounceStatus();
+        };
+        Closed += (_, _) =>
+        {
+            foreach (var timer in new[] { action, blinkTimer, lowHealth, hop, windowPoseTimer, boosterTick,
+                strollWait, restWait, walkTick, winkReturn, carryTimer, restTick })
+                timer.Stop();
+            cat?.Close();
+            dropSurface?.Close();
+        };
+    }
+
+    /// <summary>
     /// Setting the dock leaves any party first, then re-checks the idle timers (a docked companion
     /// holds still), announces the new status and refreshes the party.
     /// </summary>

@@ -196,7 +196,7 @@ public static class DesktopSidekicks
 
     /// Picks where a sidekick settles in the dock: the grid spot nearest the preferred one
     /// that is clear of the companions and helpers already docked, or null when none is.
-    public static (double X, double Y)? DockSpot(bool email, double preferredY, Func<(double, double), (double, double)> clamp, IReadOnlyList<(double, double)> companions, IReadOnlyList<(double, double)> helpers)
+    public static (double X, double Y)? DockSpot(bool email, double preferredY, Func<(double X, double Y), (double X, double Y)> clamp, IReadOnlyList<(double, double)> companions, IReadOnlyList<(double, double)> helpers)
     {
         // The email sidekick prefers x 135 and the others x 305, each at the caller's preferred
         // height.
@@ -242,7 +242,7 @@ public static class DesktopSidekicks
     /// Each of these sizes lies within MinSize and MaxSize, so Size returns it unchanged, and
     /// Medium matches DefaultSize.
     /// </summary>
-    public static readonly (string Title, double Size)[] Sizes = [("Small", 90), ("Medium", 130), ("Large", 230)];
+    public static readonly (string Name, double Pixels)[] Sizes = [("Small", 90), ("Medium", 130), ("Large", 230)];
     /// <summary>
     /// The check is strict, so feet exactly 30 from the floored point do not count as landed.
     /// </summary>

@@ -2451,8 +2451,8 @@ public sealed class DockWindow : Window, ILayered
         Add(menu, "Choose website…", () =>
         {
             var current = MailVoiceLink(voice)?.Target;
-            var address = LinkPrompt.Ask(this, voice ? "AI chat / voice website" : "Email inbox website", "Enter the page you want this toy to open.",
-                current?.StartsWith("http", StringComparison.OrdinalIgnoreCase) == true ? current : "");
+            var address = TextPrompt.Ask(this, voice ? "AI chat / voice website" : "Email inbox website", "Enter the page you want this toy to open.",
+                current?.StartsWith("http", StringComparison.OrdinalIgnoreCase) == true ? current : "", "OK", "Website");
             if (address is not null) SetMailVoice(voice, new DockLink { Target = address, Name = new Uri(address).Host });
         });
         Add(menu, "Restore default", () => SetMailVoice(voice, null));
@@ -2503,7 +2503,7 @@ public sealed class DockWindow : Window, ILayered
     DockLink? ChooseWebsite(string title, string message, DockLink? current)
     {
         // Pre-fills only existing web addresses; the name is the address host.
-        var address = LinkPrompt.Ask(this, title, message, current?.Target.StartsWith("http", StringComparison.OrdinalIgnoreCase) == true ? current.Target : "");
+        var address = TextPrompt.Ask(this, title, message, current?.Target.StartsWith("http", StringComparison.OrdinalIgnoreCase) == true ? current.Target : "", "OK", "Website");
         return address is null ? null : new DockLink { Target = address, Name = new Uri(address).Host };
     }
     /// <summary>
@@ -2576,7 +2576,7 @@ public sealed class DockWindow : Window, ILayered
             var rows = Math.Clamp((int)Math.Floor((canvas.ActualHeight - bar) * VisualTreeHelper.GetDpi(this).DpiScaleY + 1e-6), 1, picture.PixelHeight);
             var cropped = new CroppedBitmap(picture, new Int32Rect(0, 0, picture.PixelWidth, rows)); cropped.Freeze();
             picture = cropped;
-            art.H = Math.Max(1, Height - bar);
+            art = art with { H = Math.Max(1, Height - bar) };
         }
         // Seats stay visible only for the bottom strip.
         if (side != TuckSide.Bottom) foreach (var s in seats) if (!s.Outside) s.Window.Hide();

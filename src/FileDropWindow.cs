@@ -48,7 +48,7 @@ public sealed class FileDropWindow : Window
      public FileDropWindow(App app)
      {
          this.app = app;
-         Title = Shell.AppName;
+         Title = Edition.Name;
          var icon = App.Icon("Dock"); if (icon is not null) Icon = icon;
          WindowStyle = WindowStyle.None; AllowsTransparency = true;
          Background = Brushes.Transparent; ShowInTaskbar = false;

@@ -82,5 +82,5 @@ internal static class SetupMenu
 
     /// <summary>The one name prompt both menus share, so saving a setup reads the same everywhere.</summary>
     public static string? AskName(Window owner) =>
-        NamePrompt.Ask(owner, "Save shortcut setup", "Save which shortcuts are active, their custom images and the button positions. Switch back to it any time from Shortcut setups.", "Setup name");
+        TextPrompt.Ask(owner, "Save shortcut setup", "Save which shortcuts are active, their custom images and the button positions. Switch back to it any time from Shortcut setups.", "", "Save", "Setup name");
 }

@@ -116,7 +116,7 @@ internal sealed class SidekickHost
     public IReadOnlyList<CompanionBrowserWindow.Choice> Choices() =>
         DesktopSidekicks.All.Where(k => Here(k.Id)).Select(k =>
             new CompanionBrowserWindow.Choice(k.Title, "Sidekicks", IsOn(k.Id), true,
-                () => Toggle(k.Id), Picture(k.Id), Represents: true)).ToList();
+                () => Toggle(k.Id), Picture(k.Id), Sidekick: true)).ToList();
 
     public System.Windows.Forms.ToolStripMenuItem TrayMenu()
     {
