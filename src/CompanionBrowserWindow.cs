@@ -42,6 +42,39 @@ internal sealed class CompanionBrowserWindow : Window
 	/// changes, and the Filter and Search handlers ignore them while this is set.
 	/// </summary>
 	private bool filling;
+	/// <summary>
+	/// The hint on top, then the pack dropdown and search row, then the scrolling sections. Loaded
+	/// runs Reset, which fills the dropdown and builds the cards.
+	/// </summary>
+	public CompanionBrowserWindow(App app, System.Func<IReadOnlyList<Choice>> choices)
+	{
+		this.app = app;
+		this.choices = choices;
+		Shown = Headings = [];
+		CardSpots = [];
+		Title = "Add Companions";
+		Width = 820; Height = 720; MinWidth = 600; MinHeight = 420;
+		WindowStartupLocation = WindowStartupLocation.CenterScreen;
+		Topmost = true;
+		var root = new DockPanel { Margin = new(16) };
+		Content = root;
+		hint.Margin = new(0, 0, 0, 10);
+		DockPanel.SetDock(hint, Dock.Top);
+		root.Children.Add(hint);
+		pack.Margin = new(0, 0, 10, 0);
+		search.VerticalContentAlignment = VerticalAlignment.Center;
+		// The hint lies over the empty search box and lets clicks through to it.
+		var filters = new StackPanel { Orientation = Orientation.Horizontal, Margin = new(0, 0, 0, 10), Children = { pack, new Grid { Children = { search, searchHint } } } };
+		DockPanel.SetDock(filters, Dock.Top);
+		root.Children.Add(filters);
+		scroll.Content = new StackPanel { Children = { empty, body } };
+		root.Children.Add(scroll);
+		AutomationProperties.SetName(pack, "Pack");
+		AutomationProperties.SetName(search, "Search companions");
+		pack.SelectionChanged += Filter;
+		search.TextChanged += Search;
+		Loaded += Reset;
+	}
 	internal void Reopen(System.Func<IReadOnlyList<Choice>> next)
 	{
 		choices = next;

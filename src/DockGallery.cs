@@ -149,6 +149,43 @@ internal sealed class DockGalleryWindow : Window
         System.Windows.Automation.AutomationProperties.SetName(tab, title);
         return tab;
     }
+    /// <summary>
+    /// Tabs on top, then the filter and search row, then the scrolling cards. The saved tab, or the
+    /// Battle Docks tab when none is saved, is set without saving it again; the cards are built on
+    /// Loaded, since Refresh does nothing before then.
+    /// </summary>
+    public DockGalleryWindow(App app)
+    {
+        this.app = app;
+        Title = "Companion Dock Gallery";
+        Width = 830; Height = 720; MinWidth = 600; MinHeight = 420;
+        WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        Topmost = true;
+        companionsTab = MakeTab("Companion Docks");
+        battleTab = MakeTab("Battle Docks");
+        category = new ComboBox { Width = 220, Height = 30, Margin = new Thickness(0, 0, 10, 0) };
+        search = new TextBox { Width = 260, Height = 30, VerticalContentAlignment = VerticalAlignment.Center };
+        // The hint lies over the empty search box and lets clicks through to it.
+        searchHint = new TextBlock { IsHitTestVisible = false, Margin = new Thickness(9, 0, 0, 0), Foreground = SystemColors.GrayTextBrush, VerticalAlignment = VerticalAlignment.Center };
+        body = new StackPanel();
+        empty = new TextBlock { FontSize = 16, Foreground = SystemColors.GrayTextBrush, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 30, 0, 0), HorizontalAlignment = HorizontalAlignment.Center, Visibility = Visibility.Collapsed };
+        scroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = new StackPanel { Children = { empty, body } } };
+        var root = new DockPanel { Margin = new Thickness(16) };
+        Content = root;
+        var tabs = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 10), Children = { companionsTab, battleTab } };
+        DockPanel.SetDock(tabs, Dock.Top);
+        root.Children.Add(tabs);
+        var filters = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 10), Children = { category, new Grid { Children = { search, searchHint } } } };
+        DockPanel.SetDock(filters, Dock.Top);
+        root.Children.Add(filters);
+        root.Children.Add(scroll);
+        companionsTab.Checked += Companions_Checked;
+        battleTab.Checked += Battle_Checked;
+        category.SelectionChanged += Category_SelectionChanged;
+        search.TextChanged += Search_TextChanged;
+        Loaded += Clear_Click;
+        SetTab(app.State.Dock.GalleryTab ?? 1, remember: false);
+    }
     internal int Tab { get; private set; }
     /// <summary>
     /// Any nonzero tab becomes 1. With remember set to false the tab changes without saving the

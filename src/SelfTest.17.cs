@@ -357,7 +357,7 @@ internal static partial class SelfTest
         // colour. The nine symbols follow, their names marked with a leading "◦".
         var samples = icons.Select(r => (name: r, img: LauncherArt.Brand(r,
             LauncherIcons.Colors.TryGetValue(r, out var rgb) ? Color.FromRgb((byte)(rgb >> 16),
-            (byte)(rgb >> 8), (byte)rgb) : LauncherArt.Label))).Concat(new[]
+            (byte)(rgb >> 8), (byte)rgb) : LauncherArt.Label))).Concat(new (string name, BitmapSource? img)[]
         {
             ("◦globe", LauncherArt.Symbol("globe", LauncherArt.Label)),
             ("◦folder", LauncherArt.Symbol("folder", LauncherArt.Label)),

@@ -243,7 +243,7 @@ static partial class SelfTest
         internal bool SharesSize(CompanionWindow c)
         {
             // Allows half a unit of difference from the shared width.
-            return Close(c.Width, sharedSize, .5);
+            return Near(c.Width, sharedSize, .5);
         }
     }
 
@@ -441,7 +441,7 @@ static partial class SelfTest
             var strikes = who?.DockStrikes ?? 0;
             if (kind == DockRegion.Puck) dock.Train();
             else dock.ClickToy(kind);
-            await SelfTest.WaitFor(() => dock.Visit is { Interacted: true }, 5);
+            await SelfTest.Wait(() => dock.Visit is { Interacted: true }, 5);
             var images = new HashSet<ImageSource>();
             for (var i = 0; i < 50; i++)
             {
@@ -450,7 +450,7 @@ static partial class SelfTest
                 await SelfTest.Pause(.05);
             }
 
-            await SelfTest.WaitFor(() => dock.Visit == null, 7);
+            await SelfTest.Wait(() => dock.Visit == null, 7);
             // The hook is removed so later tests do not keep adding to opened through this dock.
             dock.ShortcutOpened = null;
             // Returns the resident and its deltas in sequences, dock strikes, distinct images and
@@ -471,7 +471,7 @@ static partial class SelfTest
             stage.ClickToy(DockRegion.Boombox);
             // Besides interaction, at least two new group dances must have started before sampling
             // begins.
-            await SelfTest.WaitFor(() => stage.Visit is { Interacted: true }
+            await SelfTest.Wait(() => stage.Visit is { Interacted: true }
                 && dancers.Sum(w => w.GroupDances) - grouped >= 2, 5);
             // Empty if the visit has already ended by the time it is read.
             var visitor = stage.Visit?.Actor.Window.Profile.Name ?? "";
@@ -491,7 +491,7 @@ static partial class SelfTest
                 if (i == 6) save(shot, Array.Empty<Window>());
             }
 
-            await SelfTest.WaitFor(() => stage.Visit == null, 6);
+            await SelfTest.Wait(() => stage.Visit == null, 6);
             return (pictures.ToDictionary(kv => kv.Key, kv => kv.Value.Count), swaying,
                 dancers.Sum(w => w.SequencesPlayed) - sequences, visitor,
                 dancers.Sum(w => w.GroupDances) - grouped);

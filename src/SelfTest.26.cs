@@ -231,7 +231,7 @@ static partial class SelfTest
             bool forward = Ours(dw).All(w => InFront(w, cover)) && Layering.InUse;
             bool oursInFront = Native.IsOurs(Native.GetForegroundWindow());
             Native.SetForegroundWindow(restoreTo);
-            bool back = await WaitFor(() => Ours(dw).All(w => InFront(cover, w)), 2);
+            bool back = await Wait(() => Ours(dw).All(w => InFront(cover, w)), 2);
             check("on the desktop a real drag of the dock's art moves it and keeps it forward while it's used; once another window is in front again it goes back behind",
                 (grabbed && Near(went, asked, 3)) & forward & oursInFront & back && InOrder(dw),
                 $"{dragNote}; wanted {asked:F0} DIPs, moved {went:F0}; forward {forward}, ours in front {oursInFront}, back {back}");
@@ -286,7 +286,7 @@ static partial class SelfTest
             Layering.Foreground(restoreTo);
             await Wait(0.2);
             dw.StartSkirmish();
-            bool started = await WaitFor(() => dw.Skirmish != null, 1.5);
+            bool started = await Wait(() => dw.Skirmish != null, 1.5);
             await Wait(1.5);
             bool behind = dw.Skirmish != null && Ours(dw).All(w => InFront(cover, w)) && InFront(dw.Effects, torq) && dw.SeatWindows.All(c => InFront(dw.Effects, c));
             check("a skirmish on the desktop layer runs with its fighters and effects in the dock's order, behind other windows",

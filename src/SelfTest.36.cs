@@ -60,7 +60,7 @@ internal static partial class SelfTest
             Click(offer);
             // Passes only once the battle clock is past 1.0 s, and this must happen within 1.5 s
             // of real time.
-            var started = await WaitFor(() => w.Skirmish != null && w.Skirmish.Battle.Time > 1.0, 1.5);
+            var started = await Wait(() => w.Skirmish != null && w.Skirmish.Battle.Time > 1.0, 1.5);
             var group = w.Skirmish;
 
             // A real fight: the one pace, between the races' own margins, on the floor, and each
@@ -112,13 +112,13 @@ internal static partial class SelfTest
                 // Triples the battle speed so a decision arrives within the 120 s wait.
                 group.Speedup = 3.0;
             }
-            var decided = await WaitFor(() => group?.Result != null, 120);
+            var decided = await Wait(() => group?.Result != null, 120);
             var ended = System.Diagnostics.Stopwatch.StartNew();
             var winner = group?.Result;
             var strip = w.Phase;
             // holding waits up to 3 s for the result to clear. held is timed from the decision and
             // must fall between 1.0 and 1.8 s, around the 1.2 s display.
-            var holding = await WaitFor(() => group?.Result == null, 3);
+            var holding = await Wait(() => group?.Result == null, 3);
             var held = ended.Elapsed.TotalSeconds;
             await Pause(0.3);
             // Both companions must be within 0.5 units of their recorded spot on each axis and
@@ -146,7 +146,7 @@ internal static partial class SelfTest
             var candyDock = app.Dock;
             // This time the fight starts from the dock's own menu instead of a companion's menu.
             Click(FindItem(candyDock.DockMenu(), "Start Skirmish"));
-            await WaitFor(() => candyDock.Skirmish != null, 1.5);
+            await Wait(() => candyDock.Skirmish != null, 1.5);
             var five = candyDock.Skirmish;
             if (five != null)
             {
@@ -155,14 +155,14 @@ internal static partial class SelfTest
 
             // It goes on after the first knockout, each of them attacks more than one, and it ends
             // with one left standing.
-            var knockedOut = await WaitFor(() => five != null && five.Battle.Fighters.Any(f => !f.Alive), 120);
+            var knockedOut = await Wait(() => five != null && five.Battle.Fighters.Any(f => !f.Alive), 120);
             // Read right after the first knockout: the fight must be the same one, have no result
             // yet, and have at least two fighters still alive.
             var going = candyDock.Skirmish == five && five?.Result == null
                                                    && five?.Battle.Fighters.Count(f => f.Alive) >= 2;
             save("161-skirmish-five", []);
             // Ends when the fight is replaced or cleared or has a result, allowing up to 180 s.
-            var fought = await WaitFor(() => candyDock.Skirmish != five || five?.Result != null, 180);
+            var fought = await Wait(() => candyDock.Skirmish != five || five?.Result != null, 180);
             // Counts, for each attacker, how many distinct targets it hit with action events that
             // have no reason. The result is an empty list if no fight started.
             var attacked = five?.Battle.Events.Where(e => e.Kind == "action" && string.IsNullOrEmpty(e.Reason))
@@ -186,7 +186,7 @@ internal static partial class SelfTest
             Task<bool> StartSkirmish()
             {
                 Click(FindItem(w.DockMenu(), "Start Skirmish"));
-                return WaitFor(() => w.Skirmish != null, 1.5);
+                return Wait(() => w.Skirmish != null, 1.5);
             }
 
             // Dragging a fighter and hiding the dock each end it.
@@ -217,7 +217,7 @@ internal static partial class SelfTest
 
             // Clicking a fighter ends it, and its own shortcuts still open.
             app.OpenLauncher(witch, false);
-            var clicked = await WaitFor(() => w.Skirmish == null, 1.0);
+            var clicked = await Wait(() => w.Skirmish == null, 1.0);
             var shortcuts = app.Launcher is { } launcher && !launcher.Dismissed
                             && launcher.Companion == witch;
             app.CloseLauncher();
@@ -226,7 +226,7 @@ internal static partial class SelfTest
 
             // Reduced motion ends it and offers no Start Skirmish.
             app.State.ReducedMotion = true;
-            var reduced = await WaitFor(() => w.Skirmish == null, 1.0);
+            var reduced = await Wait(() => w.Skirmish == null, 1.0);
             var offeredNow = w.CanStartSkirmish;
             app.State.ReducedMotion = false;
             var restarted = await StartSkirmish();

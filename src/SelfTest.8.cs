@@ -260,12 +260,12 @@ static partial class SelfTest
             var clock = System.Diagnostics.Stopwatch.StartNew();
             // Stage 1 must show frames[0] and stage 2 frames[1], compared by reference. Stage 0
             // must show the exact resting image captured before the blink.
-            bool half = await WaitFor(() => witch.BlinkStage == 1 && ReferenceEquals(witch.Shown, frames![0]), 0.5);
+            bool half = await Wait(() => witch.BlinkStage == 1 && ReferenceEquals(witch.Shown, frames![0]), 0.5);
             double halfAt = clock.Elapsed.TotalSeconds;
-            bool shut = await WaitFor(() => witch.BlinkStage == 2 && ReferenceEquals(witch.Shown, frames![1]), 0.5);
+            bool shut = await Wait(() => witch.BlinkStage == 2 && ReferenceEquals(witch.Shown, frames![1]), 0.5);
             double shutAt = clock.Elapsed.TotalSeconds;
             save("171-blink-closed", [witch]);
-            bool opened = await WaitFor(() => witch.BlinkStage == 0 && ReferenceEquals(witch.Shown, body), 0.8);
+            bool opened = await Wait(() => witch.BlinkStage == 0 && ReferenceEquals(witch.Shown, body), 0.8);
             double openAt = clock.Elapsed.TotalSeconds;
             // After a blink the countdown must be rescheduled to between 3.6 and 7.05 s, and the
             // blink counter must rise by exactly one.
@@ -276,8 +276,8 @@ static partial class SelfTest
                 openAt - halfAt < 0.5 && toNextBlink > 3.6 && toNextBlink <= 7.05, $"armed {armed}; half at {halfAt:F2} s, closed at {shutAt:F2} s, " +
                 $"open at {openAt:F2} s; next in {toNextBlink:F1} s");
             // Waits for a second blink with no prompting, allowing up to 7.6 s.
-            bool natural = await WaitFor(() => witch.Blinks == blinks + 2, 7.6);   // 4–7 s, plus the blink itself
-            await WaitFor(() => witch.BlinkStage == 0, 0.5);
+            bool natural = await Wait(() => witch.Blinks == blinks + 2, 7.6);   // 4–7 s, plus the blink itself
+            await Wait(() => witch.BlinkStage == 0, 0.5);
             // `hold` only feeds the failure message.
             string hold = witch.HoldReason;
             DateTime? deadline2 = witch.NextBlink;
@@ -290,7 +290,7 @@ static partial class SelfTest
             // Forces a blink and, once it is running, asks for the next pose. RestRole must not
             // have moved yet, because a pose change waits for the blink to end.
             witch.BlinkIn(0.0);
-            await WaitFor(() => witch.BlinkStage > 0, 0.3);
+            await Wait(() => witch.BlinkStage > 0, 0.3);
             witch.AdvancePose();
             bool waited = witch.RestRole == posed;   // a blink runs to the end first
             await Pump(0.5);
@@ -302,7 +302,7 @@ static partial class SelfTest
             witch.BlinkIn(0.0);
             // The drag starts mid-blink. It must drop to stage 0 at once and show none of the
             // earlier frames.
-            await WaitFor(() => witch.BlinkStage == 2, 0.4);   // mid-blink: dragging opens at once
+            await Wait(() => witch.BlinkStage == 2, 0.4);   // mid-blink: dragging opens at once
             witch.BeginDrag();
             bool dragOpen = witch.BlinkStage == 0 && Array.IndexOf(frames!, witch.Shown) < 0;
             witch.BlinkIn(0.0);
@@ -313,7 +313,7 @@ static partial class SelfTest
 
             witch.Face(MoodTone.Awake, "neutral");
             witch.BlinkIn(0.0);
-            await WaitFor(() => witch.BlinkStage == 2, 0.4);
+            await Wait(() => witch.BlinkStage == 2, 0.4);
             witch.React("action-music");
             await Pump(0.3);
             // During the action the shown image must not be one of the current blink frames.

@@ -70,7 +70,7 @@ internal static partial class SelfTest
         var seatsBefore = dock.SeatWindows.Where(w => !dock.OutsideOf(w)).Select(w => w.Profile.Name).OrderBy(n => n).ToList();
         bool astraOff = dock.OutsideOf(astra);
         // Astra's feet are recorded now and compared after the switch within 1.5 units.
-        var astraFeet = Feet(astra);
+        var astraFeet = BodyBase(astra);
         // Nova's left, top and width must match exactly after the switch, with no tolerance.
         var novaAt = (nova.Left, nova.Top, nova.Width);             // was already out on the desktop
         check("set-up: Torq, Comet, Halo and the Jewel Dragon (a dock-only guest) on Torq's dock, Astra dragged off it onto the desktop, Nova out on the desktop",
@@ -91,11 +91,11 @@ internal static partial class SelfTest
         check("Halo, the new dock's own companion, moves onto it; Astra, dragged off before, stays where she stood, at her desktop size; Nova, out on the desktop, doesn't move; nobody new lands on the desktop",
             haloDock.Resident == halo && halo.Dock == haloDock && IsEnabled("Halo")
             && astra.IsVisible && astra.Dock == null
-            && Near(Feet(astra).Item1, astraFeet.Item1, 1.5) && Near(Feet(astra).Item2, astraFeet.Item2, 1.5)
+            && Near(BodyBase(astra).Item1, astraFeet.Item1, 1.5) && Near(BodyBase(astra).Item2, astraFeet.Item2, 1.5)
             && Near(astra.Width, app.DesktopSize(astra.Profile), 0.5) && IsEnabled("Astra")
             && (nova.Left, nova.Top, nova.Width) == novaAt
             && onDesktop.SequenceEqual(["Astra", "Nova"]),
-            $"Astra feet {astraFeet} → {Feet(astra)}, width {astra.Width:F0}; desktop {string.Join(", ", onDesktop)}");
+            $"Astra feet {astraFeet} → {BodyBase(astra)}, width {astra.Width:F0}; desktop {string.Join(", ", onDesktop)}");
 
         app.SetDockDesign(torqDesign.Key, false);
         await Wait(1.5);

@@ -285,7 +285,7 @@ internal static partial class SelfTest
                                  Actor.Window: var w0 } && w0 == first && opened.Count == 0;
         // The waits below don't decide the result; the checks that follow read the dock state
         // directly.
-        await WaitFor(() => dock.Visit?.Phase == DockWindow.ToyVisit.Using, 3);
+        await Wait(() => dock.Visit?.Phase == DockWindow.ToyVisit.Using, 3);
         var mailUsing = dock.Visit;
         (double, double)? onMail = dock.FeetOf(first);
         save("90-trex-at-the-mailbox", []);
@@ -301,7 +301,7 @@ internal static partial class SelfTest
             && dock.ToyAge(DockRegion.Mailbox) is not null,
             $"walking {walking}; feet {onMail}; {first.SequencesPlayed - played} sequences, " +
             $"pose {first.Reaction}; opened {string.Join(",", opened)}");
-        await WaitFor(() => dock.Visit == null, 6);
+        await Wait(() => dock.Visit == null, 6);
         // Home is judged on x alone, within 1.5 of the first member spot, and the shortcut count
         // must still be one.
         check("it walks home afterwards, and the mailbox opens nothing more",
@@ -323,7 +323,7 @@ internal static partial class SelfTest
             second == raptor && third == trex && raptorHome2 && opened.Count == 1,
             $"second {second?.Profile.Name}, third {third?.Profile.Name}; Raptor at " +
             $"{dock.FeetOf(raptor)}");
-        await WaitFor(() => dock.Visit?.Phase == DockWindow.ToyVisit.Using, 3);
+        await Wait(() => dock.Visit?.Phase == DockWindow.ToyVisit.Using, 3);
         await Wait(0.2);
         // Only a visible reminders window counts; it is closed below so the idle-visit check
         // doesn't see it as newly opened.
@@ -334,7 +334,7 @@ internal static partial class SelfTest
             $"reminders {reminders is not null}, reacting {trex.IsReacting}, reaction "
             + $"{trex.Reaction}");
         reminders?.Close();
-        await WaitFor(() => dock.Visit == null, 6);
+        await Wait(() => dock.Visit == null, 6);
         // A bag click plays at once: after 0.3 s there is no visit, the flash count has gone up,
         // and the last flash is the basic ability 0 of one of the two dinosaurs.
         int flashes = dock.Effects.FlashCount;
@@ -349,15 +349,15 @@ internal static partial class SelfTest
         // Dance counts of both dinosaurs are summed so the speakers may pick either one.
         int dances = trex.Dances + raptor.Dances;
         dock.ClickToy(DockRegion.Boombox);
-        await WaitFor(() => dock.Visit?.Phase == DockWindow.ToyVisit.Using, 3);
+        await Wait(() => dock.Visit?.Phase == DockWindow.ToyVisit.Using, 3);
         bool danced = trex.Dances + raptor.Dances > dances;
-        await WaitFor(() => dock.Visit == null, 7);
+        await Wait(() => dock.Visit == null, 7);
         dock.ClickToy(DockRegion.ArcadeLeft);
-        await WaitFor(() => dock.Visit?.Phase == DockWindow.ToyVisit.Using, 3);
+        await Wait(() => dock.Visit?.Phase == DockWindow.ToyVisit.Using, 3);
         // Waits until at least two shortcuts have been recorded overall before waiting for the
         // game visit to finish.
-        await WaitFor(() => opened.Count >= 2, 6);
-        await WaitFor(() => dock.Visit == null, 7);
+        await Wait(() => opened.Count >= 2, 6);
+        await Wait(() => dock.Visit == null, 7);
         check("a striking-toy click plays a companion's basic attack at once, the speakers " +
                 "get a dance; the game and music open their shortcuts on arrival",
             struck && danced
@@ -376,8 +376,8 @@ internal static partial class SelfTest
             .First(i => i.Header as string == "Use Claude")
             .RaiseEvent(new System.Windows.RoutedEventArgs(System.Windows.Controls.MenuItem.ClickEvent));
         dock.ClickToy(DockRegion.Voice);
-        await WaitFor(() => dock.Visit?.Phase == DockWindow.ToyVisit.Using, 3);
-        await WaitFor(() => dock.Visit == null, 6);
+        await Wait(() => dock.Visit?.Phase == DockWindow.ToyVisit.Using, 3);
+        await Wait(() => dock.Visit == null, 6);
         List<string> mailItems = dock.MailVoiceMenu().Items.OfType<System.Windows.Controls.MenuItem>()
             .Select(i => i.Header as string).ToList();
         check("the phone's menu offers its AI chats, an app or website and the default, and " +
@@ -396,9 +396,9 @@ internal static partial class SelfTest
         // shortcuts still only open from a click.
         int before = opened.Count;
         bool idle = dock.BeginIdleVisit() && dock.Visit is { Idle: true };
-        await WaitFor(() => dock.Visit?.Phase == DockWindow.ToyVisit.Using, 3);
+        await Wait(() => dock.Visit?.Phase == DockWindow.ToyVisit.Using, 3);
         DockRegion? idleKind = dock.Visit?.Kind;
-        await WaitFor(() => dock.Visit == null, 6);
+        await Wait(() => dock.Visit == null, 6);
         await Wait(0.3);
         check("now and then a companion visits a toy only to play: nothing opens",
             idle && opened.Count == before
@@ -440,11 +440,11 @@ internal static partial class SelfTest
             if (dock.VisitToy(DockRegion.Boombox, () => { }, useTurn: false)
                 && dock.Visit is { } visit)
                 visitors.Add(visit.Actor.Window.Profile.Name);
-            await WaitFor(() => dock.Visit == null, 7);
+            await Wait(() => dock.Visit == null, 7);
         }
         if (dock.BeginIdleVisit() && dock.Visit is { } idleVisit)
             visitors.Add(idleVisit.Actor.Window.Profile.Name);
-        await WaitFor(() => dock.Visit == null, 7);
+        await Wait(() => dock.Visit == null, 7);
         bool shortcutsKept = trex.ShortcutsOpen;
         app.CloseLauncher();
         await Wait(0.3);

@@ -1,0 +1,57 @@
+/*
+ * The --self-test entry. Runs every tour built into this program, or only the one named, records
+ * each check the tours report, saves the pictures they ask for as PNG files in the output folder,
+ * writes results.json there and quits with exit code 1 when any check failed.
+ */
+using System.IO;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+
+namespace CompanionDock;
+
+internal static partial class SelfTest
+{
+    public static async Task Run(App app, string output, string? only)
+    {
+        Directory.CreateDirectory(output);
+        var results = new List<object>();
+        int failed = 0;
+        Checker check = (name, ok, detail) =>
+        {
+            results.Add(new { name, ok, detail });
+            if (!ok) failed++;
+        };
+        // Each window is drawn from its content at its own DPI; a second and later window of one
+        // picture get -1, -2 ... after the name.
+        Action<string, Window[]> save = (name, windows) =>
+        {
+            for (int i = 0; i < windows.Length; i++)
+            {
+                if (windows[i] is not { Content: Visual content } w || w.ActualWidth < 1 || w.ActualHeight < 1) continue;
+                var dpi = VisualTreeHelper.GetDpi(w);
+                var picture = new RenderTargetBitmap((int)Math.Ceiling(w.ActualWidth * dpi.DpiScaleX),
+                    (int)Math.Ceiling(w.ActualHeight * dpi.DpiScaleY), dpi.PixelsPerInchX, dpi.PixelsPerInchY, PixelFormats.Pbgra32);
+                picture.Render(content);
+                SavePicture(Path.Combine(output, name + (i > 0 ? "-" + i : "") + ".png"), new PngBitmapEncoder(), picture);
+            }
+        };
+        var tours = new (string Name, Func<Task> Tour)[]
+        {
+            ("companion", () => CompanionTour(app, output, check, save)),
+            ("group-dance", () => GroupDanceTestAsync(app, output, save, check)),
+        };
+        foreach (var (name, tour) in tours)
+        {
+            if (only != null && only != name) continue;
+            // A tour that throws fails as a whole, and the next tour still runs.
+            try { await tour(); }
+            catch (Exception e) { check(name, false, e.ToString()); }
+        }
+        if (only != null && !tours.Any(t => t.Name == only)) check(only, false, "no such tour");
+        File.WriteAllText(Path.Combine(output, "results.json"),
+            JsonSerializer.Serialize(results, new JsonSerializerOptions { WriteIndented = true }));
+        app.Shutdown(failed > 0 ? 1 : 0);
+    }
+}
