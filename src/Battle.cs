@@ -173,14 +173,15 @@ internal static class ToyPaint {
 
    // Draws the particles around the anchor and returns how many were visible. Particle
    // positions are scaled by scale; sizes by scale floored at minimum (0 draws at scale
-   // alone). Y grows upward in particle space.
+   // alone). Y grows upward in particle space. White particles are drawn at most at whiteLimit.
    public static int Draw(System.Windows.Media.DrawingContext dc, IEnumerable<ToyParticle> particles,
-                          System.Windows.Point anchor, double scale, double minimum = 0) {
+                          System.Windows.Point anchor, double scale, double minimum = 0, double whiteLimit = 1) {
       int visible = 0;
       // Positions and sizes scale separately: with scale 0.5 and minimum 1, a particle moves at
       // half scale but keeps its full size.
       double splat = Math.Max(scale, minimum);
-      foreach (var p in particles) {
+      foreach (var particle in particles) {
+         var p = particle.Color == 0xFFFFFF && particle.Alpha > whiteLimit ? particle with { Alpha = whiteLimit } : particle;
          // Nearly invisible particles are skipped and left out of the returned count.
          if (p.Alpha <= 0.01) { continue; }
          visible++;

@@ -399,6 +399,10 @@ public bool Retired => Key is "nika" or "astra-mini" or "guardians" or "jewels";
         DockRegion.Boombox => Battle ? Style == TeamStyle.Utility ? (220, 145) : (Music.MidX, Music.MidY) : (82, 190),
         DockRegion.ArcadeLeft => (138, 275), _ => (274, 275)};
     /// <summary>
+    /// Centre of the reminder or clipboard toy: its frame, else the matching arcade box.
+    /// </summary>
+    public (double X, double Y) UtilityPoint(DockRegion region) => (ToyFrame(region) ?? Arcades[region == DockRegion.Reminder ? 0 : 1]) is var b ? (b.MidX, b.MidY) : default;
+    /// <summary>
     /// Limited to arcade docks and to points with y ≥ 227, the lower part of the spring area.
     /// </summary>
     public bool CanGrabSpring(double x, double y, (double X, double Y) offset, Box? latch = null) => Arcade && y >= 227 && HitRegion(x,y,offset,latch) == DockRegion.Bag;

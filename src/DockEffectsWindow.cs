@@ -570,8 +570,8 @@ internal sealed class DockEffectsWindow : Window, ILayered
 
             void Label(string label, Point at)
             {
-                var back = DockPaint.Format(this, label, 12, underline: false, DockPaint.Brush(Colors.Black, 0.8));
-                var text = DockPaint.Format(this, label, 12, underline: false, System.Windows.Media.Brushes.White);
+                var back = DockPaint.Format(this, label, 12, bold: false, DockPaint.Brush(Colors.Black, 0.8));
+                var text = DockPaint.Format(this, label, 12, bold: false, System.Windows.Media.Brushes.White);
                 // Centres the text horizontally on at and puts its bottom edge there.
                 at = new Point(at.X - text.Width / 2, at.Y - text.Height);
                 // Four copies in dark text, each offset by one pixel, sit behind the white text

@@ -38,7 +38,7 @@ internal sealed class DockPeer(DockCanvas canvas, DockWindow dock) : FrameworkEl
         if (toys is null || design != dock.Design.Key)
         {
             design = dock.Design.Key;
-            toys = [.. dock.Toys.Select((t, i) => new DockToyPeer(dock, i, t.Region))];
+            toys = [.. dock.Toys.Select((t, i) => new DockToyPeer(dock, i, t.Kind))];
         }
         return [.. toys.Cast<AutomationPeer>()];
     }

@@ -1699,10 +1699,10 @@ public sealed class DockWindow : Window, ILayered
         if (arrived) current.Started = Now - current.Route.WalkSeconds;
         var (phase, feet) = current.Route.Sample(Now - current.Started);
         if (arrived) { phase = ToyRoute.Phase.Interacting; feet = current.Route.Target; }
-        if (phase is ToyRoute.Phase.Approaching or ToyRoute.Phase.Returning)
+        if (phase is ToyRoute.Phase.Walking or ToyRoute.Phase.Returning)
         {
-            var from = phase == ToyRoute.Phase.Approaching ? current.Route.Start : current.Route.Target;
-            var goal = phase == ToyRoute.Phase.Approaching ? (current.Toy.MidX, current.Toy.MidY) : current.Route.Home;
+            var from = phase == ToyRoute.Phase.Walking ? current.Route.Start : current.Route.Target;
+            var goal = phase == ToyRoute.Phase.Walking ? (current.Toy.MidX, current.Toy.MidY) : current.Route.Home;
             if (phase == ToyRoute.Phase.Returning && current.Phase != ToyRoute.Phase.Returning) actor.Window.StopAction();
             // The walk direction compares the goal with where this leg started, and the travel
             // distance drives the walk animation.

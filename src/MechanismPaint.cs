@@ -435,7 +435,7 @@ static class MechanismPaint
                 // The interior is clipped to the ellipse, filled dark, and its artwork fades in
                 // with CandyOpening. The two Pops undo the opacity and then the clip.
                 dc.PushClip(new EllipseGeometry(DockPaint.R(inner)));
-                DockPaint.Oval(dc, DockPaint.Brush(Color.FromRgb(33, 9, 23)), null, inner);
+                DockPaint.Oval(dc, DockPaint.Brush(Color.FromRgb(33, 9, 23), 1), null, inner);
                 dc.PushOpacity(ToyMechanics.CandyOpening(age));
                 dc.DrawImage(p.Picture("candy-interior-shared", inner.W), DockPaint.R(inner));
                 dc.Pop();

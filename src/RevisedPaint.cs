@@ -122,7 +122,7 @@ namespace CompanionDock
         /// Boombox discs and radio dials use it so they can be patched and animated like real
         /// pieces.
         /// </summary>
-        static MechPiece Oval(Box b, Box? patch = null) => new([], b, (b.MidX, b.MidY), patch);
+        static MechPiece Oval(Box b, Box? patch = null) => new([], b, (b.MidX, b.MidY), patch, null);
         static Brush Fill(WpfColor c, double alpha) => DockPaint.Brush(c, alpha);
         static Pen Line(WpfColor c, double alpha, double width)
         {

@@ -91,7 +91,7 @@ internal static partial class SelfTest
             for (int pass = 0; pass < 2; pass++)
                 for (int i = 0; i < packIds.Count; i++)
                     for (int j = i + 1; j < packIds.Count; j++)
-                        pairings.Add((Names(packIds[i]), Names(packIds[j]), packDesigns[pairings.Count % packDesigns.Count]));
+                        pairings.Add((PackCharacters(packIds[i]), PackCharacters(packIds[j]), packDesigns[pairings.Count % packDesigns.Count]));
             var allPack = Characters.All.Select(c => c.Name).ToArray();
             // The first twelve characters play the rest on the harbor design.
             pairings.Add((allPack.Take(12).ToArray(), allPack.Skip(12).ToArray(), "harbor-battle"));
@@ -187,7 +187,7 @@ internal static partial class SelfTest
                 handles.Add(process.HandleCount);
                 // In pack mode the lineup is the pack names of companions 0 and 1 joined with " v
                 // ", followed by the design key.
-                string contents = packs ? $"{string.Join(" v ", new[] { 0, 1 }.Select(i => PackName(dock.Companions[i].Profile.Name)))} on {dock.Design.Key}" : "robots";
+                string contents = packs ? $"{string.Join(" v ", new[] { 0, 1 }.Select(i => Characters.Find(dock.SeatWindows[i].Profile.Name)?.Pack))} on {dock.Design.Key}" : "robots";
 
                 // The anonymous object's member names become the JSON keys of each per-round
                 // entry.
@@ -200,7 +200,7 @@ internal static partial class SelfTest
                     events,
                     wallSeconds = Math.Round(wall.Elapsed.TotalSeconds, 1),
                     cpuPercent = Math.Round(cpuPercent, 2),
-                    frameP95Ms = Math.Round(P(round_gaps, 0.95), 1),
+                    frameP95Ms = Math.Round(Percentile(round_gaps, 0.95), 1),
                     privateMB = privates[^1],
                     managedMB = GC.GetTotalMemory(false) / 1048576,
                     handles = handles[^1],
@@ -242,7 +242,7 @@ internal static partial class SelfTest
         if (growth > (packs ? 30 : 20)) problems.Add($"private memory grew {growth} MB {(packs ? "over the second pass" : "from round 2")}");
         if (gdiSpread > 30 || userSpread > 30) problems.Add($"GDI/USER objects varied by {gdiSpread}/{userSpread}");
         if (handleGrowth > 100) problems.Add($"handles grew by {handleGrowth}");
-        if (P(gaps, 0.95) > 50) problems.Add($"95th-percentile frame gap {P(gaps, 0.95):F1} ms");
+        if (Percentile(gaps, 0.95) > 50) problems.Add($"95th-percentile frame gap {Percentile(gaps, 0.95):F1} ms");
         if (missedRatio > 1) problems.Add($"{missedRatio:F2}% of frames over 100 ms");
 
         // Two baselines: the trimmed working set after a GC, and what the GC heap actually holds. An
@@ -254,13 +254,13 @@ internal static partial class SelfTest
             frames = new
             {
                 count = gaps.Count,
-                p50Ms = Math.Round(P(gaps, 0.5), 1),
-                p95Ms = Math.Round(P(gaps, 0.95), 1),
-                p99Ms = Math.Round(P(gaps, 0.99), 1),
+                p50Ms = Math.Round(Percentile(gaps, 0.5), 1),
+                p95Ms = Math.Round(Percentile(gaps, 0.95), 1),
+                p99Ms = Math.Round(Percentile(gaps, 0.99), 1),
                 maxMs = Math.Round(gaps.DefaultIfEmpty(0).Max(), 1),
                 over100Ms = missed
             },
-            tick = new { count = ticks.Count, p50Ms = Math.Round(P(ticks, 0.5), 2), p95Ms = Math.Round(P(ticks, 0.95), 2), maxMs = Math.Round(ticks.DefaultIfEmpty(0).Max(), 2) },
+            tick = new { count = ticks.Count, p50Ms = Math.Round(Percentile(ticks, 0.5), 2), p95Ms = Math.Round(Percentile(ticks, 0.95), 2), maxMs = Math.Round(ticks.DefaultIfEmpty(0).Max(), 2) },
             memory = new { privateGrowthFromRound2MB = growth, gdiRange = gdiSpread, userRange = userSpread, handleGrowth },
             perRound = log
         };

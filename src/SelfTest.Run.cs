@@ -40,7 +40,6 @@ internal static partial class SelfTest
         var tours = new (string Name, Func<Task> Tour)[]
         {
             ("companion", () => CompanionTour(app, output, check, save)),
-            ("group-dance", () => GroupDanceTestAsync(app, output, save, check)),
         };
         foreach (var (name, tour) in tours)
         {

@@ -1,7 +1,317 @@
+/*
+ * Edit Shortcuts: one companion's shortcut catalog at a time. The window works on a ShortcutDraft
+ * built from the companion's ShortcutStore; the list on the left shows every shortcut (hidden ones
+ * marked Not Active) and the fields on the right edit the selected one. Nothing is written until
+ * Save, which hands the draft to the store; a refused save leaves the edits in place and shows why
+ * in the status line. Switching companion or closing with unsaved edits asks through Confirm first.
+ */
+using System.ComponentModel;
 using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using WpfButton = System.Windows.Controls.Button;
+using WpfCheckBox = System.Windows.Controls.CheckBox;
+using WpfComboBox = System.Windows.Controls.ComboBox;
+using WpfListBox = System.Windows.Controls.ListBox;
+using WpfOrientation = System.Windows.Controls.Orientation;
+using WpfTextBox = System.Windows.Controls.TextBox;
 
 namespace CompanionDock;
 
 public sealed class ShortcutEditorWindow : Window
 {
+    /// <summary>
+    /// Asks a yes/no question (title, text). Replaceable; the default shows an OK/Cancel message box
+    /// and only OK counts as yes.
+    /// </summary>
+    public static Func<string, string, bool> Confirm { get; set; } = (title, text) =>
+        MessageBox.Show(text, title, MessageBoxButton.OKCancel, MessageBoxImage.Question, MessageBoxResult.Cancel) == MessageBoxResult.OK;
+
+    private readonly App app;
+    private readonly WpfComboBox companions = new() { MinWidth = 180, Margin = new Thickness(0, 0, 0, 10) };
+    private readonly WpfListBox list = new() { MinWidth = 200 };
+    private readonly WpfTextBox label = Field("Shortcut name");
+    private readonly WpfTextBox destination = Field("Website address");
+    private readonly WpfButton choose = ReminderUi.Button("C_hoose…", "Choose the folder or app");
+    private readonly Label address = new() { Content = "_Address", Padding = new Thickness(0, 10, 0, 3) };
+    private readonly TextBlock location = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 4) };
+    private readonly WpfTextBox note = Field("Note");
+    private readonly WpfCheckBox active = new() { Content = "_Active (shown in the launcher)", Margin = new Thickness(0, 10, 0, 0) };
+    private readonly WpfButton delete = ReminderUi.Button("_Delete", "Delete shortcut");
+    private readonly WpfButton undo = ReminderUi.Button("_Undo Delete", "Undo delete");
+    private readonly WpfButton up = ReminderUi.Button("Move _Up", "Move shortcut up");
+    private readonly WpfButton down = ReminderUi.Button("Move Do_wn", "Move shortcut down");
+    private readonly WpfButton save = App.Button("_Save", primary: true);
+    private readonly StackPanel fields = new() { Margin = new Thickness(16, 0, 0, 0) };
+    private readonly TextBlock status = new() { TextWrapping = TextWrapping.Wrap, Foreground = ReminderUi.Warning, Margin = new Thickness(0, 10, 0, 0) };
+    private ShortcutStore store = default!;
+    private ShortcutDraft draft = default!;
+    private bool loading;
+
+    /// <summary>The companion whose shortcuts are being edited.</summary>
+    public string CompanionName { get; private set; } = "";
+
+    public ShortcutEditorWindow(App app, string target)
+    {
+        this.app = app;
+        Width = 720; Height = 520; MinWidth = 560; MinHeight = 400;
+        Icon = App.Icon("app");
+        RememberedSize.Attach(this, app, "shortcutEditor");
+        AutomationProperties.SetName(companions, "Companion");
+        AutomationProperties.SetName(list, "Shortcuts");
+        AutomationProperties.SetName(active, "Active");
+
+        DockPanel root = new() { Margin = new Thickness(18) };
+        Content = root;
+        var top = new StackPanel { Orientation = WpfOrientation.Horizontal };
+        top.Children.Add(new Label { Content = "_Companion:", Target = companions, Padding = new Thickness(0, 3, 8, 0) });
+        top.Children.Add(companions);
+        DockPanel.SetDock(top, Dock.Top);
+        root.Children.Add(top);
+
+        var adding = new WrapPanel { Margin = new Thickness(0, 10, 0, 0) };
+        foreach (var (text, name, kind) in new[] { ("Add _Website", "Add a website", ShortcutKind.Web), ("Add _Folder", "Add a folder", ShortcutKind.Folder), ("Add A_pp", "Add an app", ShortcutKind.Application) })
+        {
+            var add = ReminderUi.Button(text, name);
+            add.Click += (_, _) => Add(kind);
+            adding.Children.Add(add);
+        }
+        foreach (var button in new[] { delete, undo, up, down }) adding.Children.Add(button);
+        DockPanel.SetDock(adding, Dock.Top);
+        var bottom = new DockPanel { Margin = new Thickness(0, 10, 0, 0) };
+        var close = App.Button("Close");
+        close.IsCancel = true;
+        var buttons = new StackPanel { Orientation = WpfOrientation.Horizontal, VerticalAlignment = VerticalAlignment.Bottom };
+        buttons.Children.Add(save);
+        buttons.Children.Add(close);
+        DockPanel.SetDock(buttons, Dock.Right);
+        bottom.Children.Add(buttons);
+        bottom.Children.Add(status);
+        DockPanel.SetDock(bottom, Dock.Bottom);
+        root.Children.Add(bottom);
+        root.Children.Add(adding);
+
+        fields.Children.Add(new Label { Content = "_Name", Target = label, Padding = new Thickness(0, 0, 0, 3) });
+        fields.Children.Add(label);
+        address.Target = destination;
+        fields.Children.Add(address);
+        fields.Children.Add(destination);
+        fields.Children.Add(location);
+        choose.HorizontalAlignment = HorizontalAlignment.Left;
+        fields.Children.Add(choose);
+        fields.Children.Add(new Label { Content = "N_ote", Target = note, Padding = new Thickness(0, 10, 0, 3) });
+        fields.Children.Add(note);
+        fields.Children.Add(active);
+        var middle = new Grid { Margin = new Thickness(0, 10, 0, 0) };
+        middle.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2, GridUnitType.Star) });
+        middle.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(3, GridUnitType.Star) });
+        var scroll = new ScrollViewer { Content = fields, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        Grid.SetColumn(scroll, 1);
+        middle.Children.Add(list);
+        middle.Children.Add(scroll);
+        root.Children.Add(middle);
+
+        // Field handlers write straight into the draft; loading is set while a shortcut is shown.
+        list.SelectionChanged += (_, _) => { if (!loading) ShowSelected(); };
+        companions.SelectionChanged += (_, _) =>
+        {
+            if (loading || (companions.SelectedItem as ComboBoxItem)?.Tag is not string name) return;
+            // A refused switch puts the picker back on the companion still being edited.
+            if (!ShowCompanion(name)) Pick(CompanionName);
+        };
+        label.TextChanged += (_, _) => Edit(i => { draft.Items[i].Label = label.Text; Retitle(i); });
+        destination.TextChanged += (_, _) => Edit(i => { draft.SetDestination(i, destination.Text); ShowNote(i); });
+        note.TextChanged += (_, _) => Edit(i => draft.SetNote(i, note.Text));
+        active.Click += (_, _) => Edit(i =>
+        {
+            if (active.IsChecked == true) draft.Activate(i); else draft.Remove(i);
+            Retitle(i);
+        });
+        choose.Click += (_, _) => Edit(Choose);
+        delete.Click += (_, _) => Edit(i =>
+        {
+            var item = draft.Items[i];
+            if (!Confirm("Delete " + item.Label + "?", "This removes the shortcut when you save. To keep it but hide it from the launcher, turn off Active instead.")) return;
+            draft.Delete(i);
+            Fill(Math.Min(i, draft.Items.Count - 1));
+            Say(item.Label + " deleted. Save to apply.");
+        });
+        undo.Click += (_, _) => { if (draft.UndoRemoval() is int back) { Fill(back); Say("Delete undone."); } };
+        up.Click += (_, _) => Edit(i => { if (draft.Move(i, -1) is int moved) Fill(moved); });
+        down.Click += (_, _) => Edit(i => { if (draft.Move(i, 1) is int moved) Fill(moved); });
+        save.Click += (_, _) => Commit();
+
+        Load(target);
+    }
+
+    /// <summary>
+    /// Turns the editor to another companion's shortcuts. Unsaved edits are dropped only once
+    /// Confirm agrees; returns false when the switch was refused.
+    /// </summary>
+    public bool ShowCompanion(string name)
+    {
+        if (name == CompanionName) return true;
+        if (draft.HasChanges
+            && !Confirm("Discard your changes?", $"{CompanionName}'s shortcuts have unsaved changes. Switch to {name} without saving them?"))
+            return false;
+        Load(name);
+        return true;
+    }
+
+    private void Load(string name)
+    {
+        if (CompanionName.Length > 0) store.Changed -= Reload;
+        CompanionName = name;
+        store = app.ShortcutsFor(name);
+        store.Changed += Reload;
+        Title = "Edit Shortcuts · " + name;
+        loading = true;
+        companions.Items.Clear();
+        foreach (var profile in app.State.Companions.Where(p => p.Enabled && app.Collection.Available(p.Name) || p.Name == name))
+            companions.Items.Add(new ComboBoxItem { Content = profile.Name, Tag = profile.Name });
+        loading = false;
+        Pick(name);
+        draft = new ShortcutDraft(store.Shortcuts);
+        Fill(draft.Items.Count > 0 ? 0 : -1);
+        Say(store.Writable ? store.Notice ?? "" : store.Notice ?? "These shortcuts can't be changed right now.");
+    }
+
+    /// <summary>A save made elsewhere (the launcher) starts a fresh draft when nothing here is unsaved.</summary>
+    private void Reload()
+    {
+        if (draft.HasChanges) return;
+        var id = Selected is int i ? draft.Items[i].Id : null;
+        draft = new ShortcutDraft(store.Shortcuts);
+        Fill(id is null ? 0 : Math.Max(0, draft.Items.FindIndex(s => s.Id == id)));
+    }
+
+    private void Pick(string name)
+    {
+        loading = true;
+        companions.SelectedItem = companions.Items.OfType<ComboBoxItem>().FirstOrDefault(i => (string)i.Tag == name);
+        loading = false;
+    }
+
+    private int? Selected => list.SelectedIndex >= 0 && list.SelectedIndex < draft.Items.Count ? list.SelectedIndex : null;
+
+    private void Edit(Action<int> change)
+    {
+        if (loading || Selected is not int index) return;
+        change(index);
+        Buttons();
+    }
+
+    /// <summary>Rebuilds the list from the draft and selects the given index.</summary>
+    private void Fill(int select)
+    {
+        loading = true;
+        list.Items.Clear();
+        foreach (var item in draft.Items) list.Items.Add(new ListBoxItem { Content = Caption(item) });
+        list.SelectedIndex = select < draft.Items.Count ? select : -1;
+        loading = false;
+        ShowSelected();
+        (list.SelectedItem as ListBoxItem)?.BringIntoView();
+    }
+
+    private static string Caption(Shortcut item) => item.IsActive ? item.Label : item.Label + " (Not Active)";
+
+    private void Retitle(int index) { if (list.Items[index] is ListBoxItem row) row.Content = Caption(draft.Items[index]); }
+
+    private void ShowSelected()
+    {
+        loading = true;
+        var item = Selected is int i ? draft.Items[i] : null;
+        fields.IsEnabled = item != null;
+        label.Text = item?.Label ?? "";
+        bool web = item is null or { Kind: ShortcutKind.Web };
+        destination.Text = web ? item?.Destination ?? "" : "";
+        destination.Visibility = web ? Visibility.Visible : Visibility.Collapsed;
+        address.Visibility = web ? Visibility.Visible : Visibility.Collapsed;
+        location.Visibility = choose.Visibility = web ? Visibility.Collapsed : Visibility.Visible;
+        location.Text = item is null || web ? "" : item.Destination.Length > 0 ? item.Destination : "No " + (item.Kind == ShortcutKind.Folder ? "folder" : "app") + " chosen yet.";
+        note.Text = item?.Note ?? "";
+        active.IsChecked = item?.IsActive == true;
+        loading = false;
+        Buttons();
+    }
+
+    private void ShowNote(int index)
+    {
+        loading = true;
+        note.Text = draft.Items[index].Note;
+        loading = false;
+    }
+
+    private void Buttons()
+    {
+        var item = Selected is int i ? draft.Items[i] : null;
+        delete.IsEnabled = item is { IsStock: false };
+        undo.IsEnabled = draft.CanUndoRemoval;
+        up.IsEnabled = down.IsEnabled = item != null;
+        save.IsEnabled = store.Writable && draft.HasChanges;
+    }
+
+    private void Add(ShortcutKind kind)
+    {
+        if (draft.Add(kind) is not int index) { Say("This companion already has the most shortcuts it can hold (128)."); return; }
+        Fill(index);
+        label.Focus();
+        label.SelectAll();
+    }
+
+    private void Choose(int index)
+    {
+        var item = draft.Items[index];
+        string? start = item.Destination.Length > 0 ? System.IO.Path.GetDirectoryName(item.Destination) : null;
+        string? path = null;
+        if (item.Kind == ShortcutKind.Folder)
+        {
+            var dialog = new Microsoft.Win32.OpenFolderDialog { Title = "Choose the folder for " + item.Label };
+            if (item.Destination.Length > 0) dialog.InitialDirectory = item.Destination;
+            if (dialog.ShowDialog(this) == true) path = dialog.FolderName;
+        }
+        else
+        {
+            var dialog = new Microsoft.Win32.OpenFileDialog { Title = "Choose the app for " + item.Label, Filter = "Apps (*.exe;*.lnk)|*.exe;*.lnk|All files|*.*", DereferenceLinks = false };
+            if (start != null) dialog.InitialDirectory = start;
+            if (dialog.ShowDialog(this) == true) path = dialog.FileName;
+        }
+        if (path == null) return;
+        draft.SelectFile(index, path);
+        ShowSelected();
+    }
+
+    /// <summary>Writes the draft through the store; returns false, with the reason shown, when it was refused.</summary>
+    private bool Commit()
+    {
+        var id = Selected is int i ? draft.Items[i].Id : null;
+        try { store.SaveDraft(draft); }
+        catch (CatalogException error) { Say(error.Message); return false; }
+        draft = new ShortcutDraft(store.Shortcuts);
+        Fill(id is null ? 0 : Math.Max(0, draft.Items.FindIndex(s => s.Id == id)));
+        Say("Saved.");
+        return true;
+    }
+
+    private void Say(string text) => status.Text = text;
+
+    protected override void OnClosing(CancelEventArgs e)
+    {
+        if (draft.HasChanges && !Confirm("Discard your changes?", $"{CompanionName}'s shortcuts have unsaved changes. Close without saving them?"))
+            e.Cancel = true;
+        base.OnClosing(e);
+    }
+
+    protected override void OnClosed(EventArgs e)
+    {
+        store.Changed -= Reload;
+        base.OnClosed(e);
+    }
+
+    private static WpfTextBox Field(string name)
+    {
+        var box = new WpfTextBox { Padding = new Thickness(4, 3, 4, 3) };
+        AutomationProperties.SetName(box, name);
+        return box;
+    }
 }

@@ -89,7 +89,7 @@ public sealed record ToyRoute(
             if (s)
             {
                 var c = RevisedDock.Clamp(SharedFloor, p.X, p.Y);
-                return Math.Sqrt((p.X - c.X) * (p.X - c.X) + (p.Y - c.Y) * (p.Y - c.Y)) < .01;
+                return Math.Sqrt((p.X - c.x) * (p.X - c.x) + (p.Y - c.y) * (p.Y - c.y)) < .01;
             }
             // Without a floor, the walkable area is an ellipse at (220,190) with radii 146×55,
             // shrunk to 92%.
