@@ -1,0 +1,36 @@
+using CompanionDock;
+using Xunit;
+
+public class DockToyTests
+{
+    [Fact]
+    public void GesturesComeOutInOrderOneGapApartAndResetDropsThem()
+    {
+        var gestures = new ToyGestures();
+        gestures.Add(false); gestures.Add(true); gestures.Add(false);
+        Assert.Equal(false, gestures.Next(10));
+        Assert.Null(gestures.Next(10.1));
+        Assert.Equal(true, gestures.Next(11));
+        gestures.Reset();
+        Assert.Empty(gestures.Queue);
+        Assert.Null(gestures.Next(20));
+    }
+
+    [Fact]
+    public void SpringFollowsThePullThenSwingsBackAndSettles()
+    {
+        var spring = new StrikingSpring(true);
+        spring.Drag(-80, 20);
+        Assert.Equal((-50.0, 20.0), spring.Offset(0, false, -50, 50));
+        Assert.True(spring.Moving(0, false));
+        spring.Release(5);
+        Assert.False(spring.Dragging);
+        Assert.Equal(5, spring.HitAt);
+        Assert.Equal(-50, spring.Offset(5, false, -50, 50).X);
+        Assert.Equal((0.0, 0.0), spring.Offset(7, false, -50, 50));
+        Assert.False(spring.Moving(7, false));
+        var free = new StrikingSpring(false);
+        free.Drag(-80, 20);
+        Assert.Equal((-80.0, 20.0), free.Offset(0, false, -50, 50));
+    }
+}
