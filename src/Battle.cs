@@ -181,7 +181,7 @@ internal static class ToyPaint {
       // half scale but keeps its full size.
       double splat = Math.Max(scale, minimum);
       foreach (var particle in particles) {
-         var p = particle.Color == 0xFFFFFF && particle.Alpha > whiteLimit ? particle with { Alpha = whiteLimit } : particle;
+         var p = particle.Color == ToyEffects.White && particle.Alpha > whiteLimit ? particle with { Alpha = whiteLimit } : particle;
          // Nearly invisible particles are skipped and left out of the returned count.
          if (p.Alpha <= 0.01) { continue; }
          visible++;

@@ -1,7 +1,57 @@
 using System.Windows;
+using System.Windows.Input;
+using System.Windows.Media;
 
 namespace CompanionDock;
 
+/// <summary>
+/// The dock's foreground toys, drawn above the residents on the dock's own bounds. Only drawn art
+/// takes the pointer, and presses on it go to the dock as if made there.
+/// </summary>
 internal sealed class DockFrontToysWindow : Window, ILayered
 {
+    readonly DockWindow dock;
+    readonly Surface surface;
+
+    public DockFrontToysWindow(DockWindow dock)
+    {
+        this.dock = dock;
+        surface = new Surface(this);
+        Content = surface;
+        Title = "Companion Dock front toys";
+        WindowStyle = WindowStyle.None;
+        AllowsTransparency = true;
+        Background = Brushes.Transparent;
+        Topmost = Layering.Front;
+        ShowInTaskbar = false;
+        ShowActivated = false;
+        ResizeMode = ResizeMode.NoResize;
+        Layering.Track(this);
+        MouseLeftButtonDown += (_, e) => { e.Handled = true; dock.PointerDown(this, e); };
+        MouseMove += (_, e) => dock.PointerMove(this, e);
+        MouseLeftButtonUp += (_, _) => dock.PointerUp(this);
+        MouseRightButtonUp += (_, e) => { e.Handled = true; dock.PointerMenu(this, e); };
+        SourceInitialized += (_, _) => Native.NoActivate(this);
+    }
+
+    /// <summary>Owned by the dock, placed on it, then shown.</summary>
+    public void Open() { Owner = dock; Follow(); Show(); }
+
+    public void Follow() { Left = dock.Left; Top = dock.Top; Width = dock.Width; Height = dock.Height; }
+
+    public void Render() => surface.InvalidateVisual();
+
+    sealed class Surface(DockFrontToysWindow owner) : FrameworkElement
+    {
+        protected override void OnRender(DrawingContext dc)
+        {
+            var dock = owner.dock; var d = dock.Design;
+            // The same bottom-up design units as DockCanvas.
+            dc.PushTransform(new ScaleTransform(dock.Scale, dock.Scale));
+            dc.PushTransform(new TranslateTransform(0, d.UnitHeight - DockDesign.Height));
+            if (d.Battle) BattlePaint.Front(dc, dock);
+            else if (d.Revised is { } revised) RevisedPaint.Front(dc, this, revised, dock.ToyAge, dock.Reduced, dock.Width, dock.ToyDrag);
+            dc.Pop(); dc.Pop();
+        }
+    }
 }
