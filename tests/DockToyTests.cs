@@ -34,3 +34,19 @@ public class DockToyTests
         Assert.Equal((-80.0, 20.0), free.Offset(0, false, -50, 50));
     }
 }
+
+public class CastArtworkTests
+{
+    [Fact]
+    public void SpecialsRainOnEachEnemyStaggeredAndSelfCastsLandOnTheCaster()
+    {
+        var enemies = Enumerable.Range(1, 7).Select(i => (i * 10.0, 0.0)).ToList();
+        var rain = CastArtwork.Expand(CastArtwork.For("Any Special", 2), (0.0, 0.0), (10.0, 0.0), [], enemies).Where(l => l.Mode == CastArtMode.Rain).ToList();
+        Assert.Equal(enemies.Take(5), rain.Select(l => l.To));
+        Assert.Equal([.3, .38, .46, .54, .62], rain.Select(l => Math.Round(l.Seconds, 2)));
+        var self = Assert.Single(CastArtwork.Expand(CastArtwork.For("Brace", 1), (1.0, 2.0), (10.0, 0.0), [], enemies));
+        Assert.Equal((1.0, 2.0), self.To);
+        Assert.True(CastArtwork.TargetsCaster("Brace"));
+        Assert.Empty(CastArtwork.For("Brace", -1));
+    }
+}
