@@ -59,6 +59,8 @@ public sealed partial class App : Application
         if (!companion.Dash(target)) companion.SendBirds(target);
     }
     private static string selfTest = null;
+    /// <summary>The --self-test or --soak output folder; null on an ordinary run.</summary>
+    internal static string? SelfTestFolder => selfTest;
     private static string instance = "Local\\CompanionDock.Windows";
     /// <summary>
     /// Computed on each read so it picks up the data-folder suffix that Main may append to instance
@@ -628,6 +630,10 @@ public sealed partial class App : Application
 
     public CompanionWindow?Companion(string name) => companions.FirstOrDefault(c => c.Profile.Name == name);
     /// <summary>
+    /// For the self-test: the saved profile of the companion with this name.
+    /// </summary>
+    internal Profile Profile(string name) => State.Companions.First(p => p.Name == name);
+    /// <summary>
     /// Falls back to the speaker when no companion is given. Robot characters and companions
     /// without a known character never react, and the result is false when nothing played.
     /// </summary>
@@ -762,6 +768,37 @@ public sealed partial class App : Application
 
     private CompanionBrowserWindow? companionBrowser;
     internal DockGalleryWindow?Gallery => gallery;
+    /// <summary>
+    /// For the self-test: reads each design's card in the gallery, unfiltered on the design's own
+    /// tab. True means its card can be chosen, false that it is shown but greyed out, and null that
+    /// it is not offered. A gallery opened here is closed again; one already open gets its tab,
+    /// filter and search back.
+    /// </summary>
+    internal async Task<bool?[]> DockDesignsChoosableAsync(params DockDesign[] designs)
+    {
+        var opened = gallery is not { IsLoaded: true };
+        ShowDockGallery();
+        var window = gallery!;
+        // The cards are built only once the window has loaded.
+        for (var i = 0; i < 100 && !window.IsLoaded; i++) await Task.Delay(20);
+        var (tab, category, query) = (window.Tab, window.Category, window.Query);
+        var result = new bool?[designs.Length];
+        for (var i = 0; i < designs.Length; i++)
+        {
+            var d = designs[i];
+            window.SetTab(d.CompanionTab ? 0 : 1, remember: false);
+            window.Category = 0;
+            window.Query = "";
+            window.Refresh();
+            var button = window.Shown.Contains(d.Key)
+                ? window.ChooseButtons.FirstOrDefault(b => System.Windows.Automation.AutomationProperties.GetName(b) == "Choose " + d.GalleryTitle)
+                : null;
+            result[i] = button?.IsEnabled;
+        }
+        if (opened) window.Close();
+        else { window.SetTab(tab, remember: false); window.Category = category; window.Query = query; window.Refresh(); }
+        return result;
+    }
     internal CompanionBrowserWindow?CompanionBrowser => companionBrowser;
 
     internal void ShowCompanionBrowser(Func<IReadOnlyList<CompanionBrowserWindow.Choice>> choices)

@@ -414,6 +414,11 @@ public sealed class CompanionWindow : Window, ILayered
         }
     }
     /// <summary>
+    /// For the self-test: where this companion's feet stand on its dock, in the dock's design
+    /// units; zero when it has no seat there.
+    /// </summary>
+    internal (double PositionX, double PositionY) Seat => dock?.FeetOf(this) is { } feet ? (feet.X, feet.Y) : default;
+    /// <summary>
     /// Always -1 (left) or 1 (right); poses take their side suffix from it.
     /// </summary>
     public int Facing { get; private set; } = 1;

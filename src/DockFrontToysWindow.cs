@@ -41,6 +41,29 @@ internal sealed class DockFrontToysWindow : Window, ILayered
 
     public void Render() => surface.InvalidateVisual();
 
+    /// <summary>
+    /// For the self-test: whether the toy comes in front by its own art, that is, this window
+    /// paints the middle of the toy's frame while it leaves the dock point x, y (design units, y
+    /// up) bare, so the arena there stays behind the companions.
+    /// </summary>
+    internal bool IsFrontArt(DockRegion region, double x, double y)
+    {
+        if (dock.Design.ToyFrame(region) is not { } frame) return false;
+        int w = (int)Math.Ceiling(surface.ActualWidth), h = (int)Math.Ceiling(surface.ActualHeight);
+        if (w < 1 || h < 1) return false;
+        var picture = new System.Windows.Media.Imaging.RenderTargetBitmap(w, h, 96, 96, PixelFormats.Pbgra32);
+        picture.Render(surface);
+        bool Drawn(double ux, double uy)
+        {
+            int px = (int)(ux * dock.Scale), py = (int)((dock.Design.UnitHeight - uy) * dock.Scale);
+            if (px < 0 || py < 0 || px >= w || py >= h) return false;
+            var pixel = new byte[4];
+            picture.CopyPixels(new Int32Rect(px, py, 1, 1), pixel, 4, 0);
+            return pixel[3] >= 26;
+        }
+        return Drawn(frame.MidX, frame.MidY) && !Drawn(x, y);
+    }
+
     sealed class Surface(DockFrontToysWindow owner) : FrameworkElement
     {
         protected override void OnRender(DrawingContext dc)

@@ -41,6 +41,19 @@ internal sealed class DockResizeWindow : Window, ILayered
         SourceInitialized += (_, _) => Native.NoActivate(this);
     }
 
+    /// <summary>True between a press on the grip and its release.</summary>
+    internal bool Dragging => pressed is not null;
+
+    /// <summary>
+    /// For the self-test: a whole press, drag by dx, dy DIPs and release, as the mouse handlers do.
+    /// </summary>
+    internal void DragForTest(double dx, double dy)
+    {
+        dock.BeginResize();
+        dock.ResizeDrag(TuckArrows.ResizeDelta(dx, dy));
+        dock.EndResize();
+    }
+
     /// <summary>Only sets bounds; the dock shows and hides the grip.</summary>
     public void Place(Box r) { Left = r.X; Top = r.Y; Width = r.W; Height = r.H; }
 

@@ -587,6 +587,22 @@ public sealed class DockWindow : Window, ILayered
             : DockDesign.ResidentSize(Scale, ScaleOf(s), companion.Body, s.Name, Design.Solo));
     }
     /// <summary>
+    /// For the self-test: the visible body height Fit's formula gives this seated companion at the
+    /// given On Dock Size; 0 when it has no seat here.
+    /// </summary>
+    internal double OnDockSize(CompanionWindow w, double scale)
+    {
+        if (SeatOf(w) is not { } s) return 0;
+        return (Design.Battle
+            ? DockDesign.TeamResidentSize(Scale, scale, w.Body, seats.Count(x => x.Side == s.Side), s.Name)
+            : DockDesign.ResidentSize(Scale, scale, w.Body, s.Name, Design.Solo)) * w.Body.H;
+    }
+    /// <summary>
+    /// For the self-test: whether a seat of that name stands on this dock rather than out on the
+    /// desktop; dock-only guests count only when guests is true.
+    /// </summary>
+    internal bool IsHome(string name, bool guests) => seats.Any(s => s.Name == name && !s.Outside && (guests || !s.Guest));
+    /// <summary>
     /// Ignored during a duel or when SetSize does not accept the value; otherwise only the matching
     /// seat is re-fitted, after stopping any visit or training it was doing.
     /// </summary>
@@ -995,6 +1011,23 @@ public sealed class DockWindow : Window, ILayered
     }
     internal ThreeActionBattle? ActiveBattle => duel?.Battle ?? skirmish?.Battle;
     /// <summary>
+    /// For the self-test: whether any seat is showing its low-health reaction now.
+    /// </summary>
+    internal bool BattleInLowHealth() => seats.Any(s => s.Window.LowHealthShowing);
+    /// <summary>
+    /// For the self-test: each fainted seat as its name and the pose it shows, e.g. "Kairo fainted-left".
+    /// </summary>
+    internal IReadOnlyList<string> BattleFainted() => seats.Where(s => s.Window.Fainted).Select(s => s.Window.Profile.Name + " " + s.Window.CurrentPose).ToList();
+    /// <summary>
+    /// For the self-test: the battle's result title once it is decided ("Left Team wins!"), or a
+    /// skirmish's shown result; null while fighting or with no battle.
+    /// </summary>
+    internal string? BattleOutcome() => duel is { EndAt: not null } match ? match.Title : skirmish?.Result;
+    /// <summary>
+    /// For the self-test: events recorded so far by the active battle, 0 with none.
+    /// </summary>
+    internal int BattleEventCount() => ActiveBattle?.Events.Count ?? 0;
+    /// <summary>
     /// Draws a health bar on every fighter in the active battle and collects shields for the
     /// effects window.
     /// </summary>
@@ -1271,9 +1304,33 @@ public sealed class DockWindow : Window, ILayered
     internal (double X, double Y)? FeetOf(CompanionWindow w) => SeatOf(w) is { } s ? Feet(s) : null;
     internal int? SideOf(CompanionWindow w) => SeatOf(w)?.Side;
     internal bool IsGuest(CompanionWindow w) => SeatOf(w)?.Guest == true;
+    /// <summary>
+    /// For the self-test: the top-level window a click at dock point x, y (design units, y up)
+    /// would land on.
+    /// </summary>
+    internal IntPtr HitWindow(double x, double y)
+    {
+        var p = PointToScreen(new Point(x * Scale, (Design.UnitHeight - y) * Scale));
+        return Native.TopWindowAt((int)p.X, (int)p.Y);
+    }
+    /// <summary>
+    /// For the self-test: the dock-only guests' windows, in seat order.
+    /// </summary>
+    internal IReadOnlyList<CompanionWindow> Guests => seats.Where(s => s.Guest).Select(s => s.Window).ToList();
     internal EdgeHandleWindow? Handle => handle;
     internal IReadOnlyList<DockArrowWindow> Arrows => arrows;
     internal DockResizeWindow Resizer => resizer;
+    /// <summary>
+    /// For the self-test: the arrow that tucks the dock toward the given side.
+    /// </summary>
+    internal DockArrowWindow ArrowFor(TuckSide side) => arrows.First(a => a.Side == side);
+    /// <summary>
+    /// For the self-test: the region a press at test spot 1 to 9 would hit, the spots lying evenly
+    /// across the middle of the title band under the art (design units, y up).
+    /// </summary>
+    internal DockRegion FindRegionForTest(int spot) =>
+        Design.HitRegion(DockDesign.TitleBar.X + DockDesign.TitleBar.W * spot / 10,
+            DockDesign.TitleBar.Y + DockDesign.TitleBar.H / 2, Offset, ActiveLatch);
     internal TuckSide? TuckedSide => tuckedSide;
     internal DockEffectsWindow Effects => effects;
     internal DockSpringWindow? SpringToy => springToy;
@@ -1962,6 +2019,14 @@ public sealed class DockWindow : Window, ILayered
             var name = c.Name; var on = members.Contains(name);
             return new CompanionBrowserWindow.Choice(name, c.Pack, on, !Design.Battle && duel == null && skirmish == null && (!on || members.Length != 1), () => app.SetDockMember(name, !on), null, false);
         }).Concat(app.Sidekicks?.Choices() ?? []).ToList();
+    }
+    /// <summary>
+    /// For the self-test: flips one companion's switch as its choice does; a disabled switch (the
+    /// last companion, a battle dock, a running fight) does nothing.
+    /// </summary>
+    internal void Toggle(string name)
+    {
+        if (CompanionChoices().FirstOrDefault(c => c.Name == name) is { Enabled: true } choice) choice.Choose();
     }
 
     internal DockPeekVisitor? Visitor => visitor;

@@ -22,7 +22,7 @@ public enum DockKind { Personal, Arcade, Battle, Solo, Phoenix }
 /// <summary>
 /// TuckArrows.StripClick returns Mailbox or Clipboard from this set.
 /// </summary>
-public enum DockRegion { Bag, Boombox, ArcadeLeft, ArcadeRight, Reminder, Clipboard, Menu, Platform, Mailbox, Voice }
+public enum DockRegion { Bag, Boombox, ArcadeLeft, ArcadeRight, Reminder, Clipboard, Menu, Platform, Mailbox, Voice, Puck }
 
 public enum Layer { Front, Desktop }
 

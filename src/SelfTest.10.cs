@@ -139,6 +139,29 @@ internal static partial class SelfTest
         dock.ResizeBy(-20);
         dock.MoveBy(start.Left - dock.Left, start.Top - dock.Top);
         await Wait(0.2);
+
+        // The design drawn off-screen at twice scale at the clock's moment, as the dock paints it.
+        RenderTargetBitmap RenderDesign(DockDesign design, MechanismPaint.Clock clock, double phantomAge) => Frame(design, clock, phantomAge);
+
+        // Orange pixels inside the box, given in the design's bottom-up units: visible (alpha above
+        // 16), red at least green and blue at most a third of red.
+        int CountOrange(BitmapSource image, Box box)
+        {
+            const int scale = 2;
+            int width = image.PixelWidth, height = image.PixelHeight;
+            var px = new byte[width * height * 4];
+            image.CopyPixels(px, width * 4, 0);
+            int count = 0;
+            for (int x = Math.Max(0, (int)(box.X * scale)); x < Math.Min(width, (int)(box.MaxX * scale)); x++)
+                for (int y = Math.Max(0, (int)((365.2 - box.MaxY) * scale)); y < Math.Min(height, (int)((365.2 - box.Y) * scale)); y++)
+                {
+                    int at = (y * width + x) * 4;
+                    if (px[at + 3] > 16 && px[at + 2] >= px[at + 1] && px[at] * 3 <= px[at + 2]) count++;
+                }
+            return count;
+        }
+
+        void SaveShot(BitmapSource image, string name, Int32Rect? crop, string folder) => Save(image, name, crop, folder);
     }
 
     private static async Task FirstRunTour(App app, Checker check, Action<string, Window[]> save)
@@ -296,5 +319,15 @@ internal static partial class SelfTest
         // The picture is removed once the editor has saved Automatic, so the output folder keeps
         // only screenshots.
         File.Delete(png);
+
+        // The picture's pixels as Pbgra32 bytes; none when there is no bitmap to read.
+        byte[] Bytes(ImageSource? image)
+        {
+            if (image is not BitmapSource source) return [];
+            var converted = new FormatConvertedBitmap(source, PixelFormats.Pbgra32, null, 0);
+            var px = new byte[converted.PixelWidth * converted.PixelHeight * 4];
+            converted.CopyPixels(px, converted.PixelWidth * 4, 0);
+            return px;
+        }
     }
 }

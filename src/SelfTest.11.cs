@@ -23,6 +23,9 @@ internal static partial class SelfTest
     /// </summary>
     private static async Task SizesTour(App app, Checker check, Action<string, Window[]> save)
     {
+        // Resizes and/or moves a window the way a user's drag of its edge or title bar does.
+        void Place(Window w, double? width, double? height, double moveBy) => ResizeLive(w, width, height, moveBy);
+
         Dictionary<string, double[]> sizes = app.State.WindowSizes;
         // Clearing first means a size left by an earlier run cannot make the clipboard's first
         // open look like its standard 440x560.
@@ -257,4 +260,10 @@ internal static partial class SelfTest
         app.SetDockEnabled(true);
         await Pause(1);
     }
+}
+
+/// <summary>Rendered window sizes are compared within half a unit unless a tolerance is given.</summary>
+internal static class SizesTourNear
+{
+    internal static bool Near(this double a, double b, double tolerance = 0.5) => Math.Abs(a - b) <= tolerance;
 }

@@ -84,7 +84,7 @@ internal static partial class SelfTest {
         // should wrap back to order[0].
         for (int i = 0; i < order.Count; i++) {
             visited.Add(StopName(KeyboardFocusWindow()));
-            PressKey(Key.Tab);
+            PressKey(System.Windows.Input.Key.Tab);
             await Pause(0.25);
         }
         bool wrapped = KeyboardFocusWindow() == order[0];
@@ -109,14 +109,14 @@ internal static partial class SelfTest {
         astra.FocusFromKeyboard();
         await Pause(0.3);
         save("68-keyboard-focus", [astra]);
-        PressKey(Key.Enter);
+        PressKey(System.Windows.Input.Key.Enter);
         await Pause(0.8);
         var launcher = app.Launcher;
         // Passes only when the launcher belongs to Astra, is not dismissed and holds keyboard
         // focus.
         bool opened = launcher != null && !launcher.Dismissed && launcher.Companion == astra && launcher.IsKeyboardFocusWithin;
         if (launcher != null) save("69-keyboard-shortcuts", [astra, launcher]);
-        PressKey(Key.Escape);
+        PressKey(System.Windows.Input.Key.Escape);
         await Pause(0.6);
         // After Esc, the launcher must be gone or dismissed, with focus and a visible ring back on
         // Astra.
@@ -126,7 +126,7 @@ internal static partial class SelfTest {
 
         astra.FocusFromKeyboard();
         await Pause(0.2);
-        PressKey(Key.Apps);
+        PressKey(System.Windows.Input.Key.Apps);
         await Pause(0.5);
         var menu = astra.Menu;
         string[] headers = Headers(menu);
@@ -163,7 +163,7 @@ internal static partial class SelfTest {
         astra = app.Companion("Astra");
         astra.FocusFromKeyboard();
         await Pause(0.2);
-        PressKey(Key.Apps);
+        PressKey(System.Windows.Input.Key.Apps);
         await Pause(0.4);
         ClickItem(MenuItemAt(astra.Menu, ["Add Companions…"]));
         astra.Menu.IsOpen = false;
@@ -178,7 +178,7 @@ internal static partial class SelfTest {
         bool added = bastion is { IsVisible: true, Dock: null };
         bastion?.FocusFromKeyboard();
         await Pause(0.2);
-        PressKey(Key.Apps);
+        PressKey(System.Windows.Input.Key.Apps);
         await Pause(0.4);
         // A missing Remove item leaves removeItem null, which fails the check.
         var removeItem = bastion == null ? null : MenuItemAt(bastion.Menu, ["Remove Bastion"]);
@@ -192,7 +192,7 @@ internal static partial class SelfTest {
         var torq = app.Companion("Torq");
         torq.FocusFromKeyboard();
         await Pause(0.2);
-        PressKey(Key.Apps);
+        PressKey(System.Windows.Input.Key.Apps);
         await Pause(0.4);
         string[] torqHeaders = Headers(torq.Menu);
         ClickItem(MenuItemAt(torq.Menu, ["Add Companions…"]));
@@ -236,5 +236,15 @@ internal static partial class SelfTest {
             (named && invoke != null) & invoked,
             $"{peer.GetName()}: '{peer.GetItemStatus()}'; Torq: '{torqPeer.GetItemStatus()}'; invoked {invoked}");
         LauncherWindow.AutoClose = autoClose;
+
+        // The window holding keyboard focus, whether its focus ring shows, and the name a stop is
+        // reported by.
+        Window? KeyboardFocusWindow() => FocusedWindow();
+        bool RingShown(Window? w) => ShowsFocus(w);
+        string StopName(Window? w) => FocusName(w);
+        // Follows a path of item headers down the menu; null when a step is missing.
+        System.Windows.Controls.MenuItem? MenuItemAt(System.Windows.Controls.ItemsControl menu, string[] path) => FindFocusMenuItem(menu, path);
+        // The headers of the menu's (or item's) own items, in order; none for a missing item.
+        string[] Headers(System.Windows.Controls.ItemsControl? menu) => menu == null ? [] : MenuHeaders(menu);
     }
 }

@@ -56,7 +56,7 @@ internal static partial class SelfTest
             $"{astraStore.Active.Count()} active in {astraStore.Directory} (earlier tours have edited hers since)");
 
         // The robot companions and Bastion are turned on.
-        app.SetDockDesign("torq-companion", openLayout: false);
+        app.SetDockDesign("torq-companion", false);
         // A companion is enabled if it is a robot or is named Bastion. Bastion's store is
         // therefore first created here, after the first run, and the following check expects it
         // not to come from the shared catalog.
@@ -198,6 +198,10 @@ internal static partial class SelfTest
         foreach (var profile in app.State.Companions) profile.Enabled = Characters.Find(profile.Name).Robot;
         app.RebuildCompanions();
         await Step(1);
+
+        // The saved shortcut files of a folder, by path, with their bytes.
+        Dictionary<string, byte[]> Snapshot(string directory) => ReadSettingsFiles(directory);
+        Task Step(double seconds) => Pause(seconds);
     }
 
     /// <summary>Files dragged to a companion: the drop surface and the travel pose appear, Move or Copy Files
@@ -225,7 +229,7 @@ internal static partial class SelfTest
         var added = draft.Add(ShortcutKind.Folder)!.Value;
         draft.Items[added] = draft.Items[added] with { Label = "Drop Test", Destination = to, IsActive = true, Note = "Self-test drop folder" };
         store.SaveDraft(draft);
-        app.SetDockDesign("torq-companion", openLayout: false);
+        app.SetDockDesign("torq-companion", false);
         foreach (var profile in app.State.Companions) profile.Enabled = Characters.Find(profile.Name).Robot;
         app.RebuildCompanions();
         await Pause(1.5);
@@ -350,5 +354,27 @@ internal static partial class SelfTest
         // nothing is removed or saved.
         int dropFolder = draft.Items.FindIndex(i => i.Label == "Drop Test");
         if (dropFolder >= 0) { draft.Remove(dropFolder); store.SaveDraft(draft); }
+
+        // Where the app places a window beside the companion: the origin worked out from the
+        // companion's body, its screen and the dock in the way, as when the window was opened.
+        (double, double) ExpectedOrigin(Window window, CompanionWindow near)
+        {
+            var body = near.Body;
+            var companion = new Box(near.Left + body.X * near.Width, near.Top + body.Y * near.Height, body.W * near.Width, body.H * near.Height);
+            Box[] obstructions = app.Dock is { IsVisible: true } dock && !dock.SeatWindows.Contains(near)
+                ? [new(dock.Left, dock.Top, dock.ActualWidth, dock.ActualHeight)]
+                : [];
+            return LauncherPlacement.UtilityOrigin(companion, (window.Width, window.Height), LauncherWindow.WorkArea(near), obstructions);
+        }
+
+        // The window stands at that origin, within a DIP, and wholly inside the companion's screen.
+        bool Beside(Window window, CompanionWindow near)
+        {
+            var (left, top) = ExpectedOrigin(window, near);
+            var area = LauncherWindow.WorkArea(near);
+            return Math.Abs(window.Left - left) < 1 && Math.Abs(window.Top - top) < 1
+                && window.Left >= area.X - 1 && window.Top >= area.Y - 1
+                && window.Left + window.Width <= area.MaxX + 1 && window.Top + window.Height <= area.MaxY + 1;
+        }
     }
 }

@@ -59,7 +59,7 @@ static partial class SelfTest
         // Switches to Torq's dock, enables exactly the profiles whose character is a robot, and
         // rebuilds so Astra is a fresh window; the 1.5 s wait lets the rebuild finish before
         // anything is measured.
-        app.SetDockDesign("torq-companion", persist: false);
+        app.SetDockDesign("torq-companion");
         foreach (var profile in app.State.Companions)
             profile.Enabled = Characters.Find(profile.Name).Robot;
         app.RebuildCompanions();
@@ -96,11 +96,11 @@ static partial class SelfTest
         // cat must be showing a walk frame.
         check("kept out, Astra's cat sits at her feet on the side she faces",
             cat is { IsVisible: true }
-                && Math.Abs(CatOffset(app, astra) - cat.Facing) < 0.02
+                && Math.Abs(CatOffset(astra.Cat, astra) - cat.Facing) < 0.02
                 && Math.Abs(catBottom - (feet + 6)) < 1
                 && cat.Role.StartsWith("walk-", StringComparison.Ordinal),
             cat == null ? "no cat"
-                : $"offset {CatOffset(app, astra):F2} widths, bottom {catBottom:F0} " +
+                : $"offset {CatOffset(astra.Cat, astra):F2} widths, bottom {catBottom:F0} " +
                   $"(feet {feet:F0}), {cat.Role}");
 
         // As Astra walks the cat follows, walking; when she stops it circles her once and
@@ -122,7 +122,7 @@ static partial class SelfTest
         // wait after that lets it finish.
         await Tour.Sleep(0.3);   // settled on the far side; the half-circle under way
         bool circled = cat.Circling;
-        CatOffset(app, astra);
+        CatOffset(astra.Cat, astra);
         await Tour.Sleep(2.6);
         // Settled means facing −1 and an offset within 0.02 of −1 widths, that is between −1.02
         // and −0.98.
@@ -130,9 +130,9 @@ static partial class SelfTest
               "when she stops it circles her once and settles on that side",
               walkRoles.Count(role => role.StartsWith("walk-left-", StringComparison.Ordinal)) >= 2
                   && circled && !cat.Circling && cat.Facing == -1
-                  && Math.Abs(CatOffset(app, astra) + 1) < 0.02,
+                  && Math.Abs(CatOffset(astra.Cat, astra) + 1) < 0.02,
               $"{string.Join(",", walkRoles)}; circling {circled}; " +
-              $"now {cat.Role} at {CatOffset(app, astra):F2}");
+              $"now {cat.Role} at {CatOffset(astra.Cat, astra):F2}");
         await Tour.Sleep(1.0);
         // save takes a snapshot name and the windows to capture together.
         save("58-astras-cat", new Window[] { cat, astra });
@@ -164,8 +164,8 @@ static partial class SelfTest
         check("a double-click: the cat pounces at the point (two strikes, smoke and sparkles " +
               "in 0.8 s) and goes back beside Astra",
             pounced && pouncing && there && cat.Facing == -1 && !cat.Pouncing
-                && Math.Abs(Math.Abs(CatOffset(app, astra)) - 1) < 0.05,
-            $"there {there}, then {CatOffset(app, astra):F2} widths out");
+                && Math.Abs(Math.Abs(CatOffset(astra.Cat, astra)) - 1) < 0.05,
+            $"there {there}, then {CatOffset(astra.Cat, astra):F2} widths out");
 
         // Kept in, the cat isn't out: a double-click brings it for the pounce, and it goes.
         app.State.KeepSidekicksOut = false;
@@ -211,7 +211,7 @@ static partial class SelfTest
             $"pounce {still}, circling {stillCircling}");
 
         // A battle takes the cat off the screen; the win puts it back.
-        app.SetDockDesign("robot-battle", persist: false);
+        app.SetDockDesign("robot-battle");
         await Tour.Sleep(1.5);
         var arena = app.Dock!;
         bool docked = astra.Dock == arena;
@@ -228,7 +228,7 @@ static partial class SelfTest
             $"docked {docked}, hidden {hiddenInBattle}, back {back}");
         // Restores Torq's dock with robots only. Astra and her cat are fetched again because the
         // rebuild may replace both windows.
-        app.SetDockDesign("torq-companion", persist: false);
+        app.SetDockDesign("torq-companion");
         foreach (var profile in app.State.Companions)
             profile.Enabled = Characters.Find(profile.Name).Robot;
         app.RebuildCompanions();
@@ -321,7 +321,7 @@ static partial class SelfTest
             $"{checkedPoses} poses; missing: {string.Join(", ", missing.Take(12))}");
 
         // The robots and four pack companions out on Torq's dock.
-        app.SetDockDesign("torq-companion", persist: false);
+        app.SetDockDesign("torq-companion");
         // Enables the robots plus four named pack companions; the 2 s wait lets them all appear.
         foreach (var profile in app.State.Companions)
             profile.Enabled = Characters.Find(profile.Name).Robot
@@ -344,7 +344,7 @@ static partial class SelfTest
         var bastion = CompanionByName("Bastion");
         // Bastion must be engaged and in open-window with the matching side suffix, and his lean
         // must be within 0.01 of the fixed expected angle.
-        app.OpenLauncher(bastion, rebuild: false);
+        app.OpenLauncher(bastion);
         await Tour.Sleep(0.5);
         string first = bastion.CurrentPose!;
         double lean = bastion.LeanAngle;
@@ -397,7 +397,7 @@ static partial class SelfTest
             // Each of the four gets its own launcher in turn; 0.4 s later its window pose is
             // recorded, and Nova's LeanScale is added after her as a fifth entry, so the expected
             // list places "scale 1.30" right after Nova.
-            app.OpenLauncher(CompanionByName(name), rebuild: false);
+            app.OpenLauncher(CompanionByName(name));
             await Tour.Sleep(0.4);
             poses.Add(name + " " + CompanionByName(name).WindowPose);
             if (name == "Nova") poses.Add($"scale {CompanionByName(name).LeanScale:F2}");
@@ -418,7 +418,7 @@ static partial class SelfTest
         // pose and the same pose as before, while the lean must still exceed 1° in size.
         string hold = astra.CurrentPose!;
         astra.Profile.WindowPoseSeconds = 0;
-        app.OpenLauncher(astra, rebuild: false);
+        app.OpenLauncher(astra);
         await Tour.Sleep(0.4);
         check("with the interval at 0 the companion keeps its pose but still leans in",
             astra.Engaged && astra.WindowPose == null && astra.CurrentPose == hold
@@ -477,7 +477,7 @@ static partial class SelfTest
         await Tour.Sleep(2.6);   // her reaction clears, so the next button dashes afresh
 
         // The launcher's Clipboard button sends Comet dashing, and still opens Clipboard.
-        app.OpenLauncher(comet, rebuild: false);
+        app.OpenLauncher(comet);
         // The Clipboard button is clicked by raising its Click routed event. A dash must exist 0.2
         // s later and a visible Clipboard window 0.8 s in, which is closed afterwards. The cast
         // assumes the open launcher is a LauncherWindow.
@@ -572,7 +572,7 @@ static partial class SelfTest
         // Puts back the real Shell and AutoClose, then rebuilds Torq's dock with only robots.
         ShortcutStore.Shell = shell;
         LauncherWindow.AutoClose = autoClose;
-        app.SetDockDesign("torq-companion", persist: false);
+        app.SetDockDesign("torq-companion");
         foreach (var profile in app.State.Companions)
             profile.Enabled = Characters.Find(profile.Name).Robot;
         app.RebuildCompanions();
@@ -581,5 +581,26 @@ static partial class SelfTest
             app.Dock?.Resident?.Profile.Name == "Torq"
                 && app.Companions.All(c => Characters.Find(c.Profile.Name).Robot)
                 && app.State.Companions.All(p => p.WindowPoseSeconds == 5), "");
+
+        // A companion's window by name; the side its poses take from its facing; the button
+        // effect window of a kind, if one is up; and pressing the companion's first web button
+        // from its launcher, which the recorder above takes instead of opening it.
+        CompanionWindow CompanionByName(string name) => app.Companion(name)!;
+        string Suffix(CompanionWindow c) => FacingSuffix(c);
+        ButtonEffectWindow? ButtonEffect(string kind) =>
+            app.EffectWindows.OfType<ButtonEffectWindow>().FirstOrDefault(e => e.Kind == kind);
+        async Task TravelTo(CompanionWindow c)
+        {
+            app.OpenLauncher(c);
+            await Tour.Sleep(0.6);
+            app.Launcher!.Buttons.First(b => b.Item is { IsActive: true, Kind: ShortcutKind.Web })
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        }
+    }
+
+    /// <summary>The tours' waits: the dispatcher keeps running while one lasts.</summary>
+    private static class Tour
+    {
+        internal static Task Sleep(double seconds) => Pause(seconds);
     }
 }

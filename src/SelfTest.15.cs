@@ -22,7 +22,7 @@ namespace CompanionDock
             // Kept so it can be written back after the battles, which all run at speed 2.
             double battleSpeed = app.State.Dock.BattleSpeed;
             app.State.Dock.BattleSpeed = 2;
-            app.SetDockDesign("guardians-battle", persist: false);
+            app.SetDockDesign("guardians-battle");
             await Pause(1.5);
             DockWindow? packDock = app.Dock;
             packDock.UseEntirePack(0, "Wildwood Wardens");
@@ -34,11 +34,11 @@ namespace CompanionDock
             // shows each seat as name/team with a trailing g for guests, for example "Name/0g".
             check("Use Entire Pack seats the Wildwood Wardens against the Prism Prowlers, five a side (as dock guests while they are off on the desktop), each on its own half",
                 lineup.Length == 10
-                && lineup.Where(l => l.team == 0).All(l => Characters.Find(l.name).Kind == CharacterKind.Guardian)
-                && lineup.Where(l => l.team == 1).All(l => Characters.Find(l.name).Kind == CharacterKind.Jewel)
-                && lineup.All(l => l.guest)
-                && packDock.SeatWindows.All(w => w.ServiceRole == ServiceRole.DockGuest),
-                string.Join(", ", lineup.Select(l => $"{l.name}/{l.team}{(l.guest ? "g" : "")}")));
+                && lineup.Where(l => l.Side == 0).All(l => Characters.Find(l.Name).Kind == CharacterKind.Guardian)
+                && lineup.Where(l => l.Side == 1).All(l => Characters.Find(l.Name).Kind == CharacterKind.Jewel)
+                && lineup.All(l => l.Guest)
+                && packDock.SeatWindows.All(w => w.Dock?.IsGuest(w) == true),
+                string.Join(", ", lineup.Select(l => $"{l.Name}/{l.Side}{(l.Guest ? "g" : "")}")));
             // No windows are passed, so only the name reaches the save callback.
             save("42-guardians-v-jewels", []);
 
@@ -61,7 +61,7 @@ namespace CompanionDock
                 $"fainted: {string.Join(", ", guardianBattle.fainted)}; low health seen {guardianBattle.low}");
             await Pause(4);
 
-            app.SetDockDesign("ghost-pirates-battle", persist: false);
+            app.SetDockDesign("ghost-pirates-battle");
             await Pause(1.5);
             packDock = app.Dock;
             packDock.UseEntirePack(0, "Toy Box Renegades");
@@ -73,24 +73,24 @@ namespace CompanionDock
                 && packDock.Lineup.Length == 10, $"{pirateBattle.outcome}, {pirateBattle.events} events; art {string.Join(",", pirateBattle.art)}");
             await Pause(4);
 
-            app.SetDockDesign("crystal-battle", persist: false);
+            app.SetDockDesign("crystal-battle");
             await Pause(1.5);
             packDock = app.Dock;
             // ToList gives a separate list to walk while each seated member is taken off its team.
             foreach (var (name, team, _) in packDock.Lineup.ToList())
-                app.SetTeamMember(team, name, member: false);
+                app.SetTeamMember(team, name, on: false);
             foreach (var name in new[] { "Astra", "Bastion", "Windup Knight" })
-                app.SetTeamMember(0, name, member: true);
+                app.SetTeamMember(0, name, on: true);
             foreach (var name in new[] { "Comet", "Jewel Dragon", "Ghost Captain" })
-                app.SetTeamMember(1, name, member: true);
+                app.SetTeamMember(1, name, on: true);
             await Pause(2);
             packDock = app.Dock;
-            string mixedLineup = string.Join(" ", packDock.Lineup.Select(l => l.name + "/" + l.team));
+            string mixedLineup = string.Join(" ", packDock.Lineup.Select(l => l.Name + "/" + l.Side));
             var mixedBattle = await RunGuardianBattle(packDock, "45-mixed-battle");
             // The six seats must come from exactly five distinct packs.
             check("a mixed-pack battle (Astra, Bastion and the Windup Knight against Comet, Jewel Dragon and the Ghost Captain) runs to a finish",
                 mixedBattle.outcome != null && packDock.Lineup.Length == 6
-                && packDock.Lineup.Select(l => Characters.Find(l.name).Pack).Distinct().Count() == 5,
+                && packDock.Lineup.Select(l => Characters.Find(l.Name).Pack).Distinct().Count() == 5,
                 $"{mixedLineup}; {mixedBattle.outcome}, {mixedBattle.events} events");
 
             // Teams are written straight into state after the battles, so the mixed lineup is not
@@ -98,7 +98,7 @@ namespace CompanionDock
             app.State.Dock.Teams = new[] { new[] { "Astra" }, new[] { "Comet" } };
             app.State.Dock.BattleSpeed = battleSpeed;
 
-            app.SetDockDesign("torq-companion", persist: false);
+            app.SetDockDesign("torq-companion");
             // Each profile's Enabled is set from its character's Robot flag, and RebuildCompanions
             // applies the result.
             foreach (var profile in app.State.Companions)
@@ -121,7 +121,7 @@ namespace CompanionDock
         private static async Task<(HashSet<string> art, HashSet<string> seen, bool low, List<string> fainted, string? outcome, int events)>
             RunGuardianBattle(DockWindow packDock, string name)
         {
-            packDock.BattleRequest(forced: true);
+            packDock.StartDuel();
             var seen = new HashSet<string>();
             var art = new HashSet<string>();
             bool low = false;
@@ -131,8 +131,8 @@ namespace CompanionDock
             for (int i = 0; i < 70 && outcome == null; i++)
             {
                 await Task.Delay(3250);
-                seen.UnionWith(packDock.BattleLabels());
-                art.UnionWith(packDock.BattleArtNames());
+                seen.UnionWith(packDock.Effects.FlashTexts);
+                art.UnionWith(packDock.Effects.Showing());
                 low |= packDock.BattleInLowHealth();
                 fainted.AddRange(packDock.BattleFainted());
                 outcome = packDock.BattleOutcome();

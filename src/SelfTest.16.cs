@@ -26,6 +26,16 @@ internal static partial class SelfTest
         // and both laps walk this same list in the same order.
         var shared = DockDesign.All.Where(d => d.Kind is not DockKind.Personal).ToList();
         var missing = new List<string>();
+        // The packaged pictures by resource key, resolved the way the dock resolves its art: Find
+        // gives null when the key's file is not shipped, else its frames, whose "idle" frame is
+        // the picture decoded at the dock's design width.
+        var find = (string key) => System.IO.File.Exists(PackAssets.Resolve(key + ".png"))
+            ? new { Frames = new { Get = (Func<string, BitmapImage?>)(frame => frame == "idle" ? Catalog.Resource(key + ".png", DockDesign.Units) : null) } }
+            : null;
+        var DesignIndex = new { Find = find };
+        // Pixels that differ between two pictures of the dock.
+        int Changed(BitmapSource before, BitmapSource after) => PixelDifference(before, after);
+        long ProcessMemoryMb() => PrivateMegabytes();
         // Adds the key to missing unless DesignIndex finds it and its "idle" frame is a
         // BitmapSource wider than zero pixels; a key asked for twice and absent is listed twice.
         void has(string key)
@@ -172,7 +182,7 @@ internal static partial class SelfTest
 
         // Cloud Battle Dock's windmill turns while music plays and holds
         // still with reduced motion.
-        app.SetDockDesign("cloud-battle", retired: false);
+        app.SetDockDesign("cloud-battle", archived: false);
         await Wait(1.3);
         var sky = app.Dock!;
         // Angles are sampled one second apart while music plays; the delta must lie between 3 and
@@ -196,7 +206,7 @@ internal static partial class SelfTest
         await Wait(4.0);
 
         // A battle starts and ends on a scenic dock.
-        app.SetDockDesign("crystal-battle", retired: false);
+        app.SetDockDesign("crystal-battle", archived: false);
         await Wait(1.3);
         var crystal = app.Dock!;
         crystal.StartDuel();
@@ -211,7 +221,7 @@ internal static partial class SelfTest
 
         // The Starter Battle Dock's training: a fighter strikes the striking
         // toy, which sways.
-        app.SetDockDesign("team", retired: false);
+        app.SetDockDesign("team", archived: false);
         await Wait(1.3);
         var training = app.Dock!;
         var beforeKick = training.CanvasPicture();
@@ -224,7 +234,7 @@ internal static partial class SelfTest
         var swaying = training.CanvasPicture();
         save("35-starter-training", []);
         check("the Starter Battle Dock: training sends a fighter to strike its striking toy, which sways",
-            kick != null && kick.Kind == ToyKind.Strike && kick.Interacted && Changed(beforeKick, swaying) > 40,
+            kick != null && kick.Kind == DockRegion.Bag && kick.Interacted && Changed(beforeKick, swaying) > 40,
             $"{Changed(beforeKick, swaying)} pixels");
         await Wait(3.5);
 
@@ -232,7 +242,7 @@ internal static partial class SelfTest
         // (210, 90), and a striking-toy click plays her basic. Astra goes
         // first; the Windup Knight takes her place once chosen, and casts
         // his own basic.
-        app.SetDockDesign("nika", retired: true);
+        app.SetDockDesign("nika", archived: true);
         await Wait(1.3);
         var companionDock = app.Dock!;
         var astra = companionDock.Resident;
@@ -272,7 +282,7 @@ internal static partial class SelfTest
         // The Wildwood Wardens arcade dock: a click plays Bastion's Baton
         // Strike, his Shield Bash spins at the toy, and the spring draws
         // with the pointer.
-        app.SetDockDesign("guardians", retired: true);
+        app.SetDockDesign("guardians", archived: true);
         await Wait(1.3);
         var wardens = app.Dock!;
         var bastion = wardens.Resident;
@@ -306,7 +316,7 @@ internal static partial class SelfTest
             $"{bastion?.Profile.Name}, cast {wardens.Effects.LastFlash}, showing {string.Join(",", showing)}, pulled {pulled.X:F1}");
 
         // The Prism Prowlers arcade dock seats Jewel Dragon.
-        app.SetDockDesign("jewels", retired: true);
+        app.SetDockDesign("jewels", archived: true);
         await Wait(1.3);
         check("the Prism Prowlers arcade dock seats Jewel Dragon",
             app.Dock?.Resident?.Profile.Name == "Jewel Dragon", "");
@@ -320,7 +330,7 @@ internal static partial class SelfTest
         var gallery = app.Gallery!;
         // The tab the gallery opened on, read before SetTab; the check expects 1.
         var opened = gallery.Tab;                              // the Battle Docks tab
-        gallery.SetTab(1, force: false);
+        gallery.SetTab(1, remember: false);
         await Wait(0.3);
         // On this tab the check expects 22 cards, 22 choose buttons all named starting "Choose ",
         // 8 under Nature, only mushroom-battle for "Mushroom", and none for "zzz".
@@ -357,7 +367,7 @@ internal static partial class SelfTest
         await Wait(0.2);
         // force: true switches tabs; GalleryTab read straight after must be 0, and after the later
         // switch back it must be 1.
-        gallery.SetTab(0, force: true);
+        gallery.SetTab(0, remember: true);
         await Wait(0.5);
         var companionCards = gallery.Shown.Count;
         var headings = gallery.Headings.ToList();
@@ -380,7 +390,7 @@ internal static partial class SelfTest
         var mushroom = gallery.Shown.ToList();
         gallery.Query = "";
         await Wait(0.2);
-        gallery.SetTab(1, force: true);
+        gallery.SetTab(1, remember: true);
         await Wait(0.5);
         // Choosing a card switches the dock.
         gallery.ChooseButtons.First(b => System.Windows.Automation.AutomationProperties.GetName(b) == "Choose Cloud Battle Dock")
@@ -439,7 +449,7 @@ internal static partial class SelfTest
 
         // Leaves the app on Torq's dock with only robot companions enabled; RebuildCompanions
         // applies the new flags before the final check.
-        app.SetDockDesign("torq-companion", retired: false);
+        app.SetDockDesign("torq-companion", archived: false);
         foreach (var p in app.State.Companions)
             p.Enabled = Characters.Find(p.Name).Robot;
         app.RebuildCompanions();

@@ -56,7 +56,7 @@ namespace CompanionDock
             await Wait(2.0);
             // These windows are built here for the walk test, one per walker in array order, and
             // are kept apart from the app's own companion list.
-            List<CompanionWindow> packs = walkers.Select(n => new CompanionWindow(app, Characters.Find(n))).ToList();
+            List<CompanionWindow> packs = walkers.Select(n => new CompanionWindow(app, new Profile { Name = Characters.Find(n).Name })).ToList();
             DockWindow d0 = app.Dock;
             // The working area is in device pixels, so it is divided by the DPI scale to get WPF
             // units for placing the windows.
@@ -160,17 +160,17 @@ namespace CompanionDock
                     // reported and skipped on the next line.
                     Box b = r.Frame(kind) ?? default;
                     if (r.Frame(kind) == null) { problems.Add(d.Key + " " + kind); continue; }
-                    if (!d.Toys().Any(rx => rx.kind == kind)) problems.Add(d.Key + " keyboard " + kind);
+                    if (!d.Toys().Any(rx => rx.Region == kind)) problems.Add(d.Key + " keyboard " + kind);
                     // A click at the toy's centre must land where the revised layout's hit test
                     // says it does, and a null hit means the platform.
-                    if (d.HitRegion(b.MidX, b.MidY) != (r.Hit(b.MidX, b.MidY) ?? DockRegion.Platform))
+                    if (d.HitRegion(b.MidX, b.MidY, (0, 0)) != (r.Hit(b.MidX, b.MidY) ?? DockRegion.Platform))
                         problems.Add(d.Key + " click " + kind);
                     // Each toy is tried from three standing spots: the dock's home and member
                     // spots 0 and 2 of 3.
-                    foreach ((double, double) home in new[] { d.Home, d.MemberSpot(0, 3), d.MemberSpot(2, 3) })
+                    foreach ((double, double) home in new[] { d.Home, d.MemberSpot(0, 3, null), d.MemberSpot(2, 3, null) })
                     {
                         var f = ToyRoute.Destination(home, b, RevisedDock.StandingFloor);
-                        var route = ToyRoute.Plan(home, f, home, kind == DockRegion.Bag);
+                        var route = ToyRoute.Plan(home, f, home, kind == DockRegion.Bag, false);
                         routes++;
                         // A route fails if its destination falls outside the standing floor or the
                         // trip takes longer than the 6.31 limit.
@@ -197,7 +197,7 @@ namespace CompanionDock
             check("the Starter Companion, Astra arcade, Wildwood Wardens and Prism Prowlers Companion docks are retired: choosing one leaves the dock as it is, and no list offers them",
                 app.State.Dock.Design == "torq-companion" && app.Dock?.Design.Key == "torq-companion"
                 && DockDesign.Listed.Count() == 77
-                && DockDesign.Gallery(true).Concat(DockDesign.Gallery(false)).All(d => !d.Retired),
+                && DockDesign.Gallery(true, 0, "", []).Concat(DockDesign.Gallery(false, 0, "", [])).All(d => !d.Retired),
                 app.State.Dock.Design);
             // The battle speed is saved here and restored once both battle docks are done.
             double speed = app.State.Dock.BattleSpeed;
@@ -270,6 +270,40 @@ namespace CompanionDock
             check("back on Torq's dock with only the robots out; GDI and USER objects stay low",
                 app.Dock?.Resident?.Profile.Name == "Torq" && app.Companions.All(c => Characters.Find(c.Profile.Name).Robot)
                 && gdi < 1500 && user < 1500, $"GDI {gdi}, USER {user}");
+
+            // Walks every new walker the given way at once and samples each while it walks: the
+            // frames it shows (its joints), whether it is mirrored as its art's facing asks for that
+            // way, and the way its legs carried it; the screenshot is taken about half a second in.
+            async Task<Dictionary<string, (int Joints, bool Mirrored, int Legs)>> WalkPattern(int direction, string shot)
+            {
+                var frames = packs.ToDictionary(c => c.Profile.Name, _ => new HashSet<ImageSource>());
+                var mirrored = packs.ToDictionary(c => c.Profile.Name, _ => true);
+                foreach (CompanionWindow c in packs)
+                {
+                    c.Show();
+                    c.BeginWalk(1, direction);
+                }
+                for (int t = 0; t < 120 && packs.Any(c => c.IsWalking); t++)
+                {
+                    await Wait(0.05);
+                    foreach (CompanionWindow c in packs.Where(c => c.IsWalking))
+                    {
+                        if (c.Shown != null) frames[c.Profile.Name].Add(c.Shown);
+                        if (c.WalkMirrored != (Shape(c) ? direction > 0 : direction < 0)) mirrored[c.Profile.Name] = false;
+                    }
+                    if (t == 10) save(shot, packs.Cast<Window>().ToArray());
+                }
+                return packs.ToDictionary(c => c.Profile.Name,
+                    c => (frames[c.Profile.Name].Count, mirrored[c.Profile.Name], Math.Sign(c.LastWalk.To - c.LastWalk.From)));
+            }
+
+            // Whether the companion's walking art faces left, so that it is mirrored to walk right.
+            bool Shape(CompanionWindow c) => FacesLeft(c);
+
+            // The names of the powers and specials the crew's members cast, as their flashes show them.
+            HashSet<string> Bulletins(string pack) => Characters.All.Where(c => c.Pack == pack)
+                .SelectMany(c => new[] { ThreeActionCatalog.Shared.AbilityName(c.Name, 1), ThreeActionCatalog.Shared.AbilityName(c.Name, 2) })
+                .OfType<string>().ToHashSet();
         }
     }
 }

@@ -47,12 +47,77 @@ static partial class SelfTest
         string settingsFile = Path.Combine(output, "settings", "settings.json");
         // Declared outside try so finally can close the cover window however far the pass got.
         Window? cover = null;
+
+        IntPtr Win(Window w) => Native.Handle(w);
+        // Device-pixel screen bounds in DIPs at the given scale.
+        Rect Dips(DpiScale s, System.Drawing.Rectangle r) =>
+            new Rect(r.X / s.DpiScaleX, r.Y / s.DpiScaleY, r.Width / s.DpiScaleX, r.Height / s.DpiScaleY);
+        string Names(IEnumerable<Window> windows) =>
+            string.Join(", ", windows.Select(w => string.IsNullOrEmpty(w.Title) ? w.GetType().Name : w.Title));
+        string Describe(Window w) => $"{(string.IsNullOrEmpty(w.Title) ? w.GetType().Name : w.Title)} {Where(w)}{(w.IsVisible ? "" : " hidden")}";
+        DockArrowWindow Arrow(DockWindow d, TuckSide side) => d.Arrows.First(a => a.Side == side);
+        // The dock's shown windows, bottom to top in its own order.
+        List<Window> Ours(DockWindow d) => d.Stack().Where(w => w.IsVisible).ToList();
+        bool InFront(Window upper, Window lower) => Native.Above(Win(upper), Win(lower));
+        // Each shown dock window lies above the one before it in the dock's order.
+        bool InOrder(DockWindow d)
+        {
+            var ours = Ours(d);
+            return ours.Zip(ours.Skip(1)).All(p => InFront(p.Second, p.First));
+        }
+        // Brings the dock out if tucked and back to its usual place, clear of the taskbar.
+        void Settle(DockWindow d)
+        {
+            if (d.IsTucked) d.ToggleTuck();
+            d.ResetPosition();
+        }
+        // A device-pixel point on the dock's platform where a press reaches the dock itself and
+        // starts a move (not a toy, the menu, the edge-hide target or the spring); null if none.
+        (int X, int Y)? GrabPoint(DockWindow d)
+        {
+            var offset = d.Offset;
+            for (double y = d.Design.UnitHeight - 4; y > 2; y -= 4)
+                for (double x = 4; x < DockDesign.Units - 2; x += 4)
+                {
+                    if (d.Design.HitRegion(x, y, offset, d.ActiveLatch) != DockRegion.Platform
+                        || d.Design.IsEdgeHideTarget(x, y, offset, d.ActiveLatch) || d.Design.CanGrabSpring(x, y, offset, d.ActiveLatch)) continue;
+                    var p = d.PointToScreen(new Point(x * d.Scale, (d.Design.UnitHeight - y) * d.Scale));
+                    (int X, int Y) spot = ((int)Math.Round(p.X), (int)Math.Round(p.Y));
+                    if (Native.TopWindowAt(spot.X, spot.Y) == Win(d)) return spot;
+                }
+            return null;
+        }
+        // A real pointer drag of the dock's art by dx, dy DIPs: move, press, ten hops, release.
+        // Wanted is the asked distance and moved how far the dock went along that direction.
+        async Task<(bool Dragged, double Wanted, double Moved, string Detail)> Drag(DockWindow d, double dx, double dy)
+        {
+            double wanted = Math.Sqrt(dx * dx + dy * dy);
+            if (GrabPoint(d) is not { } grip) return (false, wanted, 0, "no spot on the dock's art to grab");
+            var scale = VisualTreeHelper.GetDpi(d);
+            double left = d.Left, top = d.Top;
+            bool sent = Native.PointerTo(grip.X, grip.Y);
+            await Wait(0.15);
+            sent &= Native.PointerButton(true);
+            await Wait(0.15);
+            for (int hop = 1; hop <= 10; hop++)
+            {
+                sent &= Native.PointerTo(grip.X + (int)Math.Round(dx * scale.DpiScaleX * hop / 10), grip.Y + (int)Math.Round(dy * scale.DpiScaleY * hop / 10));
+                await Wait(0.04);
+            }
+            await Wait(0.15);
+            sent &= Native.PointerButton(false);
+            await Wait(0.5);
+            double mx = d.Left - left, my = d.Top - top;
+            double moved = wanted == 0 ? Math.Sqrt(mx * mx + my * my) : (mx * dx + my * dy) / wanted;
+            return (sent, wanted, moved, $"pressed at {grip.X},{grip.Y} px, input {(sent ? "sent" : "refused")}, dock moved {mx:F0},{my:F0}");
+        }
+
         try
         {
             // Reduced motion off, this design and an enabled dock give every run the same starting
             // point; the user's values come back in finally.
             app.State.ReducedMotion = false;
-            app.SetDockDesign("torq-companion", notify: false);
+            app.SetDockDesign("torq-companion", archived: false);
             app.SetDockEnabled(true);
             await Wait(1.2); // first artwork in
 
@@ -359,7 +424,7 @@ static partial class SelfTest
             // reset.
             dock.Members.Clear();
             foreach (var kv in baseline) dock.Members[kv.Key] = kv.Value;
-            app.SetDockDesign(baseDesign, notify: true);
+            app.SetDockDesign(baseDesign, archived: true);
             app.SetDockEnabled(true);
             app.Dock?.Acquire();
             app.Dock?.ResetPosition();

@@ -125,5 +125,7 @@ internal static partial class SelfTest
 
         // Removes the export folder once all checks have run.
         Directory.Delete(folder, true);
+
+        Task Pump(double seconds) => Pause(seconds);
     }
 }

@@ -46,9 +46,9 @@ internal static partial class SelfTest
         // Add Companions… opens the companion browser: the companions by pack, under headings and alphabetical,
         // three in a row above and two below; typing narrows the choice; a pack narrows it; each card adds one or
         // takes it off again, and the list keeps its place.
-        var torqOn = SelfTest.pick(app.Dock!, "Torq");                                  // on Torq's dock
+        var torqOn = pick(app.Dock!, "Torq");                                  // on Torq's dock
         bool offered = torqOn is { On: true, Enabled: false }
-                       && SelfTest.pick(app.Dock!, "Jewel Dragon") is { On: false, Enabled: true };
+                       && pick(app.Dock!, "Jewel Dragon") is { On: false, Enabled: true };
         var dockMenu = app.Dock!.DockMenu()!;
         // Matched on the exact header with its ellipsis; if no item matches, no click is raised,
         // browser stays null and every browser check fails.
@@ -125,7 +125,7 @@ internal static partial class SelfTest
         var dock = app.Dock!;
         // Snapshot reused by the striking-toy check, which locates Torq in it.
         var five = ger();
-        string[] guests = dock.Lineup.Where(s => s.Seated).Select(s => s.Name).ToArray();
+        string[] guests = dock.Lineup.Where(s => s.Guest).Select(s => s.Name).ToArray();
         save("64-torq-dock-five", Array.Empty<Window>());
         check("Choose Companions seats any companion on a personal dock, from any pack, after its own, in rows of up to four across the floor",
               offered && ((ReadOnlySpan<string>)five).SequenceEqual(["Torq", "Astra", "Jewel Dragon", "Windup Knight", "Nova"]) && loc(dock),
@@ -160,9 +160,9 @@ internal static partial class SelfTest
         // First throws if ShowSettings opened no SettingsWindow, which ends the run instead of
         // recording a failure.
         var settings2 = Enumerable.First(app.Windows.OfType<SettingsWindow>());
-        bool onDock = !SelfTest.elements(settings2).OfType<CheckBox>().Any(e => (AutomationProperties.GetName(e) ?? "").StartsWith("On this dock: "))   // personal docks hold no switches
-                      && !SelfTest.elements(settings2).OfType<TextBlock>().Any(t => t.Text == "Companions on this dock");
-        bool noTraining = !SelfTest.elements(settings2).OfType<Button>().Any(b => b.Content as string == "Train with Striking Toy");
+        bool onDock = !SelfTest.AllElements(settings2).OfType<CheckBox>().Any(e => (AutomationProperties.GetName(e) ?? "").StartsWith("On this dock: "))   // personal docks hold no switches
+                      && !SelfTest.AllElements(settings2).OfType<TextBlock>().Any(t => t.Text == "Companions on this dock");
+        bool noTraining = !SelfTest.AllElements(settings2).OfType<Button>().Any(b => b.Content as string == "Train with Striking Toy");
         geq("Nova");
         await Pause(0.8);
         // After Nova leaves, four of the five stay stored for this dock's design.
@@ -180,7 +180,7 @@ internal static partial class SelfTest
         await Pause(0.3);
         geq("Windup Knight");
         await Pause(0.8);
-        var torqSw = SelfTest.pick(app.Dock!, "Jewel Dragon");
+        var torqSw = pick(app.Dock!, "Jewel Dragon");
         // SetMember must refuse to remove the last companion and return false.
         bool stuck = !settings.SetMember(app.Dock!.Design, "Jewel Dragon", false);
         check("even the dock's own companion can leave, back to its desktop spot; guests close when they go; the last one stays (its menu item is off) and speaks for the app",
@@ -213,7 +213,7 @@ internal static partial class SelfTest
         await Pause(0.3);
         check("Torq's dock back to Torq alone, at his dragged spot",
               ((ReadOnlySpan<string>)ger()).SequenceEqual(["Torq"]) && ReferenceEquals(torq.Dock, app.Dock) && ges() == 0
-              && others.All(p => SD2(p)), $"{string.Join(", ", ger())} at {app.Dock!.ResidentFeet?.x:F0}");
+              && others.All(p => SD2(p)), $"{string.Join(", ", ger())} at {app.Dock!.ResidentFeet?.X:F0}");
         settings2.Close();
 
         // Astra's arcade dock seats Comet beside her, and the starter dock the Windup Knight; each goes home when
@@ -257,8 +257,35 @@ internal static partial class SelfTest
             => app.Companion(name)!.Dock!.Toggle(name);
         // Returns a fresh array of the current dock's resident names in order, so earlier
         // snapshots stay unchanged by later toggles.
-        string[] ger() => app.Dock!.Residents.Select(w => w.Profile.Name).ToArray();
+        string[] ger() => app.Dock!.SeatWindows.Select(w => w.Profile.Name).ToArray();
         // Counts the guests on whichever dock is current when it is called.
         int ges() => app.Dock!.Guests.Count;
+        // The named companion's card in the dock's Choose Companions list, null when it has none.
+        CompanionBrowserWindow.Choice? pick(DockWindow d, string name) => d.CompanionChoices().FirstOrDefault(c => c.Name == name);
+        // Inclusive on both sides, as Near.
+        bool Close(double a, double b, double tolerance) => Near(a, b, tolerance);
+        bool IsTorq(string name) => name == "Torq";
+        // Whether the companion's own basic attack is among the striking-toy flashes.
+        bool Torq(string name) => ThreeActionCatalog.Shared.AbilityName(name, 0) is { } basic && flashes.Contains(basic);
+        // Every seat stands on the dock's floor (its standing outline, to 0.6 units), at most four
+        // to a row.
+        bool loc(DockWindow d)
+        {
+            var feet = d.SeatFeet();
+            return feet.Count == d.SeatWindows.Count
+                   && feet.All(f => d.Design.Floored(f.X, f.Y) is var on && Close(on.X, f.X, 0.6) && Close(on.Y, f.Y, 0.6))
+                   && feet.GroupBy(f => Math.Round(f.Y)).All(row => row.Count() <= 4);
+        }
+        // A seat as "Name x,y" in design units on the dock it reports.
+        string at(CompanionWindow w) => w.Dock?.FeetOf(w) is { } f ? $"{w.Profile.Name} {f.X:F0},{f.Y:F0}" : $"{w.Profile.Name} off the dock";
+        // A saved placement holds when its companion, if seated on the current dock, stands at the
+        // saved spot (to 0.6 units).
+        bool SD2(KeyValuePair<string, double[]> p)
+        {
+            var d = app.Dock!;
+            if (d.SeatWindows.FirstOrDefault(w => p.Key == d.Design.Key + "." + w.Profile.Name) is not { } w) return true;
+            var spot = d.Design.Feet(p.Value);
+            return d.FeetOf(w) is { } f && Close(f.X, spot.X, 0.6) && Close(f.Y, spot.Y, 0.6);
+        }
     }
 }

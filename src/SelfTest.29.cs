@@ -40,6 +40,8 @@ static partial class SelfTest
 {
     static async Task Paths2(App app, string output, Action<string, Window[]> save, Checker check)
     {
+        // Every pause of this scenario is a plain delay of the given number of seconds.
+        static Task WaitAsync(double seconds) => Wait(seconds);
         // A new key pair is made on every run; below, only its encoded public key is used, as the
         // customer collection's trust value.
         var e = new Ed25519KeyPairGenerator();
@@ -74,7 +76,7 @@ static partial class SelfTest
         // to HttpClient as its handler, so requests for the URL are answered with these bytes.
         var bytes = File.ReadAllBytes(zip);
         var pack = new DownloadablePack("guardians", 1, "https://updates.example/packs/self-test-guardians.zip",
-            Hash(bytes), bytes.Length, files.Values.Sum(f => new FileInfo(f).Length), files.Count);
+            Hash(bytes), bytes.Length, files.Values.Sum(f => new FileInfo(f).Length), files.Count, null);
         var host = new PackHost(bytes);
         var root = Path.Combine(output, "customer");
         Directory.CreateDirectory(root);

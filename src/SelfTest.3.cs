@@ -33,6 +33,29 @@ internal static partial class SelfTest
         // These are the eight toy regions tried on every battle dock, but a design only gets
         // visits for those it has a frame for (ToyFrame not null), so the count differs per
         // design.
+        // Polls until done holds or the seconds pass; false when it never held.
+        Task<bool> Eventually(Func<bool> done, double seconds) => Wait(done, seconds);
+        // Positions in dock units agree within one unit.
+        bool Near(double a, double b) => SelfTest.Near(a, b, 1);
+        // Brings the dock out and to the middle of the work area, so companions stand at their
+        // full height above it and drops land near the screen's centre.
+        void StandTall(DockWindow d)
+        {
+            if (d.IsTucked) d.ToggleTuck();
+            var work = SystemParameters.WorkArea;
+            d.MoveBy(work.Left + (work.Width - d.Width) / 2 - d.Left, work.Top + (work.Height - d.Height) / 2 - d.Top);
+        }
+        // Picks the companion up, lets it go with its feet at the dock point, and waits for it to
+        // land.
+        async Task DropOn(DockWindow d, CompanionWindow w, (double X, double Y) feet)
+        {
+            d.BeginResidentDrag(w);
+            var (left, top) = DockDesign.ResidentOrigin(d.Left, d.Top, d.Scale, feet, w.Width, w.Body, d.Design.UnitHeight);
+            w.Left = left;
+            w.Top = top;
+            d.EndResidentDrag(w);
+            await Pause(0.4);
+        }
         var kinds = new[] {DockRegion.Bag, DockRegion.Boombox, DockRegion.Reminder, DockRegion.Clipboard, DockRegion.Mailbox, DockRegion.Voice, DockRegion.ArcadeLeft, DockRegion.ArcadeRight};
         // Two teams of one each, so visits alternate across teams and the visitors are expected as
         // Astra then Comet.
@@ -41,6 +64,10 @@ internal static partial class SelfTest
         await Pause(1.5);
         var dock = app.Dock!;
         var opened = new List<(string What, string Url)>();
+        // How far the visitor has come on its way to the toy: 1 once the dock has moved the visit
+        // past its walk, otherwise the share of the walk time gone, held under 1 until then.
+        double Progress(DockWindow.ToyVisit v) => v.Phase != ToyRoute.Phase.Walking ? 1
+            : Math.Min(0.999, v.Route.WalkSeconds <= 0 ? 1 : (dock.Now - v.Started) / v.Route.WalkSeconds);
         // Every shortcut the dock opens is recorded, so the check can count the two "music" opens.
         dock.ShortcutOpened = (what, url) => opened.Add((what, url));
         app.State.Dock.Music = new() {Target = "https://example.com/music", Name = "Music"};
@@ -72,7 +99,7 @@ internal static partial class SelfTest
             if (actors.Count == 2) save("97-battle-dock-visit", []);
             // Progress above 0.999 is taken as arrival; Interacted then tells whether the toy
             // acted.
-            await Eventually(() => dock.Visit is not null && dock.Visit.Progress > 0.999, 3);
+            await Eventually(() => dock.Visit is not null && Progress(dock.Visit) > 0.999, 3);
             var arrival = dock.Visit;
             if (arrival is not null && arrival.Interacted) arrived.Add(arrival.Kind);
             // The next click must start a fresh visit, so the loop waits for this one to clear
@@ -89,7 +116,7 @@ internal static partial class SelfTest
         dock.ClickToy(Bell);
         // Read straight after the click: the visit must be for the bell, still Walking, and no
         // Reminders window may be visible yet.
-        var walkingToBell = dock.Visit is {} bell && bell.Kind == Bell && bell.Phase == DockWindow.ToyVisit.Stage.Walking
+        var walkingToBell = dock.Visit is {} bell && bell.Kind == Bell && bell.Phase == ToyRoute.Phase.Walking
                             && !app.Windows.OfType<ReminderListWindow>().Any(w => w.IsVisible);
         await Eventually(() => app.Windows.OfType<ReminderListWindow>().FirstOrDefault(w => w.IsVisible) is not null, 4);
         var bellOpened = app.Windows.OfType<ReminderListWindow>().FirstOrDefault(w => w.IsVisible);
@@ -256,7 +283,7 @@ internal static partial class SelfTest
             // The expected spot is clamped into slot 0 below x 220 and slot 1 from 220 up; for
             // example 215 gives slot 0 and 225 gives slot 1.
             var expected = BattleFormation.Clamp("robot-battle", spot, scale < 220 ? 0 : 1);
-            var side = middle.Lineup.First(l => Equals(l.Name, "Astra")).Slot;
+            var side = middle.Lineup.First(l => Equals(l.Name, "Astra")).Side;
             if (!(at is {X: var lx, Y: var ly} && Near(lx, expected.Item1) && Near(ly, expected.Item2)
                   && side == (scale < 220 ? 0 : 1)))
                 jumps.Add($"at {scale}: {at} (expected {expected}), side {side}");
@@ -313,6 +340,14 @@ internal static partial class SelfTest
         // anything else throws InvalidCastException.
         var scroller = (ScrollViewer) settings.Content!;
         var content = (FrameworkElement) scroller.Content!;
+        // The settings window's scroller, content and the output folder, shared with the
+        // measuring and capture helpers.
+        var shared = new rc { scroller = scroller, content = content, settings = settings, output = output };
+        Task Settle(double seconds) => Pause(seconds);
+        List<string> Cut() => Clips(ref shared);
+        FrameworkElement Card(string title) => Section(title, content);
+        void Snap(string name, FrameworkElement visual, Rect area, double scale) => SaveFrame(name, visual, area, scale, ref shared);
+        IEnumerable<DependencyObject> Controls(DependencyObject root) => AllElements(root);
         string[] expected = ["Character & Size", "Window & Startup", "Motion & Placement", "Reminders & Clipboard", "Activity", "Companion Dock"];
 
         List<string> results = [];
@@ -328,7 +363,7 @@ internal static partial class SelfTest
             // size before they are read.
             settings.UpdateLayout();
 
-            var headings = Headings();
+            var headings = Headings(content);
             var cut = Cut();
             // With two columns the cards pair up by row; with one, Window & Startup must fall into
             // column 0.

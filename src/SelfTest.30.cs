@@ -107,7 +107,7 @@ internal static partial class SelfTest
         // menu.
         halo.FocusFromKeyboard();
         await Wait(0.2);
-        Press(Key.Apps);
+        Press(System.Windows.Input.Key.Apps);
         await Wait(0.4);
 
         // Party / Team lists the teams; Team Right moves Halo there, and Nova is sent after him.
@@ -245,5 +245,20 @@ internal static partial class SelfTest
         // This reads the current left list. The list is reassigned later, but this helper is only
         // called in the stroll loop.
         bool EveryonePresent() => left.All(c => c.Profile is { Enabled: true });
+        // The companion's visible body, Body.X to Body.MaxX of its width, lies within its team's
+        // half of the work area, allowing one unit either side.
+        bool Asleep(CompanionWindow c, int team)
+        {
+            var (open, far) = c.WorkArea();
+            var half = Parties.Half(open, far, team);
+            return c.Left + c.Body.X * c.Width >= half.Left - 1 && c.Left + c.Body.MaxX * c.Width <= half.Right + 1;
+        }
+        // Feet level: every member's feet line (top plus the body's bottom fraction of its height)
+        // within 2.5 units of the leader's.
+        bool XAligned(List<CompanionWindow> g) =>
+            g.All(c => Near(c.Top + c.Body.MaxY * c.Height, g[0].Top + g[0].Body.MaxY * g[0].Height, 2.5));
+        string PartyLine(List<CompanionWindow> g) => DescribeLefts(g);
+        void Press(Key key) => PressKey(key);
+        IEnumerable<DependencyObject> Descendants(DependencyObject root) => LogicalTree(root);
     }
 }

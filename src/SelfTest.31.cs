@@ -116,12 +116,12 @@ internal static partial class SelfTest
         app.OpenLauncher(bastion, false);
         await Pause(0.7);
         // First throws if the launcher has no YouTube button.
-        var firstButton = app.Launcher.Buttons.First(b => b.Item.Service == Service.YouTube);
+        var firstButton = app.Launcher.Buttons.First(b => b.Item?.Id == "youtube");
         var item = firstButton.Item;
         var picture = LauncherIcons.Reference(item);
         // The expected role is computed with the same Reactions.PackRole call, from the button's
         // picture reference, a file-existence test, its label and its web address.
-        var packRole = Reactions.PackRole(picture, PackAssets.Exists, item.Label, ShortcutCatalog.WebUrl(item.Destination).AbsoluteUri);
+        var packRole = Reactions.PackRole(picture, name => File.Exists(PackAssets.Resolve($"Characters/{Characters.Find("Bastion").Folder}/shortcuts/{name}.png")), item.Label, ShortcutCatalog.WebUrl(item.Destination).AbsoluteUri);
         // Screen Top shrinks as a window rises, so the hop is top minus the lowest Top seen; for
         // example, top 700 and lowest 688 give a 12-pixel hop, and the check asks for at least 1.
         double top = bastion.Top, lowest = top;
@@ -381,5 +381,12 @@ internal static partial class SelfTest
         // Passes only if Torq is the dock's resident and every companion left is a robot.
         check("back on Torq's dock with only the robots out",
               app.Dock?.Resident?.Profile.Name == "Torq" && app.Companions.All(c => Characters.Find(c.Profile.Name).Robot), "");
+
+        // The named companion's window as the app holds it now.
+        CompanionWindow Companion(string name) => app.Companion(name)!;
+        // The facing suffix a pose takes: "-left" or "-right".
+        string Side(CompanionWindow companion) => companion.Facing < 0 ? "-left" : "-right";
+        // The shortcut with this id in the store read at the start.
+        Shortcut Target(string id) => store.Item(id)!;
     }
 }

@@ -44,10 +44,10 @@ internal static partial class SelfTest
         var origin = (astra.Left, astra.Top);
         // Three Right presses and one Up at 10 DIPs each should give Left +30 and Top −10 from
         // origin.
-        Press(Key.Right);
-        Press(Key.Right);
-        Press(Key.Right);
-        Press(Key.Up);
+        Press(System.Windows.Input.Key.Right);
+        Press(System.Windows.Input.Key.Right);
+        Press(System.Windows.Input.Key.Right);
+        Press(System.Windows.Input.Key.Up);
         await Wait(0.2);
         var after = (astra.Left, astra.Top);
         // A one-DIP nudge snaps to a whole device pixel, so its tolerance is 0.7 rather than 0.01.
@@ -74,8 +74,8 @@ internal static partial class SelfTest
         var spot = dock.FeetOf(torq)!.Value;
         // Two presses are 20 screen DIPs; divided by dock.Scale they become dock units, for
         // example 10 at a scale of 2.
-        Press(Key.Left);
-        Press(Key.Left);
+        Press(System.Windows.Input.Key.Left);
+        Press(System.Windows.Input.Key.Left);
         await Wait(0.1);
         var moved = dock.FeetOf(torq)!.Value;
         // The placement is stored under "design.Name" as a two-element array whose first value
@@ -85,7 +85,7 @@ internal static partial class SelfTest
         // leaving the floor.
         for (var step = 0; step < 80; step++)
         {
-            Press(Key.Left);
+            Press(System.Windows.Input.Key.Left);
         }
         await Wait(0.1);
         var pinned = dock.FeetOf(torq)!.Value;
@@ -130,10 +130,10 @@ internal static partial class SelfTest
         var toys = dock.Toys;
         // From 0, Right gives 1; Left twice gives 0 and then wraps to the last index, for example
         // 0 → 1 → 0 → 4 with five toys.
-        Press(Key.Right);
+        Press(System.Windows.Input.Key.Right);
         var counter = dock.ToyFocus;
-        Press(Key.Left);
-        Press(Key.Left);
+        Press(System.Windows.Input.Key.Left);
+        Press(System.Windows.Input.Key.Left);
         var last = dock.ToyFocus;
         await Wait(0.2);
         save("75-dock-toy-focus", Array.Empty<Window>());
@@ -151,12 +151,12 @@ internal static partial class SelfTest
         // Right presses wrap, so this loop reaches the striking toy from any starting index.
         while (dock.ToyFocus != bag)
         {
-            Press(Key.Right);
+            Press(System.Windows.Input.Key.Right);
         }
 
         // Baseline flash count, so an increase after Enter proves the strike played.
         var flashes = dock.Effects.FlashCount;
-        Press(Key.Enter);
+        Press(System.Windows.Input.Key.Enter);
         await Wait(0.3);
         var basic = dock.Visit == null && dock.Effects.FlashCount > flashes
                     && dock.Effects.LastFlash == "Heavy Punch" && torq.IsReacting
@@ -166,7 +166,7 @@ internal static partial class SelfTest
         var boombox = toys.ToList().FindIndex(t => t.Item1 == DockRegion.Boombox);
         while (dock.ToyFocus != boombox)
         {
-            Press(Key.Right);
+            Press(System.Windows.Input.Key.Right);
         }
 
         // The toy menu is opened directly, and its open state and items are read from the returned
@@ -178,7 +178,7 @@ internal static partial class SelfTest
         // Focus goes back to the dock so the following Tab starts from it.
         dock.FocusFromKeyboard();
         await Wait(0.1);
-        Press(Key.Tab);
+        Press(System.Windows.Input.Key.Tab);
         await Wait(0.2);
         var returned = Focused() is CompanionWindow;
         check("Enter uses the chosen toy as a click does (at the striking toy, Torq's Heavy "
@@ -205,7 +205,7 @@ internal static partial class SelfTest
             root.GetAutomationControlType() == AutomationControlType.Pane
             && root.GetName() == dock.Design.GalleryTitle
             && children != null
-            && children.Select(p => p.GetName()).SequenceEqual(toys.Select(t => dock.ToyName(t)))
+            && children.Select(p => p.GetName()).SequenceEqual(toys.Select(t => dock.Design.ToyLabel(t.Item1)))
             && children.Any(p => p.GetName() == "Game")
             && striking?.GetAutomationControlType() == AutomationControlType.Button
             && !striking.GetBoundingRectangle().IsEmpty
@@ -293,5 +293,8 @@ internal static partial class SelfTest
         app.MovementChanged();
         check("with motion reduced, a recall sets the companion straight back on its spot",
             setStraight, "");
+
+        // One press and release of the key, sent to whatever has keyboard focus.
+        void Press(System.Windows.Input.Key key) => Key(key);
     }
 }

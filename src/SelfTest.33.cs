@@ -29,13 +29,15 @@ static partial class SelfTest
     {
         // These four are enabled alongside the robot companions for the walking part of the run.
         var hug = new[] { "Frying-Pan Knight", "Dumpling Healer", "Armored Crab", "Jellyfish Royal" };
-        app.SetDockDesign("torq-companion", save: false);
+        app.SetDockDesign("torq-companion", archived: false);
         foreach (var p in app.State.Companions)
             p.Enabled = Characters.Find(p.Name).Robot || hug.Contains(p.Name);
         // Enabled flags only take effect after the rebuild, so the wait gives the new windows time
         // to appear before they are positioned.
         app.RebuildCompanions();
         await Wait(2);
+        // Holds what the walk, visit and dance watchers below read; each fills in its part first.
+        var watch = new VisitChecks { app = app, save = save };
 
         var packs = hug.Select(WindowOf).ToList();
         var all = app.Dock;
@@ -103,7 +105,7 @@ static partial class SelfTest
 
         // Switching design replaces the dock window, so app.Dock is read again afterwards rather
         // than reusing the earlier reference.
-        app.SetDockDesign("culinary-crimes-frying-pan-knight-companion", save: false);
+        app.SetDockDesign("culinary-crimes-frying-pan-knight-companion", archived: false);
         await Wait(1.5);
 
         foreach (var id in new[] { "Octopus Mage", "Torq" })
@@ -159,7 +161,7 @@ static partial class SelfTest
 
         // The Battle Dock runs a Culinary Crimes versus Sea Misfits duel: the everyday companions in two rows
         // of five, each crew casting its own powers, with shields and heals.
-        app.SetDockDesign("harbor-battle", save: false);
+        app.SetDockDesign("harbor-battle", archived: false);
         await Wait(1.5);
         var dockWindow = app.Dock;
         // Seat row 0 gets one crew and row 1 the other; the check expects ten companions in the
@@ -225,7 +227,7 @@ static partial class SelfTest
             {
                 var seaRow = app.State.Companions.First(p => p.Name == sea[r].Name);
                 // Column 0 holds the neutral right-facing pose, with the name drawn above it.
-                dcSea.DrawImage(Catalog.Pose(seaRow, "neutral-right", 96).image, new Rect(4, r * 96 + 14, 88, 78));
+                dcSea.DrawImage(Catalog.Pose(seaRow, "neutral-right", 96).Image, new Rect(4, r * 96 + 14, 88, 78));
                 dcSea.DrawText(new FormattedText(seaRow.Name, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, new Typeface("Segoe UI"), 10, Brushes.DimGray, 1), new Point(4, r * 96 + 1));
                 for (int c = 0; c < neededSea.Length; c++)
                 {
@@ -264,7 +266,7 @@ static partial class SelfTest
             string.Join(", ", thin));
 
         // back home
-        app.SetDockDesign("torq-companion", save: false);
+        app.SetDockDesign("torq-companion", archived: false);
         // Only robots stay enabled, matching the state the run expects to leave behind.
         foreach (var p in app.State.Companions)
             p.Enabled = Characters.Find(p.Name).Robot;
@@ -275,5 +277,35 @@ static partial class SelfTest
             && app.Companions.All(c => Characters.Find(c.Profile.Name).Robot),
             "seated " + string.Join(",", app.Dock?.SeatWindows.Select(w => w.Profile.Name) ?? Array.Empty<string>())
             + "; out " + string.Join(",", app.Companions.Select(c => c.Profile.Name)));
+
+        CompanionWindow WindowOf(string name) => watch.CompanionNamed(name);
+        // Walks the four lined-up companions one way; per name: distinct frames, mirroring that
+        // followed the facing, and the facing taken.
+        Task<Dictionary<string, (int, bool, int)>> Walk(int direction, string shot)
+        {
+            watch.packs = packs;
+            return watch.WatchWalk(direction, shot);
+        }
+        // Six walking frames drawn facing right and mirrored to walk left; the Armored Crab has its
+        // own eight frames each way and is never mirrored, so its mirroring follows the facing only
+        // on the right walk.
+        bool WalkMatches(string name, (int, bool, int) walk, bool leftward) =>
+            name == "Armored Crab" ? walk.Item1 == 8 && walk.Item2 == !leftward : walk.Item1 == 6 && walk.Item2;
+        Task<(CompanionWindow, int, int, int, int)> Visit(string key, DockRegion kind, string shot)
+        {
+            watch.opened = opened;
+            return watch.WatchVisit(key, kind, shot);
+        }
+        Task<(Dictionary<string, int>, Dictionary<string, int>, int, string, int)> Dance(string shot)
+        {
+            watch.stage = stage;
+            watch.dancers = dancers;
+            return watch.WatchStage(shot);
+        }
+        // The power and special abilities of every member of the crew, as flashed in a duel.
+        IEnumerable<string> PowerKinds(string crew) =>
+            Characters.All.Where(c => c.Pack == crew && ThreeActionCatalog.Shared.Contains(c.Name))
+                .SelectMany(c => new[] { ThreeActionCatalog.Shared.AbilityName(c.Name, 1), ThreeActionCatalog.Shared.AbilityName(c.Name, 2) })
+                .OfType<string>();
     }
 }

@@ -90,8 +90,8 @@ internal static partial class SelfTest
             var dock = app.Dock;
             // Both sidekicks are shown with onDock false, yet the check below expects them on the
             // dock's floor because a dock is out.
-            host.Show("email", onDock: false);
-            host.Show("files", onDock: false);
+            host.Show("email", restoring: false);
+            host.Show("files", restoring: false);
             await awaitSettled(0.5);
             // The null-forgiving operator assumes Show made the window. A null would fail at first
             // use, and the finally still restores state.
@@ -154,7 +154,7 @@ internal static partial class SelfTest
             bool hiddenAway = !email.IsVisible && !files.IsVisible;
             // The web sidekick is shown while the battle design is out, so it belongs to that
             // dock.
-            host.Show("web", onDock: false);
+            host.Show("web", restoring: false);
             await awaitSettled(0.4);
             var monitor = host.Window("web")!;
             bool stands = monitor.DockedOn == app.Dock && monitor.IsVisible;
@@ -432,7 +432,7 @@ internal static partial class SelfTest
             // Hiding drops the sidekick from the host but keeps its saved dock design.
             bool putAway = !files.IsVisible && !host.IsOn("files")
                 && app.State.Sidekicks["files"].DockDesign != null;
-            host.Show("files", onDock: true);
+            host.Show("files", restoring: true);
             await awaitSettled(0.3);
             // The email position and files dock point are recorded so the restart can be compared
             // against them.
@@ -477,5 +477,13 @@ internal static partial class SelfTest
             app.SetDockDesign(design, false);
             await awaitSettled(1.2);
         }
+
+        // A plain pause that gives the windows the given seconds to settle.
+        static Task awaitSettled(double seconds) => Wait(seconds);
+        // The PNG pictures in a sidekick's sub-folder; a missing folder counts 0.
+        static int awaysCount(string id, string sub) => FrameCount(id, sub);
+        static double awayBetween((double X, double Y) a, (double X, double Y) b) => Distance(a, b);
+        static byte[] pixelsOf(BitmapSource b) => Pixels(b);
+        static List<string> headersOf(ContextMenu m) => Headers(m);
     }
 }

@@ -24,7 +24,9 @@ internal static partial class SelfTest
 {
     private static async Task Session(App app, Action<string, Window[]> save, Checker check, string output)
     {
-        app.SetDockDesign("torq-companion", save: false);
+        // Pixels that differ clearly between two pictures of the dock.
+        int Diff(System.Windows.Media.Imaging.BitmapSource a, System.Windows.Media.Imaging.BitmapSource b) => PixelDifference(a, b);
+        app.SetDockDesign("torq-companion", false);
         // Gives the new design time to build its seat windows before they are read.
         await Pause(1.5);
         var dock = app.Dock;
@@ -93,7 +95,7 @@ internal static partial class SelfTest
               $"shown {shown}; now {app.State.Dock.SizeFor("Torq")}");
         settings.Close();
         await Pause(0.3);
-        app.SetDockDesign("robot-battle", save: false);
+        app.SetDockDesign("robot-battle", false);
         await Pause(1.5);
 
         // CD-020: a battle is an occasion — no size presets, and while it runs
@@ -143,7 +145,7 @@ internal static partial class SelfTest
 
         // Dragging the dock moves its striking toy and alarm clock, which ease
         // back to rest once it is let go
-        app.SetDockDesign("torq-companion", save: false);
+        app.SetDockDesign("torq-companion", false);
         await Pause(1.5);
         dock = app.Dock;
         // Canvas snapshots are compared with Diff: over 200 changed pixels means motion, under 40
@@ -170,7 +172,7 @@ internal static partial class SelfTest
               $"{Diff(pictureBefore, after)} pixels moved while dragging; after {Diff(pictureBefore, rest)}");
 
         // The Windup Knight's dock stays still while dragged
-        app.SetDockDesign("toybox-knight-companion", save: false);
+        app.SetDockDesign("toybox-knight-companion", false);
         await Pause(1.5);
         dock = app.Dock;
         var boardBefore = dock.CanvasPicture();
@@ -187,7 +189,7 @@ internal static partial class SelfTest
               ToySheet(Path.Combine(output, "106-accent-sheet.png"), out var accentSheet), accentSheet);
 
         // Leave the machine as it began: Torq's dock, with only the robots out
-        app.SetDockDesign("torq-companion", save: false);
+        app.SetDockDesign("torq-companion", false);
         // Each companion is enabled only when its character is a robot; the change is applied by
         // RebuildCompanions.
         foreach (var c in app.State.Companions)

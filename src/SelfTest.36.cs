@@ -27,6 +27,10 @@ internal static partial class SelfTest
         var members = dock.Members.ToDictionary(m => m.Key, m => m.Value.ToArray());
         var reducedMotion = app.State.ReducedMotion;
         var autoClose = LauncherWindow.AutoClose;
+        // The seated companion with this name; throws when none sits on the dock.
+        CompanionWindow Find(DockWindow d, string name) => Seat(d, name);
+        // The menu entry with this header, or null when the menu has none.
+        System.Windows.Controls.MenuItem? FindItem(System.Windows.Controls.ItemsControl menu, string header) => Item(menu, header);
         var mushroom = DockDesign.For("Mushroom Witch");
         var candy = DockDesign.For("Cotton Candy Witch");
         try
@@ -85,9 +89,9 @@ internal static partial class SelfTest
                 foreach (var c in new[] { witch, racer })
                 if (w.FeetOf(c) is { } feet)
                 {
-                    travelled = Math.Max(travelled, Math.Abs(feet.feetX - homes[c.Profile.Name].feetX));
+                    travelled = Math.Max(travelled, Math.Abs(feet.X - homes[c.Profile.Name].X));
                     if (w.Design.Revised != null
-                        && !RevisedDock.Inside(RevisedDock.StandingFloor, feet.feetX, feet.feetY))
+                        && !RevisedDock.Inside(RevisedDock.StandingFloor, feet.X, feet.Y))
                     {
                         offFloor = true;
                     }
@@ -125,8 +129,8 @@ internal static partial class SelfTest
             // have no health bar.
             var restored = new[] { witch, racer }.All(c
                 => w.FeetOf(c) is { } feet
-                   && Math.Abs(feet.feetX - homes[c.Profile.Name].feetX) < 0.5
-                   && Math.Abs(feet.feetY - homes[c.Profile.Name].feetY) < 0.5
+                   && Math.Abs(feet.X - homes[c.Profile.Name].X) < 0.5
+                   && Math.Abs(feet.Y - homes[c.Profile.Name].Y) < 0.5
                    && !c.BattleHealthShown);
             // The is pattern accepts exactly one of the two win texts, and the title strip must
             // show the same text. Exactly one fighter must still be alive.
@@ -288,8 +292,8 @@ internal static partial class SelfTest
                 // either axis counts as off the spot.
                 if (w.SeatWindows.Any(c => homes.TryGetValue(c.Profile.Name, out var home)
                                            && w.FeetOf(c) is { } now
-                                           && (Math.Abs(now.feetX - home.feetX) > 0.5
-                                               || Math.Abs(now.feetY - home.feetY) > 0.5)))
+                                           && (Math.Abs(now.X - home.X) > 0.5
+                                               || Math.Abs(now.Y - home.Y) > 0.5)))
                 {
                     failures.Add($"{i} off its spot");
                 }
@@ -337,7 +341,7 @@ internal static partial class SelfTest
             }
             // Restores the saved design with announce set to true, then rebuilds the companions
             // and pauses so the restored dock can settle.
-            app.SetDockDesign(design, announce: true);
+            app.SetDockDesign(design);
             app.SetDockEnabled(true);
             app.RebuildCompanions();
             await Pause(1.2);

@@ -18,6 +18,8 @@ internal static partial class SelfTest
     /// </summary>
     async static Task Checks(App app, Checker check, Action<string, Window[]> save)
     {
+        // The dock menu's top-level item with exactly this header, or null.
+        System.Windows.Controls.MenuItem? TorqMenuEntry(System.Windows.Controls.ItemsControl menu, string header) => Item(menu, header);
         var dock = app.State.Dock;
         var theme = dock.Design;
         var reduced = app.State.ReducedMotion;
@@ -29,14 +31,14 @@ internal static partial class SelfTest
             // Clears any stored surprises choice for this design, so a leftover setting from an
             // earlier run cannot affect the menu state checked below.
             dock.Surprises.Remove("halloween-pumpkin-brawler-companion");
-            app.SetDockDesign("torq-companion", persist: false);
+            app.SetDockDesign("torq-companion", false);
             app.SetDockEnabled(true);
             await Wait(1.3);
 
             // The plain Torq design should show neither a visitor nor the surprises entry, so the
             // check expects this to be false.
             var torq = app.Dock.HasVisitor || TorqMenuEntry(app.Dock.DockMenu(), "Occasional Dock Surprises") is not null;
-            app.SetDockDesign("halloween-pumpkin-brawler-companion", persist: false);
+            app.SetDockDesign("halloween-pumpkin-brawler-companion", false);
             await Wait(1.5);
             var w = app.Dock; var dropdown = w.DockMenu();
             var surprises = TorqMenuEntry(dropdown, "Occasional Dock Surprises");
@@ -105,7 +107,7 @@ internal static partial class SelfTest
             check("a tuck puts the ghost away, motion off shows none, and with Occasional Dock Surprises off the dock remembers it and offers no preview",
                 tucked && during2 && none && off && perScene, $"during {tucked}, tucked {during2}, reduced {none}, off {off}, none {perScene}");
 
-            app.SetDockDesign("halloween-battle", persist: false); // the Battle Dock has it too
+            app.SetDockDesign("halloween-battle", false); // the Battle Dock has it too
             await Wait(1.5);
             var battle = app.Dock;
             var bBefore = (battle.Canvas as DockCanvas)?.VisitorDraws ?? 0;
@@ -122,7 +124,7 @@ internal static partial class SelfTest
 
         dock.Surprises.Remove("halloween-pumpkin-brawler-companion");
         app.State.ReducedMotion = reduced;
-        app.SetDockDesign(theme, persist: false);
+        app.SetDockDesign(theme, archived: true);
         // Gives the restored design time to appear before returning.
         await Wait(1.2);
         // Rethrowing through ExceptionDispatchInfo keeps the original stack trace.

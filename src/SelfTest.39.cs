@@ -58,7 +58,7 @@ internal static partial class SelfTest
         var others = new[] { "Bastion", "Jewel Dragon", "Windup Knight", "Ghost Captain" };
         // Animation is turned off when the dock design is set so the rebuild below starts from a
         // settled dock.
-        app.SetDockDesign("torq-companion", animate: false);
+        app.SetDockDesign("torq-companion", false);
         foreach (var profile in app.State.Companions)
             profile.Enabled = Characters.Find(profile.Name).Robot || others.Contains(profile.Name);
         app.RebuildCompanions();
@@ -147,12 +147,12 @@ internal static partial class SelfTest
         RestAstra();
         astra.BeginWalk(0.9, stroll);
         await RestAsync(astra);
-        var stopped = astra.LastWalk;
+        (double from, double to) stopped = astra.LastWalk;
         // A second walk asked for in the same direction must go the opposite way, because the
         // companion already stands at the dock's edge.
         astra.BeginWalk(0.9, stroll);
         await RestAsync(astra);
-        var turned = astra.LastWalk;
+        (double from, double to) turned = astra.LastWalk;
         // The stop must land within 0.6 DIPs of the computed edge.
         check("beside the Companion Dock a companion stops at the dock's edge, then turns back",
             Near(stopped.to, edge, 0.6) && Math.Sign(turned.to - turned.from) == -stroll,
@@ -166,7 +166,7 @@ internal static partial class SelfTest
         RestAstra();
         astra.BeginWalk(0.9, stroll);
         await RestAsync(astra);
-        var wide = astra.LastWalk;
+        (double from, double to) wide = astra.LastWalk;
         app.State.Movement = MovementMode.Stationary;
         app.MovementChanged();
         // In Stationary mode BeginWalk must refuse and return false.
@@ -408,5 +408,66 @@ internal static partial class SelfTest
                 .All(c => c.Profile.X is { } x && Near(c.Left, x, 0.5))
                   && app.State.TravelFrequency == 0 && app.State.Movement == MovementMode.BesideDock && app.Dock?.Resident?.Profile.Name == "Torq",
             string.Join(", ", app.Companions.Select(c => $"{c.Profile.Name} {c.Left:F0}/{c.Profile.X:F0}")));
+
+        Task Watch(double seconds) => Wait(seconds);
+
+        CompanionWindow Find(string name) => app.Companion(name)!;
+
+        // One body length, as a stroll measures it: the visible body's width, at least 1.
+        double BodyLength(CompanionWindow c) => Math.Max(1, c.Body.W * c.Width);
+
+        // The visible body's left and right edges, in DIPs.
+        (double, double) Bounds(CompanionWindow c) => (c.Left + c.Body.X * c.Width, c.Left + c.Body.MaxX * c.Width);
+
+        // Waits, at most 10 s, until none of the companions is still walking.
+        async Task RestAsync(params CompanionWindow[] walkers)
+        {
+            for (var i = 0; i < 200 && walkers.Any(c => c.IsWalking); i++)
+                await Wait(0.05);
+        }
+
+        // Stands Astra one and a half body lengths short of the dock's edge on the side with room,
+        // so a two-length stroll toward the dock reaches that edge.
+        void RestAstra() => astra.Left = edge - stroll * BodyLength(astra) * 1.5;
+
+        // Whether the companion's body overlaps the shown dock vertically, so that the dock is in
+        // its way when it strolls beside it now.
+        bool StrollsNow(CompanionWindow c) =>
+            dock is { IsVisible: true } && !dock.IsTucked
+            && c.Top + c.Body.MaxY * c.Height > dock.Top && c.Top + c.Body.Y * c.Height < dock.Top + dock.Height;
+
+        // Whether the companion's body is over the dock's span, side to side as well as up and down.
+        bool PassesBehindDock(CompanionWindow c) =>
+            StrollsNow(c) && Bounds(c).Item1 < dock.Left + dock.Width && Bounds(c).Item2 > dock.Left;
+
+        // Walks the four pack companions the given way at once and samples each while it walks: the
+        // frames it shows, whether it is mirrored as its art's facing asks for that way, and the
+        // way it went; the screenshot is taken about half a second in.
+        async Task<Dictionary<string, (int Frames, bool Mirrored, int Way)>> Report(int direction, string shot)
+        {
+            var frames = packs.ToDictionary(c => c.Profile.Name, _ => new HashSet<ImageSource>());
+            var mirrored = packs.ToDictionary(c => c.Profile.Name, _ => true);
+            foreach (var c in packs) c.BeginWalk(1, direction);
+            for (var t = 0; t < 200 && packs.Any(c => c.IsWalking); t++)
+            {
+                await Wait(0.05);
+                foreach (var c in packs.Where(c => c.IsWalking))
+                {
+                    if (c.Shown != null) frames[c.Profile.Name].Add(c.Shown);
+                    if (c.WalkMirrored != (FacesLeft(c) ? direction > 0 : direction < 0)) mirrored[c.Profile.Name] = false;
+                }
+                if (t == 10) save(shot, packs.Cast<Window>().ToArray());
+            }
+            return packs.ToDictionary(c => c.Profile.Name,
+                c => (frames[c.Profile.Name].Count, mirrored[c.Profile.Name], Math.Sign(c.LastWalk.To - c.LastWalk.From)));
+        }
+
+        string PaceLine(KeyValuePair<string, (int Frames, bool Mirrored, int Way)> kv) =>
+            $"{kv.Key} {kv.Value.Frames} frames, mirrored {kv.Value.Mirrored}, way {kv.Value.Way}";
+
+        // The Settings control of the given type that a screen reader names so.
+        T? FindControl<T>(string name) where T : FrameworkElement =>
+            settings.EnumerateDescendants().OfType<T>()
+                .FirstOrDefault(e => System.Windows.Automation.AutomationProperties.GetName(e) == name);
     }
 }

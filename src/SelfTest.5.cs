@@ -215,6 +215,14 @@ internal static partial class SelfTest
             await Wait(2);
             var dock = app.Dock!;
             var key = dock.Design.Key;
+            // A seat stands within its own side's playable area of the field (mirrored for the
+            // right side), which also keeps it on its own half.
+            bool WithinItsBlend(CompanionWindow w) => dock.FeetOf(w) is { } f && dock.SideOf(w) is { } side
+                && DockDesign.SideAt(f.X) == side && BattleFormation.For(key).Contains(side == 0 ? f.X : 440 - f.X, f.Y);
+            // Name, side and feet of a seat, for the report.
+            string Mark(CompanionWindow w) => $"{w.Profile.Name} side {dock.SideOf(w)} at {dock.FeetOf(w)}";
+            // The middle of an outline, as the mean of its points.
+            (double X, double Y) Centre((double X, double Y)[] outline) => Centroid(outline);
             check("the Jurassic Rascals Battle Dock opens with two dinosaurs a side, each standing on its own floor on its own half",
                 dock.Design.Jurassic && dock.Design.GalleryTitle == "Jurassic Rascals Battle Dock"
                 && dock.SeatWindows.Count == 4 && dock.SeatWindows.All(WithinItsBlend) && dinos.Length == 5,
@@ -230,9 +238,9 @@ internal static partial class SelfTest
             // Centres of the drums and target must fall to the front window; the point (220, 120)
             // and the reminder's centre must not.
             check("its drums and spring target come in front of companions by their traces; the arena and the other toys don't",
-                dock.FrontToyZone(drum.X, drum.Y) == front && dock.FrontToyZone(target.X, target.Y) == front
-                && dock.FrontToyZone(220, 120) != front
-                && dock.FrontToyZone(JurassicArt.Reminder.MidX, JurassicArt.Reminder.MidY) != front, "");
+                dock.HitWindow(drum.X, drum.Y) == front && dock.HitWindow(target.X, target.Y) == front
+                && dock.HitWindow(220, 120) != front
+                && dock.HitWindow(JurassicArt.Reminder.MidX, JurassicArt.Reminder.MidY) != front, "");
 
             var rest = dock.CanvasPicture();
             var restPx = Pixels(rest);
@@ -242,10 +250,10 @@ internal static partial class SelfTest
             dock.ActivateToy(DockRegion.Bag, 1);
             // Polls up to 60 times, waiting 0.02 each time, until the horizontal offset reaches 2
             // in either direction.
-            for (var i = 0; i < 60 && Math.Abs(dock.Offset.dx) < 2; i++) await Wait(0.02);
+            for (var i = 0; i < 60 && Math.Abs(dock.Offset.X) < 2; i++) await Wait(0.02);
             var struck = dock.CanvasPicture();
             var strikePx = Pixels(struck);
-            var lean = dock.Offset.dx;
+            var lean = dock.Offset.X;
             // Between rest and strike only the target's outline may change,
             // sampled at every other pixel.
             var near = 0; var far = 0;

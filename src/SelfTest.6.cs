@@ -31,6 +31,12 @@ internal static partial class SelfTest
         // Sums the absolute differences of the four bytes of one pixel, starting at byte offset
         // at. For example, (10,20,30,255) against (12,20,25,255) gives 2+0+5+0 = 7.
         int Diff(byte[] a, byte[] b, int at) => Math.Abs(a[at] - b[at]) + Math.Abs(a[at + 1] - b[at + 1]) + Math.Abs(a[at + 2] - b[at + 2]) + Math.Abs(a[at + 3] - b[at + 3]);
+        // A revised dock staged and painted at 2× (as bytes, or the visual itself), the bounds of
+        // a polygon, and where a pixel of that 880×732 render lies in dock units.
+        byte[] checkStaging(RevisedDock r, Func<DockRegion, double?> age, bool front, bool reduced) => Paint(r, age, front, reduced);
+        DrawingVisual stagedRender(RevisedDock r, Func<DockRegion, double?> age, bool front, bool reduced) => PaintVisual(r, age, front, reduced);
+        Box boundsOf(IEnumerable<(double X, double Y)> points) => Bounds(points);
+        (double X, double Y) at(int px, int py) => ToUnits(px, py);
 
     // Each striking head moves whole at both ends of its wiggle while only
     // the picture around its toy changes.
@@ -80,7 +86,7 @@ internal static partial class SelfTest
         // bounds of the excluded geometry.
         var footprint = target.Oval is { } oval ? DockPaint.R(oval) : DockPaint.Polygon(target.Points.ToArray()).Bounds;
         var excluded = RevisedPaint.Excluded(target).Bounds;
-        var left = Geometry.Combine(RevisedPaint.PlayingClip(r, r.Layout, DockRegion.Bag), RevisedPaint.Excluded(target), GeometryCombineMode.Intersect, null).GetArea();
+        var left = System.Windows.Media.Geometry.Combine(RevisedPaint.PlayingClip(r, r.Layout, DockRegion.Bag), RevisedPaint.Excluded(target), GeometryCombineMode.Intersect, null).GetArea();
         // Grown is the smallest gap between footprint and excluded bounds over the four sides.
         // Left is the area of the playing clip that still overlaps the excluded geometry.
         return (Key: r.Key, Grown: Math.Min(Math.Min(footprint.Left - excluded.Left, excluded.Right - footprint.Right), Math.Min(footprint.Top - excluded.Top, excluded.Bottom - footprint.Bottom)), Left: left);

@@ -31,6 +31,26 @@ internal static partial class SelfTest
         var design = S.Design; var teams = S.Teams;
         var music = S.Music; var arcades = S.Arcades.ToArray();
         var reduced = app.State.ReducedMotion;
+        // Opaque pixels (alpha 26 and up, as FirstOpaqueRow counts them) of a canvas picture w by
+        // h inside an area in design units, with the column and row mapping CountDifferences uses.
+        int ArtCover(byte[] px, int w, int h, double unitHeight, Box area)
+        {
+            int cover = 0;
+            for (int i = 0; i < px.Length; i += 4)
+            {
+                if (px[i + 3] < 26) continue;
+                double x = (i / 4 % w + .5) / w * DockDesign.Units;
+                double y = unitHeight - (i / 4 / w + .5) / h * unitHeight;
+                if (area.Contains(x, y)) cover++;
+            }
+            return cover;
+        }
+        // The same probe at one point of the dock: the 2 by 2 unit box centred on it.
+        int ArtCoverAt(byte[] px, int w, int h, DockWindow d, double x, double y) =>
+            ArtCover(px, w, h, d.Design.UnitHeight, new Box(x - 1, y - 1, 2, 2));
+        // Pixels that differ between two canvas pictures, inside the area and outside it.
+        (int Inside, int Outside) Changed(byte[] a, byte[] b, int w, int h, double unitHeight, Box area) =>
+            CountDifferences(a, b, w, h, unitHeight, area);
         try
         {
             // The starfall also shows the new motions to anyone watching.
@@ -47,6 +67,12 @@ internal static partial class SelfTest
 
             var dock = app.Dock;
             var key = dock.Design.Key;
+            // The top-level window under a point of the dock, in design units.
+            nint WindowFromPoint(double x, double y)
+            {
+                var probe = new rp { dock = dock };
+                return WindowAt(x, y, ref probe);
+            }
             // Beyond the title, the check needs exactly four visible seat windows and exactly five
             // heroes, so a pack of another size fails even if the dock looks right; the detail
             // lists each seat's name and truncated position.
@@ -218,7 +244,7 @@ internal static partial class SelfTest
                 S.Arcades[i] = arcades[i];
             }
             app.State.ReducedMotion = reduced;
-            app.SetDockDesign(design, save: true);
+            app.SetDockDesign(design, archived: true);
             app.SetDockEnabled(true);
             app.RebuildCompanions();
             await Pause(1.2);
@@ -236,6 +262,21 @@ internal static partial class SelfTest
         // Widths is copied into a new dictionary because SetWidth below may change the live one;
         // finally clears and refills it from the copy.
         var design = S.Design; var teams = S.Teams; var widths = new Dictionary<string, double>(S.Widths);
+        // Clear rows above the art in a canvas picture.
+        int ArtGap(System.Windows.Media.Imaging.BitmapSource art) => FirstOpaqueRow(art);
+        bool Close(double a, double b, double tolerance) => Near(a, b, tolerance);
+        // Where the window under the hourglass and chest disagrees with their traced shapes.
+        List<string> FrontAfield(DockWindow d, nint front, bool middles)
+        {
+            var probe = new rp { dock = d, front = front };
+            return PickFailures(middles, ref probe);
+        }
+        // The top-level window over the middle of a box on the dock.
+        nint WindowAt(DockWindow d, Box b)
+        {
+            var probe = new rp { haunted = d };
+            return WindowOver(b, ref probe);
+        }
         try
         {
             // The teams here are two whole packs; the landing check later expects five Haunted
@@ -313,7 +354,7 @@ internal static partial class SelfTest
 
             // On the Haunted Harvest dock the chest stays behind companions and the
             // bell is in front of them.
-            app.SetDockDesign("halloween-battle", save: false);
+            app.SetDockDesign("halloween-battle", archived: false);
             await Pause(2);
             // app.Dock is read afresh after the switch, and every later probe uses this value.
             var haunted = app.Dock;
@@ -355,7 +396,7 @@ internal static partial class SelfTest
             {
                 S.Widths[pair.Key] = pair.Value;
             }
-            app.SetDockDesign(design, save: true);
+            app.SetDockDesign(design, archived: true);
             app.SetDockEnabled(true);
             app.RebuildCompanions();
             await Pause(1.2);
@@ -377,7 +418,7 @@ internal static partial class SelfTest
             // finally.
             DockWindow.Rebounding = true;
             app.State.ReducedMotion = false;
-            app.SetDockDesign("torq-companion", save: false);
+            app.SetDockDesign("torq-companion", archived: false);
             app.SetDockEnabled(true);
             await Pause(1.5);
 
@@ -476,10 +517,10 @@ internal static partial class SelfTest
 
             // And the two other kinds of dock, per CD-007 §3.5: Haunted Harvest is soft,
             // Sea Misfits balanced.
-            app.SetDockDesign("halloween-pumpkin-brawler-companion", save: false);
+            app.SetDockDesign("halloween-pumpkin-brawler-companion", archived: false);
             await Pause(1.3);
             var soft = app.Dock.Surface;
-            app.SetDockDesign("sea-misfits-seahorse-royal-companion", save: false);
+            app.SetDockDesign("sea-misfits-seahorse-royal-companion", archived: false);
             await Pause(1.3);
             var balanced = app.Dock.Surface;
             check("putting the dock down makes it give too; with reduced motion nothing moves; a Haunted Harvest dock is soft and a Sea Misfits one balanced",
@@ -490,7 +531,7 @@ internal static partial class SelfTest
         {
             DockWindow.Rebounding = false;
             app.State.ReducedMotion = reduced;
-            app.SetDockDesign(design, save: false);
+            app.SetDockDesign(design, archived: false);
             await Pause(1.2);
         }
     }

@@ -55,7 +55,7 @@ static partial class SelfTest
             foreach (string id in poses)
             {
                 if (!Catalog.HasPose(character, id)) continue;
-                BitmapSource resting = Catalog.Pose(character, id, 280).Source;
+                BitmapSource resting = Catalog.Pose(character, id, 280).Image;
                 // A null result means the pose has no blink, which is allowed and not counted as a
                 // problem.
                 BitmapSource[]? frames = Catalog.BlinkFrames(character, id, resting);
@@ -96,7 +96,7 @@ static partial class SelfTest
                         // pose, since his neutral pose has no frames. The order resting,
                         // frames[0], frames[1] matches the caption "shown, half, closed".
                         if (id == "neutral-right" || (id == "happy-right" && info.Name == "Ghost Captain"))
-                            panel.Add((info.Name + " " + id.Replace("-right", ""), [resting, closed, b]));
+                            panel.Add((info.Name + " " + id.Replace("-right", ""), [resting, frames[0], frames[1]]));
                     }
                 }
             }
@@ -125,9 +125,9 @@ static partial class SelfTest
         // These calls pass a pixel size rather than a bitmap. The check requires frames for every
         // listed name at 64 and, below, for both idle directions at 192.
         bool small = new[] { "Cotton Candy Witch", "T-Rex", "Bastion", "Lantern Ghost", "Whisk Duelist" }
-            .All(name => Catalog.BlinkFrames(Gan(name), "idle-right", 64) is not null);
+            .All(name => Catalog.BlinkFrames(Gan(name), "idle-right", DockSource(Gan(name), "idle-right", 64)) is not null);
         bool bothWays = new[] { "T-Rex", "Raptor", "Lyra", "Windup Knight" }.All(
-            name => Catalog.BlinkFrames(Gan(name), "idle-right", 192) is not null && Catalog.BlinkFrames(Gan(name), "idle-left", 192) is not null);
+            name => Catalog.BlinkFrames(Gan(name), "idle-right", DockSource(Gan(name), "idle-right", 192)) is not null && Catalog.BlinkFrames(Gan(name), "idle-left", DockSource(Gan(name), "idle-left", 192)) is not null);
         check("the Ghost Captain's standing and sideways idle poses don't blink and his other expressions do; " +
             "dinosaurs and others with sideways idle poses blink both ways; blinks still draw at a small desktop size",
             standing && small && bothWays, $"Ghost Captain held {standing}; small {small}; both ways {bothWays}");
@@ -245,7 +245,7 @@ static partial class SelfTest
             app.RebuildCompanions();
             await Pump(1.2);
             CompanionWindow witch = app.Companion("Cotton Candy Witch");
-            witch.Face(MoodTone.Awake, "neutral");
+            witch.Face(1, "neutral");
             await Pump(0.2);
             // Armed means she holds three frames for her current pose and a next-blink deadline no
             // more than 7.1 s away.
@@ -298,7 +298,7 @@ static partial class SelfTest
                 "a pose change waits for a blink to finish",
                 natural && kept && waited, $"natural {natural}; kept {kept} (now {posed}; held by '{hold}'); waited {waited}");
 
-            witch.Face(MoodTone.Awake, "neutral");
+            witch.Face(1, "neutral");
             witch.BlinkIn(0.0);
             // The drag starts mid-blink. It must drop to stage 0 at once and show none of the
             // earlier frames.
@@ -311,7 +311,7 @@ static partial class SelfTest
             bool dragHeld = witch.BlinkStage == 0 && witch.BlinkFramesShown is null;
             witch.FinishDrag();
 
-            witch.Face(MoodTone.Awake, "neutral");
+            witch.Face(1, "neutral");
             witch.BlinkIn(0.0);
             await Wait(() => witch.BlinkStage == 2, 0.4);
             witch.React("action-music");
@@ -324,19 +324,19 @@ static partial class SelfTest
             // With reduced motion, taking a face must leave no blink frames, and a forced blink
             // must not raise the counter. The flag is cleared before the next step.
             app.State.ReducedMotion = true;
-            witch.Face(MoodTone.Awake, "neutral");
+            witch.Face(1, "neutral");
             bool reducedHeld = witch.BlinkFramesShown is null;
             int count = witch.Blinks;
             witch.BlinkIn(0.0);
             await Pump(0.4);
             reducedHeld = reducedHeld && witch.Blinks == count;
             app.State.ReducedMotion = false;
-            witch.Face(MoodTone.Awake, "neutral");
+            witch.Face(1, "neutral");
             check("a drag opens her eyes at once and holds blinking; an action draws over a blink; with reduced motion she doesn't blink",
                 dragOpen && dragHeld && actionOver && reducedHeld, $"drag opens {dragOpen}, holds {dragHeld}; action {actionOver}; reduced {reducedHeld}");
 
             // — Docked companions blink on the dock too, and a battle holds them open.
-            Dock().Teams = [["Cotton Candy Witch"], ["Peppermint Knight"]];
+            Dock(app).Teams = [["Cotton Candy Witch"], ["Peppermint Knight"]];
             // The second argument of SetDockDesign is false here and true in the finally block.
             app.SetDockDesign("candy-battle", false);
             app.SetDockEnabled(true);
@@ -363,13 +363,19 @@ static partial class SelfTest
             // Reduced motion always ends off, whatever it was before. Teams, enabled flags and
             // design are restored, and the companions are rebuilt.
             app.State.ReducedMotion = false;
-            Dock().Teams = teams;
+            Dock(app).Teams = teams;
             foreach (Profile profile in app.State.Companions) profile.Enabled = enabled[profile.Name];
             app.SetDockDesign(design, true);
             app.SetDockEnabled(true);
             app.RebuildCompanions();
             await Pump(1.2);
         }
+
+        // A companion's profile by name, a pose as the dock shows it, and time for the
+        // dispatcher to run.
+        Profile Gan(string name) => app.State.Companions.First(p => p.Name == name);
+        BitmapSource DockSource(Profile profile, string role, double size) => Take(profile, role, size);
+        Task Pump(double seconds) => Pause(seconds);
     }
 
     /// <summary>Quit Companion Dock is in reach from every part of the app — a desktop
@@ -432,5 +438,9 @@ static partial class SelfTest
             button.Content as string == "Quit Companion Dock" && AutomationProperties.GetHelpText(button).Contains("desktop shortcut") &&
             quits.Count == 4 && quits.All(q => q.Saved) && app.Dock == dock && onDesktop.IsVisible,
             $"{quits.Count} quits, saved {string.Join(",", quits.Select(q => q.Saved))}; items {fromDesktop?.Header}, {fromDocked?.Header}, {fromDock?.Header}");
+
+        // The item at the foot of a menu, and time for the dispatcher to run.
+        MenuItem? LastItem(ItemsControl menu) => LastMenuItem(menu);
+        Task Settle(double seconds) => Pause(seconds);
     }
 }

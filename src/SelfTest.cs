@@ -57,7 +57,7 @@ internal static partial class SelfTest
             foreach (int facing in new[] { 1, -1 })
             {
                 (BitmapSource, double)[] frames = move == null ? null
-                    : Catalog.MoveFrames(profile, move, facing);
+                    : Catalog.MoveFrames(profile, move, facing, 320);
                 // A move passes only with exactly three frames; a null move is labelled through
                 // move?.Move so the gap text can still be built.
                 if (frames == null || frames.Length != 3)
@@ -93,7 +93,7 @@ internal static partial class SelfTest
         // The user's battle speed is saved here and written back once the duel check is done.
         double tourSpeed = app.State.Dock.BattleSpeed;
         app.State.Dock.BattleSpeed = 3;
-        app.SetDockDesign("robot-battle", animate: false);
+        app.SetDockDesign("robot-battle", false);
         await Wait(1.5);
         DockWindow arena = app.Dock;
         // Side 0 takes the dinosaur pack and side 1 the robot pack; the lineup check below expects
@@ -149,7 +149,7 @@ internal static partial class SelfTest
         await Wait(3);
 
         // The T-Rex's revised dock, with the Raptor added to its floor.
-        app.SetDockDesign("dinosaur-trex-companion", animate: false);
+        app.SetDockDesign("dinosaur-trex-companion", false);
         await Wait(1.5);
         app.SetDockMember("Raptor", true);
         await Wait(1.5);
@@ -259,7 +259,7 @@ internal static partial class SelfTest
             $"{exposed.Count} exposed points");
         save("89-raptor-behind-the-striking-toy", []);
         dock.BeginResidentDrag(raptor);
-        (double, double) raptorHome = dock.Design.MemberSpot(1, 2);
+        (double, double) raptorHome = dock.Design.MemberSpot(1, 2, null);
         var (hx, hy) = DockDesign.ResidentOrigin(dock.Left, dock.Top, dock.Scale,
             raptorHome, raptor.Width, raptor.Body, dock.Design.UnitHeight);
         raptor.Left = hx;
@@ -281,11 +281,11 @@ internal static partial class SelfTest
         var mail = dock.Visit;
         // Read right after the click: the visit must already be walking, be carried by the first
         // seat, and have opened nothing.
-        bool walking = mail is { Kind: DockRegion.Mailbox, Phase: DockWindow.ToyVisit.Walking,
+        bool walking = mail is { Kind: DockRegion.Mailbox, Phase: ToyRoute.Phase.Walking,
                                  Actor.Window: var w0 } && w0 == first && opened.Count == 0;
         // The waits below don't decide the result; the checks that follow read the dock state
         // directly.
-        await Wait(() => dock.Visit?.Phase == DockWindow.ToyVisit.Using, 3);
+        await Wait(() => dock.Visit?.Phase == ToyRoute.Phase.Interacting, 3);
         var mailUsing = dock.Visit;
         (double, double)? onMail = dock.FeetOf(first);
         save("90-trex-at-the-mailbox", []);
@@ -306,7 +306,7 @@ internal static partial class SelfTest
         // must still be one.
         check("it walks home afterwards, and the mailbox opens nothing more",
             dock.Visit == null && dock.FeetOf(first) is var home && home.HasValue
-            && Near(home.Value.Item1, dock.Design.MemberSpot(0, 2).Item1, 1.5) && opened.Count == 1,
+            && Near(home.Value.Item1, dock.Design.MemberSpot(0, 2, null).Item1, 1.5) && opened.Count == 1,
             $"home {dock.FeetOf(first)}");
 
         // The next click goes to the Raptor, and a click while it's on its way hands the
@@ -323,7 +323,7 @@ internal static partial class SelfTest
             second == raptor && third == trex && raptorHome2 && opened.Count == 1,
             $"second {second?.Profile.Name}, third {third?.Profile.Name}; Raptor at " +
             $"{dock.FeetOf(raptor)}");
-        await Wait(() => dock.Visit?.Phase == DockWindow.ToyVisit.Using, 3);
+        await Wait(() => dock.Visit?.Phase == ToyRoute.Phase.Interacting, 3);
         await Wait(0.2);
         // Only a visible reminders window counts; it is closed below so the idle-visit check
         // doesn't see it as newly opened.
@@ -349,11 +349,11 @@ internal static partial class SelfTest
         // Dance counts of both dinosaurs are summed so the speakers may pick either one.
         int dances = trex.Dances + raptor.Dances;
         dock.ClickToy(DockRegion.Boombox);
-        await Wait(() => dock.Visit?.Phase == DockWindow.ToyVisit.Using, 3);
+        await Wait(() => dock.Visit?.Phase == ToyRoute.Phase.Interacting, 3);
         bool danced = trex.Dances + raptor.Dances > dances;
         await Wait(() => dock.Visit == null, 7);
         dock.ClickToy(DockRegion.ArcadeLeft);
-        await Wait(() => dock.Visit?.Phase == DockWindow.ToyVisit.Using, 3);
+        await Wait(() => dock.Visit?.Phase == ToyRoute.Phase.Interacting, 3);
         // Waits until at least two shortcuts have been recorded overall before waiting for the
         // game visit to finish.
         await Wait(() => opened.Count >= 2, 6);
@@ -367,7 +367,7 @@ internal static partial class SelfTest
 
         // The phone's menu: choosing "Use Claude" is remembered and the phone opens it;
         // the mailbox's own menu lists the email choices.
-        ContextMenu voiceList = dock.MailVoiceMenu(choice: true);
+        ContextMenu voiceList = dock.MailVoiceMenu(true);
         List<string> items = voiceList.Items.OfType<System.Windows.Controls.MenuItem>()
             .Select(i => i.Header as string).ToList();
         // Raising Click on the item imitates choosing it; the check expects the choice to be
@@ -376,9 +376,9 @@ internal static partial class SelfTest
             .First(i => i.Header as string == "Use Claude")
             .RaiseEvent(new System.Windows.RoutedEventArgs(System.Windows.Controls.MenuItem.ClickEvent));
         dock.ClickToy(DockRegion.Voice);
-        await Wait(() => dock.Visit?.Phase == DockWindow.ToyVisit.Using, 3);
+        await Wait(() => dock.Visit?.Phase == ToyRoute.Phase.Interacting, 3);
         await Wait(() => dock.Visit == null, 6);
-        List<string> mailItems = dock.MailVoiceMenu().Items.OfType<System.Windows.Controls.MenuItem>()
+        List<string> mailItems = dock.MailVoiceMenu(false).Items.OfType<System.Windows.Controls.MenuItem>()
             .Select(i => i.Header as string).ToList();
         check("the phone's menu offers its AI chats, an app or website and the default, and " +
                 "says voice starts in the AI app; Use Claude is remembered and opened",
@@ -396,7 +396,7 @@ internal static partial class SelfTest
         // shortcuts still only open from a click.
         int before = opened.Count;
         bool idle = dock.BeginIdleVisit() && dock.Visit is { Idle: true };
-        await Wait(() => dock.Visit?.Phase == DockWindow.ToyVisit.Using, 3);
+        await Wait(() => dock.Visit?.Phase == ToyRoute.Phase.Interacting, 3);
         DockRegion? idleKind = dock.Visit?.Kind;
         await Wait(() => dock.Visit == null, 6);
         await Wait(0.3);
@@ -427,7 +427,7 @@ internal static partial class SelfTest
         // those visits find someone free instead, and its shortcuts stay open.
         bool autoCloseVisit = LauncherWindow.AutoClose;
         LauncherWindow.AutoClose = false;
-        app.OpenLauncher(trex, animate: false);
+        app.OpenLauncher(trex, false);
         await Wait(0.4);
         var visitors = new List<string>();
         int trexDances = trex.Dances;
@@ -437,7 +437,7 @@ internal static partial class SelfTest
         // open.
         for (int i = 0; i < 2; i++)
         {
-            if (dock.VisitToy(DockRegion.Boombox, () => { }, useTurn: false)
+            if (dock.VisitToy(DockRegion.Boombox, () => { })
                 && dock.Visit is { } visit)
                 visitors.Add(visit.Actor.Window.Profile.Name);
             await Wait(() => dock.Visit == null, 7);
@@ -476,12 +476,12 @@ internal static partial class SelfTest
                     docks.Add($"{design.Key} keyboard {kind}");
                 // Routes are planned from three floor spots out to the toy and back to the same
                 // spot; the bag route is flagged as touching high.
-                foreach ((double, double) spot in new[] { design.Home, design.MemberSpot(0, 3),
-                    design.MemberSpot(2, 3) })
+                foreach ((double, double) spot in new[] { design.Home, design.MemberSpot(0, 3, null),
+                    design.MemberSpot(2, 3, null) })
                 {
                     var (gx, gy) = ToyRoute.Destination(spot, area, RevisedDock.StandingFloor, false);
                     ToyRoute leg = ToyRoute.Plan(spot, (gx, gy), spot,
-                        touchesHigh: kind == DockRegion.Bag, surface: false);
+                        striking: kind == DockRegion.Bag, reduced: false);
                     routes++;
                     // A route fails if its destination is off the standing floor or the round trip
                     // takes more than 6.31 s.
@@ -509,8 +509,8 @@ internal static partial class SelfTest
                 painter.PushTransform(
                     new System.Windows.Media.TranslateTransform(880 * c, 732.0 * r));
                 painter.PushTransform(new System.Windows.Media.ScaleTransform(2, 2));
-                RevisedPaint.Back(painter, motion, sized[r].Revised, _ => gap);
-                RevisedPaint.Front(painter, motion, sized[r].Revised, _ => gap);
+                RevisedPaint.Back(painter, motion, sized[r].Revised, _ => gap, false, 880);
+                RevisedPaint.Front(painter, motion, sized[r].Revised, _ => gap, false, 880);
                 painter.Pop();
                 painter.Pop();
             }
@@ -527,8 +527,8 @@ internal static partial class SelfTest
         using (var painter = fullMotion.RenderOpen())
         {
             painter.PushTransform(new System.Windows.Media.ScaleTransform(2, 2));
-            RevisedPaint.Back(painter, fullMotion, revised, _ => null);
-            RevisedPaint.Front(painter, fullMotion, revised, _ => null);
+            RevisedPaint.Back(painter, fullMotion, revised, _ => null, false, 880);
+            RevisedPaint.Front(painter, fullMotion, revised, _ => null, false, 880);
         }
         fullFrame.Render(fullMotion);
         // Pbgra32 uses four bytes per pixel, so a row is 880 × 4 bytes.
@@ -542,8 +542,8 @@ internal static partial class SelfTest
             using (var painter = moving.RenderOpen())
             {
                 painter.PushTransform(new System.Windows.Media.ScaleTransform(2, 2));
-                RevisedPaint.Back(painter, moving, revised, k => k == kind ? 0.9 : null);
-                RevisedPaint.Front(painter, moving, revised, k => k == kind ? 0.9 : null);
+                RevisedPaint.Back(painter, moving, revised, k => k == kind ? 0.9 : null, false, 880);
+                RevisedPaint.Front(painter, moving, revised, k => k == kind ? 0.9 : null, false, 880);
             }
             var image = new System.Windows.Media.Imaging.RenderTargetBitmap(
                 880, 732, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
@@ -587,7 +587,7 @@ internal static partial class SelfTest
         app.SetDockMember("Raptor", false);
         app.State.Dock.Arcades[0] = null;
         app.State.Dock.Music = null;
-        app.SetDockDesign("torq-companion", animate: false);
+        app.SetDockDesign("torq-companion", false);
         foreach (Profile p in app.State.Companions) p.Enabled = Characters.Find(p.Name).Robot;
         app.RebuildCompanions();
         await Wait(1.5);

@@ -6,6 +6,8 @@
  * in the status line. Switching companion or closing with unsaved edits asks through Confirm first.
  */
 using System.ComponentModel;
+using System.IO;
+using System.Text.Json;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
@@ -41,6 +43,7 @@ public sealed class ShortcutEditorWindow : Window
     private readonly WpfButton undo = ReminderUi.Button("_Undo Delete", "Undo delete");
     private readonly WpfButton up = ReminderUi.Button("Move _Up", "Move shortcut up");
     private readonly WpfButton down = ReminderUi.Button("Move Do_wn", "Move shortcut down");
+    private readonly WpfButton setups = ReminderUi.Button("S_etups…", "Shortcut setups");
     private readonly WpfButton save = App.Button("_Save", primary: true);
     private readonly StackPanel fields = new() { Margin = new Thickness(16, 0, 0, 0) };
     private readonly TextBlock status = new() { TextWrapping = TextWrapping.Wrap, Foreground = ReminderUi.Warning, Margin = new Thickness(0, 10, 0, 0) };
@@ -76,7 +79,7 @@ public sealed class ShortcutEditorWindow : Window
             add.Click += (_, _) => Add(kind);
             adding.Children.Add(add);
         }
-        foreach (var button in new[] { delete, undo, up, down }) adding.Children.Add(button);
+        foreach (var button in new[] { delete, undo, up, down, setups }) adding.Children.Add(button);
         DockPanel.SetDock(adding, Dock.Top);
         var bottom = new DockPanel { Margin = new Thickness(0, 10, 0, 0) };
         var close = App.Button("Close");
@@ -140,6 +143,12 @@ public sealed class ShortcutEditorWindow : Window
         up.Click += (_, _) => Edit(i => { if (draft.Move(i, -1) is int moved) Fill(moved); });
         down.Click += (_, _) => Edit(i => { if (draft.Move(i, 1) is int moved) Fill(moved); });
         save.Click += (_, _) => Commit();
+        setups.Click += (_, _) =>
+        {
+            var menu = SetupsMenu();
+            menu.PlacementTarget = setups;
+            menu.IsOpen = true;
+        };
 
         Load(target);
     }
@@ -190,6 +199,18 @@ public sealed class ShortcutEditorWindow : Window
         loading = true;
         companions.SelectedItem = companions.Items.OfType<ComboBoxItem>().FirstOrDefault(i => (string)i.Tag == name);
         loading = false;
+    }
+
+    /// <summary>The status line's text.</summary>
+    internal string Status => status.Text;
+
+    internal bool HasUnsavedChanges => draft.HasChanges;
+
+    /// <summary>Selects the shortcut with this id, when the draft holds it.</summary>
+    internal void Select(string id)
+    {
+        int index = draft.Items.FindIndex(s => s.Id == id);
+        if (index >= 0) list.SelectedIndex = index;
     }
 
     private int? Selected => list.SelectedIndex >= 0 && list.SelectedIndex < draft.Items.Count ? list.SelectedIndex : null;
@@ -282,7 +303,7 @@ public sealed class ShortcutEditorWindow : Window
     }
 
     /// <summary>Writes the draft through the store; returns false, with the reason shown, when it was refused.</summary>
-    private bool Commit()
+    internal bool Commit()
     {
         var id = Selected is int i ? draft.Items[i].Id : null;
         try { store.SaveDraft(draft); }
@@ -294,6 +315,104 @@ public sealed class ShortcutEditorWindow : Window
     }
 
     private void Say(string text) => status.Text = text;
+
+    /// <summary>
+    /// The Setups… menu: saves the companion's setup under a name, or replaces it with a built-in,
+    /// saved or backed-up one, the one replaced kept under Backups.
+    /// </summary>
+    internal ContextMenu SetupsMenu()
+    {
+        var menu = new ContextMenu();
+        var positions = app.PositionsFor(CompanionName);
+        SetupMenu.Fill(menu, app, store, store.Writable && positions.Error is null, store.Writable, SaveSetup, Restore, editor: true, importMac: ChooseMac);
+        return menu;
+    }
+
+    /// <summary>Current edits are saved first; a refused save names no setup.</summary>
+    private void SaveSetup()
+    {
+        if (draft.HasChanges && !Commit()) return;
+        try
+        {
+            if (SetupMenu.AskName(this) is { } name) { ShortcutSetupLibrary.SaveCurrent(store, app.PositionsFor(CompanionName), name); Say("Saved the setup " + name + "."); }
+        }
+        catch (CatalogException error) { Say(error.Message); }
+    }
+
+    /// <summary>Replaces the shortcuts and button positions with the setup once Confirm agrees; unsaved edits are dropped.</summary>
+    private void Restore(ShortcutSetupEntry entry)
+    {
+        if (!Confirm("Restore " + entry.Name + "?", $"This replaces {CompanionName}'s shortcuts and button positions" + (draft.HasChanges ? " and drops your unsaved changes" : "") + ". The current setup is kept under Backups."))
+            return;
+        try
+        {
+            var setup = entry.Preset ?? JsonSerializer.Deserialize<ShortcutSetupRecord>(File.ReadAllBytes(entry.Path), ShortcutCatalog.Json)?.Setup
+                ?? throw new JsonException("empty");
+            ShortcutSetupLibrary.SwitchTo(setup, store, app.PositionsFor(CompanionName), DateTime.Now, ShortcutSetupLibrary.BeforeRestore);
+        }
+        catch (Exception error) when (error is CatalogException or IOException or UnauthorizedAccessException or JsonException)
+        { Say(error is JsonException ? "This setup could not be read." : error.Message); return; }
+        draft = new ShortcutDraft(store.Shortcuts);
+        Fill(draft.Items.Count > 0 ? 0 : -1);
+        Say("Restored " + entry.Name + ".");
+    }
+
+    private void ChooseMac()
+    {
+        var dialog = new Microsoft.Win32.OpenFileDialog { Title = "Import Mac shortcuts", Filter = "Mac shortcuts (shortcuts.json)|shortcuts.json|JSON files (*.json)|*.json" };
+        if (dialog.ShowDialog(this) == true) ImportMac(dialog.FileName);
+    }
+
+    /// <summary>
+    /// Replaces the shortcuts with a Mac shortcuts.json once Confirm agrees, the one replaced kept
+    /// under Backups; the status line says what came across and what needs attention.
+    /// </summary>
+    internal void ImportMac(string path)
+    {
+        if (!Confirm("Import Mac shortcuts?", $"This replaces {CompanionName}'s shortcuts and button positions with the Mac's" + (draft.HasChanges ? " and drops your unsaved changes" : "") + ". The current setup is kept under Backups."))
+            return;
+        MacImport read;
+        try
+        {
+            read = ReadMac(path);
+            ShortcutSetupLibrary.SwitchTo(read.Setup, store, app.PositionsFor(CompanionName), DateTime.Now);
+        }
+        catch (Exception error) when (error is CatalogException or IOException or UnauthorizedAccessException or JsonException)
+        { Say(error is JsonException ? "This file could not be read as Mac shortcuts." : error.Message); return; }
+        draft = new ShortcutDraft(store.Shortcuts);
+        Fill(draft.Items.Count > 0 ? 0 : -1);
+        Say(ShortcutSetupLibrary.MacSummary(read));
+    }
+
+    /// <summary>
+    /// Reads a Mac shortcuts.json: its folder and app paths go into the notes, and the ShortcutImages
+    /// folder and launcher-positions.json beside it bring the button pictures and positions. A
+    /// picture that isn't there leaves its button on the usual icon.
+    /// </summary>
+    private MacImport ReadMac(string path)
+    {
+        string folder = Path.GetDirectoryName(Path.GetFullPath(path)) ?? "";
+        var catalog = JsonSerializer.Deserialize<ShortcutCatalog>(File.ReadAllBytes(path), ShortcutCatalog.Json);
+        if (catalog is null || catalog.Shortcuts is null || catalog.Bookmarks is null) throw new JsonException("empty");
+        if (catalog.SchemaVersion != 1 && catalog.SchemaVersion != ShortcutCatalog.CurrentVersion) throw CatalogException.Version(catalog.SchemaVersion);
+        catalog.SchemaVersion = ShortcutCatalog.CurrentVersion;
+        var windows = catalog.Shortcuts.Select(ShortcutSetupLibrary.ForWindows).ToList();
+        int macPaths = windows.Where((item, i) => item.Destination != catalog.Shortcuts[i].Destination).Count();
+        catalog.Shortcuts = windows;
+        var pictures = new ShortcutImageStore(folder);
+        var images = new Dictionary<string, byte[]>();
+        int missing = 0;
+        foreach (var item in windows.Where(s => s.Icon is { } reference && ShortcutImageStore.Digest(reference) is not null))
+        {
+            if (images.ContainsKey(item.Icon!)) continue;
+            if (pictures.Read(item.Icon!) is { } data) images[item.Icon!] = data;
+            else { missing++; item.Icon = null; }
+        }
+        bool positions = File.Exists(Path.Combine(folder, "launcher-positions.json"));
+        var arrangement = positions ? LauncherAssignmentStore.Read(folder, windows, LauncherGrid.Standard(app.State.LauncherScale)) : new LauncherAssignments { Columns = 2 };
+        arrangement.SetupName = ShortcutSetupLibrary.MacSetupName;
+        return new MacImport(new ShortcutSetup { Catalog = catalog, Images = images, Positions = arrangement }, windows.Count, images.Count, missing, macPaths, positions);
+    }
 
     protected override void OnClosing(CancelEventArgs e)
     {

@@ -19,6 +19,10 @@ namespace CompanionDock
   const double S=0.26634382566585957;
   public static readonly Box Artwork=new Box(0,22,440,179.24939467312348),Picture=new Box(-2.929782082324455,-17.685230024213077,445.3268765133172,250.62953995157386);
   /// <summary>
+  /// The dock's own canvas in design units: 440 wide at the scenic battle docks' 0.48 aspect.
+  /// </summary>
+  public static readonly System.Windows.Size Slot=new System.Windows.Size(DockDesign.Units,DockDesign.Units*0.48);
+  /// <summary>
   /// Shifts x left by 11 and flips y about 792 before scaling by S, so a larger source y gives a
   /// smaller dock y; for example (11,792) maps to (0,22), the corner of the Artwork box.
   /// </summary>
@@ -58,6 +62,10 @@ namespace CompanionDock
    {DockRegion.Clipboard,P((1350,549),(1351,505),(1357,480),(1375,464),(1406,450),(1416,438),(1428,436),(1440,445),(1454,434),(1466,443),(1474,462),(1470,479),(1486,490),(1496,530),(1496,553),(1481,570),(1430,582),(1380,577))}
   };
   public static Box Frame(DockRegion kind)=>Bounds(Outlines[kind]);
+  /// <summary>
+  /// A toy's name as the dock names it, for reports.
+  /// </summary>
+  public static string Label(this DockRegion kind)=>DockDesign.ToyName(kind);
   /// <summary>
   /// The cast to nullable lets FirstOrDefault return null when no outline contains the point,
   /// rather than the enum's default member.

@@ -504,7 +504,8 @@ public sealed class ThreeActionBattle
     /// defeat.
     /// </summary>
     public sealed class Metrics { public double HpDamage, Healing, ShieldConsumed, ShieldExpired, ReductionPrevented; public double? FirstDefeat; }
-    public sealed record Event(double Time, string Kind, string Source, string Target, string Ability, double Amount);
+    /// <summary>Reason stays null for the battle's own events; no event here is emitted with one.</summary>
+    public sealed record Event(double Time, string Kind, string Source, string Target, string Ability, double Amount, string? Reason = null);
     private sealed class Tick
     {
         /// <summary>
