@@ -17,7 +17,7 @@ internal sealed class DockResizeWindow : Window, ILayered
     {
         this.dock = dock;
         Title = "Resize dock";
-        ToolTip = "Drag to resize the dock";
+        ToolTip = "Drag to make the dock bigger or smaller";
         WindowStyle = WindowStyle.None;
         AllowsTransparency = true;
         Background = Brushes.Transparent;
@@ -27,6 +27,7 @@ internal sealed class DockResizeWindow : Window, ILayered
         ResizeMode = ResizeMode.NoResize;
         Cursor = Cursors.SizeNWSE;
         Content = new Grip(this);
+        System.Windows.Automation.AutomationProperties.SetName((UIElement)Content, Title);
         Layering.Track(this);
         MouseLeftButtonDown += (_, e) => { e.Handled = true; pressed = PointToScreen(e.GetPosition(this)); CaptureMouse(); dock.BeginResize(); };
         MouseMove += (_, e) =>

@@ -43,6 +43,26 @@ static partial class SelfTest
         // measured against the screen's own edges.
         var full = new Rect(screen.Bounds.Left / dpi.DpiScaleX, screen.Bounds.Top / dpi.DpiScaleY,
             screen.Bounds.Width / dpi.DpiScaleX, screen.Bounds.Height / dpi.DpiScaleY);
+        // Inclusive comparison within a tolerance, the same as Near.
+        bool Eq(double a, double b, double tolerance) => Near(a, b, tolerance);
+        // A window's WPF bounds in DIPs and its real bounds on the screen in device pixels, for
+        // the detail strings.
+        string Real(Window w)
+        {
+            var r = Native.Bounds(Native.Handle(w));
+            return $"{Where(w)} (real {r.Left},{r.Top} {r.Right - r.Left}x{r.Bottom - r.Top} px)";
+        }
+        // The share of a lip picture's pixels that are art (alpha above 128), or 0 with no
+        // picture.
+        double Sketch(BitmapSource? picture)
+        {
+            if (picture == null || picture.PixelWidth * picture.PixelHeight == 0) return 0;
+            var rows = new byte[picture.PixelWidth * picture.PixelHeight * 4];
+            new FormatConvertedBitmap(picture, System.Windows.Media.PixelFormats.Pbgra32, null, 0).CopyPixels(rows, picture.PixelWidth * 4, 0);
+            int art = 0;
+            for (int a = 3; a < rows.Length; a += 4) if (rows[a] > 128) art++;
+            return (double)art / (picture.PixelWidth * picture.PixelHeight);
+        }
         // MoveBy takes a delta, so the target position minus the current one is passed. With a
         // working area from 0 to 1280, a dock width of 400 and a left of 100, the target left is
         // 440 and the delta is 340.
@@ -250,8 +270,8 @@ static partial class SelfTest
                                  $"picture {strip.Picture?.PixelWidth}x{strip.Picture?.PixelHeight} px; {lip:P0} art");
         // Tops of the clipboard and mailbox toys, as offsets from the dock's top. At least one is
         // required for the head line.
-        var fits2 = dock.Toys.Where(t => t.Region is DockRegion.Clipboard or DockRegion.Mailbox)
-            .Select(t => t.Box.Y - dock.Top).ToList();
+        var fits2 = dock.Toys.Where(t => t.Kind is DockRegion.Clipboard or DockRegion.Mailbox)
+            .Select(t => (dock.Design.UnitHeight - t.Rect.MaxY) * dock.Scale).ToList();
         // HeadLine gives an offset from the strip's art top; adding the strip's Top turns it into
         // a screen Y. It is 0 without a strip.
         double knobY = strip == null ? 0 : strip.Top + TuckArrows.HeadLine(fits2, dock.Height, strip.ArtTop);

@@ -74,6 +74,7 @@ internal static partial class SelfTest
             ("rehearsal", () => Session(app, save, check, output)),
             ("skirmish", () => RunAsync(app, save, check)),
             ("peeking-ghost", () => Checks(app, check, save)),
+            ("dock-controls", () => Run(app, check, save, output)),
             ("strolls", () => StrollsAsync(app, save, check, output)),
             ("quit", () => QuitTour(app, check, output)),
         };
