@@ -579,24 +579,15 @@ public sealed class DockWindow : Window, ILayered
     /// Battle sizes also depend on how many seats share the side, so Fit is repeated for the whole
     /// team when its roster changes.
     /// </summary>
-    void Fit(Seat s)
-    {
-        var companion = s.Window;
-        companion.SetSize(Design.Battle
-            ? DockDesign.TeamResidentSize(Scale, ScaleOf(s), companion.Body, seats.Count(x => x.Side == s.Side), s.Name)
-            : DockDesign.ResidentSize(Scale, ScaleOf(s), companion.Body, s.Name, Design.Solo));
-    }
+    void Fit(Seat s) => s.Window.SetSize(SizeAt(s, ScaleOf(s)));
+    double SizeAt(Seat s, double scale) => Design.Battle
+            ? DockDesign.TeamResidentSize(Scale, scale, s.Window.Body, seats.Count(x => x.Side == s.Side), s.Name)
+            : DockDesign.ResidentSize(Scale, scale, s.Window.Body, s.Name, Design.Solo);
     /// <summary>
     /// For the self-test: the visible body height Fit's formula gives this seated companion at the
     /// given On Dock Size; 0 when it has no seat here.
     /// </summary>
-    internal double OnDockSize(CompanionWindow w, double scale)
-    {
-        if (SeatOf(w) is not { } s) return 0;
-        return (Design.Battle
-            ? DockDesign.TeamResidentSize(Scale, scale, w.Body, seats.Count(x => x.Side == s.Side), s.Name)
-            : DockDesign.ResidentSize(Scale, scale, w.Body, s.Name, Design.Solo)) * w.Body.H;
-    }
+    internal double OnDockSize(CompanionWindow w, double scale) => SeatOf(w) is { } s ? SizeAt(s, scale) * w.Body.H : 0;
     /// <summary>
     /// For the self-test: whether a seat of that name stands on this dock rather than out on the
     /// desktop; dock-only guests count only when guests is true.

@@ -256,9 +256,7 @@ public sealed class LauncherWindow : Window
     {
         try
         {
-            var setup = entry.Preset ?? JsonSerializer.Deserialize<ShortcutSetupRecord>(File.ReadAllBytes(entry.Path), ShortcutCatalog.Json)?.Setup
-                ?? throw new JsonException("empty");
-            ShortcutSetupLibrary.SwitchTo(setup, store, positions, DateTime.Now);
+            ShortcutSetupLibrary.SwitchTo(ShortcutSetupLibrary.Load(entry), store, positions, DateTime.Now);
         }
         catch (Exception error) when (error is CatalogException or IOException or UnauthorizedAccessException or JsonException)
         { Complain(entry.Name, error is JsonException ? "This setup could not be read." : error.Message); }

@@ -318,22 +318,12 @@ internal static class Native
     }
 
     /// <summary>
-    /// For the self-test: only a run given an output folder asks for captures. The window is drawn
-    /// from its content at its own DPI and saved there as name.png, replacing an earlier capture of
-    /// that name; a missing, empty or zero-sized window saves nothing.
+    /// For the self-test: only a run given an output folder asks for captures, saved there as
+    /// name.png.
     /// </summary>
     internal static void SaveCaptureIfAsked(Window? w, string name)
     {
-        if (App.SelfTestFolder is not { } folder || w is not { Content: System.Windows.Media.Visual content }
-            || w.ActualWidth < 1 || w.ActualHeight < 1) return;
-        var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(w);
-        var picture = new System.Windows.Media.Imaging.RenderTargetBitmap((int)Math.Ceiling(w.ActualWidth * dpi.DpiScaleX),
-            (int)Math.Ceiling(w.ActualHeight * dpi.DpiScaleY), dpi.PixelsPerInchX, dpi.PixelsPerInchY, System.Windows.Media.PixelFormats.Pbgra32);
-        picture.Render(content);
-        var encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
-        encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(picture));
-        using var file = File.Create(Path.Combine(folder, name + ".png"));
-        encoder.Save(file);
+        if (App.SelfTestFolder is { } folder) SelfTest.SaveWindow(w, Path.Combine(folder, name + ".png"));
     }
 
     // Keeps the window from stealing activation when clicked,

@@ -359,12 +359,10 @@ internal static partial class SelfTest
         // companion's body, its screen and the dock in the way, as when the window was opened.
         (double, double) ExpectedOrigin(Window window, CompanionWindow near)
         {
-            var body = near.Body;
-            var companion = new Box(near.Left + body.X * near.Width, near.Top + body.Y * near.Height, body.W * near.Width, body.H * near.Height);
             Box[] obstructions = app.Dock is { IsVisible: true } dock && !dock.SeatWindows.Contains(near)
                 ? [new(dock.Left, dock.Top, dock.ActualWidth, dock.ActualHeight)]
                 : [];
-            return LauncherPlacement.UtilityOrigin(companion, (window.Width, window.Height), LauncherWindow.WorkArea(near), obstructions);
+            return LauncherPlacement.UtilityOrigin(BodyBox(near), (window.Width, window.Height), LauncherWindow.WorkArea(near), obstructions);
         }
 
         // The window stands at that origin, within a DIP, and wholly inside the companion's screen.

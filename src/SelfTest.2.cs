@@ -276,25 +276,8 @@ namespace CompanionDock
             // way, and the way its legs carried it; the screenshot is taken about half a second in.
             async Task<Dictionary<string, (int Joints, bool Mirrored, int Legs)>> WalkPattern(int direction, string shot)
             {
-                var frames = packs.ToDictionary(c => c.Profile.Name, _ => new HashSet<ImageSource>());
-                var mirrored = packs.ToDictionary(c => c.Profile.Name, _ => true);
-                foreach (CompanionWindow c in packs)
-                {
-                    c.Show();
-                    c.BeginWalk(1, direction);
-                }
-                for (int t = 0; t < 120 && packs.Any(c => c.IsWalking); t++)
-                {
-                    await Wait(0.05);
-                    foreach (CompanionWindow c in packs.Where(c => c.IsWalking))
-                    {
-                        if (c.Shown != null) frames[c.Profile.Name].Add(c.Shown);
-                        if (c.WalkMirrored != (Shape(c) ? direction > 0 : direction < 0)) mirrored[c.Profile.Name] = false;
-                    }
-                    if (t == 10) save(shot, packs.Cast<Window>().ToArray());
-                }
-                return packs.ToDictionary(c => c.Profile.Name,
-                    c => (frames[c.Profile.Name].Count, mirrored[c.Profile.Name], Math.Sign(c.LastWalk.To - c.LastWalk.From)));
+                foreach (CompanionWindow c in packs) c.Show();
+                return await SampleWalks(packs, direction, 120, shot, save);
             }
 
             // Whether the companion's walking art faces left, so that it is mirrored to walk right.

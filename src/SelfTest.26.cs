@@ -55,7 +55,7 @@ static partial class SelfTest
         string Names(IEnumerable<Window> windows) =>
             string.Join(", ", windows.Select(w => string.IsNullOrEmpty(w.Title) ? w.GetType().Name : w.Title));
         string Describe(Window w) => $"{(string.IsNullOrEmpty(w.Title) ? w.GetType().Name : w.Title)} {Where(w)}{(w.IsVisible ? "" : " hidden")}";
-        DockArrowWindow Arrow(DockWindow d, TuckSide side) => d.Arrows.First(a => a.Side == side);
+        DockArrowWindow Arrow(DockWindow d, TuckSide side) => d.ArrowFor(side);
         // The dock's shown windows, bottom to top in its own order.
         List<Window> Ours(DockWindow d) => d.Stack().Where(w => w.IsVisible).ToList();
         bool InFront(Window upper, Window lower) => Native.Above(Win(upper), Win(lower));

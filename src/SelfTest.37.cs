@@ -54,15 +54,7 @@ static partial class SelfTest
         }
         // The share of a lip picture's pixels that are art (alpha above 128), or 0 with no
         // picture.
-        double Sketch(BitmapSource? picture)
-        {
-            if (picture == null || picture.PixelWidth * picture.PixelHeight == 0) return 0;
-            var rows = new byte[picture.PixelWidth * picture.PixelHeight * 4];
-            new FormatConvertedBitmap(picture, System.Windows.Media.PixelFormats.Pbgra32, null, 0).CopyPixels(rows, picture.PixelWidth * 4, 0);
-            int art = 0;
-            for (int a = 3; a < rows.Length; a += 4) if (rows[a] > 128) art++;
-            return (double)art / (picture.PixelWidth * picture.PixelHeight);
-        }
+        double Sketch(BitmapSource? picture) => Lit(picture);
         // MoveBy takes a delta, so the target position minus the current one is passed. With a
         // working area from 0 to 1280, a dock width of 400 and a left of 100, the target left is
         // 440 and the delta is 340.

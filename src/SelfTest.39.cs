@@ -443,24 +443,8 @@ internal static partial class SelfTest
         // Walks the four pack companions the given way at once and samples each while it walks: the
         // frames it shows, whether it is mirrored as its art's facing asks for that way, and the
         // way it went; the screenshot is taken about half a second in.
-        async Task<Dictionary<string, (int Frames, bool Mirrored, int Way)>> Report(int direction, string shot)
-        {
-            var frames = packs.ToDictionary(c => c.Profile.Name, _ => new HashSet<ImageSource>());
-            var mirrored = packs.ToDictionary(c => c.Profile.Name, _ => true);
-            foreach (var c in packs) c.BeginWalk(1, direction);
-            for (var t = 0; t < 200 && packs.Any(c => c.IsWalking); t++)
-            {
-                await Wait(0.05);
-                foreach (var c in packs.Where(c => c.IsWalking))
-                {
-                    if (c.Shown != null) frames[c.Profile.Name].Add(c.Shown);
-                    if (c.WalkMirrored != (FacesLeft(c) ? direction > 0 : direction < 0)) mirrored[c.Profile.Name] = false;
-                }
-                if (t == 10) save(shot, packs.Cast<Window>().ToArray());
-            }
-            return packs.ToDictionary(c => c.Profile.Name,
-                c => (frames[c.Profile.Name].Count, mirrored[c.Profile.Name], Math.Sign(c.LastWalk.To - c.LastWalk.From)));
-        }
+        Task<Dictionary<string, (int Frames, bool Mirrored, int Way)>> Report(int direction, string shot) =>
+            SampleWalks(packs, direction, 200, shot, save);
 
         string PaceLine(KeyValuePair<string, (int Frames, bool Mirrored, int Way)> kv) =>
             $"{kv.Key} {kv.Value.Frames} frames, mirrored {kv.Value.Mirrored}, way {kv.Value.Way}";

@@ -373,7 +373,7 @@ static partial class SelfTest
 
         // A companion's profile by name, a pose as the dock shows it, and time for the
         // dispatcher to run.
-        Profile Gan(string name) => app.State.Companions.First(p => p.Name == name);
+        Profile Gan(string name) => app.Profile(name);
         BitmapSource DockSource(Profile profile, string role, double size) => Take(profile, role, size);
         Task Pump(double seconds) => Pause(seconds);
     }

@@ -23,19 +23,11 @@ internal static partial class SelfTest
             results.Add(new { name, ok, detail });
             if (!ok) failed++;
         };
-        // Each window is drawn from its content at its own DPI; a second and later window of one
-        // picture get -1, -2 ... after the name.
+        // A second and later window of one picture get -1, -2 ... after the name.
         Action<string, Window[]> save = (name, windows) =>
         {
             for (int i = 0; i < windows.Length; i++)
-            {
-                if (windows[i] is not { Content: Visual content } w || w.ActualWidth < 1 || w.ActualHeight < 1) continue;
-                var dpi = VisualTreeHelper.GetDpi(w);
-                var picture = new RenderTargetBitmap((int)Math.Ceiling(w.ActualWidth * dpi.DpiScaleX),
-                    (int)Math.Ceiling(w.ActualHeight * dpi.DpiScaleY), dpi.PixelsPerInchX, dpi.PixelsPerInchY, PixelFormats.Pbgra32);
-                picture.Render(content);
-                SavePicture(Path.Combine(output, name + (i > 0 ? "-" + i : "") + ".png"), new PngBitmapEncoder(), picture);
-            }
+                SaveWindow(windows[i], Path.Combine(output, name + (i > 0 ? "-" + i : "") + ".png"));
         };
         var tours = new (string Name, Func<Task> Tour)[]
         {
@@ -89,5 +81,44 @@ internal static partial class SelfTest
         File.WriteAllText(Path.Combine(output, "results.json"),
             JsonSerializer.Serialize(results, new JsonSerializerOptions { WriteIndented = true }));
         app.Shutdown(failed > 0 ? 1 : 0);
+    }
+
+    /// <summary>
+    /// Draws the window from its content at its own DPI and saves it as a PNG at path; a missing,
+    /// empty or zero-sized window saves nothing.
+    /// </summary>
+    internal static void SaveWindow(Window? w, string path)
+    {
+        if (w is not { Content: Visual content } || w.ActualWidth < 1 || w.ActualHeight < 1) return;
+        var dpi = VisualTreeHelper.GetDpi(w);
+        var picture = new RenderTargetBitmap((int)Math.Ceiling(w.ActualWidth * dpi.DpiScaleX),
+            (int)Math.Ceiling(w.ActualHeight * dpi.DpiScaleY), dpi.PixelsPerInchX, dpi.PixelsPerInchY, PixelFormats.Pbgra32);
+        picture.Render(content);
+        SavePicture(path, new PngBitmapEncoder(), picture);
+    }
+
+    /// <summary>
+    /// Walks the companions the given way at once and samples each while it walks, for at most
+    /// ticks samples 0.05 s apart: the frames it shows, whether it is mirrored as its art's facing
+    /// asks for that way, and the way it went. The screenshot is taken about half a second in.
+    /// </summary>
+    internal static async Task<Dictionary<string, (int Frames, bool Mirrored, int Way)>> SampleWalks(
+        IReadOnlyList<CompanionWindow> walkers, int direction, int ticks, string shot, Action<string, Window[]> save)
+    {
+        var frames = walkers.ToDictionary(c => c.Profile.Name, _ => new HashSet<ImageSource>());
+        var mirrored = walkers.ToDictionary(c => c.Profile.Name, _ => true);
+        foreach (var c in walkers) c.BeginWalk(1, direction);
+        for (var t = 0; t < ticks && walkers.Any(c => c.IsWalking); t++)
+        {
+            await Wait(0.05);
+            foreach (var c in walkers.Where(c => c.IsWalking))
+            {
+                if (c.Shown != null) frames[c.Profile.Name].Add(c.Shown);
+                if (c.WalkMirrored != (FacesLeft(c) ? direction > 0 : direction < 0)) mirrored[c.Profile.Name] = false;
+            }
+            if (t == 10) save(shot, walkers.Cast<Window>().ToArray());
+        }
+        return walkers.ToDictionary(c => c.Profile.Name,
+            c => (frames[c.Profile.Name].Count, mirrored[c.Profile.Name], Math.Sign(c.LastWalk.To - c.LastWalk.From)));
     }
 }

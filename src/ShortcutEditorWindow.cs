@@ -346,9 +346,7 @@ public sealed class ShortcutEditorWindow : Window
             return;
         try
         {
-            var setup = entry.Preset ?? JsonSerializer.Deserialize<ShortcutSetupRecord>(File.ReadAllBytes(entry.Path), ShortcutCatalog.Json)?.Setup
-                ?? throw new JsonException("empty");
-            ShortcutSetupLibrary.SwitchTo(setup, store, app.PositionsFor(CompanionName), DateTime.Now, ShortcutSetupLibrary.BeforeRestore);
+            ShortcutSetupLibrary.SwitchTo(ShortcutSetupLibrary.Load(entry), store, app.PositionsFor(CompanionName), DateTime.Now, ShortcutSetupLibrary.BeforeRestore);
         }
         catch (Exception error) when (error is CatalogException or IOException or UnauthorizedAccessException or JsonException)
         { Say(error is JsonException ? "This setup could not be read." : error.Message); return; }

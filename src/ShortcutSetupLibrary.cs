@@ -118,6 +118,14 @@ public static class ShortcutSetupLibrary
         return destination;
     }
 
+    /// <summary>
+    /// A built-in setup as it is, a saved one read from its file; a file holding JSON null throws
+    /// JsonException like a damaged one.
+    /// </summary>
+    public static ShortcutSetup Load(ShortcutSetupEntry entry) =>
+        entry.Preset ?? System.Text.Json.JsonSerializer.Deserialize<ShortcutSetupRecord>(File.ReadAllBytes(entry.Path), ShortcutCatalog.Json)?.Setup
+        ?? throw new System.Text.Json.JsonException("empty");
+
     public static List<ShortcutSetupEntry> Saved(string catalogDirectory)
     {
         var folder = Folder(catalogDirectory); var found = new List<ShortcutSetupEntry>();
