@@ -68,6 +68,9 @@ internal static partial class SelfTest
             ("peeking-ghost", () => Checks(app, check, save)),
             ("dock-controls", () => Run(app, check, save, output)),
             ("strolls", () => StrollsAsync(app, save, check, output)),
+            ("polish", () => PolishTour(app, output, check)),
+            ("first-run", () => FirstRunTour(app, check, save)),
+            ("icons", () => IconsTour(app, output, check, save)),
             ("quit", () => QuitTour(app, check, output)),
         };
         foreach (var (name, tour) in tours)

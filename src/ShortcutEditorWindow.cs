@@ -11,6 +11,7 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
+using System.Windows.Media;
 using WpfButton = System.Windows.Controls.Button;
 using WpfCheckBox = System.Windows.Controls.CheckBox;
 using WpfComboBox = System.Windows.Controls.ComboBox;
@@ -38,6 +39,9 @@ public sealed class ShortcutEditorWindow : Window
     private readonly Label address = new() { Content = "_Address", Padding = new Thickness(0, 10, 0, 3) };
     private readonly TextBlock location = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 4) };
     private readonly WpfTextBox note = Field("Note");
+    private readonly WpfComboBox icons = new() { MinWidth = 180, VerticalAlignment = VerticalAlignment.Center };
+    private readonly System.Windows.Controls.Image preview = new() { Width = 48, Height = 48, Margin = new Thickness(0, 0, 8, 0) };
+    private readonly WpfButton picture = ReminderUi.Button("Pic_ture…", "Choose a picture");
     private readonly WpfCheckBox active = new() { Content = "_Active (shown in the launcher)", Margin = new Thickness(0, 10, 0, 0) };
     private readonly WpfButton delete = ReminderUi.Button("_Delete", "Delete shortcut");
     private readonly WpfButton undo = ReminderUi.Button("_Undo Delete", "Undo delete");
@@ -63,6 +67,8 @@ public sealed class ShortcutEditorWindow : Window
         AutomationProperties.SetName(companions, "Companion");
         AutomationProperties.SetName(list, "Shortcuts");
         AutomationProperties.SetName(active, "Active");
+        AutomationProperties.SetName(icons, "Shortcut icon");
+        AutomationProperties.SetName(preview, "Icon preview");
 
         DockPanel root = new() { Margin = new Thickness(18) };
         Content = root;
@@ -84,6 +90,8 @@ public sealed class ShortcutEditorWindow : Window
         var bottom = new DockPanel { Margin = new Thickness(0, 10, 0, 0) };
         var close = App.Button("Close");
         close.IsCancel = true;
+        // The editor is shown modeless, where IsCancel alone closes nothing.
+        close.Click += (_, _) => Close();
         var buttons = new StackPanel { Orientation = WpfOrientation.Horizontal, VerticalAlignment = VerticalAlignment.Bottom };
         buttons.Children.Add(save);
         buttons.Children.Add(close);
@@ -104,6 +112,13 @@ public sealed class ShortcutEditorWindow : Window
         fields.Children.Add(choose);
         fields.Children.Add(new Label { Content = "N_ote", Target = note, Padding = new Thickness(0, 10, 0, 3) });
         fields.Children.Add(note);
+        fields.Children.Add(new Label { Content = "_Icon", Target = icons, Padding = new Thickness(0, 10, 0, 3) });
+        var look = new StackPanel { Orientation = WpfOrientation.Horizontal };
+        look.Children.Add(preview);
+        look.Children.Add(icons);
+        picture.VerticalAlignment = VerticalAlignment.Center;
+        look.Children.Add(picture);
+        fields.Children.Add(look);
         fields.Children.Add(active);
         var middle = new Grid { Margin = new Thickness(0, 10, 0, 0) };
         middle.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2, GridUnitType.Star) });
@@ -131,6 +146,18 @@ public sealed class ShortcutEditorWindow : Window
             Retitle(i);
         });
         choose.Click += (_, _) => Edit(Choose);
+        icons.SelectionChanged += (_, _) => Edit(i =>
+        {
+            if (icons.SelectedItem is not ComboBoxItem choice) return;
+            draft.UseIcon(i, (string?)choice.Tag);
+            Redraw(i);
+            Say("Icon chosen. Save to apply.");
+        });
+        picture.Click += (_, _) =>
+        {
+            var dialog = new Microsoft.Win32.OpenFileDialog { Title = "Choose a picture", Filter = "Pictures|*.png;*.jpg;*.jpeg;*.gif;*.bmp;*.tif;*.tiff;*.ico;*.heic;*.avif|All files|*.*" };
+            if (dialog.ShowDialog(this) == true) SelectImage(dialog.FileName);
+        };
         delete.Click += (_, _) => Edit(i =>
         {
             var item = draft.Items[i];
@@ -252,9 +279,55 @@ public sealed class ShortcutEditorWindow : Window
         location.Text = item is null || web ? "" : item.Destination.Length > 0 ? item.Destination : "No " + (item.Kind == ShortcutKind.Folder ? "folder" : "app") + " chosen yet.";
         note.Text = item?.Note ?? "";
         active.IsChecked = item?.IsActive == true;
+        icons.Items.Clear();
+        if (item != null)
+        {
+            var choices = LauncherIcons.Choices.Select(c => (c.Title, (string?)c.Reference)).Prepend(("Automatic", null)).ToList();
+            if (item.Icon is { } icon && ShortcutImageStore.Digest(icon) is not null) choices.Add(("Custom Image", icon));
+            foreach (var (title, reference) in choices)
+            {
+                var choice = new ComboBoxItem { Content = title, Tag = reference };
+                AutomationProperties.SetName(choice, title);
+                icons.Items.Add(choice);
+            }
+            icons.SelectedItem = icons.Items.OfType<ComboBoxItem>().FirstOrDefault(c => (string?)c.Tag == item.Icon);
+            Redraw(list.SelectedIndex);
+        }
+        else preview.Source = null;
         loading = false;
         Buttons();
     }
+
+    /// <summary>Draws the shortcut's art as the launcher will, with the pictures chosen in this draft.</summary>
+    private void Redraw(int index) => preview.Source = LauncherArt.For(draft.Items[index], store.Images, draft.SelectedImages);
+
+    /// <summary>The icon list: Automatic, the preset icons, and Custom Image when the shortcut holds a picture.</summary>
+    internal WpfComboBox IconList => icons;
+
+    internal IReadOnlyList<string> IconTitles => icons.Items.OfType<ComboBoxItem>().Select(c => (string)c.Content).ToList();
+
+    /// <summary>The title of the icon chosen for the selected shortcut; empty when none in the list is.</summary>
+    internal string SelectedIconTitle => (icons.SelectedItem as ComboBoxItem)?.Content as string ?? "";
+
+    /// <summary>The selected shortcut's art as the launcher will draw it.</summary>
+    internal ImageSource? Preview => preview.Source;
+
+    /// <summary>Chooses the icon with this title for the selected shortcut, as picking it in the list does.</summary>
+    internal void ChooseIcon(string title) =>
+        icons.SelectedItem = icons.Items.OfType<ComboBoxItem>().FirstOrDefault(c => (string)c.Content == title);
+
+    /// <summary>Gives the selected shortcut the picture in this file; a file that can't be read leaves it as it was.</summary>
+    internal void SelectImage(string path) => Edit(i =>
+    {
+        try
+        {
+            var (reference, bytes) = ShortcutImageImport.Import(path);
+            draft.SetImage(i, reference, bytes);
+        }
+        catch (CatalogException error) { Say(error.Message); return; }
+        ShowSelected();
+        Say("Picture chosen. Save to apply.");
+    });
 
     private void ShowNote(int index)
     {
