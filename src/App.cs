@@ -768,37 +768,6 @@ public sealed partial class App : Application
 
     private CompanionBrowserWindow? companionBrowser;
     internal DockGalleryWindow?Gallery => gallery;
-    /// <summary>
-    /// For the self-test: reads each design's card in the gallery, unfiltered on the design's own
-    /// tab. True means its card can be chosen, false that it is shown but greyed out, and null that
-    /// it is not offered. A gallery opened here is closed again; one already open gets its tab,
-    /// filter and search back.
-    /// </summary>
-    internal async Task<bool?[]> DockDesignsChoosableAsync(params DockDesign[] designs)
-    {
-        var opened = gallery is not { IsLoaded: true };
-        ShowDockGallery();
-        var window = gallery!;
-        // The cards are built only once the window has loaded.
-        for (var i = 0; i < 100 && !window.IsLoaded; i++) await Task.Delay(20);
-        var (tab, category, query) = (window.Tab, window.Category, window.Query);
-        var result = new bool?[designs.Length];
-        for (var i = 0; i < designs.Length; i++)
-        {
-            var d = designs[i];
-            window.SetTab(d.CompanionTab ? 0 : 1, remember: false);
-            window.Category = 0;
-            window.Query = "";
-            window.Refresh();
-            var button = window.Shown.Contains(d.Key)
-                ? window.ChooseButtons.FirstOrDefault(b => System.Windows.Automation.AutomationProperties.GetName(b) == "Choose " + d.GalleryTitle)
-                : null;
-            result[i] = button?.IsEnabled;
-        }
-        if (opened) window.Close();
-        else { window.SetTab(tab, remember: false); window.Category = category; window.Query = query; window.Refresh(); }
-        return result;
-    }
     internal CompanionBrowserWindow?CompanionBrowser => companionBrowser;
 
     internal void ShowCompanionBrowser(Func<IReadOnlyList<CompanionBrowserWindow.Choice>> choices)

@@ -72,4 +72,12 @@ public sealed class LauncherAssignmentStore
         next.Reconcile(items, grid);
         Save(next);
     }
+
+    /// <summary>Empties a large button; its shortcut keeps a place among the small ones.</summary>
+    public void Clear(LauncherSlot slot, LauncherGrid grid)
+    {
+        var next = Value.Clone();
+        next.Clear(slot, grid);
+        Save(next);
+    }
 }

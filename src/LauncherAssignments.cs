@@ -51,6 +51,15 @@ public sealed class LauncherAssignments
                     Slots[slot.Key] = waiting.Dequeue();
     }
 
+    /// <summary>Empties a wide slot; its shortcut moves to the first free compact slot.</summary>
+    public void Clear(LauncherSlot slot, LauncherGrid grid)
+    {
+        if (grid.Rows < 1 || !Slots.Remove((Repeated(slot) ? slot with { Page = 0 } : slot).Key, out var id)) return;
+        for (var page = 0; ; page++)
+            foreach (var free in LauncherSlot.Visible(page, grid))
+                if (!free.Wide && !Slots.ContainsKey(free.Key)) { Slots[free.Key] = id; return; }
+    }
+
     /// <summary>A wide slot past the first page that shows the first page's essentials.</summary>
     private bool Repeated(LauncherSlot slot) => RepeatEssentials && slot.Wide && slot.Page > 0;
 

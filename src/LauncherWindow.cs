@@ -205,7 +205,7 @@ public sealed class LauncherWindow : Window
         if (top) Top = start.Bottom - Height;
     }
 
-    /// <summary>What a button's right-click offers: open it, put another shortcut on it, edit them all.</summary>
+    /// <summary>What a button's right-click offers: open it, put another shortcut on it, clear a large one, edit them all.</summary>
     public ContextMenu MenuFor(ShortcutButton button)
     {
         var menu = new ContextMenu();
@@ -223,6 +223,7 @@ public sealed class LauncherWindow : Window
             choose.Items.Add(Item(item.Label, () => Assign(item.Id, button.Slot)));
         choose.IsEnabled = choose.Items.Count > 0 && positions.Error is null;
         menu.Items.Add(choose);
+        if (button.Slot.Wide && button.Item is not null) menu.Items.Add(Item("Clear", () => Clear(button.Slot)));
         menu.Items.Add(Item("Edit Shortcuts…", () => app.ShowShortcutEditor(Companion)));
         return menu;
     }
@@ -303,6 +304,8 @@ public sealed class LauncherWindow : Window
     {
         foreach (var old in Buttons) surface.Children.Remove(old);
         Buttons.Clear();
+        // Shortcuts added or switched on since the positions were read get a free slot.
+        positions.Value.Reconcile(store.Shortcuts, StoredGrid);
         page = Math.Clamp(page, 0, PageCount - 1);
         var scale = Grid.Scale;
         var (width, height) = Grid.Size;
@@ -368,6 +371,13 @@ public sealed class LauncherWindow : Window
     private void Assign(string id, LauncherSlot slot)
     {
         try { positions.Assign(id, slot, store.Shortcuts, StoredGrid); }
+        catch (CatalogException error) { Complain("Button positions", error.Message); }
+        Build();
+    }
+
+    private void Clear(LauncherSlot slot)
+    {
+        try { positions.Clear(slot, StoredGrid); }
         catch (CatalogException error) { Complain("Button positions", error.Message); }
         Build();
     }
