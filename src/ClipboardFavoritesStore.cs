@@ -3,8 +3,9 @@
  * missing file starts with the built-in lists; an older version is kept beside it under its
  * version number and the version 4 copy is saved once. A damaged or newer file is left untouched:
  * its message is kept in Failure and every later Save or Delete throws it, so nothing overwrites
- * the preserved file. Save and Delete change a copy, validate it and write it through AtomicFile
- * before it becomes current, so a failed write leaves the store as it was.
+ * the preserved file. Save and Delete, and SaveList and DeleteList for the lists, change a copy,
+ * validate it and write it through AtomicFile before it becomes current, so a failed write leaves
+ * the store as it was.
  */
 using System.IO;
 
@@ -51,6 +52,28 @@ public sealed class ClipboardFavoritesStore
     });
 
     public void Delete(ClipboardFavorite favorite) => Commit(next => next.Items.RemoveAll(i => i.Id == favorite.Id));
+
+    /// <summary>
+    /// Renames the list with <paramref name="favoriteList"/>'s Id, or adds it when there is none;
+    /// a name whose key another list holds is refused.
+    /// </summary>
+    public void SaveList(ClipboardFavoriteList favoriteList) => Commit(next =>
+    {
+        favoriteList.Validate();
+        if (next.Lists.Any(l => l.Id != favoriteList.Id && l.NameKey == favoriteList.NameKey))
+            throw new ClipboardException($"A list named {favoriteList.Name.Trim()} already exists.");
+        int at = next.Lists.FindIndex(l => l.Id == favoriteList.Id);
+        if (at >= 0 && !next.Lists[at].CanRename) throw new ClipboardException("The Others list cannot be renamed.");
+        if (at < 0) next.Lists.Add(favoriteList); else next.Lists[at] = favoriteList;
+    });
+
+    /// <summary>Removes a list and moves its favorites to Others; Others itself is refused.</summary>
+    public void DeleteList(ClipboardFavoriteList favoriteList) => Commit(next =>
+    {
+        if (!favoriteList.CanDelete) throw new ClipboardException("The Others list cannot be deleted.");
+        next.Lists.RemoveAll(l => l.Id == favoriteList.Id);
+        next.Items = next.Items.Select(i => i.ListId == favoriteList.Id ? i with { ListId = ClipboardFavoriteList.OthersId } : i).ToList();
+    });
 
     private void Commit(Action<ClipboardFavoritesFile> change)
     {

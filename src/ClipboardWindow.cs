@@ -4,7 +4,8 @@
  * app.Favorites. Copy, a double-click or Enter writes the selected text through
  * app.CopyToClipboard and lets a companion react, so it can be pasted anywhere. New and Edit open
  * ClipboardFavoriteEditorWindow, whose saved callback refreshes and selects the favorite; Delete
- * asks first. Store errors appear in the status line.
+ * asks first. Beside the picker, New list and Rename name a list through TextPrompt and Delete asks
+ * first; the picker is rebuilt after each. Store errors appear in the status line.
  */
 using System.Windows;
 using System.Windows.Automation;
@@ -39,12 +40,25 @@ public sealed class ClipboardWindow : Window
         root.Children.Add(header);
         header.Children.Add(new TextBlock { Text = "Clipboard Favorites", FontSize = 25, FontWeight = FontWeights.Bold });
         header.Children.Add(new TextBlock { Text = "Copy saved text, then paste it anywhere", Foreground = Brushes.DimGray });
-        // Item 0 is the combined view; item i + 1 is Store.Lists[i].
-        filter.Items.Add(new ComboBoxItem { Content = "All Favorites" });
-        foreach (var favoriteList in Store.Lists) filter.Items.Add(new ComboBoxItem { Content = favoriteList.Name, Tag = favoriteList.Id });
-        filter.SelectedIndex = 0;
-        DockPanel.SetDock(filter, Dock.Top);
-        root.Children.Add(filter);
+        // The list buttons sit beside the picker; Rename and Delete act on the list shown.
+        var picker = new DockPanel();
+        DockPanel.SetDock(picker, Dock.Top);
+        root.Children.Add(picker);
+        var listButtons = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(8, 0, 0, 8) };
+        DockPanel.SetDock(listButtons, Dock.Right);
+        picker.Children.Add(listButtons);
+        var newList = ReminderUi.Button("New _list…", "New favorite list", 0);
+        var renameList = ReminderUi.Button("_Rename…", "Rename favorite list", 0);
+        var deleteList = ReminderUi.Button("Dele_te…", "Delete favorite list", 0);
+        deleteList.Margin = new Thickness(0);
+        foreach (var button in new[] { newList, renameList, deleteList }) listButtons.Children.Add(button);
+        picker.Children.Add(filter);
+        filter.SelectionChanged += (_, _) =>
+        {
+            renameList.IsEnabled = ShownList?.CanRename == true;
+            deleteList.IsEnabled = ShownList?.CanDelete == true;
+        };
+        ShowLists(null);
         // Status and buttons dock to the bottom before the list, so the list fills the rest.
         DockPanel.SetDock(status, Dock.Bottom);
         root.Children.Add(status);
@@ -81,7 +95,39 @@ public sealed class ClipboardWindow : Window
             try { Store.Delete(favorite); Refresh(); }
             catch (ClipboardException ex) { status.Text = ex.Message; }
         };
+        newList.Click += (_, _) => NameList(null);
+        renameList.Click += (_, _) => { if (ShownList != null) NameList(ShownList); };
+        deleteList.Click += (_, _) =>
+        {
+            if (ShownList is not { } shown) return;
+            if (MessageBox.Show(this, "Its favorites move to Others.", $"Delete {shown.Name}?",
+                    MessageBoxButton.OKCancel, MessageBoxImage.Warning, MessageBoxResult.Cancel) != MessageBoxResult.OK) return;
+            try { Store.DeleteList(shown); ShowLists(null); }
+            catch (ClipboardException ex) { status.Text = ex.Message; }
+        };
         Refresh();
+    }
+
+    /// <summary>The list shown, or null in the combined view.</summary>
+    private ClipboardFavoriteList? ShownList => Store.Lists.FirstOrDefault(l => l.Id == (filter.SelectedItem as ComboBoxItem)?.Tag as string);
+
+    /// <summary>Rebuilds the picker, item 0 the combined view and item i + 1 Store.Lists[i], and shows <paramref name="select"/>.</summary>
+    private void ShowLists(string? select)
+    {
+        filter.Items.Clear();
+        filter.Items.Add(new ComboBoxItem { Content = "All Favorites" });
+        foreach (var favoriteList in Store.Lists) filter.Items.Add(new ComboBoxItem { Content = favoriteList.Name, Tag = favoriteList.Id });
+        filter.SelectedIndex = Math.Max(0, Store.Lists.ToList().FindIndex(l => l.Id == select) + 1);
+    }
+
+    /// <summary>Names a new list, or renames <paramref name="current"/>; a refused name is reported.</summary>
+    private void NameList(ClipboardFavoriteList? current)
+    {
+        if (TextPrompt.Ask(this, current == null ? "New list" : "Rename list", "List _name", current?.Name ?? "",
+                current == null ? "Create" : "Rename", "List name") is not { } name) return;
+        var named = new ClipboardFavoriteList(current?.Id ?? Guid.NewGuid().ToString().ToUpperInvariant(), name.Trim());
+        try { Store.SaveList(named); ShowLists(named.Id); }
+        catch (ClipboardException ex) { status.Text = ex.Message; }
     }
 
     /// <summary>
