@@ -336,7 +336,7 @@ public sealed class CompanionWindow : Window, ILayered
         windowPoseTimer = Timer(1, AdvanceWindowPose);
         boosterTick = Timer(1 / 30.0, TickBoosters);
         strollWait = Timer(1, () => { strollWait.Stop(); BeginWalk(); });
-        restWait = Timer(1, () => { restWait.Stop(); AdvancePose(); UpdateMovement(); });
+        restWait = Timer(1, () => { AdvancePose(); restWait.Interval = TimeSpan.FromSeconds(Pacing.PoseDelay(restLength, random.NextDouble())); });
         walkTick = Timer(1 / 60.0, WalkStep);
         winkReturn = Timer(WinkSeconds, EndWink);
         carryTimer = Timer(1 / 30.0, TickCarry);
@@ -384,6 +384,7 @@ public sealed class CompanionWindow : Window, ILayered
         {
             Rest(Facing);
             UpdateMovement();
+            boosterTick.Start();
             UpdateSidekick();
             AnnounceStatus();
         };

@@ -1,10 +1,10 @@
 /*
  * Runs one team battle on a battle dock: the left team (side 0) against the right team (side 1).
  * Each frame Tick re-syncs the battle with the live roster and advances it by the real time since
- * the previous frame at Rate; a frame with a fighter being dragged pauses the clock, and a roster
- * missing a side makes the duel Invalid. The frame the battle finishes reports Decided once and
- * stamps EndAt; the result stays up for Linger seconds, after which Tick reports Over. The static
- * helpers turn raw hit points into the whole numbers health bars show.
+ * the previous frame at Rate times Speedup; a frame with a fighter being dragged pauses the clock,
+ * and a roster missing a side makes the duel Invalid. The frame the battle finishes reports Decided
+ * once and stamps EndAt; the result stays up for Linger seconds, after which Tick reports Over. The
+ * static helpers turn raw hit points into the whole numbers health bars show.
  */
 namespace CompanionDock;
 
@@ -28,6 +28,8 @@ internal sealed class DockDuel
     /// <summary>Real time of the previous Tick, null before the first.</summary>
     double? last;
     public ThreeActionBattle Battle { get; }
+    /// <summary>Multiplies the battle pace; 1 is the one normal pace.</summary>
+    public double Speedup { get; set; } = 1;
     /// <summary>Real time the result became known; null while fighting.</summary>
     public double? EndAt { get; private set; }
 
@@ -59,10 +61,10 @@ internal sealed class DockDuel
         Battle.Sync(roster);
         if (dragging) return (Step.Paused, 0);
         if (EndAt is { } end) return (now - end >= Linger ? Step.Over : Step.Showing, 0);
-        Battle.Advance(elapsed * Rate);
-        if (!Battle.Finished) return (Step.Fighting, elapsed * Rate);
+        Battle.Advance(elapsed * Rate * Speedup);
+        if (!Battle.Finished) return (Step.Fighting, elapsed * Rate * Speedup);
         EndAt = now;
-        return (Step.Decided, elapsed * Rate);
+        return (Step.Decided, elapsed * Rate * Speedup);
     }
 
     /// <summary>

@@ -305,7 +305,7 @@ public sealed class DockWindow : Window, ILayered
         // Any mouse press on the canvas clears keyboard toy focus so the focus ring disappears.
         canvas.PreviewMouseDown += (_, _) => { toyFocus = -1; canvas.InvalidateVisual(); };
         effects = new(this);
-        spring = new(!design.Arcade);
+        spring = StrikingSpring.For(design.Kind);
         arrows = TuckArrows.Sides.Select(side => new DockArrowWindow(this, side)).ToArray();
         resizer = new(this);
         if (design.Arcade) springToy = new(this);
@@ -965,7 +965,7 @@ public sealed class DockWindow : Window, ILayered
         var fighters = Fighters;
         foreach (var s in fighters) { s.Window.StopAction(); s.Window.Opacity = 1; Fit(s); Place(s); }
         CancelVisit(true);
-        duel = new(ThreeActionCatalog.Shared, Roster(fighters), OnBattleEvent);
+        duel = new(ThreeActionCatalog.Shared, Roster(fighters), OnBattleEvent) { Speedup = S.BattleSpeed };
         // The windmill spins for the first 5 s of a battle.
         windmillUntil = Now + 5; SyncHealth(fighters); Animate(); canvas.InvalidateVisual(); PlaceArrows(); app.BattleChanged();
     }
@@ -1371,7 +1371,7 @@ public sealed class DockWindow : Window, ILayered
         return kind switch
         {
             DockRegion.Boombox => Design.MusicPoint,
-            DockRegion.ArcadeLeft or DockRegion.ArcadeRight => Design.Arcade || Design.Kind == DockKind.Phoenix ? Design.ArcadeTop(kind == DockRegion.ArcadeLeft ? 0 : 1) : null,
+            DockRegion.ArcadeLeft or DockRegion.ArcadeRight => Design.Arcade || Design.Kind == DockKind.Personal ? Design.ArcadeTop(kind == DockRegion.ArcadeLeft ? 0 : 1) : null,
             DockRegion.Reminder or DockRegion.Clipboard => Design.UtilityPoint(kind),
             DockRegion.Bag => Design.BagPoint(Offset),
             _ => null,
@@ -2024,7 +2024,7 @@ public sealed class DockWindow : Window, ILayered
     /// <summary>
     /// Only the named halloween design or a phoenix dock whose companion is of the haunted kind.
     /// </summary>
-    internal bool HasVisitor => Design.Key == "halloween-battle" || Design.Kind == DockKind.Phoenix && Characters.Find(Design.Companion)?.Kind == CharacterKind.Haunted;
+    internal bool HasVisitor => Design.Key == "halloween-battle" || Design.Kind == DockKind.Personal && Characters.Find(Design.Companion)?.Kind == CharacterKind.Haunted;
     /// <summary>
     /// The visitor only appears while the dock is idle, visible and untucked, with no move, resize,
     /// music, drag or dip under way.
@@ -2078,7 +2078,7 @@ public sealed class DockWindow : Window, ILayered
     /// <summary>
     /// Surface kind chosen by design key, and for phoenix docks also by the companion's kind.
     /// </summary>
-    internal DockRebound.Surface Surface => DockRebound.For(Design.Key, Design.Kind == DockKind.Phoenix ? Characters.Find(Design.Companion)?.Kind : null);
+    internal DockRebound.Surface Surface => DockRebound.For(Design.Key, Design.Kind == DockKind.Personal ? Characters.Find(Design.Companion)?.Kind : null);
     bool ReboundAllowed => Rebounding && !Design.Retired && IsVisible && !IsTucked && duel == null && skirmish == null && !Reduced;
     // The dock dips briefly after something lands on it.
     internal void ReactToLanding(double delay = .18)
@@ -2507,8 +2507,8 @@ public sealed class DockWindow : Window, ILayered
         Add(menu, "Choose website…", () =>
         {
             var current = MailVoiceLink(voice)?.Target;
-            var address = TextPrompt.Ask(this, voice ? "AI chat / voice website" : "Email inbox website", "Enter the page you want this toy to open.",
-                current?.StartsWith("http", StringComparison.OrdinalIgnoreCase) == true ? current : "", "OK", "Website");
+            var address = LinkPrompt.Ask(this, voice ? "AI chat / voice website" : "Email inbox website", "Enter the page you want this toy to open.",
+                current?.StartsWith("http", StringComparison.OrdinalIgnoreCase) == true ? current : "");
             if (address is not null) SetMailVoice(voice, new DockLink { Target = address, Name = new Uri(address).Host });
         });
         Add(menu, "Restore default", () => SetMailVoice(voice, null));
@@ -2559,7 +2559,7 @@ public sealed class DockWindow : Window, ILayered
     DockLink? ChooseWebsite(string title, string message, DockLink? current)
     {
         // Pre-fills only existing web addresses; the name is the address host.
-        var address = TextPrompt.Ask(this, title, message, current?.Target.StartsWith("http", StringComparison.OrdinalIgnoreCase) == true ? current.Target : "", "OK", "Website");
+        var address = LinkPrompt.Ask(this, title, message, current?.Target.StartsWith("http", StringComparison.OrdinalIgnoreCase) == true ? current.Target : "");
         return address is null ? null : new DockLink { Target = address, Name = new Uri(address).Host };
     }
     /// <summary>

@@ -17,7 +17,7 @@ public enum CatalogProblem { Version, Invalid, Conflict, Unavailable }
 
 public enum CharacterKind { Robot, Guardian, Jewel, Toybox, Ghost, Anime, Candy, Haunted, Dinosaur, Culinary, Sea, Knight, Archer, Winged, Catgirl, Robed, Fox, Pixel, Phantom, Cloud, Mushroom, Plush }
 
-public enum DockKind { Personal, Arcade, Battle, Solo, Phoenix }
+public enum DockKind { Personal, Arcade, Battle, Solo }
 
 /// <summary>
 /// TuckArrows.StripClick returns Mailbox or Clipboard from this set.

@@ -110,7 +110,7 @@ public sealed class MyPacksWindow : Window {
 		Closing += (_, e) => { if (IsBusy) e.Cancel = true; };
 		// Preselects the first pack that is both owned and released. If there is none, null lets
 		// Refresh fall back to the first pack.
-		Refresh(Licensing.Packs.Select(p => p.Pack).FirstOrDefault(id => app.Collection.OwnsPack(id) && app.Collection.Released(id)));
+		Refresh(Licensing.Packs.Select(p => p.Id).FirstOrDefault(id => app.Collection.OwnsPack(id) && app.Collection.Released(id)));
 	}
 
 	/// <summary>Shows My Packs before the normal first-run setup.</summary>
@@ -148,12 +148,12 @@ public sealed class MyPacksWindow : Window {
 		var keep = select ?? Selected;
 		var c = app.Collection;
 		// The first-time text appears only when no characters are available and no pack is owned.
-		intro.Text = !c.AvailableCharacters.Any() && !Licensing.Packs.Any(p => c.OwnsPack(p.Pack))
+		intro.Text = !c.AvailableCharacters.Any() && !Licensing.Packs.Any(p => c.OwnsPack(p.Id))
 			? "Already purchased? Import the Companion-Dock-license.json file you saved after checkout to unlock your pack. Then install its artwork and start Companion Dock."
 			: "Choose a pack to install or manage its download. Bought another pack? Import its purchase license to unlock it. Your purchases stay saved when you remove artwork. Dock Pass refreshes online automatically; subscription access can work offline for up to 72 hours after a successful refresh.";
 		packs.Items.Clear();
 		foreach (var (id, title) in Licensing.Packs) packs.Items.Add(new ListBoxItem { Content = Row(c, id, title), Tag = id, Padding = new Thickness(6, 4, 6, 4) });
-		Select(keep ?? Licensing.Packs[0].Pack);
+		Select(keep ?? Licensing.Packs[0].Id);
 		// Select finds nothing when the kept id is not among the rows, so the first row is used.
 		if (packs.SelectedItem is null) packs.SelectedIndex = 0;
 		// In startup mode, Done either starts the app or quits, depending on whether any character
@@ -212,7 +212,7 @@ public sealed class MyPacksWindow : Window {
 		app.Collection.Refresh();
 		// Selects the first pack named by a "pack:" grant, or by a "companion:" grant for any of
 		// its members. If none matches, null keeps the current selection.
-		Refresh(Licensing.Packs.Select(p => p.Pack).FirstOrDefault(id => grant.Grants.Contains("pack:" + id) || Licensing.Members(id).Any(m => grant.Grants.Contains("companion:" + Licensing.MacId(m)))));
+		Refresh(Licensing.Packs.Select(p => p.Id).FirstOrDefault(id => grant.Grants.Contains("pack:" + id) || Licensing.Members(id).Any(m => grant.Grants.Contains("companion:" + Licensing.MacId(m)))));
 		return grant;
 	}
 	internal async Task<bool> Install(string? id, HttpClient? http = null) {

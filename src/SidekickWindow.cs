@@ -657,8 +657,8 @@ internal sealed class SidekickWindow : Window, ILayered
                 // The website prompt is prefilled only when the current destination is a web
                 // address.
                 string current = S.Destination?.StartsWith("http", StringComparison.OrdinalIgnoreCase) == true ? S.Destination! : "";
-                if (TextPrompt.Ask(this, "Website for the " + Kind.Title,
-                        "Enter the page you want this sidekick to open.", current, "OK", "Website") is { } website)
+                if (LinkPrompt.Ask(this, "Website for the " + Kind.Title,
+                        "Enter the page you want this sidekick to open.", current) is { } website)
                     SetDestination(website);
             }
         }

@@ -14,6 +14,9 @@ internal sealed class StrikingSpring
 
     public StrikingSpring(bool clamped) => this.clamped = clamped;
 
+    /// <summary>Only an arcade dock's ball is clamped to its bounds; other docks' toys swing free.</summary>
+    public static StrikingSpring For(DockKind kind) => new(kind == DockKind.Arcade);
+
     /// <summary>Time of the last hit or release; minus infinity before the first.</summary>
     public double HitAt { get; private set; } = double.NegativeInfinity;
     public bool Dragging { get; private set; }
