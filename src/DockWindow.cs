@@ -305,7 +305,7 @@ public sealed class DockWindow : Window, ILayered
         // Any mouse press on the canvas clears keyboard toy focus so the focus ring disappears.
         canvas.PreviewMouseDown += (_, _) => { toyFocus = -1; canvas.InvalidateVisual(); };
         effects = new(this);
-        spring = StrikingSpring.For(design.Kind);
+        spring = new(!design.Arcade);
         arrows = TuckArrows.Sides.Select(side => new DockArrowWindow(this, side)).ToArray();
         resizer = new(this);
         if (design.Arcade) springToy = new(this);

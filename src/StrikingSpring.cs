@@ -12,10 +12,8 @@ internal sealed class StrikingSpring
     double pullX, pullY, releasedAt = double.NegativeInfinity, hitStrength;
     (double X, double Y) released;
 
-    public StrikingSpring(bool clamped) => this.clamped = clamped;
-
-    /// <summary>Only an arcade dock's ball is clamped to its bounds; other docks' toys swing free.</summary>
-    public static StrikingSpring For(DockKind kind) => new(kind == DockKind.Arcade);
+    /// <summary>Only an arcade dock's ball is clamped to its bounds; a free toy swings past them.</summary>
+    public StrikingSpring(bool free) => clamped = !free;
 
     /// <summary>Time of the last hit or release; minus infinity before the first.</summary>
     public double HitAt { get; private set; } = double.NegativeInfinity;

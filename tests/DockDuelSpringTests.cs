@@ -23,11 +23,12 @@ public class DockDuelSpringTests
     [Fact]
     public void OnlyTheArcadeBallIsClamped()
     {
-        var arcade = StrikingSpring.For(DockKind.Arcade);
+        // Built as DockWindow builds it: new(!design.Arcade).
+        var arcade = new StrikingSpring(!true);
         arcade.Drag(-80, 0);
         Assert.Equal(-50, arcade.Offset(0, false, -50, 50).X);
         // A personal dock past the screen edge has bounds that exclude its rest position.
-        var personal = StrikingSpring.For(DockKind.Personal);
+        var personal = new StrikingSpring(!false);
         Assert.Equal((0.0, 0.0), personal.Offset(0, false, 10, 50));
     }
 }

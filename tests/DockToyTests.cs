@@ -19,7 +19,7 @@ public class DockToyTests
     [Fact]
     public void SpringFollowsThePullThenSwingsBackAndSettles()
     {
-        var spring = new StrikingSpring(true);
+        var spring = new StrikingSpring(false);
         spring.Drag(-80, 20);
         Assert.Equal((-50.0, 20.0), spring.Offset(0, false, -50, 50));
         Assert.True(spring.Moving(0, false));
@@ -29,7 +29,7 @@ public class DockToyTests
         Assert.Equal(-50, spring.Offset(5, false, -50, 50).X);
         Assert.Equal((0.0, 0.0), spring.Offset(7, false, -50, 50));
         Assert.False(spring.Moving(7, false));
-        var free = new StrikingSpring(false);
+        var free = new StrikingSpring(true);
         free.Drag(-80, 20);
         Assert.Equal((-80.0, 20.0), free.Offset(0, false, -50, 50));
     }
