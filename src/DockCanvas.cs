@@ -3,8 +3,10 @@
  * the nearly clear catch brush so every point takes the pointer, then maps the dock's bottom-up
  * design units onto the window and paints by kind: battle docks through BattlePaint, revised docks
  * through RevisedPaint's back layer, arcade docks as their base and two cabinets, solo docks as one
- * picture and the other personal docks through Personal. The peek visitor goes in before the art,
- * so the art covers it, and the keyboard focus ring goes on last, in DIPs.
+ * picture and the other personal docks through Personal; the arcade machines' screens light up
+ * while ArcadeUntil runs. The peek visitor goes in before the art, so the art covers it; the title
+ * strip under the art (the dock's Phase, while there is one) and the keyboard focus ring go on
+ * last, in DIPs.
  */
 using System.Windows;
 using System.Windows.Automation.Peers;
@@ -57,7 +59,25 @@ internal sealed class DockCanvas(DockWindow dock) : FrameworkElement
         }
         else if (d.Solo) DockPaint.Trimmed(dc, d.Resource + ".png", DockPaint.R(DockDesign.SoloArtworkRect), dock.Scale);
         else MechanismParts = Personal(dc, d, dock.Offset, dock.Mechanisms, dock.Reduced, dock.Width, dock.Scale, dock.Now - dock.SpringHitAt, dock.PixelsPerUnit);
+        // An arcade machine's screen plays its wash for the 5 s of ArcadeUntil, inside the screen.
+        if (d.Arcade || !d.Battle && !d.Solo && d.Revised is null)
+            for (var i = 0; i < 2; i++)
+                if (dock.ArcadeUntil[i] > dock.Now && d.ArcadeScreens[i] is var screen)
+                {
+                    dc.PushClip(new RectangleGeometry(DockPaint.R(screen)));
+                    ToyPaint.Draw(dc, ToyEffects.ScreenLight(dock.Now - dock.ArcadeUntil[i] + 5, i, dock.Reduced, screen.W, screen.H), DockPaint.P(screen.MidX, screen.MidY), 1);
+                    dc.Pop();
+                }
         dc.Pop(); dc.Pop();
+        // The title strip in the band under the art says what the dock is doing: the battle or
+        // skirmish and its result, or the training stage; it is bare while the dock is idle.
+        if (dock.Phase is { Length: > 0 } phase)
+        {
+            var text = DockPaint.Format(this, phase, 12 * dock.Scale, true, Brushes.White);
+            var words = text.BuildGeometry(new Point(DockDesign.TitleBar.MidX * dock.Scale - text.Width / 2, (d.UnitHeight - DockDesign.TitleBar.MidY) * dock.Scale - text.Height / 2));
+            dc.DrawGeometry(null, new Pen(DockPaint.Brush(Colors.Black, .8), 3), words);
+            dc.DrawGeometry(Brushes.White, null, words);
+        }
         // The ring is amber on battle docks and cyan elsewhere, like the arrows.
         if (dock.ShowsToyFocus && dock.ToyRect(dock.ToyFocus) is { IsEmpty: false } toy)
             dc.DrawRoundedRectangle(null, new Pen(DockPaint.Brush(d.Battle ? Color.FromRgb(214, 156, 71) : Colors.Cyan, 1), 2), toy, 6, 6);
@@ -101,6 +121,8 @@ internal sealed class DockCanvas(DockWindow dock) : FrameworkElement
     /// <summary>The canvas as it is drawn now, at the window's DPI.</summary>
     internal BitmapSource Snapshot()
     {
+        // Redrawn first, so a picture taken right after a fight or training ends has no stale title strip.
+        InvalidateVisual(); UpdateLayout();
         var dpi = VisualTreeHelper.GetDpi(this);
         var bitmap = new RenderTargetBitmap(Math.Max(1, (int)Math.Ceiling(ActualWidth * dpi.DpiScaleX)), Math.Max(1, (int)Math.Ceiling(ActualHeight * dpi.DpiScaleY)),
             96 * dpi.DpiScaleX, 96 * dpi.DpiScaleY, PixelFormats.Pbgra32);

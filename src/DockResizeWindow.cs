@@ -39,6 +39,9 @@ internal sealed class DockResizeWindow : Window, ILayered
             dock.ResizeDrag(TuckArrows.ResizeDelta((now.X - start.X) / dpi, (now.Y - start.Y) / dpi));
         };
         MouseLeftButtonUp += (_, _) => { if (pressed is null) return; pressed = null; ReleaseMouseCapture(); dock.EndResize(); };
+        // The grip reads IsMouseOver at render time, so hover changes must force a redraw.
+        MouseEnter += (_, _) => ((UIElement)Content).InvalidateVisual();
+        MouseLeave += (_, _) => ((UIElement)Content).InvalidateVisual();
         SourceInitialized += (_, _) => Native.NoActivate(this);
     }
 
