@@ -64,6 +64,8 @@ public sealed class LauncherAssignmentStore
     public void Assign(string id, LauncherSlot slot, IReadOnlyList<Shortcut> items, LauncherGrid grid)
     {
         var next = Value.Clone();
+        // A large button past the first page that repeats the essentials stands for the first page's.
+        if (next.RepeatEssentials && slot.Wide) slot = slot with { Page = 0 };
         var from = next.Slots.FirstOrDefault(p => p.Value == id).Key;
         var occupant = next.Slots.GetValueOrDefault(slot.Key);
         if (from is not null) next.Slots.Remove(from);

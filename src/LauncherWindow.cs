@@ -122,9 +122,9 @@ public sealed class LauncherWindow : Window
         KeyboardNavigation.SetTabNavigation(surface, KeyboardNavigationMode.Cycle);
 
         CompactButton = Emblem("", "", ToggleCompact);
-        ClipboardButton = Emblem("📋", "Clipboard", () => { app.ButtonEffect(Companion, OnScreen(ClipboardButton!)); app.ShowClipboard(Companion); });
-        reminders = Emblem("⏰", "Reminders", () => app.ShowReminderList(Companion));
-        settings = Emblem("⚙", "Settings", () => app.ShowSettings(Companion));
+        ClipboardButton = Emblem(Art("clipboard"), "Clipboard", () => { app.ButtonEffect(Companion, OnScreen(ClipboardButton!)); app.ShowClipboard(Companion); });
+        reminders = Emblem(Art("bell"), "Reminders", () => app.ShowReminderList(Companion));
+        settings = Emblem(Art("gear"), "Settings", () => app.ShowSettings(Companion));
         CloseButton = Emblem("×", "Close shortcuts", Dismiss);
         HeaderButtons = [CompactButton, ClipboardButton, reminders, settings, CloseButton];
         previous = Emblem("‹", "Previous page", () => ChangePage(page - 1));
@@ -313,8 +313,9 @@ public sealed class LauncherWindow : Window
         Title = title.Text = Heading;
         title.FontSize = 17 * scale;
         title.Visibility = TitleShown ? Visibility.Visible : Visibility.Collapsed;
-        CompactButton.Content = Compact ? "+" : "−";
-        AutomationProperties.SetName(CompactButton, Compact ? "Expand shortcut menu" : "Shrink shortcut menu");
+        CompactButton.Content = Art(Compact ? "expand" : "shrink");
+        CompactButton.ToolTip = Compact ? "Expand shortcut menu" : "Shrink shortcut menu";
+        AutomationProperties.SetName(CompactButton, (string)CompactButton.ToolTip);
         // The emblems line up from the right edge of the header, the × last.
         double emblem = Math.Floor(32 * scale), x = Edge + width - Grid.Margin;
         foreach (var button in HeaderButtons.Reverse())
@@ -414,11 +415,14 @@ public sealed class LauncherWindow : Window
         return new Rect(Left + at.X, Top + at.Y, element.ActualWidth, element.ActualHeight);
     }
 
-    private Button Emblem(string text, string name, Action click)
+    /// <summary>The metal mark LauncherArt draws for a header emblem.</summary>
+    private System.Windows.Controls.Image Art(string symbol) => new() { Source = LauncherArt.Emblem(symbol, LauncherArt.Label), Margin = new Thickness(6 * Grid.Scale) };
+
+    private Button Emblem(object content, string name, Action click)
     {
         var button = new Button
         {
-            Content = text, Foreground = Brushes.White, Background = new SolidColorBrush(Alpha(Accent, 0.18)),
+            Content = content, Foreground = Brushes.White, Background = new SolidColorBrush(Alpha(Accent, 0.18)),
             BorderThickness = new Thickness(0), Padding = new Thickness(0), Cursor = Cursors.Hand, ToolTip = name
         };
         AutomationProperties.SetName(button, name);

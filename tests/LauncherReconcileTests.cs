@@ -37,4 +37,22 @@ public class LauncherReconcileTests : IDisposable
         Assert.False(place.Wide);
         Assert.Equal(id, reloaded.Value.IdAt(place, Items));
     }
+
+    [Fact]
+    public void ChoosingAShortcutForARepeatedLargeButtonPutsItOnTheFirstPagesOne()
+    {
+        var store = new LauncherAssignmentStore(folder, Items, Grid);
+        var essentials = new LauncherSlot(0, true, 0, 0);
+        var layout = store.Value.Clone();
+        layout.RepeatEssentials = true;
+        layout.Slots.Remove(layout.Slots.Single(p => p.Value == "s0").Key);
+        layout.Slots[essentials.Key] = "s0";
+        layout.Reconcile(Items, Grid);
+        store.Save(layout);
+        var from = store.Value.Slots.Single(p => p.Value == "s9").Key;
+        store.Assign("s9", essentials with { Page = 1 }, Items, Grid);
+        Assert.Equal("s9", store.Value.IdAt(essentials with { Page = 1 }, Items));
+        Assert.Equal("s9", store.Value.IdAt(essentials, Items));
+        Assert.Equal("s0", store.Value.Slots[from]);
+    }
 }
