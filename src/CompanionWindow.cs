@@ -333,9 +333,11 @@ public sealed class CompanionWindow : Window, ILayered
         lowHealth = Timer(1 / 30.0, TickLowHealth);
         hop = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1 / 60.0) };
         hop.Tick += HopTick;
-        windowPoseTimer = Timer(1, AdvanceWindowPose);
+        // Each wait is drawn afresh, and none follows under reduced motion or once disengaged.
+        windowPoseTimer = Timer(1, () => { AdvanceWindowPose(); ScheduleWindowPose(); });
         boosterTick = Timer(1 / 30.0, TickBoosters);
-        strollWait = Timer(1, () => { strollWait.Stop(); BeginWalk(); });
+        // A stroll refused by a passing hold (a hidden or faded body, say) is tried again a wait later.
+        strollWait = Timer(1, () => { if (BeginWalk()) strollWait.Stop(); });
         restWait = Timer(1, () => { AdvancePose(); restWait.Interval = TimeSpan.FromSeconds(Pacing.PoseDelay(restLength, random.NextDouble())); });
         walkTick = Timer(1 / 60.0, WalkStep);
         winkReturn = Timer(WinkSeconds, EndWink);
@@ -347,19 +349,21 @@ public sealed class CompanionWindow : Window, ILayered
 
         // A press records where it began and whether the launcher was open, because losing focus to
         // the press may already have closed it; a move past the drag distance carries the
-        // companion, and a release without a drag toggles the shortcuts.
-        MouseLeftButtonDown += (_, e) => { down = ScreenAt(e); dragged = false; launcherWasOpen = ShortcutsOpen; };
+        // companion (or, drawn through the tucked dock's strip, moves the strip step by step as the
+        // strip's own drag does), and a release without a drag toggles the shortcuts.
+        MouseLeftButtonDown += (_, e) => { down = stripLast = ScreenAt(e); dragged = false; launcherWasOpen = ShortcutsOpen; };
         MouseMove += (_, e) =>
         {
-            if (e.LeftButton != MouseButtonState.Pressed || dragged || dragging || dock?.Dueling == true) return;
+            if (e.LeftButton != MouseButtonState.Pressed || dragging || dock?.Dueling == true) return;
             var at = ScreenAt(e);
-            if (Math.Abs(at.X - down.X) < SystemParameters.MinimumHorizontalDragDistance
+            if (!dragged && Math.Abs(at.X - down.X) < SystemParameters.MinimumHorizontalDragDistance
                 && Math.Abs(at.Y - down.Y) < SystemParameters.MinimumVerticalDragDistance) return;
-            dragged = true;
-            Drag();
+            if (!dragged) { dragged = true; if (!InStrip) { Drag(); return; } CaptureMouse(); }
+            if (InStrip) { dock?.AdjustTucked(at.X - stripLast.X, at.Y - stripLast.Y); stripLast = at; }
         };
         MouseLeftButtonUp += (_, _) =>
         {
+            if (IsMouseCaptured) ReleaseMouseCapture();
             if (dragged) return;
             if (launcherWasOpen) app.CloseLauncher(); else app.OpenLauncher(this);
         };
@@ -371,6 +375,8 @@ public sealed class CompanionWindow : Window, ILayered
         face.KeyDown += (_, e) => OnKey(e);
         face.GotKeyboardFocus += (_, _) => focusRing.Visibility = Visibility.Visible;
         face.LostKeyboardFocus += (_, _) => focusRing.Visibility = Visibility.Collapsed;
+        // A click hides the ring, as on the dock; focus itself stays on the face.
+        PreviewMouseDown += (_, _) => focusRing.Visibility = Visibility.Collapsed;
         DragEnter += (_, e) => FileDrag(e);
         DragOver += (_, e) => FileDrag(e);
         DragLeave += (_, e) => { if (!Within(this, e) && dropSurface == null) SetFileDragHover(false); };
