@@ -63,7 +63,6 @@ public sealed class ShortcutEditorWindow : Window
         this.app = app;
         Width = 720; Height = 520; MinWidth = 560; MinHeight = 400;
         Icon = App.Icon("app");
-        RememberedSize.Attach(this, app, "shortcutEditor");
         AutomationProperties.SetName(companions, "Companion");
         AutomationProperties.SetName(list, "Shortcuts");
         AutomationProperties.SetName(active, "Active");
