@@ -36,7 +36,7 @@ public sealed class ShortcutEditorWindow : Window
     private readonly WpfTextBox label = Field("Shortcut name");
     private readonly WpfTextBox destination = Field("Website address");
     private readonly WpfButton choose = ReminderUi.Button("C_hoose…", "Choose the folder or app");
-    private readonly Label address = new() { Content = "_Address", Padding = new Thickness(0, 10, 0, 3) };
+    private readonly Label address = new() { Content = "Add_ress", Padding = new Thickness(0, 10, 0, 3) };
     private readonly TextBlock location = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 4) };
     private readonly WpfTextBox note = Field("Note");
     private readonly WpfComboBox icons = new() { MinWidth = 180, VerticalAlignment = VerticalAlignment.Center };
@@ -45,8 +45,8 @@ public sealed class ShortcutEditorWindow : Window
     private readonly WpfCheckBox active = new() { Content = "_Active (shown in the launcher)", Margin = new Thickness(0, 10, 0, 0) };
     private readonly WpfButton delete = ReminderUi.Button("_Delete", "Delete shortcut");
     private readonly WpfButton undo = ReminderUi.Button("_Undo Delete", "Undo delete");
-    private readonly WpfButton up = ReminderUi.Button("Move _Up", "Move shortcut up");
-    private readonly WpfButton down = ReminderUi.Button("Move Do_wn", "Move shortcut down");
+    private readonly WpfButton up = ReminderUi.Button("_Move Up", "Move shortcut up");
+    private readonly WpfButton down = ReminderUi.Button("Mo_ve Down", "Move shortcut down");
     private readonly WpfButton setups = ReminderUi.Button("S_etups…", "Shortcut setups");
     private readonly WpfButton save = App.Button("_Save", primary: true);
     private readonly StackPanel fields = new() { Margin = new Thickness(16, 0, 0, 0) };
