@@ -80,4 +80,15 @@ public class DockBattleTests
 
     [Fact]
     public void HealthCaptionShowsDisplayedOfMaximum() => Assert.Equal("1/100", DockDuel.HealthCaption(.3, 100));
+
+    // A battle companion at 30% health or less shows its reaction, in 1.8 s beats every 3.8 s.
+    [Fact]
+    public void LowHealthReactionShowsAtThirtyPercentInBeats()
+    {
+        Assert.True(LowHealthReaction.Active(true, true, .3));
+        Assert.False(LowHealthReaction.Active(true, true, .31));
+        Assert.False(LowHealthReaction.Active(false, true, .1));
+        Assert.True(LowHealthReaction.Beat(5, true));
+        Assert.False(LowHealthReaction.Beat(6, true));
+    }
 }
