@@ -61,10 +61,11 @@ internal sealed class DockDuel
         Battle.Sync(roster);
         if (dragging) return (Step.Paused, 0);
         if (EndAt is { } end) return (now - end >= Linger ? Step.Over : Step.Showing, 0);
-        Battle.Advance(elapsed * Rate * Speedup);
-        if (!Battle.Finished) return (Step.Fighting, elapsed * Rate * Speedup);
+        var step = elapsed * Rate * Speedup;
+        Battle.Advance(step);
+        if (!Battle.Finished) return (Step.Fighting, step);
         EndAt = now;
-        return (Step.Decided, elapsed * Rate * Speedup);
+        return (Step.Decided, step);
     }
 
     /// <summary>

@@ -65,7 +65,7 @@ public sealed class LauncherAssignmentStore
     {
         var next = Value.Clone();
         // A large button past the first page that repeats the essentials stands for the first page's.
-        if (next.RepeatEssentials && slot.Wide) slot = slot with { Page = 0 };
+        slot = next.Holder(slot);
         var from = next.Slots.FirstOrDefault(p => p.Value == id).Key;
         var occupant = next.Slots.GetValueOrDefault(slot.Key);
         if (from is not null) next.Slots.Remove(from);

@@ -54,7 +54,7 @@ public sealed class LauncherAssignments
     /// <summary>Empties a wide slot; its shortcut moves to the first free compact slot.</summary>
     public void Clear(LauncherSlot slot, LauncherGrid grid)
     {
-        if (grid.Rows < 1 || !Slots.Remove((Repeated(slot) ? slot with { Page = 0 } : slot).Key, out var id)) return;
+        if (grid.Rows < 1 || !Slots.Remove(Holder(slot).Key, out var id)) return;
         for (var page = 0; ; page++)
             foreach (var free in LauncherSlot.Visible(page, grid))
                 if (!free.Wide && !Slots.ContainsKey(free.Key)) { Slots[free.Key] = id; return; }
@@ -63,13 +63,16 @@ public sealed class LauncherAssignments
     /// <summary>A wide slot past the first page that shows the first page's essentials.</summary>
     private bool Repeated(LauncherSlot slot) => RepeatEssentials && slot.Wide && slot.Page > 0;
 
+    /// <summary>The slot that holds what this one shows: the first page's for a repeated wide slot.</summary>
+    public LauncherSlot Holder(LauncherSlot slot) => Repeated(slot) ? slot with { Page = 0 } : slot;
+
     /// <summary>The slots of a page that hold a shortcut.</summary>
     public IEnumerable<LauncherSlot> Visible(int page, LauncherGrid grid) =>
-        LauncherSlot.Visible(page, grid).Where(s => Slots.ContainsKey((Repeated(s) ? s with { Page = 0 } : s).Key));
+        LauncherSlot.Visible(page, grid).Where(s => Slots.ContainsKey(Holder(s).Key));
 
     /// <summary>The active shortcut id on a slot, or null.</summary>
     public string? IdAt(LauncherSlot slot, IReadOnlyList<Shortcut> items) =>
-        Slots.GetValueOrDefault((Repeated(slot) ? slot with { Page = 0 } : slot).Key) is { } id
+        Slots.GetValueOrDefault(Holder(slot).Key) is { } id
         && items.Any(i => i.Id == id && i.IsActive) ? id : null;
 
     public int PageCount(IReadOnlyList<Shortcut> items) =>
