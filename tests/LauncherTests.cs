@@ -68,4 +68,49 @@ public class LauncherTests : IDisposable
         Assert.Equal(positions.IdAt(new LauncherSlot(0, true, 1, 1), items), positions.IdAt(new LauncherSlot(1, true, 1, 1), items));
         Assert.Equal(11, positions.Slots.Count);
     }
+
+    [Fact]
+    public void AShortcutAddedAfterThePositionsWereSavedGetsASlot()
+    {
+        var first = new LauncherAssignmentStore(folder, Items, Grid);
+        first.Save(first.Value);
+        var saved = new Dictionary<string, string>(first.Value.Slots);
+        List<Shortcut> items = [.. Items, Items[0] with { Id = "added", Label = "Added" }];
+        // What the launcher does before building its buttons.
+        first.Value.Reconcile(items, Grid);
+        Assert.Contains("added", first.Value.Slots.Values);
+        Assert.All(saved, p => Assert.Equal(p.Value, first.Value.Slots[p.Key]));
+    }
+
+    [Fact]
+    public void AClearedLargeButtonLeavesItsShortcutAmongTheSmallOnes()
+    {
+        var store = new LauncherAssignmentStore(folder, Items, Grid);
+        var large = new LauncherSlot(0, true, 0, 0);
+        var id = store.Value.IdAt(large, Items)!;
+        store.Clear(large, Grid);
+        var reloaded = new LauncherAssignmentStore(folder, Items, Grid);
+        Assert.Null(reloaded.Value.IdAt(large, Items));
+        var place = LauncherSlot.Parse(reloaded.Value.Slots.Single(p => p.Value == id).Key)!.Value;
+        Assert.False(place.Wide);
+        Assert.Equal(id, reloaded.Value.IdAt(place, Items));
+    }
+
+    [Fact]
+    public void ChoosingAShortcutForARepeatedLargeButtonPutsItOnTheFirstPagesOne()
+    {
+        var store = new LauncherAssignmentStore(folder, Items, Grid);
+        var essentials = new LauncherSlot(0, true, 0, 0);
+        var layout = store.Value.Clone();
+        layout.RepeatEssentials = true;
+        layout.Slots.Remove(layout.Slots.Single(p => p.Value == "s0").Key);
+        layout.Slots[essentials.Key] = "s0";
+        layout.Reconcile(Items, Grid);
+        store.Save(layout);
+        var from = store.Value.Slots.Single(p => p.Value == "s9").Key;
+        store.Assign("s9", essentials with { Page = 1 }, Items, Grid);
+        Assert.Equal("s9", store.Value.IdAt(essentials with { Page = 1 }, Items));
+        Assert.Equal("s9", store.Value.IdAt(essentials, Items));
+        Assert.Equal("s0", store.Value.Slots[from]);
+    }
 }
