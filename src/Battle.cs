@@ -210,7 +210,7 @@ internal static class ToyPaint {
                   // geometry is built anew for every arc particle on every draw.
                   sc.BeginFigure(new System.Windows.Point(c.X + Math.Cos(start) * extent, c.Y - Math.Sin(start) * extent), false, false);
                   sc.ArcTo(new System.Windows.Point(c.X + Math.Cos(finish) * extent, c.Y - Math.Sin(finish) * extent),
-                     new System.Windows.Size(extent, extent), 0, false, System.Windows.Media.SweepDirection.Counterclockwise, true, false);
+                     new System.Windows.Size(extent, extent), 0, p.Length > 180, System.Windows.Media.SweepDirection.Counterclockwise, true, false);
                }
 
                arc.Freeze();
