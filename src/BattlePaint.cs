@@ -37,7 +37,9 @@ internal static class BattlePaint {
     /// Starter, Starfall and Jurassic designs return early through their own painters; every other
     /// design continues with the layered path below.
     /// </summary>
-    public static void Surface(DrawingContext dc, DockWindow dock, Visual visual = null) {
+    public static void Surface(DrawingContext dc, DockWindow dock, Visual visual = null) => Surface(dc, dock, visual, true);
+
+    private static void Surface(DrawingContext dc, DockWindow dock, Visual visual, bool striker) {
         DockDesign d = dock.Design;
         if (d.Style == TeamStyle.Starter) { Starter(dc, dock, visual); return; }
         if (d.Starfall) { StarfallPaint.Draw(dc, dock, false); return; }
@@ -79,7 +81,7 @@ internal static class BattlePaint {
         // The mechanism drawing returns its parts, which are kept on the dock.
         dock.BattleMechanismParts = MechanismPaint.Draw(dc, d.Resource, mechanism, reduced,
             dock.Scale, dock.PixelsPerUnit, fixedY, false);
-        if (moving) Striker(dc, dock);
+        if (moving && striker) Striker(dc, dock);
     }
 
     public static void Striker(DrawingContext dc, DockWindow dock) {
@@ -237,7 +239,7 @@ internal static class BattlePaint {
         if (d.FrontRectangles) {
             Striker(dc, dock);
             var masks = new GeometryGroup(); foreach (var r in d.FrontToyRects) masks.Children.Add(new RectangleGeometry(DockPaint.R(r)));
-            dc.PushClip(masks); Surface(dc, dock); dc.Pop(); return;
+            dc.PushClip(masks); Surface(dc, dock, null, false); dc.Pop(); return;
         }
         if (d.Style == TeamStyle.Scenic) {
             // Scenic front shapes depend on the horizontal offset, so the mask changes as the dock
