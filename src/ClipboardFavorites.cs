@@ -139,6 +139,8 @@ public sealed class ClipboardFavoritesFile
                 // that list's name: links named My Links fails.
                 if (version == 3 && !file.Lists.All(l => !ClipboardFavoriteList.BuiltIns.Any(b => b.Id == l.Id) || ClipboardFavoriteList.BuiltIns.Contains(l)))
                     throw new ClipboardException("This older favorites file contains invalid standard lists. It has been preserved.");
+                if (version == 3)
+                    file.Lists.AddRange(ClipboardFavoriteList.BuiltIns.Where(b => !file.Lists.Contains(b)).ToList());
             }
             // Version is never read into file, so it stays 4 and older sources pass the version
             // check.
