@@ -113,7 +113,7 @@ public sealed class Settings
             settings.PoseFrequency = Pacing.PoseLevel(Math.Clamp(settings.PoseFrequency, 0, 10));
             // Drops nulls and unknown names, then keeps the first profile per name, so two Comet
             // entries leave only the earlier one.
-            settings.Companions = settings.Companions.Where(p => p != null
+            settings.Companions = settings.Companions.Where(p => p != null && p.Name != null
                 && Catalog.Folders.ContainsKey(p.Name)).GroupBy(p => p.Name)
                 .Select(g => g.First()).ToList();
             // Gives every catalog name a profile; added ones use Profile defaults, so they start
