@@ -829,7 +829,7 @@ public sealed class DockWindow : Window, ILayered
         var f = Feet(s); S.Placements[PlacementKey(s)] = new[] { f.X + dx / Scale, f.Y - dy / Scale };
         // After Place the stored placement is rewritten from the companion's actual feet, so the
         // saved value matches where it really ended up.
-        app.Save(); Place(s); S.Placements[PlacementKey(s)] = new[] { Feet(s).X, Feet(s).Y }; Restack();
+        Place(s); S.Placements[PlacementKey(s)] = new[] { Feet(s).X, Feet(s).Y }; app.Save(); Restack();
     }
     internal int ToyFocus => toyFocus;
     internal IReadOnlyList<(DockRegion Kind, Box Rect)> Toys => Design.Toys();
