@@ -193,6 +193,9 @@ sealed class EdgeHandleWindow : Window, ILayered
             image.Source = new Imaging.CroppedBitmap(snapshot,
                 new Int32Rect(cropX, 0, keep, snapshot.PixelHeight));
         }
+        Title = "Show Companion Dock";
+        Automation.SetName(button, Title);
+        Collapsed = false;
         Move(rect);
     }
 
