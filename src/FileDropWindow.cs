@@ -199,7 +199,9 @@ public sealed class FileDropWindow : Window
          IsBusy = true; UpdateControls(); status.Text = operation == FileDropOperation.Copy ? "Copying…" : "Moving…";
          // Awaited from the UI thread, so the lines after it resume there and may touch the
          // controls.
-         var results = await Execute(Sources, folder, operation);
+         IReadOnlyList<FileDropResult> results;
+         try { results = await Execute(Sources, folder, operation); }
+         catch (Exception e) { IsBusy = false; UpdateControls(); status.Text = e.Message; return; }
          IsBusy = false; IsFinished = true; Results = results; UpdateControls();
          cancel.Content = "Done";
          status.Text = FileDropTransfer.Summary(operation, results);
