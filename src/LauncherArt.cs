@@ -52,8 +52,10 @@ public static class LauncherArt
     {
         if (Custom(item, images) is not null) return "custom";
         if (item.Kind != ShortcutKind.Web && Exists(item.Destination)) return "shell";
-        if (File.Exists(Path.Combine(Folder, LauncherIcons.Reference(item) + ".png"))) return "png";
-        if (File.Exists(Path.Combine(Folder, LauncherIcons.Reference(item) + ".svg")))
+        if (ShortcutCatalog.ValidID(LauncherIcons.Reference(item))
+            && File.Exists(Path.Combine(Folder, LauncherIcons.Reference(item) + ".png"))) return "png";
+        if (ShortcutCatalog.ValidID(LauncherIcons.Reference(item))
+            && File.Exists(Path.Combine(Folder, LauncherIcons.Reference(item) + ".svg")))
             return "svg";
         // The last step reports the fallback name, e.g. "symbol:globe", whether or not that name
         // is a key of Symbols.
