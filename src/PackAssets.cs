@@ -132,7 +132,7 @@ public static class PackAssets
 
     // Folder of a robot's sheets, taken from the robots pack when installed packs are tracked.
     public static string RobotFolder(string folder) => InstalledPack is null
-        ? Path.Combine(Root, folder)
+        ? Path.Combine(Root, "Packs", "robots", "Resources", "Characters", folder)
         : Path.GetDirectoryName(Resolve("Characters/" + folder + "/neutral-right.png", "robots"))!;
 }
 
