@@ -123,7 +123,7 @@ internal static class RevisedKnight
                     // Glow runs from 0 to o. The green channel goes from 71 at glow 0 to 199 at
                     // glow 1, and each oval lifts by glow*1.1.
                     for (int k=0;k<xs.Length;k++) { var b=Rect(xs[k]-12,640,25,17); double glow=Math.Max(0,Math.Sin(raw*12+k*2))*o; DockPaint.Oval(dc,Fill(Color.FromRgb(255,(byte)Math.Round((.28+glow*.5)*255),38),(.25+glow*.6)*o),null,b.Offset(0,-glow*1.1)); }
-                    Piece(dc,Oval(Rect(312,603,34,35)),Pt(331,639),original,Math.Sin(raw*9)*.1*o); break; }
+                    Patch(dc,Oval(Rect(312,603,34,35)),plate); Piece(dc,Oval(Rect(312,603,34,35)),Pt(331,639),original,Math.Sin(raw*9)*.1*o); break; }
                 case DockRegion.Clipboard:
                     Chest(dc,raw,o,original,plate); break;
             }
