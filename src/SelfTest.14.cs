@@ -517,6 +517,7 @@ static partial class SelfTest
         var idle = (astra.BoosterCount, astra.BoostersMoving, comet.BoosterCount);
         int others = desktop.Where(c => c.Profile.Name is not ("Astra" or "Comet"))
             .Sum(c => c.BoosterCount);
+        var travelLevel = app.State.TravelFrequency;
         app.State.TravelFrequency = 0;
         // TravelFrequency is set to 0 before the walk. The walk heads left when Astra's Left is
         // past 900 and right otherwise. At 0.5 s she must have two boosters, be moving, and show a
@@ -558,6 +559,7 @@ static partial class SelfTest
         await Tour.Sleep(3.0);
         self.Refresh();
         app.State.PoseFrequency = poseLevel;
+        app.State.TravelFrequency = travelLevel;
         app.MovementChanged();
         double busyMs = (self.TotalProcessorTime - before).TotalMilliseconds;
         double percent = busyMs / (3.0 * 1000 * Environment.ProcessorCount) * 100.0;
