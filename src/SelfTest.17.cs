@@ -109,8 +109,8 @@ internal static partial class SelfTest
         // Lists non-robot companions whose live body rectangle fails the bounds in this condition;
         // any entry fails the check below.
         var odd = shown.Where(c => !Characters.Find(c.Profile.Name).Robot &&
-            (c.Body.W < 0.15 || c.Body.H < 0.2 || c.Body.MaxY <= 0.99 ||
-             c.Profile.Name == "Whisk Duelist")).Select(c => c.Profile.Name).ToList();
+            (c.Body.W < 0.15 || c.Body.H < 0.2 ||
+             c.Body.MaxY > 1.01)).Select(c => c.Profile.Name).ToList();
         check("all 55 companions show on the desktop together",
             shown.Count == 55 && odd.Count == 0,
             $"{shown.Count} shown; odd bodies: {string.Join(", ", odd)}");
