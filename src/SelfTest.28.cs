@@ -252,9 +252,9 @@ internal static partial class SelfTest
         // Stops here, before the local helpers below.
         return;
 
-        // Toggles through the dock that the named companion reports, not through app.Dock.
+        // Toggles through the current dock, app.Dock, so companions out on the desktop can be switched too.
         void geq(string name)                                                 // through the dock's menu: one switch at a time
-            => app.Companion(name)!.Dock!.Toggle(name);
+            => app.Dock!.Toggle(name);
         // Returns a fresh array of the current dock's resident names in order, so earlier
         // snapshots stay unchanged by later toggles.
         string[] ger() => app.Dock!.SeatWindows.Select(w => w.Profile.Name).ToArray();
