@@ -149,7 +149,7 @@ internal static partial class SelfTest
         // own menu opens — the music one here.
         var bag = toys.ToList().FindIndex(t => t.Item1 == DockRegion.Bag);
         // Right presses wrap, so this loop reaches the striking toy from any starting index.
-        while (dock.ToyFocus != bag)
+        for (var step = 0; step < toys.Count && dock.ToyFocus != bag; step++)
         {
             Press(System.Windows.Input.Key.Right);
         }
@@ -164,7 +164,7 @@ internal static partial class SelfTest
         // Lets the strike and Torq's reaction finish before the menu test.
         await Wait(1.5);
         var boombox = toys.ToList().FindIndex(t => t.Item1 == DockRegion.Boombox);
-        while (dock.ToyFocus != boombox)
+        for (var step = 0; step < toys.Count && dock.ToyFocus != boombox; step++)
         {
             Press(System.Windows.Input.Key.Right);
         }
