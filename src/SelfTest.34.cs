@@ -472,6 +472,7 @@ internal static partial class SelfTest
                 app.State.Sidekicks[kv.Key] = kv.Value;
             app.State.SidekicksIntroduced = introduced;
             app.State.ReducedMotion = reduced;
+            host.Start();
             // The recorded design comes back last, with a wait so the next test starts from a
             // settled dock.
             app.SetDockDesign(design, false);
