@@ -300,11 +300,11 @@ internal static partial class SelfTest
             string.Join(", ", cadences.Select(w => w.ToString("0.00"))));
         app.State.PoseFrequency = 0;
         app.MovementChanged();
-        // A companion with no saved coordinate passes that axis, and the detail lists only those
-        // whose Left drifted by more than 0.5.
+        // Each companion's saved X and Y must still equal the snapshot, and the detail lists only
+        // those whose saved home changed.
         check("strolling never changes a companion's saved home",
-            undocked.All(c => Near(c.Left, homes[c.Profile.Name].X ?? c.Left, 0.5) && Near(c.Top, homes[c.Profile.Name].Y ?? c.Top, 0.5)),
-            string.Join(", ", undocked.Where(c => !Near(c.Left, homes[c.Profile.Name].X ?? c.Left, 0.5)).Select(c => c.Profile.Name)));
+            undocked.All(c => c.Profile.X == homes[c.Profile.Name].X && c.Profile.Y == homes[c.Profile.Name].Y),
+            string.Join(", ", undocked.Where(c => c.Profile.X != homes[c.Profile.Name].X || c.Profile.Y != homes[c.Profile.Name].Y).Select(c => c.Profile.Name)));
 
         // — A pack companion's peace sign shows for a moment, then its next resting
         // pose follows.
