@@ -95,7 +95,7 @@ internal static partial class SelfTest
     // a gap between 1.4 and 1.6 and less than 1 square unit left in the clip.
     check("every striking head moves whole at both ends of its wiggle, changing only the picture around its toy; in front, its still footprint and a 1.5-unit rim are left out while it plays",
         appearance.Count == 0 && inFront.Count > 0 && inFront.All(g => g.Grown > 1.4 && g.Grown < 1.6 && g.Left < 1),
-        $"{revised.Count} docks, {inFront.Count} with the striking toy in front (grown {inFront.Min(g => g.Grown):0.00}–{inFront.Max(g => g.Grown):0.00}, left in front up to {inFront.Max(g => g.Left):0.000} square units at {inFront.MaxBy(g => g.Left).Key}); problems: {string.Join("; ", appearance)}");
+        $"{revised.Count} docks, {inFront.Count} with the striking toy in front" + (inFront.Count == 0 ? "" : $" (grown {inFront.Min(g => g.Grown):0.00}–{inFront.Max(g => g.Grown):0.00}, left in front up to {inFront.Max(g => g.Left):0.000} square units at {inFront.MaxBy(g => g.Left).Key})") + $"; problems: {string.Join("; ", appearance)}");
 
     var problems = new List<string>();
     var film = new List<string>();
@@ -104,8 +104,8 @@ internal static partial class SelfTest
     {
         var layout = art.Revised!;
         var flag = layout.Layout;
-        var rest = closed[art.Key];
-        // Mailbox at stage 1.20, compared with the rest render from the first loop.
+        var rest = checkStaging(layout, _ => null, false, false);
+        // Mailbox at stage 1.20, compared with a rest render made with the same flags.
         var picked = checkStaging(layout, k => k == DockRegion.Mailbox ? 1.20 : null, false, false);
         // Only pixels inside this rectangle built from MailboxRegion are examined below.
         var intact = RevisedDock.Rect(RevisedDock.MailboxRegion.Item1, RevisedDock.MailboxRegion.Item2, RevisedDock.MailboxRegion.Item3, RevisedDock.MailboxRegion.Item4);
