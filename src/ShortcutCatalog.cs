@@ -128,9 +128,10 @@ public sealed class ShortcutCatalog
         {
             // A JSON null inside the array arrives as a null element and is caught here;
             // HashSet.Add returns false on a repeat, and the default comparer is case-sensitive.
-            if (shortcut is null || !ValidID(shortcut.Id) || !ids.Add(shortcut.Id))
+            if (shortcut is null || shortcut.Id is null || !ValidID(shortcut.Id) || !ids.Add(shortcut.Id))
                 throw CatalogException.Invalid("Shortcut IDs must be unique letters, numbers, dashes or underscores.");
-            if (shortcut.Label.Trim().Length == 0 || Characters(shortcut.Label) > 100 || shortcut.Label.Any(IsNewline) ||
+            if (shortcut.Label is null || shortcut.Note is null || shortcut.Destination is null ||
+                shortcut.Label.Trim().Length == 0 || Characters(shortcut.Label) > 100 || shortcut.Label.Any(IsNewline) ||
                 Characters(shortcut.Note) > 4096 || Encoding.UTF8.GetByteCount(shortcut.Destination) > 16384 || shortcut.Destination.Contains('\0') ||
                 (shortcut.Group is not null && (shortcut.Group.Length == 0 || Characters(shortcut.Group) > 100)) ||
                 (shortcut.Icon is not null && !ValidID(shortcut.Icon)))
@@ -150,7 +151,7 @@ public sealed class ShortcutCatalog
             }
         }
         // Value length counts UTF-16 code units, not bytes.
-        if (!Bookmarks.All(b => ValidID(b.Key) && b.Value.Length <= 1_400_000))
+        if (!Bookmarks.All(b => ValidID(b.Key) && b.Value is not null && b.Value.Length <= 1_400_000))
             throw CatalogException.Invalid("Invalid folder or application bookmark.");
     }
 
