@@ -248,10 +248,11 @@ public sealed class ShortcutStore
 
     public string Resolve(Shortcut item)
     {
-        // Whether a shortcut is active comes from the committed item with the same id, while Kind,
-        // Destination and Label come from the argument.
-        if (Item(item.Id)?.IsActive != true)
+        // Whether a shortcut is active, and its Kind, Destination and Label, all come from the
+        // committed item with the same id.
+        if (Item(item.Id) is not { IsActive: true } committed)
             throw CatalogException.Invalid("This shortcut is not active. Activate it in Edit Shortcuts first.");
+        item = committed;
         if (item.Kind == ShortcutKind.Web)
         {
             // WebUrl yields null for an unusable destination; a valid one is returned in its
