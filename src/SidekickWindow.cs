@@ -386,7 +386,7 @@ internal sealed class SidekickWindow : Window, ILayered
             Normal(0) is not { } body) return;
         kicks = SidekickArt.KickFrames(Kind, body);
         KickFrame = 0; ActiveMotion = "drag-kick";
-        image.Source = kicks[0]; kick.Start();
+        image.Source = kicks[0]; kick.Interval = TimeSpan.FromSeconds(DesktopSidekicks.KickFrame); kick.Start();
     }
 
     /// <summary>
