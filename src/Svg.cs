@@ -45,13 +45,15 @@ public static class Svg
             var id = (string?)e.Attribute("id");
             if (id != null) doc.Ids.TryAdd(id, e);
         }
-        // Class rules come from the text of every style element; the pattern takes a name after a
-        // dot and the brace block after it, so .a{fill:red} stores a with fill=red. A later rule
+        // Class rules come from the text of every style element; the pattern takes one or more
+        // comma-separated names after dots and the brace block after them, so .a{fill:red} stores
+        // a with fill=red and .a,.b{fill:red} stores both. A later rule
         // for the same class name replaces the earlier dictionary entirely rather than merging
         // into it.
         foreach (var style in root.Descendants().Where(e => e.Name.LocalName == "style"))
-            foreach (Match m in Regex.Matches(style.Value, @"\.([\w-]+)\s*\{([^}]*)\}"))
-                doc.Classes[m.Groups[1].Value] = Declarations(m.Groups[2].Value);
+            foreach (Match m in Regex.Matches(style.Value, @"(\.[\w-]+(?:\s*,\s*\.[\w-]+)*)\s*\{([^}]*)\}"))
+                foreach (Match c in Regex.Matches(m.Groups[1].Value, @"\.([\w-]+)"))
+                    doc.Classes[c.Groups[1].Value] = Declarations(m.Groups[2].Value);
         return doc;
     }
     /// <summary>
