@@ -53,4 +53,13 @@ public class ClipboardTests
         Assert.Equal(v1, File.ReadAllText(Path.Combine(folder, "clipboard-favorites.v1.json")));
         Assert.Equal(4, ClipboardFavoritesFile.Decode(File.ReadAllBytes(path)).SourceVersion);
     }
+
+    [Fact]
+    public void VersionThreeWithoutTheStandardListsGainsThem()
+    {
+        var json = "{\"version\": 3, \"lists\": [{\"id\": \"recipes\", \"name\": \"Recipes\"}], \"items\": [{\"id\": \"A\", \"name\": \"Hi\", \"text\": \"Hello\"}]}";
+        var (file, version) = ClipboardFavoritesFile.Decode(System.Text.Encoding.UTF8.GetBytes(json));
+        Assert.Equal(3, version);
+        Assert.Contains(file.Lists, l => l.Id == ClipboardFavoriteList.OthersId);
+    }
 }

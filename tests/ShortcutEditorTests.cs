@@ -26,6 +26,19 @@ public class ShortcutEditorTests : IDisposable
         var refused = Assert.Throws<CatalogException>(() => store.SaveDraft(stale));
         Assert.Equal(CatalogProblem.Conflict, refused.Problem);
         Assert.DoesNotContain(Open().Shortcuts, s => s.Label == "Changed");
+
+        var held = store.Item("home")!;
+        draft = new ShortcutDraft(store.Shortcuts);
+        draft.SetDestination(draft.Items.FindIndex(s => s.Id == "home"), "https://moved.example.com/");
+        store.SaveDraft(draft);
+        Assert.Equal("https://moved.example.com/", store.Resolve(held));
+    }
+
+    [Fact]
+    public void ACatalogWithANullLabelIsAnInvalidCatalog()
+    {
+        var json = """{"schemaVersion": 2, "bookmarks": {}, "shortcuts": [{"id": "a", "label": null, "kind": "web", "destination": "", "note": ""}]}""";
+        Assert.Throws<CatalogException>(() => ShortcutCatalog.Decode(System.Text.Encoding.UTF8.GetBytes(json)));
     }
 
     [Fact]
