@@ -21,7 +21,7 @@ static partial class SelfTest
 {
     // Centre the dock on its screen, then walk its arrows, its resize control and its tucks
     // at each edge, checking every step and saving pictures along the way.
-    public static async Task Run(App app, Checker check, Action<string, Window[]> save, string output)
+    public static async Task DockControlsTour(App app, Checker check, Action<string, Window[]> save, string output)
     {
         // The design name chosen here is also the key for the saved width read after the resize
         // drag. The pause lets the dock settle before any geometry is read.

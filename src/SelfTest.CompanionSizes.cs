@@ -29,7 +29,7 @@ internal static partial class SelfTest
     /// <summary>Left, top and width, compared exactly to tell whether a window moved or resized.</summary>
     static (double X, double Y, double W) Plan(CompanionWindow c) => Geometry(c);
 
-    public static async Task RunAsync(App app, string output, Checker check, Action<string, Window[]> save)
+    public static async Task CompanionSizesTour(App app, string output, Checker check, Action<string, Window[]> save)
     {
         // An older settings.json held one On Dock Size for the whole dock and one desktop size;
         // loading it keeps both and gives nobody a size of their own.

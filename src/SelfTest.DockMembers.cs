@@ -25,7 +25,7 @@ internal static partial class SelfTest
     /// save takes a frame name and the windows to capture, with an empty array where no window is
     /// named; every check call passes a description, a pass condition and a detail string.
     /// </summary>
-    private static async Task Run(App app, Action<string, Window[]> save, Checker check)
+    private static async Task DockMembersTour(App app, Action<string, Window[]> save, Checker check)
     {
         var settings = app.State!.Dock;
         var others = settings.Placements.Where(p => p.Key.StartsWith("torq-companion.", StringComparison.Ordinal)).ToList();

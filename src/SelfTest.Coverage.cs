@@ -25,7 +25,7 @@ internal static partial class SelfTest
     /// check takes a label, a pass condition and a detail string. save takes a picture name and the
     /// windows to capture.
     /// </summary>
-    public static async Task RunAsync(App app, Checker check, Action<string, Window[]> save)
+    public static async Task CoverageTour(App app, Checker check, Action<string, Window[]> save)
     {
         // --- the store, and pose coverage: every robot reaction in every colour, every pack reaction, for every
         //     pack companion (a missing pose would render the app's own placeholder -- flag every one)

@@ -18,7 +18,7 @@ internal static partial class SelfTest
     /// Makes seven check calls, each combining several flags gathered during its stage into one
     /// boolean, with a detail string showing the individual values.
     /// </summary>
-    public static async Task RunAsync(App app, Action<string, Window[]> save, Checker check)
+    public static async Task SkirmishTour(App app, Action<string, Window[]> save, Checker check)
     {
         var dock = app.State.Dock;
         var design = dock.Design;

@@ -22,7 +22,7 @@ namespace CompanionDock;
 /// </summary>
 internal static partial class SelfTest
 {
-    private static async Task Session(App app, Action<string, Window[]> save, Checker check, string output)
+    private static async Task RehearsalTour(App app, Action<string, Window[]> save, Checker check, string output)
     {
         // Pixels that differ clearly between two pictures of the dock.
         int Diff(System.Windows.Media.Imaging.BitmapSource a, System.Windows.Media.Imaging.BitmapSource b) => PixelDifference(a, b);

@@ -22,7 +22,7 @@ internal static partial class SelfTest
     /// <summary>The sidekick tests. Every sidekick must have its art. The Email, Files and web sidekicks are then
     /// tested on the dock, while it is tucked and with another design, and on the desktop. They are also carried,
     /// clicked, used from their menus and from the companion browser, hidden, and restored after a restart.</summary>
-    static async Task selfTestSidekicks(App app, Action<string, Window[]> save, Checker check)
+    static async Task SidekicksTour(App app, Action<string, Window[]> save, Checker check)
     {
         // The state is read only after this point, so the early return leaves nothing to restore.
         var host = app.Sidekicks;

@@ -17,7 +17,7 @@ namespace CompanionDock;
 
 internal static partial class SelfTest
 {
-    public static async Task RunAsync(string output, App app, Action<string, Window[]> save, Checker check)
+    public static async Task MacImportTour(string output, App app, Action<string, Window[]> save, Checker check)
     {
         var folder = Path.Combine(output, "Mac Companion Dock");
         // Removes any folder left from an earlier run, so the import sees only the files written

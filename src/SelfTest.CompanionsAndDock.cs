@@ -22,7 +22,7 @@ internal static partial class SelfTest
     /// check receives a behaviour's description, whether it passed and a detail string. save
     /// receives a snapshot name and the windows to capture. Wait takes seconds.
     /// </summary>
-    private static async Task Validate(App app, Checker check, Action<string, Window[]> save)
+    private static async Task CompanionsAndDockTour(App app, Checker check, Action<string, Window[]> save)
     {
         app.SetDockDesign("torq-companion", false);
         foreach (var companion in app.State.Companions)

@@ -16,7 +16,7 @@ internal static partial class SelfTest
     /// Each check call takes a description, a pass flag and a detail string that explains a
     /// failure.
     /// </summary>
-    async static Task Checks(App app, Checker check, Action<string, Window[]> save)
+    async static Task PeekingGhostTour(App app, Checker check, Action<string, Window[]> save)
     {
         // The dock menu's top-level item with exactly this header, or null.
         System.Windows.Controls.MenuItem? TorqMenuEntry(System.Windows.Controls.ItemsControl menu, string header) => Item(menu, header);
