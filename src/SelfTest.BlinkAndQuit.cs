@@ -50,7 +50,7 @@ static partial class SelfTest
         var panel = new List<(string Caption, BitmapSource[] Frames)>();
         foreach (CharacterInfo info in Characters.All)
         {
-            Profile character = Gan(info.Name);
+            Profile character = ProfileNamed(info.Name);
             bool blinks = false;
             foreach (string id in poses)
             {
@@ -68,10 +68,10 @@ static partial class SelfTest
                 else
                 {
                     // Each array holds four bytes per pixel, and the loop below treats the fourth
-                    // byte as alpha. The variable named `closed` holds frames[0], and `b` holds
+                    // byte as alpha. The variable named `half` holds frames[0], and `b` holds
                     // frames[1], which is the frame compared against the resting picture.
-                    byte[] a = Pixels(resting), b = Pixels(frames[1]), closed = Pixels(frames[0]);
-                    if (b.Length != a.Length || closed.Length != a.Length) problems.Add(info.Name + " " + id + ": frame size");
+                    byte[] a = Pixels(resting), b = Pixels(frames[1]), half = Pixels(frames[0]);
+                    if (b.Length != a.Length || half.Length != a.Length) problems.Add(info.Name + " " + id + ": frame size");
                     else
                     {
                         int changed = 0;
@@ -104,20 +104,20 @@ static partial class SelfTest
         }
 
         // The eleven names expected to have no blink on any of the seven poses.
-        string[] withoutPoses = ["Astra", "Comet", "Torq", "Halo", "Nova", "Pumpkin Brawler", "Jewel Dragon",
+        string[] expectedWithout = ["Astra", "Comet", "Torq", "Halo", "Nova", "Pumpkin Brawler", "Jewel Dragon",
             "Jewel Phoenix", "Jewel Deer", "Jewel Tortoise", "Jewel Serpent"];
         // Both name lists are sorted before comparing, so order doesn't matter, but a missing,
         // extra or duplicated name fails the check.
         check("fitted blinks for the 44 companions the Mac blinks; the Prism Prowlers (rejected), " +
             "the Pumpkin Brawler (carved eyes) and the five robots (screen faces) have none",
-            with.Count == 44 && without.OrderBy(n => n).SequenceEqual(withoutPoses.OrderBy(n => n)),
+            with.Count == 44 && without.OrderBy(n => n).SequenceEqual(expectedWithout.OrderBy(n => n)),
             $"{with.Count} blink on {framesMade} poses; without: {string.Join(", ", without)}");
         check("each blink changes the eyes (at least a dozen pixels, under 6% of the picture) and keeps the body's " +
             "outline exactly (the T-Rex's patches draw over it)", problems.Count == 0, string.Join("; ", problems.Take(10)));
 
         // — Not on the Ghost Captain's standing poses, but on his other expressions; those
         //   with sideways idle poses blink both ways, and blinks still draw at a small size.
-        Profile ghost = Gan("Ghost Captain");
+        Profile ghost = ProfileNamed("Ghost Captain");
         // True only when both standing poses return null and the happy pose returns frames.
         bool standing = Catalog.BlinkFrames(ghost, "neutral-right", DockSource(ghost, "neutral-right", 280)) == null &&
             Catalog.BlinkFrames(ghost, "neutral-left", DockSource(ghost, "neutral-left", 280)) == null &&
@@ -125,9 +125,9 @@ static partial class SelfTest
         // These calls pass a pixel size rather than a bitmap. The check requires frames for every
         // listed name at 64 and, below, for both idle directions at 192.
         bool small = new[] { "Cotton Candy Witch", "T-Rex", "Bastion", "Lantern Ghost", "Whisk Duelist" }
-            .All(name => Catalog.BlinkFrames(Gan(name), "idle-right", DockSource(Gan(name), "idle-right", 64)) is not null);
+            .All(name => Catalog.BlinkFrames(ProfileNamed(name), "idle-right", DockSource(ProfileNamed(name), "idle-right", 64)) is not null);
         bool bothWays = new[] { "T-Rex", "Raptor", "Lyra", "Windup Knight" }.All(
-            name => Catalog.BlinkFrames(Gan(name), "idle-right", DockSource(Gan(name), "idle-right", 192)) is not null && Catalog.BlinkFrames(Gan(name), "idle-left", DockSource(Gan(name), "idle-left", 192)) is not null);
+            name => Catalog.BlinkFrames(ProfileNamed(name), "idle-right", DockSource(ProfileNamed(name), "idle-right", 192)) is not null && Catalog.BlinkFrames(ProfileNamed(name), "idle-left", DockSource(ProfileNamed(name), "idle-left", 192)) is not null);
         check("the Ghost Captain's standing and sideways idle poses don't blink and his other expressions do; " +
             "dinosaurs and others with sideways idle poses blink both ways; blinks still draw at a small desktop size",
             standing && small && bothWays, $"Ghost Captain held {standing}; small {small}; both ways {bothWays}");
@@ -176,7 +176,7 @@ static partial class SelfTest
                 new Rect(0, 0, 732, closeCandidates.Length * 376));
             for (int i = 0; i < closeCandidates.Length; i++)
             {
-                Profile character = Gan(closeCandidates[i]);
+                Profile character = ProfileNamed(closeCandidates[i]);
                 BitmapSource resting = DockSource(character, "neutral-right", 560);
                 BitmapSource[]? frames = Catalog.BlinkFrames(character, "neutral-right", resting);
                 // A candidate without frames is skipped, which leaves its 376-pixel band as empty
@@ -373,7 +373,7 @@ static partial class SelfTest
 
         // A companion's profile by name, a pose as the dock shows it, and time for the
         // dispatcher to run.
-        Profile Gan(string name) => app.Profile(name);
+        Profile ProfileNamed(string name) => app.Profile(name);
         BitmapSource DockSource(Profile profile, string role, double size) => Take(profile, role, size);
         Task Pump(double seconds) => Pause(seconds);
     }

@@ -299,8 +299,8 @@ static partial class SelfTest
 
                 var astra = dancers.FirstOrDefault(w => w.Profile.Name == "Astra");
                 var comet = dancers.FirstOrDefault(w => w.Profile.Name == "Comet");
-                // The lead is the gap between the two dancers' Tab positions; it stays 0 if either
-                // dancer is absent or either pose has a negative Tab.
+                // The lead is the gap between the two dancers' music-pose numbers (MusicRank); it
+                // stays 0 if either dancer is absent or either pose has a negative number.
                 var lead = astra != null && comet != null && SelfTest.MusicRank(astra.CurrentPose) >= 0
                     && SelfTest.MusicRank(comet.CurrentPose) >= 0
                         ? Math.Abs(SelfTest.MusicRank(astra.CurrentPose) - SelfTest.MusicRank(comet.CurrentPose))
@@ -600,19 +600,19 @@ static partial class SelfTest
             var bottom = lead.Top + lead.Body.MaxY * lead.Height;
             for (var k = 1; k < g.Count; k++)
             {
-                var it = g[k];
-                var next = g[k - 1];
-                var (open, far) = it.WorkArea();
+                var follower = g[k];
+                var ahead = g[k - 1];
+                var (open, far) = follower.WorkArea();
                 // Each follower's expected left is worked out from the previous member's centre
                 // and the lead's facing. It is then clamped so that its body stays inside its own
                 // team's half of the work area.
                 var wanted = Parties.Clamp(
-                    Parties.FollowerLeft(next.Left + next.Width / 2, next.Width, it.Width, lead.Facing),
-                    it.Body.X * it.Width, it.Body.MaxX * it.Width,
-                    Parties.Half(open, far, party.TeamOf(it)));
+                    Parties.FollowerLeft(ahead.Left + ahead.Width / 2, ahead.Width, follower.Width, lead.Facing),
+                    follower.Body.X * follower.Width, follower.Body.MaxX * follower.Width,
+                    Parties.Half(open, far, party.TeamOf(follower)));
                 // Both the left position and the feet line must be within 2.5 units.
-                if (!Near(it.Left, wanted, 2.5)) return false;
-                if (!Near(it.Top + it.Body.MaxY * it.Height, bottom, 2.5)) return false;
+                if (!Near(follower.Left, wanted, 2.5)) return false;
+                if (!Near(follower.Top + follower.Body.MaxY * follower.Height, bottom, 2.5)) return false;
             }
 
             return true;
@@ -626,14 +626,14 @@ static partial class SelfTest
             // example, with Left 100, Torq 150 wide and two followers 200 wide, the line reaches
             // 100 + 2 × 164 = 428, which is then compared with the right half's edge less the last
             // member's body extent.
-            return torq.Left + left.Skip(1).Sum(c => Math.Max(c.Width, torq.Width) * 0.82)
+            return torq.Left + left.Skip(1).Sum(c => Math.Max(c.Width, torq.Width) * Parties.Spacing)
                 > right - left[^1].Body.MaxX * left[^1].Width;
         }
 
         internal bool IsStride(double g)
         {
             // Checks a gap against one stride within 3 units, for example 164 for a width of 200.
-            return Near(g, torq.Width * 0.82, 3);
+            return Near(g, torq.Width * Parties.Spacing, 3);
         }
 
         internal bool HasHome(Profile p)

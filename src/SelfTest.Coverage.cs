@@ -71,8 +71,8 @@ internal static partial class SelfTest
                 missing.Add($"{pack.Name} has {shortcuts} shortcut pictures");
             }
             // These roles must each have art of their own for every pack companion.
-            var hello = new[] { "copy", "reminder-created", "reminder-completed", "reminder-due", "action-error", "wave", "action-app", "action-music", "action-click" };
-            foreach (var role in hello)
+            var ownArtRoles = new[] { "copy", "reminder-created", "reminder-completed", "reminder-due", "action-error", "wave", "action-app", "action-music", "action-click" };
+            foreach (var role in ownArtRoles)
             {
                 // PoseFiles yields candidate file names in order, and the first that exists on
                 // disk is used; if none exists, First throws and the run stops here.
@@ -86,7 +86,7 @@ internal static partial class SelfTest
             }
         }
         // The colours whose full-size art has an opaque backdrop, and the poses a pack's art is known to lack.
-        var backdrops = new[] { "red", "orange", "yellow" }.SelectMany(color => new[] { "torq", "toybox-knight", "earth-guard" }.Select(base64name => $"{base64name}-{color}")).ToHashSet();
+        var backdrops = new[] { "red", "orange", "yellow" }.SelectMany(color => new[] { "torq", "toybox-knight", "earth-guard" }.Select(baseName => $"{baseName}-{color}")).ToHashSet();
         // Entries must match a missing string exactly, in the "name role" form built above.
         var artGaps = new HashSet<string>() { "Triceratops action-app" };
         var list = missing.Where(m => !artGaps.Contains(m) && !new[] { "red", "orange", "yellow" }.Any(color => m.StartsWith($"Astra {color} action-x-5") || m.StartsWith($"Astra {color} action-x-6"))).ToList();
@@ -283,12 +283,12 @@ internal static partial class SelfTest
         // --- a robot speaking for the app: on his dock Torq doesn't react to copies and reminders
         var torq = Companion("Torq");
         // Reactions is read as a count and must be unchanged after the copy cue.
-        int poses = torq.Reactions;
+        int reactionsBefore = torq.Reactions;
         // With no companion given, the app picks one; the returned flag says whether any reaction
         // was shown.
         bool shown = app.CompanionReaction("copy", null);
         check("a robot speaking for the app (Torq on his dock) doesn't react to copies or reminders, as on the Mac",
-              !shown && torq.Reactions == poses && app.Dock?.Resident == torq,
+              !shown && torq.Reactions == reactionsBefore && app.Dock?.Resident == torq,
               "");
 
         // --- a pack dock: rebuilt with the Windup Knight, a favorite that's copied shows his copy pose
@@ -306,16 +306,16 @@ internal static partial class SelfTest
         app.Favorites.Save(favorite);
         app.ShowClipboard();
         await Pause(0.8);
-        var cp = app.ClipboardWindow!;
+        var clipboardWindow = app.ClipboardWindow!;
         // Refresh with the favorite's id selects it, which CopySelected needs.
-        cp.Refresh(favorite.Id);
-        cp.CopySelected();
+        clipboardWindow.Refresh(favorite.Id);
+        clipboardWindow.CopySelected();
         await Pause(0.2);
         string knightPose = knight.CurrentPose;
         check("copying a clipboard favorite: the Windup Knight on his dock shows his copy pose",
               copied.SequenceEqual(["Hello"]) && knight.Dock != null && knight.Reaction == "copy" && knightPose.StartsWith("copy"),
               $"{knight.Reaction} {knightPose}");
-        cp.Close();
+        clipboardWindow.Close();
         app.CopyToClipboard = realCopy;
         app.Favorites.Delete(favorite);
         await Pause(2.6);
@@ -356,14 +356,14 @@ internal static partial class SelfTest
         // --- a battle: a companion in a duel doesn't react
         app.SetDockDesign("robot-battle", false);
         await Pause(1.5);
-        var bt = app.Dock!;
+        var battleDock = app.Dock!;
         // The duel is started and given a second before React is tried on the first seat.
-        bt.StartDuel();
+        battleDock.StartDuel();
         await Pause(1);
-        var seat = bt.SeatWindows.First();
+        var seat = battleDock.SeatWindows.First();
         bool reactedDuring = seat.React("copy");
         // The duel is ended before the check, so a failure does not leave it running.
-        bt.EndDuel();
+        battleDock.EndDuel();
         await Pause(0.5);
         check("a companion in a battle doesn't react",
               !reactedDuring, seat.Profile.Name ?? "");

@@ -57,11 +57,11 @@ namespace CompanionDock
             // These windows are built here for the walk test, one per walker in array order, and
             // are kept apart from the app's own companion list.
             List<CompanionWindow> packs = walkers.Select(n => new CompanionWindow(app, new Profile { Name = Characters.Find(n).Name })).ToList();
-            DockWindow d0 = app.Dock;
+            DockWindow torqDock = app.Dock;
             // The working area is in device pixels, so it is divided by the DPI scale to get WPF
             // units for placing the windows.
-            System.Drawing.Rectangle work = WinForms.Screen.FromHandle(new WindowInteropHelper(d0).Handle).WorkingArea;
-            double dpi = VisualTreeHelper.GetDpi(d0).DpiScaleX;
+            System.Drawing.Rectangle work = WinForms.Screen.FromHandle(new WindowInteropHelper(torqDock).Handle).WorkingArea;
+            double dpi = VisualTreeHelper.GetDpi(torqDock).DpiScaleX;
             double step = packs.Max(c => c.Width) * 1.4;
             // Centres the row of walkers: with a 0–1920 working area, scale 1.0 and every width
             // 100, step is 140 and start is 960 − 210 − 50 = 700, giving lefts of 700, 840, 980
@@ -81,13 +81,13 @@ namespace CompanionDock
             var leftWalk = await WalkPattern(-1, "92-new-crews-walking-left");
             var rightWalk = await WalkPattern(1, "93-new-crews-walking-right");
             app.State.Movement = MovementMode.BesideDock;
-            // Passes when every walker in both directions has at least 6 joints (1 for the Lantern
-            // Ghost) and is mirrored, and the Legs values across both walks take exactly two
+            // Passes when every walker in both directions has at least 6 frames (1 for the Lantern
+            // Ghost) and is mirrored, and the Way values across both walks take exactly two
             // distinct values; the detail lists only the left walk.
             check("the Anime, Candy and Haunted Harvest crews walk in their own cycles (the Lantern Ghost floats in one frame); the Anime crew's left-facing walk is mirrored only to walk right",
-                leftWalk.Concat(rightWalk).All(kv => kv.Value.Joints >= (kv.Key == "Lantern Ghost" ? 1 : 6) && kv.Value.Mirrored)
-                && leftWalk.Values.Concat(rightWalk.Values).Select(v => v.Legs).Distinct().Count() == 2,
-                string.Join("; ", leftWalk.Select(kv => $"{kv.Key} {kv.Value.Joints}j mirrored {kv.Value.Mirrored}")));
+                leftWalk.Concat(rightWalk).All(kv => kv.Value.Frames >= (kv.Key == "Lantern Ghost" ? 1 : 6) && kv.Value.Mirrored)
+                && leftWalk.Values.Concat(rightWalk.Values).Select(v => v.Way).Distinct().Count() == 2,
+                string.Join("; ", leftWalk.Select(kv => $"{kv.Key} {kv.Value.Frames}j mirrored {kv.Value.Mirrored}")));
             // Each new crew's dock: its companion walks over to the mailbox, the way it faces is read
             // while it walks, and email opens once it reaches it.
             var opened = new List<(string, string)>();
@@ -123,10 +123,10 @@ namespace CompanionDock
                     if (who != null && who.IsDockWalking)
                     {
                         samples++;
-                        // The expected mirroring depends on Shape(who): when it is true, the
+                        // The expected mirroring depends on ArtFacesLeft(who): when it is true, the
                         // companion should be mirrored while walking right, otherwise while
                         // walking left. A way of 0 expects no mirroring in either case.
-                        if (who.DockWalkMirrored != (Shape(who) ? way > 0 : way < 0)) facing = false;
+                        if (who.DockWalkMirrored != (ArtFacesLeft(who) ? way > 0 : way < 0)) facing = false;
                     }
                     if (t == 10) save($"94-visit-{key}", Array.Empty<Window>());
                 }
@@ -212,7 +212,7 @@ namespace CompanionDock
                 DockWindow arena = app.Dock;
                 // Counts the moving parts before any toy plays; the check needs zero here, at
                 // least three while the toys play, and zero again after 5.2 s more.
-                int at = arena.MechanismParts;
+                int initialParts = arena.MechanismParts;
                 arena.ShowMusicEffects();
                 arena.PlayUtility(DockRegion.Reminder);
                 arena.PlayUtility(DockRegion.Clipboard);
@@ -222,8 +222,8 @@ namespace CompanionDock
                 await Wait(5.2);
                 int rested = arena.MechanismParts;
                 check($"the {arena.Design.GalleryTitle}'s own parts move while its music, bell and chest play, and are still afterwards",
-                    at == 0 && played >= 3 && rested == 0 && arena.FrontToys is DockFrontToysWindow front && front.IsVisible,
-                    $"{at} → {played} → {rested} parts");
+                    initialParts == 0 && played >= 3 && rested == 0 && arena.FrontToys is DockFrontToysWindow front && front.IsVisible,
+                    $"{initialParts} → {played} → {rested} parts");
                 // Side 0 gets the left crew and side 1 the right crew, which the lineup counts
                 // below rely on.
                 arena.UseEntirePack(0, left);
@@ -251,8 +251,8 @@ namespace CompanionDock
                 check($"{left} against {right} on the {arena.Design.GalleryTitle} runs to a finish, both crews casting their own powers and specials",
                     title != null && before > 50 && arena.Lineup.Count(l => Characters.Find(l.Name).Pack == left) == 5
                     && arena.Lineup.Count(l => Characters.Find(l.Name).Pack == right) == 5
-                    && labels.Overlaps(Bulletins(left)) && labels.Overlaps(Bulletins(right)),
-                    $"{title}, {before} events; {left} {string.Join(",", labels.Intersect(Bulletins(left)))}; {right} {string.Join(",", labels.Intersect(Bulletins(right)))}");
+                    && labels.Overlaps(AbilityNames(left)) && labels.Overlaps(AbilityNames(right)),
+                    $"{title}, {before} events; {left} {string.Join(",", labels.Intersect(AbilityNames(left)))}; {right} {string.Join(",", labels.Intersect(AbilityNames(right)))}");
                 await Wait(3.0);
                 // Clears the title so the next dock's duel is read fresh.
                 title = null;
@@ -272,19 +272,19 @@ namespace CompanionDock
                 && gdi < 1500 && user < 1500, $"GDI {gdi}, USER {user}");
 
             // Walks every new walker the given way at once and samples each while it walks: the
-            // frames it shows (its joints), whether it is mirrored as its art's facing asks for that
-            // way, and the way its legs carried it; the screenshot is taken about half a second in.
-            async Task<Dictionary<string, (int Joints, bool Mirrored, int Legs)>> WalkPattern(int direction, string shot)
+            // frames it shows, whether it is mirrored as its art's facing asks for that
+            // way, and the way it went; the screenshot is taken about half a second in.
+            async Task<Dictionary<string, (int Frames, bool Mirrored, int Way)>> WalkPattern(int direction, string shot)
             {
                 foreach (CompanionWindow c in packs) c.Show();
                 return await SampleWalks(packs, direction, 120, shot, save);
             }
 
             // Whether the companion's walking art faces left, so that it is mirrored to walk right.
-            bool Shape(CompanionWindow c) => FacesLeft(c);
+            bool ArtFacesLeft(CompanionWindow c) => FacesLeft(c);
 
             // The names of the powers and specials the crew's members cast, as their flashes show them.
-            HashSet<string> Bulletins(string pack) => Characters.All.Where(c => c.Pack == pack)
+            HashSet<string> AbilityNames(string pack) => Characters.All.Where(c => c.Pack == pack)
                 .SelectMany(c => new[] { ThreeActionCatalog.Shared.AbilityName(c.Name, 1), ThreeActionCatalog.Shared.AbilityName(c.Name, 2) })
                 .OfType<string>().ToHashSet();
         }

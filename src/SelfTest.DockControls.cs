@@ -37,7 +37,7 @@ static partial class SelfTest
         var screen = System.Windows.Forms.Screen.FromHandle(new System.Windows.Interop.WindowInteropHelper(dock).Handle);
         // The working area leaves out the taskbar and is the reference for centring, the
         // launcher's bounds and the restored height after a drop-tuck.
-        var wa = new Rect(screen.WorkingArea.Left / dpi.DpiScaleX, screen.WorkingArea.Top / dpi.DpiScaleY,
+        var workArea = new Rect(screen.WorkingArea.Left / dpi.DpiScaleX, screen.WorkingArea.Top / dpi.DpiScaleY,
             screen.WorkingArea.Width / dpi.DpiScaleX, screen.WorkingArea.Height / dpi.DpiScaleY);
         // Full screen bounds, taskbar included: the lips at the top, the sides and the bottom are
         // measured against the screen's own edges.
@@ -54,12 +54,12 @@ static partial class SelfTest
         }
         // The share of a lip picture's pixels that are art (alpha above 128), or 0 with no
         // picture.
-        double Sketch(BitmapSource? picture) => Lit(picture);
+        double ArtShare(BitmapSource? picture) => Lit(picture);
         // MoveBy takes a delta, so the target position minus the current one is passed. With a
         // working area from 0 to 1280, a dock width of 400 and a left of 100, the target left is
         // 440 and the delta is 340.
-        dock.MoveBy(wa.Left + (wa.Width - dock.Width) / 2 - dock.Left,
-            wa.Top + (wa.Height - dock.Height) / 2 - dock.Top);
+        dock.MoveBy(workArea.Left + (workArea.Width - dock.Width) / 2 - dock.Left,
+            workArea.Top + (workArea.Height - dock.Height) / 2 - dock.Top);
         await Wait(0.3);
         // Shorthand so the per-side loop further down can fetch an arrow from a TuckSide value.
         DockArrowWindow arrow(TuckSide side) => dock.ArrowFor(side);
@@ -73,40 +73,40 @@ static partial class SelfTest
         var resize = dock.Resizer;
         // The measured art sits inside the window, clear of its empty margins and of the
         // title's band under it.
-        Box before1 = dock.ArtBox();
+        Box artBox = dock.ArtBox();
         // Half-DIP slack absorbs rounding. The last clause needs a gap of more than 1 DIP on the
         // left, the right or under the art, so a box that just copies the window fails.
         check("the dock's visible art is measured inside its window, short of its empty margins " +
               "and the band under it",
-            before1.X >= dock.Left - .5 && before1.MaxX <= dock.Left + dock.Width + .5 &&
-            before1.Y >= dock.Top - .5 && before1.MaxY <= dock.Top + dock.Height - inset + .5 &&
-            before1.W > dock.Width * 0.6 && before1.H > dock.Height * 0.5 &&
-            (before1.X > dock.Left + 1 || before1.MaxX < dock.Left + dock.Width - 1 ||
-             before1.MaxY < dock.Top + dock.Height - inset - 1),
-            $"dock {Real(dock)}; art {before1.X:F0},{before1.Y:F0} {before1.W:F0}x{before1.H:F0}");
+            artBox.X >= dock.Left - .5 && artBox.MaxX <= dock.Left + dock.Width + .5 &&
+            artBox.Y >= dock.Top - .5 && artBox.MaxY <= dock.Top + dock.Height - inset + .5 &&
+            artBox.W > dock.Width * 0.6 && artBox.H > dock.Height * 0.5 &&
+            (artBox.X > dock.Left + 1 || artBox.MaxX < dock.Left + dock.Width - 1 ||
+             artBox.MaxY < dock.Top + dock.Height - inset - 1),
+            $"dock {Real(dock)}; art {artBox.X:F0},{artBox.Y:F0} {artBox.W:F0}x{artBox.H:F0}");
         // The side arrows sit off the art's ends a little below the middle; the up and down
         // arrows and the resize control in a row just under the art, centred on it.
         check("four little arrows sit by the dock's art, off its left and right ends a little " +
               "below the middle, and the up and down arrows and the resize control in a row " +
               "just under it, not on it",
             dock.Arrows.All(a => a.IsVisible) && dock.Arrows.Count == 4 && resize.IsVisible &&
-            Eq(left.Left + left.ActualWidth, before1.X - 3, .6) &&
-            Eq(right.Left, before1.MaxX + 3, .6) &&
-            Eq(left.Top + left.ActualHeight / 2, before1.Y + before1.H * .6, .6) &&
-            Eq(top.Top, before1.MaxY + 3, .6) && Eq(bottom.Top, top.Top, .6) && Eq(resize.Top, top.Top, .6) &&
+            Eq(left.Left + left.ActualWidth, artBox.X - 3, .6) &&
+            Eq(right.Left, artBox.MaxX + 3, .6) &&
+            Eq(left.Top + left.ActualHeight / 2, artBox.Y + artBox.H * .6, .6) &&
+            Eq(top.Top, artBox.MaxY + 3, .6) && Eq(bottom.Top, top.Top, .6) && Eq(resize.Top, top.Top, .6) &&
             Eq(bottom.Left, top.Left + top.ActualWidth + 4, .6) &&
             Eq(resize.Left, bottom.Left + bottom.ActualWidth + 4, .6) &&
-            Eq((top.Left + resize.Left + resize.ActualWidth) / 2, before1.MidX, .6),
-            $"art {before1.X:F0},{before1.Y:F0} {before1.W:F0}x{before1.H:F0}; left {Real(left)}, " +
+            Eq((top.Left + resize.Left + resize.ActualWidth) / 2, artBox.MidX, .6),
+            $"art {artBox.X:F0},{artBox.Y:F0} {artBox.W:F0}x{artBox.H:F0}; left {Real(left)}, " +
             $"right {Real(right)}, up {Real(top)}, down {Real(bottom)}, resize {Real(resize)}");
         // An arbitrary shift. The arrows must keep their offsets from the new art box, not from
         // the old spot.
         dock.MoveBy(-37, 21);
         await Wait(0.2);
-        Box before = dock.ArtBox();
+        Box movedArt = dock.ArtBox();
         check("they follow the dock as it moves",
-            Eq(left.Left + left.ActualWidth, before.X - 3, .6) &&
-            Eq(bottom.Top, before.MaxY + 3, .6) && Eq(resize.Left, bottom.Left + bottom.ActualWidth + 4, .6),
+            Eq(left.Left + left.ActualWidth, movedArt.X - 3, .6) &&
+            Eq(bottom.Top, movedArt.MaxY + 3, .6) && Eq(resize.Left, bottom.Left + bottom.ActualWidth + 4, .6),
             $"dock {Real(dock)}; left {Real(left)}, bottom {Real(bottom)}, resize {Real(resize)}");
         // Width, left edge and bottom edge are recorded so the drag can be checked against a fixed
         // bottom-left corner.
@@ -188,7 +188,7 @@ static partial class SelfTest
         // screenshot.
         save("83-hide-arrows", [dock, left, right, top, bottom, resize, seat]);
         // At the top edge the dock leaves a thin lip of its art as wide as itself.
-        var watch = (dock.Left, dock.Top);
+        var beforeTopTuck = (dock.Left, dock.Top);
         // The position from just before the tuck is what the lip's left edge and the restored dock
         // are compared against.
         top.Invoke();
@@ -196,14 +196,14 @@ static partial class SelfTest
         // The lip window shown while tucked, or null when none was made.
         var tucked = dock.Handle;
         // The value is reported as the lip's share of art pixels and must exceed 0.3.
-        double topLip = Sketch(tucked?.Picture);
+        double topLip = ArtShare(tucked?.Picture);
         check("the up arrow hides the dock, Torq and the arrows at the top of the screen, leaving a thin " +
               "lip of the art's bottom edge as wide as the dock, and no arrow",
             dock.IsTucked && dock.TuckedSide == TuckSide.Top && !dock.IsVisible && !seat.IsVisible &&
             dock.Arrows.All(a => !a.IsVisible) && !resize.IsVisible && tucked != null && tucked.IsVisible &&
-            dock.StripShow == null && Eq(tucked.Top, full.Top, .7) && Eq(tucked.Left, watch.Left, .7) &&
+            dock.StripShow == null && Eq(tucked.Top, full.Top, .7) && Eq(tucked.Left, beforeTopTuck.Left, .7) &&
             Eq(tucked.ActualWidth, dock.Width, .7) && Eq(tucked.ActualHeight, 24, .7) && topLip > 0.3,
-            tucked == null ? "no lip" : $"lip {Real(tucked)}, screen top {full.Top:F0}, work area top {wa.Top:F0}; {topLip:P0} of it is art");
+            tucked == null ? "no lip" : $"lip {Real(tucked)}, screen top {full.Top:F0}, work area top {workArea.Top:F0}; {topLip:P0} of it is art");
         // An empty array is saved when there is no lip, so the save call still runs.
         save("84a-hidden-at-top", tucked == null ? [] : [tucked]);
         // Falls back to 0 without a lip; the slide check then fails through its own null test.
@@ -222,62 +222,62 @@ static partial class SelfTest
         check("dragging the top lip slides it along the top only, and clicking it brings the dock back " +
               "below it with Torq and the arrows",
             slid && dock.IsVisible && !dock.IsTucked && seat.IsVisible && tucked != null && !tucked.IsVisible &&
-            Eq(dock.Left, watch.Left + 90, .7) && Eq(dock.Top, watch.Top, .7) &&
+            Eq(dock.Left, beforeTopTuck.Left + 90, .7) && Eq(dock.Top, beforeTopTuck.Top, .7) &&
             dock.Arrows.All(a => a.IsVisible) && dock.SeatWindows.Count(w => w.IsVisible) == 1,
-            $"slid {slid}; dock {Real(dock)}, was {watch.Left:F0},{watch.Top:F0}");
+            $"slid {slid}; dock {Real(dock)}, was {beforeTopTuck.Left:F0},{beforeTopTuck.Top:F0}");
         // Undoes the lip's 90-DIP slide so the bottom tests start from the original spot.
         dock.MoveBy(-90, 0);
         await Wait(0.2);
         // At the bottom edge the dock tucks partly, its top showing as a strip with Torq in it.
-        var work = new Box(full.X, full.Y, full.Width, full.Height);
+        var screenBox = new Box(full.X, full.Y, full.Width, full.Height);
         // The check requires this to equal Math.Max(100, 0.46 × height). A 300-DIP dock gives 138,
         // while a 200-DIP dock gives 92, which is raised to 100.
-        double maxExposure = TuckArrows.MaxExposure(dock.Height, work);
+        double maxExposure = TuckArrows.MaxExposure(dock.Height, screenBox);
         // The dock's spot before the bottom tuck. Later restores add the strip's total slide to
         // it.
-        var watchBottom = (dock.Left, dock.Top);
+        var beforeBottomTuck = (dock.Left, dock.Top);
         bottom.Invoke();
         await Wait(0.5);
         var strip = dock.Handle;
-        double lip = Sketch(strip?.Picture);
+        double lip = ArtShare(strip?.Picture);
         check("the bottom arrow tucks the dock partly: the dock, its toys and arrows hide, leaving " +
               "its top at the screen's very bottom, over the taskbar, straight below where it was " +
               "and as wide",
             dock.IsTucked && dock.TuckedSide == TuckSide.Bottom && !dock.BottomCollapsed &&
             !dock.IsVisible && dock.Arrows.All(a => !a.IsVisible) && !resize.IsVisible &&
-            strip != null && strip.IsVisible && Eq(strip.Top + strip.ActualHeight, work.MaxY, .7) &&
-            Eq(strip.Left, watchBottom.Left, .7) && Eq(strip.ActualWidth, dock.Width, .7),
-            strip == null ? "no strip" : $"strip {Real(strip)}, screen bottom {work.MaxY:F0}, work area bottom {wa.Bottom:F0}");
+            strip != null && strip.IsVisible && Eq(strip.Top + strip.ActualHeight, screenBox.MaxY, .7) &&
+            Eq(strip.Left, beforeBottomTuck.Left, .7) && Eq(strip.ActualWidth, dock.Width, .7),
+            strip == null ? "no strip" : $"strip {Real(strip)}, screen bottom {screenBox.MaxY:F0}, work area bottom {workArea.Bottom:F0}");
         // DPI is read again here. Expected picture sizes scale by it: 138 DIPs at a Y scale of 1.5
         // round to 207 pixel rows.
         var dpiNow = VisualTreeHelper.GetDpi(dock);
-        double titleNow = dpiNow.DpiScaleY;
+        double dpiScaleY = dpiNow.DpiScaleY;
         check("it opens as far as a fresh tuck goes (46% of the dock's height, at least 100 DIPs), " +
               "showing the dock's top at its own size, not shrunk",
             strip != null && Eq(strip.ActualHeight, maxExposure, .7) && maxExposure >= 100 &&
             Eq(maxExposure, Math.Max(100, dock.Height * 0.46), .01) &&
-            strip.Picture is { } picture && Eq(picture.PixelHeight, Math.Round(maxExposure * titleNow), 1) &&
+            strip.Picture is { } picture && Eq(picture.PixelHeight, Math.Round(maxExposure * dpiScaleY), 1) &&
             Eq(picture.PixelWidth, Math.Round(dock.Width * dpiNow.DpiScaleX), 2) && lip > 0.3,
             strip == null ? "" : $"strip {strip.ActualHeight:F1} DIPs (most {maxExposure:F1}); " +
                                  $"picture {strip.Picture?.PixelWidth}x{strip.Picture?.PixelHeight} px; {lip:P0} art");
         // Tops of the clipboard and mailbox toys, as offsets from the dock's top. At least one is
         // required for the head line.
-        var fits2 = dock.Toys.Where(t => t.Kind is DockRegion.Clipboard or DockRegion.Mailbox)
+        var toyTops = dock.Toys.Where(t => t.Kind is DockRegion.Clipboard or DockRegion.Mailbox)
             .Select(t => (dock.Design.UnitHeight - t.Rect.MaxY) * dock.Scale).ToList();
         // HeadLine gives an offset from the strip's art top; adding the strip's Top turns it into
         // a screen Y. It is 0 without a strip.
-        double knobY = strip == null ? 0 : strip.Top + TuckArrows.HeadLine(fits2, dock.Height, strip.ArtTop);
+        double headLineY = strip == null ? 0 : strip.Top + TuckArrows.HeadLine(toyTops, dock.Height, strip.ArtTop);
         // Body.Y is a fraction of the seat's height, so it is scaled and then offset by the seat's
         // Top.
         double stripSeatY = seat.Top + seat.Body.Y * seat.Height; // his head, in screen terms
         check("Torq stays in it, shown and still animated, where he stands across the dock, his head " +
               "level with the mailbox and chest tops, drawn only within the strip",
             strip != null && seat.IsVisible && seat.InStrip && seat.StripClip is { } sp && Eq(sp.Y, strip.Top, .7) &&
-            Eq(sp.H, strip.ActualHeight, .7) && Eq(stripSeatY, knobY, .7) &&
-            fits2.Count > 0 && stripSeatY > strip.Top && stripSeatY < strip.Top + strip.ActualHeight &&
+            Eq(sp.H, strip.ActualHeight, .7) && Eq(stripSeatY, headLineY, .7) &&
+            toyTops.Count > 0 && stripSeatY > strip.Top && stripSeatY < strip.Top + strip.ActualHeight &&
             seat.VisibleBody.MaxY <= strip.Top + strip.ActualHeight + .7 &&
             Eq(sp.X, strip.Left, .7) && Eq(sp.W, strip.ActualWidth, .7),
-            $"Torq {Real(seat)}, head {stripSeatY:F1} (line {knobY:F1}), {fits2.Count} toy tops; visible body {seat.VisibleBody.Y:F0}–{seat.VisibleBody.MaxY:F0}");
+            $"Torq {Real(seat)}, head {stripSeatY:F1} (line {headLineY:F1}), {toyTops.Count} toy tops; visible body {seat.VisibleBody.Y:F0}–{seat.VisibleBody.MaxY:F0}");
         // The strip's own up and down arrows. StripShow must be null outside a bottom tuck, as the
         // top-edge check required.
         var up = dock.StripShow;
@@ -295,13 +295,13 @@ static partial class SelfTest
         save("84-partly-tucked", strip == null ? [] : [strip, seat, up!, stripDown!]);
         // Torq is clickable and draggable where he shows: a real click opens his shortcuts,
         // and a real drag of him moves the tucked dock.
-        double d = dpiNow.DpiScaleX;
+        double dpiScaleX = dpiNow.DpiScaleX;
         // The current pointer spot is kept so PointerBack can return it after the real drag. If it
         // cannot be read, a default point is used.
-        Native.Point held2 = Native.GetCursorPos(out var heldCursor) ? heldCursor : new Native.Point();
+        Native.Point pointerBefore = Native.GetCursorPos(out var cursor) ? cursor : new Native.Point();
         var seen = seat.VisibleBody;
-        (int x, int y) pressAt = ((int)Math.Round((seen.X + seen.W / 2) * d),
-            (int)Math.Round((seen.Y + seen.H * .4) * titleNow));
+        (int x, int y) pressAt = ((int)Math.Round((seen.X + seen.W / 2) * dpiScaleX),
+            (int)Math.Round((seen.Y + seen.H * .4) * dpiScaleY));
         // Confirms the seat is the topmost window under the press point, so the synthetic click
         // really lands on it. The point is in device pixels: centred across the visible body and
         // 40% down it.
@@ -316,23 +316,23 @@ static partial class SelfTest
         await Wait(0.6);
         var opened = app.Launcher;
         // The working area as a Box, the bounds the launcher must stay in.
-        var workPixels = new Box(wa.X, wa.Y, wa.Width, wa.Height);
+        var workBox = new Box(workArea.X, workArea.Y, workArea.Width, workArea.Height);
         // The launcher must be open, belong to this seat and lie inside the working area, where 12
         // DIPs of each side may overhang and 1 DIP of slack is allowed.
         bool onSeat = opened is { Dismissed: false } l && l.Companion == seat &&
-                      l.Left + 12 >= workPixels.X - 1 && l.Top + 12 >= workPixels.Y - 1 &&
-                      l.Left + l.ActualWidth - 12 <= workPixels.MaxX + 1 && l.Top + l.ActualHeight - 12 <= workPixels.MaxY + 1;
+                      l.Left + 12 >= workBox.X - 1 && l.Top + 12 >= workBox.Y - 1 &&
+                      l.Left + l.ActualWidth - 12 <= workBox.MaxX + 1 && l.Top + l.ActualHeight - 12 <= workBox.MaxY + 1;
         check("a real click on what shows of Torq opens his shortcuts, on the screen beside him, and " +
               "the dock stays partly tucked",
             topWindow && onSeat && dock.IsTucked && !dock.BottomCollapsed,
             $"pointer on Torq {topWindow}; launcher {(opened == null ? "none" : Real(opened))}, work area " +
-            $"{wa.Left:F0},{wa.Top:F0} {wa.Width:F0}x{wa.Height:F0}");
+            $"{workArea.Left:F0},{workArea.Top:F0} {workArea.Width:F0}x{workArea.Height:F0}");
         // Closed here so the drag check can require that no launcher is open.
         app.CloseLauncher();
         await Wait(0.3);
         // The strip's bounds before the drag. Without a strip this is a default Box and the check
         // fails on its null test.
-        var stripWatch = strip?.Bounds ?? default;
+        var stripBefore = strip?.Bounds ?? default;
         Native.PointerTo(pressAt.x, pressAt.y);
         await Wait(0.15);
         Native.PointerButton(true);
@@ -341,32 +341,32 @@ static partial class SelfTest
         // 1.5, hop 4 sits 36 pixels right and 18 down.
         for (int hop = 1; hop <= 10; hop++)
         {
-            Native.PointerTo(pressAt.x + (int)Math.Round(60 * d * hop / 10), pressAt.y + (int)Math.Round(30 * titleNow * hop / 10));
+            Native.PointerTo(pressAt.x + (int)Math.Round(60 * dpiScaleX * hop / 10), pressAt.y + (int)Math.Round(30 * dpiScaleY * hop / 10));
             await Wait(0.04);
         }
         await Wait(0.15);
         Native.PointerButton(false);
         await Wait(0.5);
         // Puts the pointer back where it was before the click test.
-        Native.PointerBack(held2);
+        Native.PointerBack(pointerBefore);
         // Expected: X up by 60 and height down by 30, with the bottom edge unchanged. Dragging
         // down against the screen's bottom shows less of the dock.
-        var strip2 = strip?.Bounds ?? default;
+        var stripAfter = strip?.Bounds ?? default;
         check("a real drag of Torq moves the tucked dock instead: across along the bottom, and down " +
               "shows less of it; Torq stays in it and no shortcuts open",
-            strip != null && Eq(strip2.X, stripWatch.X + 60, 1.5) && Eq(strip2.H, stripWatch.H - 30, 1.5) &&
-            Eq(strip2.MaxY, stripWatch.MaxY, .7) &&
+            strip != null && Eq(stripAfter.X, stripBefore.X + 60, 1.5) && Eq(stripAfter.H, stripBefore.H - 30, 1.5) &&
+            Eq(stripAfter.MaxY, stripBefore.MaxY, .7) &&
             seat.InStrip && dock.SeatWindows.Contains(seat) && app.Launcher == null &&
             dock.IsTucked && !dock.BottomCollapsed,
-            $"strip {stripWatch.X:F0},{stripWatch.Y:F0} {stripWatch.W:F0}x{stripWatch.H:F0} → " +
-            $"{strip2.X:F0},{strip2.Y:F0} {strip2.W:F0}x{strip2.H:F0}; launcher {app.Launcher != null}");
+            $"strip {stripBefore.X:F0},{stripBefore.Y:F0} {stripBefore.W:F0}x{stripBefore.H:F0} → " +
+            $"{stripAfter.X:F0},{stripAfter.Y:F0} {stripAfter.W:F0}x{stripAfter.H:F0}; launcher {app.Launcher != null}");
         // Pulled up past its widest exposure it stops there; the strip's down arrow then
         // tucks it completely, leaving only the up arrow.
         dock.AdjustTucked(0, -500);
         await Wait(0.1);
         // The strip's centre, recorded before the collapse. The lone up arrow must be centred
         // there afterwards.
-        double knobX = strip == null ? 0 : strip.Left + strip.ActualWidth / 2;
+        double stripMiddleX = strip == null ? 0 : strip.Left + strip.ActualWidth / 2;
         check("pulled up as far as it goes, it stops at the most a fresh tuck shows and never pops open",
             dock.IsTucked && strip != null && Eq(strip.ActualHeight, maxExposure, .7) && !dock.IsVisible,
             strip == null ? "" : Real(strip));
@@ -378,17 +378,17 @@ static partial class SelfTest
               "the up arrow stays, in the middle of where the strip was, at the bottom",
             dock.BottomCollapsed && strip != null && strip.Picture == null && Eq(strip.ActualHeight, 36, .7) &&
             !seat.IsVisible && !seat.InStrip && stripDown != null && !stripDown.IsVisible &&
-            up != null && up.IsVisible && Eq(up.Left + up.ActualWidth / 2, knobX, .7) &&
-            Eq(up.Top + up.ActualHeight, work.MaxY - 2, .7),
+            up != null && up.IsVisible && Eq(up.Left + up.ActualWidth / 2, stripMiddleX, .7) &&
+            Eq(up.Top + up.ActualHeight, screenBox.MaxY - 2, .7),
             up == null ? "" : $"up arrow {Real(up)}; strip {Real(strip)}; Torq visible {seat.IsVisible}");
         // Only the up arrow is saved, because nothing else shows once fully tucked.
         save("84b-fully-tucked", up == null ? [] : [up]);
         // Dragged while fully tucked, the strip stays as far tucked as it was.
         dock.AdjustTucked(80, 0);
         await Wait(0.1);
-        // After the 80-DIP drag, the up arrow's centre must move from knobX by exactly 80 while
+        // After the 80-DIP drag, the up arrow's centre must move from stripMiddleX by exactly 80 while
         // the strip stays collapsed.
-        bool draggedThin = dock.BottomCollapsed && up != null && Eq(up.Left + up.ActualWidth / 2, knobX + 80, .7);
+        bool draggedThin = dock.BottomCollapsed && up != null && Eq(up.Left + up.ActualWidth / 2, stripMiddleX + 80, .7);
         // Pulling up 50 from the collapsed 36-DIP strip should give a height of 36 + 50 = 86, with
         // the seat back in the strip.
         dock.AdjustTucked(0, -50);
@@ -400,18 +400,18 @@ static partial class SelfTest
             $"stayed fully tucked {draggedThin}; strip {(strip == null ? "" : Real(strip))}");
         // The up arrow brings it back whole, slid along with the strip by what it was moved,
         // the arrows and all, Torq unclipped where he stood.
-        double slidX = (strip == null ? 0 : strip.Left) - watchBottom.Left;
-        // The dock must come back at watchBottom shifted by slidX, which sums every horizontal
+        double slidX = (strip == null ? 0 : strip.Left) - beforeBottomTuck.Left;
+        // The dock must come back at beforeBottomTuck shifted by slidX, which sums every horizontal
         // strip move since the bottom tuck: the drag of the seat plus the 80-DIP drag.
         up?.Invoke();
         await Wait(0.4);
         check("the strip's up arrow brings the dock back whole, slid along with the strip, with Torq on " +
               "his spot unclipped and the arrows",
             dock.IsVisible && !dock.IsTucked && seat.IsVisible && !seat.InStrip && dock.StripShow == null &&
-            strip != null && !strip.IsVisible && Eq(dock.Left, watchBottom.Left + slidX, .7) &&
-            Eq(dock.Top, watchBottom.Top, .7) && dock.Arrows.All(a => a.IsVisible) &&
+            strip != null && !strip.IsVisible && Eq(dock.Left, beforeBottomTuck.Left + slidX, .7) &&
+            Eq(dock.Top, beforeBottomTuck.Top, .7) && dock.Arrows.All(a => a.IsVisible) &&
             Eq(left.Left + left.ActualWidth, dock.ArtBox().X - 3, .6),
-            $"dock {Real(dock)}, was {watchBottom.Left:F0},{watchBottom.Top:F0}, slid {slidX:F0}");
+            $"dock {Real(dock)}, was {beforeBottomTuck.Left:F0},{beforeBottomTuck.Top:F0}, slid {slidX:F0}");
         // A fresh bottom tuck after a shallow one opens as far as it goes again.
         dock.MoveBy(-slidX, 0);
         // Tucks fully open, lowers it 70 DIPs to a shallow depth, restores it, then tucks again.
@@ -436,30 +436,30 @@ static partial class SelfTest
         var atBottom = dock.ArtBox();
         // Places the art's top 0.7 × maxExposure above the screen's bottom. With maxExposure at
         // 138 that is 96.6 DIPs, less than a fresh tuck shows, so a drop there should tuck.
-        dock.MoveBy(0, work.MaxY - maxExposure * 0.7 - atBottom.Y);
+        dock.MoveBy(0, screenBox.MaxY - maxExposure * 0.7 - atBottom.Y);
         await Wait(0.2);
         // Returns whether dropping here caused a tuck. The check needs true and a strip at full
         // exposure.
-        bool part = dock.TuckFromDrop();
+        bool tuckedFromDrop = dock.TuckFromDrop();
         await Wait(0.3);
-        var bagTucked = dock.Handle;
+        var dropStrip = dock.Handle;
         check("a dock put down partly below the screen's bottom tucks there partly, as far as a " +
               "fresh tuck goes, with Torq in it",
-            part && dock.IsTucked && dock.TuckedSide == TuckSide.Bottom && bagTucked != null &&
-            Eq(bagTucked.ActualHeight, maxExposure, .7) && seat.InStrip,
-            bagTucked == null ? "no strip" : Real(bagTucked));
+            tuckedFromDrop && dock.IsTucked && dock.TuckedSide == TuckSide.Bottom && dropStrip != null &&
+            Eq(dropStrip.ActualHeight, maxExposure, .7) && seat.InStrip,
+            dropStrip == null ? "no strip" : Real(dropStrip));
         // Coming out of a drop-tuck, the dock is expected 20 DIPs above the working area's bottom,
         // not at its drop spot.
         dock.ToggleTuck();
         await Wait(0.4);
         check("brought back, it stands just above the taskbar, 20 DIPs up as at first run",
-            dock.IsVisible && !dock.IsTucked && Eq(dock.Top + dock.Height, wa.Bottom - 20, .7) && !seat.InStrip,
-            $"dock {Real(dock)}, work area bottom {wa.Bottom:F0}");
+            dock.IsVisible && !dock.IsTucked && Eq(dock.Top + dock.Height, workArea.Bottom - 20, .7) && !seat.InStrip,
+            $"dock {Real(dock)}, work area bottom {workArea.Bottom:F0}");
         // But one dropped lower shows more than any tuck, and so stays where it was put.
         var afterRelease = dock.ArtBox();
         // Art top 1.5 × maxExposure above the bottom, 207 DIPs for a 138 maximum. That shows more
         // than any tuck, so TuckFromDrop must return false and leave the dock visible.
-        dock.MoveBy(0, work.MaxY - maxExposure * 1.5 - afterRelease.Y);
+        dock.MoveBy(0, screenBox.MaxY - maxExposure * 1.5 - afterRelease.Y);
         await Wait(0.2);
         check("one put down showing more than that stays where it was put",
             !dock.TuckFromDrop() && !dock.IsTucked && dock.IsVisible, Real(dock));
@@ -472,24 +472,24 @@ static partial class SelfTest
         {
             // The spot before this side's tuck. The lip's bottom and the restored dock are
             // compared against it.
-            var watchSide = (dock.Left, dock.Top);
+            var beforeSideTuck = (dock.Left, dock.Top);
             arrow(side).Invoke();
             await Wait(0.4);
             var handle = dock.Handle;
             double sideLip = 0;
-            var sketch = handle?.Picture;
-            if (sketch != null)
+            var lipPicture = handle?.Picture;
+            if (lipPicture != null)
             {
                 // Four bytes a pixel and a stride of width × 4. Converting to Pbgra32 puts alpha
                 // in every fourth byte, starting at index 3.
-                var rows = new byte[sketch.PixelWidth * sketch.PixelHeight * 4];
-                new FormatConvertedBitmap(sketch, System.Windows.Media.PixelFormats.Pbgra32, null, 0).CopyPixels(rows, sketch.PixelWidth * 4, 0);
+                var pixels = new byte[lipPicture.PixelWidth * lipPicture.PixelHeight * 4];
+                new FormatConvertedBitmap(lipPicture, System.Windows.Media.PixelFormats.Pbgra32, null, 0).CopyPixels(pixels, lipPicture.PixelWidth * 4, 0);
                 int art = 0;
                 // Pixels with alpha above 128 count as art.
-                for (int a = 3; a < rows.Length; a += 4) if (rows[a] > 128) art++;
+                for (int a = 3; a < pixels.Length; a += 4) if (pixels[a] > 128) art++;
                 // The share of art pixels: 1000 opaque pixels in a 24 × 300 lip give about 0.139,
                 // which passes the 0.1 floor.
-                sideLip = (double)art / (sketch.PixelWidth * sketch.PixelHeight);
+                sideLip = (double)art / (lipPicture.PixelWidth * lipPicture.PixelHeight);
             }
             check($"the {(side == TuckSide.Left ? "left" : "right")} arrow hides the dock at that edge, " +
                   "leaving the Mac's thin lip of its art (24 DIPs, or 36 where the edge is mostly empty) " +
@@ -502,33 +502,33 @@ static partial class SelfTest
             double exposure = dock.Height - DockDesign.TitleBar.H * dock.Scale;
             // DPI is read again for this side so the row count matches the lip picture's pixels.
             var sideDpi = VisualTreeHelper.GetDpi(dock);
-            double dipRow = sideDpi.DpiScaleY;
+            double rowsPerDip = sideDpi.DpiScaleY;
             // The 1e-6 keeps an exact product such as 200 × 1.25 = 250 from dropping to 249
             // through floating-point error.
-            int artRows = (int)Math.Floor(exposure * dipRow + 1e-6);
+            int artRows = (int)Math.Floor(exposure * rowsPerDip + 1e-6);
             // Used only in the detail text, to show how many of the window's rows the art takes.
-            int watchRows = (int)Math.Ceiling(dock.Height * dipRow);
+            int windowRows = (int)Math.Ceiling(dock.Height * rowsPerDip);
             // The picture must have exactly the art's rows, the lip must be at least 220 DIPs
             // tall, and its bottom must line up with the art's end at the old spot.
-            bool title = handle != null && handle is { Picture: { } sk } h && sk.PixelHeight == artRows &&
+            bool artOnly = handle != null && handle is { Picture: { } sk } h && sk.PixelHeight == artRows &&
                          Eq(h.ActualHeight, Math.Max(220, exposure), .7) &&
-                         Eq(h.Top + h.ActualHeight, watchSide.Top + exposure, .7);
+                         Eq(h.Top + h.ActualHeight, beforeSideTuck.Top + exposure, .7);
             check($"at the {(side == TuckSide.Left ? "left" : "right")} the title strip below the dock " +
                   "doesn't show: the lip is the art alone, ending where it ends",
-                handle != null && title, handle == null ? "no strip"
-                    : $"lip {Real(handle)}, {handle.Picture?.PixelHeight} rows (art {artRows} of {watchRows}); " +
-                      $"art ends at {watchSide.Top + exposure:F1}");
+                handle != null && artOnly, handle == null ? "no strip"
+                    : $"lip {Real(handle)}, {handle.Picture?.PixelHeight} rows (art {artRows} of {windowRows}); " +
+                      $"art ends at {beforeSideTuck.Top + exposure:F1}");
             // Only the right-side lip is saved as a screenshot.
             if (side == TuckSide.Right) save("85-hidden-at-right", handle == null ? [] : [handle]);
             // Restores this side's tuck so the next side starts from a visible dock.
             dock.ToggleTuck();
             await Wait(0.4);
             check("and it comes back where it was", dock.IsVisible && !dock.IsTucked &&
-                Eq(dock.Left, watchSide.Left, .7) && Eq(dock.Top, watchSide.Top, .7) &&
+                Eq(dock.Left, beforeSideTuck.Left, .7) && Eq(dock.Top, beforeSideTuck.Top, .7) &&
                 dock.Arrows.All(a => a.IsVisible) && dock.Resizer.IsVisible, "");
         }
         // Toggling the tuck near a side edge hides the dock at that edge.
-        dock.MoveBy(wa.Left + 40 - dock.Left, 0);
+        dock.MoveBy(workArea.Left + 40 - dock.Left, 0);
         // The dock sits 40 DIPs from the working area's left edge, so the plain toggle should pick
         // the left side.
         await Wait(0.2);

@@ -29,11 +29,11 @@ static partial class SelfTest
     /// </summary>
     private static async Task DockLayer(App app, string output, Checker check, Action<string, Window[]> save)
     {
-        DockSettings dock = app.State.Dock;
+        DockSettings dockSettings = app.State.Dock;
         // ToArray copies each member list, so replacing the torq-companion entry later cannot
         // alter the baseline that the finally block writes back.
-        var baseline = dock.Members.ToDictionary(m => m.Key, m => m.Value.ToArray());
-        string baseDesign = dock.Design;
+        var baseline = dockSettings.Members.ToDictionary(m => m.Key, m => m.Value.ToArray());
+        string baseDesign = dockSettings.Design;
         bool reduced = app.State.ReducedMotion;
 
         // Everything this pass changes on screen goes back where it was when it's done — the
@@ -133,9 +133,9 @@ static partial class SelfTest
             DockWindow dw = app.Dock!;
             CompanionWindow torq = dw.SeatWindows.First();
             IReadOnlyList<CompanionWindow> all = app.Companions;
-            // comet is whichever visible undocked companion comes first; First throws if the
+            // desktopCompanion is whichever visible undocked companion comes first; First throws if the
             // rebuild still left none.
-            CompanionWindow comet      = all.First(c => c.Dock == null && c.IsVisible);
+            CompanionWindow desktopCompanion = all.First(c => c.Dock == null && c.IsVisible);
 
             var dpi = VisualTreeHelper.GetDpi(dw);
             Forms.Screen monitor = Forms.Screen.FromHandle(Win(dw));
@@ -149,7 +149,7 @@ static partial class SelfTest
             bool barBelow = bar != IntPtr.Zero && work.Bottom < screen.Bottom - 1;
 
             check("a new install's dock layer is in front: the dock, Torq, its toys, effects and arrows and the companion out on the desktop are always-on-top windows, as before",
-                app.State.Layer == Layer.Front && Layering.Front && Layering.Hooked && Layering.Windows().All(Native.IsTopmost) && Native.IsTopmost(comet),
+                app.State.Layer == Layer.Front && Layering.Front && Layering.Hooked && Layering.Windows().All(Native.IsTopmost) && Native.IsTopmost(desktopCompanion),
                 $"layer {app.State.Layer}, hooked {Layering.Hooked}; not topmost: {Names(Layering.Windows().Where(w => !Native.IsTopmost(w)))}");
             Settle(dw);
             await Wait(0.2);
@@ -252,7 +252,7 @@ static partial class SelfTest
             List<Window> layered = Layering.Windows();
             IntPtr desktopHost = Native.DesktopHost();
             check("Settings › Dock layer › On the desktop is saved, and the dock, Torq, its toys, effects and arrows and the companion on the desktop become ordinary windows",
-                app.State.Layer == Layer.Desktop && File.ReadAllText(settingsFile).Contains("\"Layer\": 1") && layered.All(w => !Native.IsTopmost(w)) && layered.Contains(comet),
+                app.State.Layer == Layer.Desktop && File.ReadAllText(settingsFile).Contains("\"Layer\": 1") && layered.All(w => !Native.IsTopmost(w)) && layered.Contains(desktopCompanion),
                 "still topmost: " + Names(layered.Where(Native.IsTopmost)));
             // With no taskbar found on this monitor, the taskbar part of the condition is skipped.
             check("with another window in front, they all sit behind it (a test window here) and the taskbar, just above the desktop's icons, in the dock's own order",
@@ -265,7 +265,7 @@ static partial class SelfTest
             Layering.Foreground(Win(dw));
             await Wait(0.2);
             check("clicking the dock brings it forward, with Torq, its toys and arrows in their order, while the companion out on the desktop stays behind",
-                Layering.InUse && Ours(dw).All(w => InFront(w, cover)) && InOrder(dw) && InFront(cover, comet),
+                Layering.InUse && Ours(dw).All(w => InFront(w, cover)) && InOrder(dw) && InFront(cover, desktopCompanion),
                 "behind the test window: " + Names(Ours(dw).Where(w => InFront(cover, w))));
             Layering.Foreground(restoreTo);
             await Wait(0.2);
@@ -345,7 +345,7 @@ static partial class SelfTest
 
             // Seating Comet beside Torq gives the skirmish two fighters; the baseline copy undoes
             // this in finally. The effects window must be above Torq and every seat window.
-            dock.Members["torq-companion"] = new[] { "Torq", "Comet" };
+            dockSettings.Members["torq-companion"] = new[] { "Torq", "Comet" };
             dw.Acquire();
             await Wait(1.2);
             Layering.Foreground(restoreTo);
@@ -362,8 +362,8 @@ static partial class SelfTest
 
             // The DIP centre is scaled to pixels, as the integer ability coordinates use: Left 100
             // and Width 80 at scale 1.5 give x 210, and the target lies 40 to the right.
-            var centre = new Point((comet.Left + comet.Width / 2) * dpi.DpiScaleX, (comet.Top + comet.Height / 2) * dpi.DpiScaleY);
-            bool played = app.PlayAbility(comet, (int)centre.X + 40, (int)centre.Y);
+            var centre = new Point((desktopCompanion.Left + desktopCompanion.Width / 2) * dpi.DpiScaleX, (desktopCompanion.Top + desktopCompanion.Height / 2) * dpi.DpiScaleY);
+            bool played = app.PlayAbility(desktopCompanion, (int)centre.X + 40, (int)centre.Y);
             await Wait(0.15);
             AbilityWindow? flight = app.EffectWindows.OfType<AbilityWindow>().FirstOrDefault();
             check("a companion's double-click flight opens in the desktop layer too, behind other windows",
@@ -374,10 +374,10 @@ static partial class SelfTest
 
             app.SetLayer(Layer.Front);
             await Wait(0.5);
-            // The saved file must now contain the literal text "Layer": 0, and comet must be above
+            // The saved file must now contain the literal text "Layer": 0, and desktopCompanion must be above
             // the cover again.
             check("back in front, the dock, what's on it and the companion on the desktop are always-on-top again, over other windows, and that's saved",
-                app.State.Layer == Layer.Front && Layering.Windows().All(Native.IsTopmost) && Ours(dw).All(w => InFront(w, cover)) && InFront(comet, cover) && InOrder(dw)
+                app.State.Layer == Layer.Front && Layering.Windows().All(Native.IsTopmost) && Ours(dw).All(w => InFront(w, cover)) && InFront(desktopCompanion, cover) && InOrder(dw)
                     && File.ReadAllText(settingsFile).Contains("\"Layer\": 0"),
                 "not topmost: " + Names(Layering.Windows().Where(w => !Native.IsTopmost(w))));
 
@@ -422,8 +422,8 @@ static partial class SelfTest
             // Clear first drops any key added during the pass before the baseline copies go back;
             // the user's design then comes back with notify on, and the dock is re-acquired and
             // reset.
-            dock.Members.Clear();
-            foreach (var kv in baseline) dock.Members[kv.Key] = kv.Value;
+            dockSettings.Members.Clear();
+            foreach (var kv in baseline) dockSettings.Members[kv.Key] = kv.Value;
             app.SetDockDesign(baseDesign, archived: true);
             app.SetDockEnabled(true);
             app.Dock?.Acquire();

@@ -41,7 +41,7 @@ internal static partial class SelfTest
         var nova0 = app.Companion("Nova")!;
         // Torq's starting width, compared within 0.5 after the others arrive to show that nobody
         // shrinks.
-        double tw = torq.Width;
+        double torqWidth = torq.Width;
 
         // Add Companions… opens the companion browser: the companions by pack, under headings and alphabetical,
         // three in a row above and two below; typing narrows the choice; a pack narrows it; each card adds one or
@@ -100,9 +100,9 @@ internal static partial class SelfTest
         await Pause(0.6);
         browser?.Choose("Torq");                                                        // the dock's last companion stays
         await Pause(0.3);
-        var header = ger();
+        var afterBrowser = DockResidents();
         // Torq is the only resident, so choosing his card must leave the dock exactly as ["Torq"].
-        bool browserKept = ((ReadOnlySpan<string>)header).SequenceEqual(["Torq"]);
+        bool browserKept = ((ReadOnlySpan<string>)afterBrowser).SequenceEqual(["Torq"]);
         save("63-companion-browser", browser == null ? Array.Empty<Window>() : new Window[] { browser });
         browser?.Close();
         await Pause(0.3);
@@ -118,23 +118,23 @@ internal static partial class SelfTest
         // order after Torq.
         foreach (var name in chosen)
         {
-            geq(name);
+            ToggleOnDock(name);
             await Pause(0.3);
         }
         await Pause(1.2);                                                                // the arrivals, then everyone settles
         var dock = app.Dock!;
         // Snapshot reused by the striking-toy check, which locates Torq in it.
-        var five = ger();
+        var five = DockResidents();
         string[] guests = dock.Lineup.Where(s => s.Guest).Select(s => s.Name).ToArray();
         save("64-torq-dock-five", Array.Empty<Window>());
         check("Choose Companions seats any companion on a personal dock, from any pack, after its own, in rows of up to four across the floor",
-              offered && ((ReadOnlySpan<string>)five).SequenceEqual(["Torq", "Astra", "Jewel Dragon", "Windup Knight", "Nova"]) && loc(dock),
+              offered && ((ReadOnlySpan<string>)five).SequenceEqual(["Torq", "Astra", "Jewel Dragon", "Windup Knight", "Nova"]) && SeatsOnFloor(dock),
               string.Join(", ", dock.SeatWindows.Select(at)));
         check("companions out on the desktop move onto the dock; ones switched off there sit as dock-only guests; nobody shrinks",
               ReferenceEquals(astra0.Dock, dock) && ReferenceEquals(nova0.Dock, dock)
-              && ((ReadOnlySpan<string>)guests).SequenceEqual(["Jewel Dragon", "Windup Knight"]) && ges() == 2
-              && Close(torq.Width, tw, 0.5),
-              $"guests {string.Join(", ", guests)}; Torq {tw:F1} → {torq.Width:F1} DIP");
+              && ((ReadOnlySpan<string>)guests).SequenceEqual(["Jewel Dragon", "Windup Knight"]) && DockGuests() == 2
+              && Close(torq.Width, torqWidth, 0.5),
+              $"guests {string.Join(", ", guests)}; Torq {torqWidth:F1} → {torq.Width:F1} DIP");
 
         // They take turns at the striking toy: each activation picks the companion on the job and its own kind of hit.
         var flashes = new List<string>();
@@ -151,7 +151,7 @@ internal static partial class SelfTest
         // 0, that is indexes 1, 2 and 3.
         int first = Array.FindIndex(five, IsTorq);
         check("at the striking toy the companions take turns, each with its own basic attack",
-              first >= 0 && Enumerable.All(Enumerable.Range(0, 3), i => Torq(five[(first + 1 + i) % 5])) && flashes.Distinct().Count() == 3, string.Join(", ", flashes));
+              first >= 0 && Enumerable.All(Enumerable.Range(0, 3), i => BasicAttackFlashed(five[(first + 1 + i) % 5])) && flashes.Distinct().Count() == 3, string.Join(", ", flashes));
 
         // Settings lists none of a personal dock's companions and offers no training with the striking toy;
         // switching Nova off in the dock's menu sends it back to its desktop spot.
@@ -159,52 +159,52 @@ internal static partial class SelfTest
         await Pause(1.0);
         // First throws if ShowSettings opened no SettingsWindow, which ends the run instead of
         // recording a failure.
-        var settings2 = Enumerable.First(app.Windows.OfType<SettingsWindow>());
-        bool onDock = !SelfTest.AllElements(settings2).OfType<CheckBox>().Any(e => (AutomationProperties.GetName(e) ?? "").StartsWith("On this dock: "))   // personal docks hold no switches
-                      && !SelfTest.AllElements(settings2).OfType<TextBlock>().Any(t => t.Text == "Companions on this dock");
-        bool noTraining = !SelfTest.AllElements(settings2).OfType<Button>().Any(b => b.Content as string == "Train with Striking Toy");
-        geq("Nova");
+        var settingsWindow = Enumerable.First(app.Windows.OfType<SettingsWindow>());
+        bool listGone = !SelfTest.AllElements(settingsWindow).OfType<CheckBox>().Any(e => (AutomationProperties.GetName(e) ?? "").StartsWith("On this dock: "))   // personal docks hold no switches
+                        && !SelfTest.AllElements(settingsWindow).OfType<TextBlock>().Any(t => t.Text == "Companions on this dock");
+        bool noTraining = !SelfTest.AllElements(settingsWindow).OfType<Button>().Any(b => b.Content as string == "Train with Striking Toy");
+        ToggleOnDock("Nova");
         await Pause(0.8);
         // After Nova leaves, four of the five stay stored for this dock's design.
         check("Settings lists none of the dock's companions and offers no Train with Striking Toy; switching one off in the dock's menu sends it back to the desktop",
-              onDock && noTraining && !((ReadOnlySpan<string>)ger()).Contains("Nova") && nova0.Dock == null && nova0.IsVisible && settings.MembersFor(dock!.Design).Length == 4,
-              $"list gone {onDock}, training gone {noTraining}; {string.Join(", ", ger())}");
+              listGone && noTraining && !((ReadOnlySpan<string>)DockResidents()).Contains("Nova") && nova0.Dock == null && nova0.IsVisible && settings.MembersFor(dock!.Design).Length == 4,
+              $"list gone {listGone}, training gone {noTraining}; {string.Join(", ", DockResidents())}");
 
         // Even the dock's own companion can leave: switching Torq off sends him back out to the desktop. Astra and
         // the Windup Knight leave too; Jewel Dragon, the last one, has its switch on but disabled, can't be switched
         // off, and speaks for the app.
-        geq("Torq");
+        ToggleOnDock("Torq");
         await Pause(0.6);
         bool back = torq.Dock == null && torq.IsVisible && torq.Owner == null;
-        geq("Astra");
+        ToggleOnDock("Astra");
         await Pause(0.3);
-        geq("Windup Knight");
+        ToggleOnDock("Windup Knight");
         await Pause(0.8);
-        var torqSw = pick(app.Dock!, "Jewel Dragon");
+        var dragonSwitch = pick(app.Dock!, "Jewel Dragon");
         // SetMember must refuse to remove the last companion and return false.
         bool stuck = !settings.SetMember(app.Dock!.Design, "Jewel Dragon", false);
         check("even the dock's own companion can leave, back to its desktop spot; guests close when they go; the last one stays (its menu item is off) and speaks for the app",
-              back && astra0.Dock == null && ((ReadOnlySpan<string>)ger()).SequenceEqual(["Jewel Dragon"]) && ges() == 1
-              && torqSw is { On: true, Enabled: false } && stuck && app.Speaker()?.Profile.Name == "Jewel Dragon",
-              $"{string.Join(", ", ger())}; Torq back {back}; guests {ges()}; speaker {app.Speaker()?.Profile.Name}");
+              back && astra0.Dock == null && ((ReadOnlySpan<string>)DockResidents()).SequenceEqual(["Jewel Dragon"]) && DockGuests() == 1
+              && dragonSwitch is { On: true, Enabled: false } && stuck && app.Speaker()?.Profile.Name == "Jewel Dragon",
+              $"{string.Join(", ", DockResidents())}; Torq back {back}; guests {DockGuests()}; speaker {app.Speaker()?.Profile.Name}");
 
         // Each dock keeps its own companions: Halo's dock still seats Halo, and after switching back Torq's seats
         // Jewel Dragon again, still a dock-only guest, with Torq out on the desktop.
         app.SetDockDesign("halo-companion", false);
         await Pause(1.2);
-        var housemates = ger();
+        var housemates = DockResidents();
         app.SetDockDesign("torq-companion", false);
         await Pause(1.2);
-        var sforzando = ger();
+        var torqResidents = DockResidents();
         check("each dock keeps its own companions: Halo's still seats Halo, and Torq's Jewel Dragon after switching back (still a guest, not switched on for the desktop)",
-              ((ReadOnlySpan<string>)housemates).SequenceEqual(["Halo"]) && ((ReadOnlySpan<string>)sforzando).SequenceEqual(["Jewel Dragon"])
-              && torq.Dock == null && !app.State.Companions.First(p => p.Name == "Jewel Dragon").Enabled && ges() == 1,
-              $"Halo's {string.Join(", ", housemates)}; Torq's {string.Join(", ", sforzando)}");
+              ((ReadOnlySpan<string>)housemates).SequenceEqual(["Halo"]) && ((ReadOnlySpan<string>)torqResidents).SequenceEqual(["Jewel Dragon"])
+              && torq.Dock == null && !app.State.Companions.First(p => p.Name == "Jewel Dragon").Enabled && DockGuests() == 1,
+              $"Halo's {string.Join(", ", housemates)}; Torq's {string.Join(", ", torqResidents)}");
 
         // Back to Torq alone on his dock, at the spot he was dragged to.
-        geq("Torq");
+        ToggleOnDock("Torq");
         await Pause(0.3);
-        geq("Jewel Dragon");
+        ToggleOnDock("Jewel Dragon");
         await Pause(0.8);
         // Puts back the dragged placements removed at the start, and PlaceResidents applies them
         // to the seated residents.
@@ -212,40 +212,40 @@ internal static partial class SelfTest
         app.Dock!.PlaceResidents();
         await Pause(0.3);
         check("Torq's dock back to Torq alone, at his dragged spot",
-              ((ReadOnlySpan<string>)ger()).SequenceEqual(["Torq"]) && ReferenceEquals(torq.Dock, app.Dock) && ges() == 0
-              && others.All(p => SD2(p)), $"{string.Join(", ", ger())} at {app.Dock!.ResidentFeet?.X:F0}");
-        settings2.Close();
+              ((ReadOnlySpan<string>)DockResidents()).SequenceEqual(["Torq"]) && ReferenceEquals(torq.Dock, app.Dock) && DockGuests() == 0
+              && others.All(p => PlacementHolds(p)), $"{string.Join(", ", DockResidents())} at {app.Dock!.ResidentFeet?.X:F0}");
+        settingsWindow.Close();
 
         // Astra's arcade dock seats Comet beside her, and the starter dock the Windup Knight; each goes home when
         // switched off again.
         app.SetDockDesign("astra-mini", true);
         await Pause(1.3);
-        geq("Comet");
+        ToggleOnDock("Comet");
         await Pause(1.2);
         var arcade = app.Dock!;
-        var two0 = ger();
-        bool mateLoc = loc(arcade);
+        var two0 = DockResidents();
+        bool mateLoc = SeatsOnFloor(arcade);
         string mateSeats = string.Join(", ", arcade.SeatWindows.Select(at));
         save("66-astra-arcade-two", Array.Empty<Window>());                              // the arcade with Comet
-        geq("Comet");
+        ToggleOnDock("Comet");
         await Pause(0.8);
         check("Astra's arcade dock seats Comet beside her on its floor; he goes home when he leaves",
               ((ReadOnlySpan<string>)two0).SequenceEqual(["Astra", "Comet"]) && mateLoc
-              && ((ReadOnlySpan<string>)ger()).SequenceEqual(["Astra"]) && app.Companion("Comet")!.Dock == null, mateSeats);
+              && ((ReadOnlySpan<string>)DockResidents()).SequenceEqual(["Astra"]) && app.Companion("Comet")!.Dock == null, mateSeats);
         app.SetDockDesign("nika", true);
         await Pause(1.3);
-        geq("Windup Knight");
+        ToggleOnDock("Windup Knight");
         await Pause(1.2);
         var starter = app.Dock!;
-        var pair0 = ger();
-        bool pairLoc = loc(starter);
+        var pair0 = DockResidents();
+        bool pairLoc = SeatsOnFloor(starter);
         string pairSeats = string.Join(", ", starter.SeatWindows.Select(at));
         save("67-starter-two", Array.Empty<Window>());                                   // the starter dock with the Knight
-        geq("Windup Knight");
+        ToggleOnDock("Windup Knight");
         await Pause(0.8);
         check("the Starter Companion Dock seats Astra and the Windup Knight across its wide floor",
               ((ReadOnlySpan<string>)pair0).SequenceEqual(["Astra", "Windup Knight"]) && pairLoc
-              && ((ReadOnlySpan<string>)ger()).SequenceEqual(["Astra"]) && ges() == 0, pairSeats);
+              && ((ReadOnlySpan<string>)DockResidents()).SequenceEqual(["Astra"]) && DockGuests() == 0, pairSeats);
         // Ends on the default design, so later runs start from the same dock.
         app.SetDockDesign("torq-companion", false);                                     // leave the app on its default
         await Pause(1.2);
@@ -253,23 +253,23 @@ internal static partial class SelfTest
         return;
 
         // Toggles through the current dock, app.Dock, so companions out on the desktop can be switched too.
-        void geq(string name)                                                 // through the dock's menu: one switch at a time
+        void ToggleOnDock(string name)                                        // through the dock's menu: one switch at a time
             => app.Dock!.Toggle(name);
         // Returns a fresh array of the current dock's resident names in order, so earlier
         // snapshots stay unchanged by later toggles.
-        string[] ger() => app.Dock!.SeatWindows.Select(w => w.Profile.Name).ToArray();
+        string[] DockResidents() => app.Dock!.SeatWindows.Select(w => w.Profile.Name).ToArray();
         // Counts the guests on whichever dock is current when it is called.
-        int ges() => app.Dock!.Guests.Count;
+        int DockGuests() => app.Dock!.Guests.Count;
         // The named companion's card in the dock's Choose Companions list, null when it has none.
         CompanionBrowserWindow.Choice? pick(DockWindow d, string name) => d.CompanionChoices().FirstOrDefault(c => c.Name == name);
         // Inclusive on both sides, as Near.
         bool Close(double a, double b, double tolerance) => Near(a, b, tolerance);
         bool IsTorq(string name) => name == "Torq";
         // Whether the companion's own basic attack is among the striking-toy flashes.
-        bool Torq(string name) => ThreeActionCatalog.Shared.AbilityName(name, 0) is { } basic && flashes.Contains(basic);
+        bool BasicAttackFlashed(string name) => ThreeActionCatalog.Shared.AbilityName(name, 0) is { } basic && flashes.Contains(basic);
         // Every seat stands on the dock's floor (its standing outline, to 0.6 units), at most four
         // to a row.
-        bool loc(DockWindow d)
+        bool SeatsOnFloor(DockWindow d)
         {
             var feet = d.SeatFeet();
             return feet.Count == d.SeatWindows.Count
@@ -280,7 +280,7 @@ internal static partial class SelfTest
         string at(CompanionWindow w) => w.Dock?.FeetOf(w) is { } f ? $"{w.Profile.Name} {f.X:F0},{f.Y:F0}" : $"{w.Profile.Name} off the dock";
         // A saved placement holds when its companion, if seated on the current dock, stands at the
         // saved spot (to 0.6 units).
-        bool SD2(KeyValuePair<string, double[]> p)
+        bool PlacementHolds(KeyValuePair<string, double[]> p)
         {
             var d = app.Dock!;
             if (d.SeatWindows.FirstOrDefault(w => p.Key == d.Design.Key + "." + w.Profile.Name) is not { } w) return true;

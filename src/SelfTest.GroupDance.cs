@@ -47,16 +47,16 @@ internal static partial class SelfTest
         var dancers = dock.SeatWindows.ToList();
         var names = dancers.Select(w => w.Profile.Name).ToList();
         var watch = new DanceChecks { dock = dock, dancers = dancers, save = save };
-        var (dance, together, peak, dancing, watched) = await watch.WatchDance("107-group-dance");
+        var (dance, together, groupsStarted, dancing, tickApart) = await watch.WatchDance("107-group-dance");
         check("the music sends a companion over, and on arrival everyone on the dock dances together: Torq, Astra, Comet and the T-Rex",
-            names.Count == 4 && peak == 1 && dancing == 4 && opened.Count(o => o.File == "music") == 1,
+            names.Count == 4 && groupsStarted == 1 && dancing == 4 && opened.Count(o => o.File == "music") == 1,
             $"{string.Join(",", names)}; {dancing} dancing; opened {opened.Count}");
-        // SightingsOf must give five for Astra and Comet and one each for Torq and the T-Rex, and
+        // Unique must give five for Astra and Comet and one each for Torq and the T-Rex, and
         // the sample must also report them in step.
         check("Astra and Comet dance through their five real frames, in step; Torq and the T-Rex hold their one",
             Unique(dance, "Astra") == 5 && Unique(dance, "Comet") == 5
                 && Unique(dance, "Torq") == 1 && Unique(dance, "T-Rex") == 1 && together,
-            $"{Describe(dance)}; a tick apart at {watched} of 26 samples");
+            $"{Describe(dance)}; a tick apart at {tickApart} of 26 samples");
 
         // With reduced motion, everyone holds their first frame.
         app.State.ReducedMotion = true;
@@ -75,23 +75,23 @@ internal static partial class SelfTest
         app.State.Dock.Music = null;
 
         // A contact sheet of every companion's dance frames.
-        var crews = app.State.Companions.ToList();
+        var companions = app.State.Companions.ToList();
         var missing = new List<string>();
         var counts = new Dictionary<string, int>();
         var sheet = new DrawingVisual();
-        using (var pixels = sheet.RenderOpen())
+        using (var context = sheet.RenderOpen())
         {
-            pixels.DrawRectangle(new SolidColorBrush(Color.FromRgb(236, 236, 240)), null,
-                new Rect(0, 0, 700, 100 * crews.Count));
-            for (var row = 0; row < crews.Count; row++)
+            context.DrawRectangle(new SolidColorBrush(Color.FromRgb(236, 236, 240)), null,
+                new Rect(0, 0, 700, 100 * companions.Count));
+            for (var row = 0; row < companions.Count; row++)
             {
-                var member = crews[row];
+                var member = companions[row];
                 var info = Characters.Find(member.Name);
-                var optional = Characters.SequenceFiles(info, "dance");
+                var sequenceFiles = Characters.SequenceFiles(info, "dance");
                 // Each row draws as many cells as there are sequence files, or five when none are
                 // listed. A row with one frame and a limit of five therefore shows four missing
                 // cells.
-                var limit = optional?.Length ?? 5;
+                var limit = sequenceFiles?.Length ?? 5;
                 // Robots try five music poses and others try one. A pose counts only when both its
                 // right and left variants exist, and only the right one is drawn.
                 var frames = (info.Robot == true
@@ -103,7 +103,7 @@ internal static partial class SelfTest
                 // A shared dance sequence, when present, replaces the pose frames entirely.
                 if (shared != null) frames = shared.ToList();
                 counts[member.Name] = frames.Count;
-                pixels.DrawText(new FormattedText(member.Name + $" · {frames.Count} of {limit}",
+                context.DrawText(new FormattedText(member.Name + $" · {frames.Count} of {limit}",
                     System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight,
                     new Typeface("Segoe UI"), 11, Brushes.DimGray, 1), new Point(4, row * 100 + 2));
                 for (var i = 0; i < limit; i++)
@@ -112,11 +112,11 @@ internal static partial class SelfTest
                     // label. Index 4 spans 504 to 596, inside the 700 width.
                     var cell = new Rect(100 + i * 100 + 4, row * 100 + 14, 92, 82);
                     if (i < frames.Count)
-                        pixels.DrawImage(frames[i], cell);
+                        context.DrawImage(frames[i], cell);
                     else
                     {
-                        pixels.DrawRectangle(null, new Pen(Brushes.IndianRed, 1) { DashStyle = DashStyles.Dash }, cell);
-                        pixels.DrawText(new FormattedText("missing", System.Globalization.CultureInfo.InvariantCulture,
+                        context.DrawRectangle(null, new Pen(Brushes.IndianRed, 1) { DashStyle = DashStyles.Dash }, cell);
+                        context.DrawText(new FormattedText("missing", System.Globalization.CultureInfo.InvariantCulture,
                             FlowDirection.LeftToRight, new Typeface("Segoe UI"), 10, Brushes.IndianRed, 1),
                             new Point(cell.X + 6, cell.Y + cell.Height / 2 - 6));
                         // Each entry is the name, a space and the 1-based cell number. The check
@@ -129,7 +129,7 @@ internal static partial class SelfTest
         }
         // At 96 DPI one drawing unit is one pixel, so the bitmap matches the sheet's coordinates
         // exactly.
-        var bitmap = new RenderTargetBitmap(700, 100 * crews.Count, 96, 96, PixelFormats.Pbgra32);
+        var bitmap = new RenderTargetBitmap(700, 100 * companions.Count, 96, 96, PixelFormats.Pbgra32);
         bitmap.Render(sheet);
         using (var file = File.Create(Path.Combine(output, "108-dance-frames.png")))
         {
@@ -145,7 +145,7 @@ internal static partial class SelfTest
         // newest. Distinct keeps first-seen order, so Octopus Mage's cells must come before
         // Anglerfish Rogue's.
         check("every companion's dance frames on one sheet: Astra and Comet five, eight of the Culinary Crimes and Sea Misfits six, the other 45 one each (172 missing among the earlier 45 and 10 for the Octopus Mage and Anglerfish Rogue, shown empty and named)",
-            crews.Count == 55 && counts["Astra"] == 5 && counts["Comet"] == 5
+            companions.Count == 55 && counts["Astra"] == 5 && counts["Comet"] == 5
             && counts.Where(kv => kv.Value == 6).Count() == 8
             && counts.Where(kv => kv.Key is not ("Astra" or "Comet") && kv.Value != 6).All(kv => kv.Value == 1)
             && missing.Count(m => !newCrews.Contains(m[..m.LastIndexOf(' ')])) == 172

@@ -45,11 +45,11 @@ namespace CompanionDock
             var guardianBattle = await RunGuardianBattle(packDock, "43-guardians-v-jewels-battle");
             // Overlaps needs just one of these labels to have appeared at any poll for the label
             // part of the check to pass.
-            var guardianFigures = new[] { "Shield Bash", "Emerald Aegis", "Pounce and Maul", "Predator Rush", "Piercing Thrust", "Captain’s Rally", "Charged Shot", "Arrow Volley", "Sunlit Renewal", "Sunlit Sanctuary", "Baton Strike", "Claw Strike", "Spear Strike", "Arcane Arrow", "Staff Bolt" };
+            var guardianLabels = new[] { "Shield Bash", "Emerald Aegis", "Pounce and Maul", "Predator Rush", "Piercing Thrust", "Captain’s Rally", "Charged Shot", "Arrow Volley", "Sunlit Renewal", "Sunlit Sanctuary", "Baton Strike", "Claw Strike", "Spear Strike", "Arcane Arrow", "Staff Bolt" };
             // The art set must hold "impact-fx", at least one of arrow, spin or pounce, and at
             // least one of the five Jewel effect names.
             check("Wildwood Wardens against Prism Prowlers runs to a finish with their own abilities, rushes, arrows, effect-sheet art and Jewel impact frames",
-                guardianBattle.outcome != null && guardianBattle.events > 50 && guardianBattle.seen.Overlaps(guardianFigures)
+                guardianBattle.outcome != null && guardianBattle.events > 50 && guardianBattle.seen.Overlaps(guardianLabels)
                 && guardianBattle.art.Contains("impact-fx")
                 && (guardianBattle.art.Contains("arrow") || guardianBattle.art.Contains("spin") || guardianBattle.art.Contains("pounce"))
                 && guardianBattle.art.Overlaps(new[] { "bolt", "pulse", "impact", "rain", "vortex" }),
@@ -119,7 +119,7 @@ namespace CompanionDock
         /// appended each round. Events keeps only the last reading.
         /// </summary>
         private static async Task<(HashSet<string> art, HashSet<string> seen, bool low, List<string> fainted, string? outcome, int events)>
-            RunGuardianBattle(DockWindow packDock, string name)
+            RunGuardianBattle(DockWindow packDock, string shot)
         {
             packDock.StartDuel();
             var seen = new HashSet<string>();
@@ -139,7 +139,7 @@ namespace CompanionDock
                 events = packDock.BattleEventCount();
                 // The capture is offered under the same name on every poll, so a saved capture
                 // reflects the latest round it was taken.
-                if (name != null) Native.SaveCaptureIfAsked(packDock.Handle, name);
+                if (shot != null) Native.SaveCaptureIfAsked(packDock.Handle, shot);
             }
             return (art, seen, low, fainted, outcome, events);
         }

@@ -153,7 +153,7 @@ internal static partial class SelfTest
             image.CopyPixels(px, width * 4, 0);
             int count = 0;
             for (int x = Math.Max(0, (int)(box.X * scale)); x < Math.Min(width, (int)(box.MaxX * scale)); x++)
-                for (int y = Math.Max(0, (int)((365.2 - box.MaxY) * scale)); y < Math.Min(height, (int)((365.2 - box.Y) * scale)); y++)
+                for (int y = Math.Max(0, (int)((DockDesign.Height - box.MaxY) * scale)); y < Math.Min(height, (int)((DockDesign.Height - box.Y) * scale)); y++)
                 {
                     int at = (y * width + x) * 4;
                     if (px[at + 3] > 16 && px[at + 2] >= px[at + 1] && px[at] * 3 <= px[at + 2]) count++;
@@ -226,7 +226,7 @@ internal static partial class SelfTest
         await Wait(0.6);
         // Picks the first web shortcut with no chosen icon whose reference is not already notion,
         // so choosing Notion below is a real change to the preview.
-        Shortcut youtube = app.Launcher.Buttons.Select(b => b.Item).OfType<Shortcut>()
+        Shortcut webShortcut = app.Launcher.Buttons.Select(b => b.Item).OfType<Shortcut>()
             .First(s => s.Kind == ShortcutKind.Web && s.Icon == null && LauncherIcons.Reference(s) != "notion");
         app.CloseLauncher();
         await Wait(0.3);
@@ -234,7 +234,7 @@ internal static partial class SelfTest
         app.ShowShortcutEditor(null);
         await Wait(0.8);
         ShortcutEditorWindow editor = app.Windows.OfType<ShortcutEditorWindow>().First();
-        editor.Select(youtube.Id);
+        editor.Select(webShortcut.Id);
         await Wait(0.3);
         IReadOnlyList<string> titles = editor.IconTitles;
         string automatic = editor.SelectedIconTitle;
@@ -254,7 +254,7 @@ internal static partial class SelfTest
         bool unsaved = editor.HasUnsavedChanges;
         save("73-icon-picker", [editor]);
         // 47 titles means Automatic followed by 46 icons, with Application last.
-        check("Edit Shortcuts lists Automatic and the Mac's 46 icons for a shortcut, named for screen readers; " + youtube.Label + " starts on Automatic, and choosing Notion redraws its button preview",
+        check("Edit Shortcuts lists Automatic and the Mac's 46 icons for a shortcut, named for screen readers; " + webShortcut.Label + " starts on Automatic, and choosing Notion redraws its button preview",
             titles.Count == 47 && titles[0] == "Automatic" && titles[titles.Count - 1] == "Application" && automatic == "Automatic"
                 && named && editor.SelectedIconTitle == "Notion" && !before.SequenceEqual(after)
                 && unsaved && status == "Icon chosen. Save to apply.",
@@ -262,11 +262,11 @@ internal static partial class SelfTest
 
         bool saved = editor.Commit();
         await Wait(0.4);
-        Shortcut item = store.Item(youtube.Id);
+        Shortcut item = store.Item(webShortcut.Id);
         app.OpenLauncher(speaker, false);
         await Wait(0.6);
         LauncherWindow launcher = app.Launcher;
-        ShortcutButton button = launcher.Buttons.FirstOrDefault(b => b.Item?.Id == youtube.Id);
+        ShortcutButton button = launcher.Buttons.FirstOrDefault(b => b.Item?.Id == webShortcut.Id);
         // The expected art comes from a throwaway web shortcut to Notion's address with no icon,
         // so a match shows the saved icon draws the same as Notion's automatic art.
         bool drawn = button is not null && Bytes(button.Icon).SequenceEqual(Bytes(LauncherArt.For(
@@ -276,7 +276,7 @@ internal static partial class SelfTest
         app.CloseLauncher();
         await Wait(0.3);
         LauncherWindow.AutoClose = autoClose;
-        check("saved, " + youtube.Label + " keeps the Notion icon in its catalog, and its launcher button draws Notion's art",
+        check("saved, " + webShortcut.Label + " keeps the Notion icon in its catalog, and its launcher button draws Notion's art",
             saved && item.Icon == "notion" && LauncherIcons.Reference(item) == "notion" && drawn,
             $"icon {item.Icon}; button {button is not null}; drawn as Notion {drawn}");
 
@@ -297,7 +297,7 @@ internal static partial class SelfTest
         app.ShowShortcutEditor(null);
         await Wait(0.8);
         editor = app.Windows.OfType<ShortcutEditorWindow>().First();
-        editor.Select(youtube.Id);
+        editor.Select(webShortcut.Id);
         await Wait(0.2);
         editor.SelectImage(png);
         await Wait(0.3);
@@ -311,10 +311,10 @@ internal static partial class SelfTest
         await Wait(0.4);
         // The store is read again after the second Commit so the check sees the saved icon rather
         // than the editor's copy.
-        item = store.Item(youtube.Id);
-        check("a custom picture joins the list as Custom Image; Automatic again gives " + youtube.Label + " its own icon back",
+        item = store.Item(webShortcut.Id);
+        check("a custom picture joins the list as Custom Image; Automatic again gives " + webShortcut.Label + " its own icon back",
             withPicture.Title == "Custom Image" && withPicture.Count == 48 && withPicture.Last == "Custom Image"
-                && autoAgain == "Automatic" && item.Icon == null && LauncherIcons.Reference(item) == LauncherIcons.Reference(youtube),
+                && autoAgain == "Automatic" && item.Icon == null && LauncherIcons.Reference(item) == LauncherIcons.Reference(webShortcut),
             $"{withPicture}; then {autoAgain}, saved icon {item.Icon ?? "none"}");
         // The picture is removed once the editor has saved Automatic, so the output folder keeps
         // only screenshots.

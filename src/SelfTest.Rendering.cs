@@ -174,7 +174,7 @@ internal static partial class SelfTest
     /// 365.2), and pixel (0, 732) becomes (0, -0.8).
     /// </summary>
     internal static (double X, double Y) ToUnits(int x, int y)
-        => (x / 2.0, 365.2 - y / 2.0);
+        => (x / 2.0, DockDesign.Height - y / 2.0);
 
     /// <summary>
     /// The buffer must match Paint's layout; a shorter one makes BitmapSource.Create throw.
@@ -232,7 +232,7 @@ internal static partial class SelfTest
             // The pixel's column is taken at its centre and scaled onto 0 to 440. At w = 880,
             // column 100 gives 50.25. The row is flipped the same way, so row 0 with unitHeight
             // 365.2 and h = 732 lands near 364.95.
-            double x = (i / 4 % w + .5) / w * 440;
+            double x = (i / 4 % w + .5) / w * DockDesign.Units;
             double y = unitHeight - (i / 4 / w + .5) / h * unitHeight;
             if (area.Contains(x, y)) inside++;
             else outside++;

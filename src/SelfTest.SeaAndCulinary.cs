@@ -28,10 +28,10 @@ static partial class SelfTest
     static async Task SeaAndCulinaryCompanions(App app, Action<string, Window[]> save, Checker check, string output)
     {
         // These four are enabled alongside the robot companions for the walking part of the run.
-        var hug = new[] { "Frying-Pan Knight", "Dumpling Healer", "Armored Crab", "Jellyfish Royal" };
+        var walkers = new[] { "Frying-Pan Knight", "Dumpling Healer", "Armored Crab", "Jellyfish Royal" };
         app.SetDockDesign("torq-companion", archived: false);
         foreach (var p in app.State.Companions)
-            p.Enabled = Characters.Find(p.Name).Robot || hug.Contains(p.Name);
+            p.Enabled = Characters.Find(p.Name).Robot || walkers.Contains(p.Name);
         // Enabled flags only take effect after the rebuild, so the wait gives the new windows time
         // to appear before they are positioned.
         app.RebuildCompanions();
@@ -39,12 +39,12 @@ static partial class SelfTest
         // Holds what the walk, visit and dance watchers below read; each fills in its part first.
         var watch = new VisitChecks { app = app, save = save };
 
-        var packs = hug.Select(WindowOf).ToList();
-        var all = app.Dock;
+        var packs = walkers.Select(WindowOf).ToList();
+        var torqDock = app.Dock;
         // The working area is in device pixels, while window Left and Top are in DPI-independent
         // units, so the positions below divide by the horizontal DPI scale.
-        var area = System.Windows.Forms.Screen.FromHandle(new WindowInteropHelper(all).Handle).WorkingArea;
-        var scale = VisualTreeHelper.GetDpi(all).DpiScaleX;
+        var area = System.Windows.Forms.Screen.FromHandle(new WindowInteropHelper(torqDock).Handle).WorkingArea;
+        var scale = VisualTreeHelper.GetDpi(torqDock).DpiScaleX;
         var spacing = packs.Max(c => c.Width) * 1.4;
         // This is the left edge of the first window, chosen so the row's centre sits on the
         // screen's centre. For example, with Left 0, Right 1920, scale 1.5, four windows 100 wide
@@ -88,17 +88,17 @@ static partial class SelfTest
         // Going by the checks below, the tuple holds the visiting window, its sequence count,
         // strike count, picture count and mail-open count. Unused slots are discarded.
         var (seahorse, seaMail, _, seaPics, seaMailN) = await Visit("sea-misfits-seahorse-royal-companion", DockRegion.Mailbox, "112-seahorse-mailbox");
-        var (_, strike, seaStrike, _, _) = await Visit("sea-misfits-seahorse-royal-companion", DockRegion.Bag, "113-seahorse-striking-toy");
-        var (guard, jellyGuard, guardAttacks, _, _) = await Visit("sea-misfits-jellyfish-royal-companion", DockRegion.Bag, "114-jellyfish-striking-toy");
-        // The everyday mailbox companion (CD-006): the Whisk Duelist walks to the mailbox and plays its own
+        var (_, strikeSequences, seaStrikes, _, _) = await Visit("sea-misfits-seahorse-royal-companion", DockRegion.Bag, "113-seahorse-striking-toy");
+        var (jellyfish, jellySequences, jellyStrikes, _, _) = await Visit("sea-misfits-jellyfish-royal-companion", DockRegion.Bag, "114-jellyfish-striking-toy");
+        // The everyday mailbox companion: the Whisk Duelist walks to the mailbox and plays its own
         // v3 reaction there.
         var (whisk, wmail, _, wpics, wmailN) = await Visit("culinary-crimes-whisk-duelist-companion", DockRegion.Mailbox, "115-whisk-mailbox");
         check("at the mailbox the Seahorse Royal walks over and plays its own three-phase mailbox sequence, and email opens once",
             seahorse?.Profile is { Name: "Seahorse Royal" } && seaMail == 1 && seaMailN == 1 && seaPics >= 3,
             $"{seaMail} sequences, {seaPics} pictures, mail {seaMailN}");
         check("at the striking toy the Seahorse Royal plays its striking-target sequence instead of a strike; the Jellyfish Royal, whose set lacks two phases, strikes",
-            strike == 1 && seaStrike == 0 && guard?.Profile is { Name: "Jellyfish Royal" } && jellyGuard == 0 && guardAttacks == 1,
-            $"Seahorse {strike} sequences, {seaStrike} strikes; Jellyfish {jellyGuard}/{guardAttacks}");
+            strikeSequences == 1 && seaStrikes == 0 && jellyfish?.Profile is { Name: "Jellyfish Royal" } && jellySequences == 0 && jellyStrikes == 1,
+            $"Seahorse {strikeSequences} sequences, {seaStrikes} strikes; Jellyfish {jellySequences}/{jellyStrikes}");
         check("the Whisk Duelist walks to the mailbox and plays its everyday v3 mailbox reaction there (CD-006); email opens once",
             whisk?.Profile is { Name: "Whisk Duelist" } && wmail == 1 && wmailN == 1 && wpics >= 5,
             $"{wmail} sequences, {wpics} pictures, mail {wmailN}");
@@ -169,7 +169,7 @@ static partial class SelfTest
         dockWindow.UseEntirePack(0, "Culinary Crimes");
         dockWindow.UseEntirePack(1, "Sea Misfits");
         await Wait(2);
-        var battleKinds = new HashSet<string>();
+        var battleFlashes = new HashSet<string>();
         string? battleResult = null;
         int battleEvents = 0, battleShields = 0, battleHeals = 0;
         dockWindow.StartDuel();
@@ -179,7 +179,7 @@ static partial class SelfTest
         while (battleTicks < 900 && dockWindow.Dueling)
         {
             await Wait(0.1);
-            foreach (var f in dockWindow.Effects.FlashTexts) battleKinds.Add(f);
+            foreach (var f in dockWindow.Effects.FlashTexts) battleFlashes.Add(f);
             // A single screenshot is taken on poll 30 with no extra windows.
             if (battleTicks == 30) save("118-sea-culinary-battle", Array.Empty<Window>());
             // Results are captured only the first time the run reports an end, so a later poll
@@ -200,10 +200,10 @@ static partial class SelfTest
         if (dockWindow.Dueling) dockWindow.EndDuel();
         check("Culinary Crimes against Sea Misfits on the Harbor Battle Dock runs to a finish, both crews casting their own powers and specials, with shields and the Dumpling Healer's heals",
             battleResult is not null && battleEvents > 50 && dockWindow.Lineup.Count() == 10
-            && battleKinds.Overlaps(PowerKinds("Culinary Crimes"))
-            && battleKinds.Overlaps(PowerKinds("Sea Misfits"))
+            && battleFlashes.Overlaps(AbilityNames("Culinary Crimes"))
+            && battleFlashes.Overlaps(AbilityNames("Sea Misfits"))
             && battleShields > 0,
-            $"{battleResult}, {battleEvents} events, {battleShields} shields, {battleHeals} heals; {string.Join(",", battleKinds.Intersect(PowerKinds("Culinary Crimes").Concat(PowerKinds("Sea Misfits"))))}");
+            $"{battleResult}, {battleEvents} events, {battleShields} shields, {battleHeals} heals; {string.Join(",", battleFlashes.Intersect(AbilityNames("Culinary Crimes").Concat(AbilityNames("Sea Misfits"))))}");
         await Wait(3);
         app.State.Dock.BattleSpeed = savedSpeed;
         // Sets the teams to one member each after the battle.
@@ -216,7 +216,7 @@ static partial class SelfTest
         {
             "mailbox-email", "folder-chest", "ai-voice", "striking-target", "game", "reminders",
         };
-        var have = 0; var thin = new List<string>();
+        var presentSets = 0; var missingSets = new List<string>();
         var sheetSeaSeq = new DrawingVisual();
         using (var dcSea = sheetSeaSeq.RenderOpen())
         {
@@ -234,7 +234,7 @@ static partial class SelfTest
                     var sequence = Catalog.Sequence(seaRow, neededSea[c], 96);
                     // The missing list is filled row by row, then toy by toy, which is the order
                     // the final check compares against.
-                    if (sequence is not null) have++; else thin.Add($"{seaRow.Name} {neededSea[c]}");
+                    if (sequence is not null) presentSets++; else missingSets.Add($"{seaRow.Name} {neededSea[c]}");
                     for (int f = 0; f < 3; f++)
                     {
                         // Frame f of toy c lands in column 1 + 3c + f; for example, toy 1 frame 2
@@ -262,8 +262,8 @@ static partial class SelfTest
         // The check expects 27 present sets, four companions with all six toys plus the Jellyfish
         // Royal's three, and exactly the Jellyfish's other three sets missing, in that order.
         check("the Sea Misfits' toy sequences on one sheet: four have all six toys' three phases, the Jellyfish Royal its mailbox, game and reminders (its other three sets lack two phases each, shown empty, never filled in)",
-            have == 27 && thin.SequenceEqual(new[] { "Jellyfish Royal folder-chest", "Jellyfish Royal ai-voice", "Jellyfish Royal striking-target" }),
-            string.Join(", ", thin));
+            presentSets == 27 && missingSets.SequenceEqual(new[] { "Jellyfish Royal folder-chest", "Jellyfish Royal ai-voice", "Jellyfish Royal striking-target" }),
+            string.Join(", ", missingSets));
 
         // back home
         app.SetDockDesign("torq-companion", archived: false);
@@ -303,7 +303,7 @@ static partial class SelfTest
             return watch.WatchStage(shot);
         }
         // The power and special abilities of every member of the crew, as flashed in a duel.
-        IEnumerable<string> PowerKinds(string crew) =>
+        IEnumerable<string> AbilityNames(string crew) =>
             Characters.All.Where(c => c.Pack == crew && ThreeActionCatalog.Shared.Contains(c.Name))
                 .SelectMany(c => new[] { ThreeActionCatalog.Shared.AbilityName(c.Name, 1), ThreeActionCatalog.Shared.AbilityName(c.Name, 2) })
                 .OfType<string>();

@@ -32,8 +32,8 @@ internal static partial class SelfTest
 
         // The run keeps whatever the Desktop Sidekicks had: its design, its motion preference and any
         // sidekick already out. Whatever it had is put back at the end.
-        var was = app.State.Dock;
-        var design = was.Design;
+        var dockSettings = app.State.Dock;
+        var design = dockSettings.Design;
         var reduced = app.State.ReducedMotion;
         // A new dictionary is needed here because the live one is cleared at the start of the try
         // and refilled from this copy in the finally.
@@ -66,18 +66,18 @@ internal static partial class SelfTest
             // For each sidekick, the poses, click frames, dance frames, emotions and closed-eye
             // pictures are counted under the folder each one names.
             var made = DesktopSidekicks.All.Select(k => (k.Id,
-                Poses: awaysCount(k.Id, "normal"), Steps: awaysCount(k.Id, "click/" + k.Click),
-                Frames: awaysCount(k.Id, "dance/" + k.Dance), Faces: awaysCount(k.Id, "emotion"),
-                Face: awaysCount(k.Id, "face"))).ToList();
-            // Face must be 1 exactly where FaceMotion is true and 0 elsewhere. The detail names
+                Poses: pictureCount(k.Id, "normal"), ClickFrames: pictureCount(k.Id, "click/" + k.Click),
+                DanceFrames: pictureCount(k.Id, "dance/" + k.Dance), Emotions: pictureCount(k.Id, "emotion"),
+                ClosedEyes: pictureCount(k.Id, "face"))).ToList();
+            // ClosedEyes must be 1 exactly where FaceMotion is true and 0 elsewhere. The detail names
             // sidekicks whose first four counts are off, for example "email 5/3/6/10/1" for a
             // missing click frame.
             check("all sixteen sidekicks have their art: five poses, a four-frame click, a six-frame dance "
                 + "and ten emotions each, and the Email and Files sidekicks a closed-eye picture",
-                made.Count is 16 && made.All(a => a.Poses is 5 && a.Steps is 4 && a.Frames is 6 && a.Faces is 10
-                    && a.Face == (DesktopSidekicks.FaceMotion(a.Id) ? 1 : 0)),
-                String.Join("; ", made.Where(a => a.Poses is not 5 || a.Steps is not 4 || a.Frames is not 6 || a.Faces is not 10)
-                    .Select(a => $"{a.Id} {a.Poses}/{a.Steps}/{a.Frames}/{a.Faces}/{a.Face}")));
+                made.Count is 16 && made.All(a => a.Poses is 5 && a.ClickFrames is 4 && a.DanceFrames is 6 && a.Emotions is 10
+                    && a.ClosedEyes == (DesktopSidekicks.FaceMotion(a.Id) ? 1 : 0)),
+                String.Join("; ", made.Where(a => a.Poses is not 5 || a.ClickFrames is not 4 || a.DanceFrames is not 6 || a.Emotions is not 10)
+                    .Select(a => $"{a.Id} {a.Poses}/{a.ClickFrames}/{a.DanceFrames}/{a.Emotions}/{a.ClosedEyes}")));
 
             // This run gets its own dock.
             app.SetDockDesign("torq-companion", false);
@@ -103,7 +103,7 @@ internal static partial class SelfTest
             var detail = $"email {email.DockPoint}, files {files.DockPoint}, companions {string.Join(" ", feet)}";
 
             // parted needs both dock points and more than 65 units between them.
-            bool parted = (email.DockPoint is { } ea && files.DockPoint is { } fa) && awayBetween(ea, fa) > 65;
+            bool parted = (email.DockPoint is { } ea && files.DockPoint is { } fa) && distanceBetween(ea, fa) > 65;
             save("230-sidekicks-on-dock", [.. new Window[] { dock, email, files }, .. dock.SeatWindows]);
             // The sidekick must shift by the same 30 the dock moved, within 0.6. For example, Left
             // 500 before must read between 529.4 and 530.6 after 0.2 seconds.
@@ -124,7 +124,7 @@ internal static partial class SelfTest
                 if (!f.IsVisible || f.DockedOn != dock || f.DockPoint is not { } at) return false;
                 // The sidekick must be at least 40 units from every companion's foot.
                 foreach (var foot in feet)
-                    if (awayBetween(at, foot) < 40) return false;
+                    if (distanceBetween(at, foot) < 40) return false;
                 // The width cap scales with the dock. At scale 1.2 the limit is 120, and 0.5 is
                 // added for rounding.
                 return f.Width <= 100 * dock.Scale + 0.5;
@@ -156,15 +156,15 @@ internal static partial class SelfTest
             // dock.
             host.Show("web", restoring: false);
             await awaitSettled(0.4);
-            var monitor = host.Window("web")!;
-            bool stands = monitor.DockedOn == app.Dock && monitor.IsVisible;
+            var web = host.Window("web")!;
+            bool stands = web.DockedOn == app.Dock && web.IsVisible;
             app.Dock.StartDuel();
             await awaitSettled(0.4);
-            // monitor is checked while the dock is dueling.
-            bool watches = !monitor.IsVisible;          // hidden while the dock fights
+            // web is checked while the dock is dueling.
+            bool watches = !web.IsVisible;              // hidden while the dock fights
             app.Dock.EndDuel();
             await awaitSettled(0.6);
-            bool watching = monitor.IsVisible && monitor.DockedOn == app.Dock;   // back, on its spot
+            bool watching = web.IsVisible && web.DockedOn == app.Dock;           // back, on its spot
             app.SetDockDesign("torq-companion", false);
             await awaitSettled(1.5);
             // dock is re-read so that later DockedOn comparisons use whatever dock this switch
@@ -172,7 +172,7 @@ internal static partial class SelfTest
             dock = app.Dock;
             // After the switch back, the web sidekick must now be the hidden one, since its dock
             // is away.
-            bool returned = email.IsVisible && email.DockedOn == dock && !monitor.IsVisible;
+            bool returned = email.IsVisible && email.DockedOn == dock && !web.IsVisible;
             check("a tucked dock takes its sidekicks with it; another dock chosen, they wait hidden and "
                 + "that dock gets its own (hidden in its battle); their dock back, they're back on their spots",
                 hidden && back && hiddenAway && stands && watches && watching && returned,
@@ -211,7 +211,7 @@ internal static partial class SelfTest
             // The drop counts if the sidekick lands on this dock within 30 units of the aimed
             // point and its placement becomes auto.
             bool dropped = email.DockedOn == dock
-                && email.DockPoint is { } d && awayBetween(d, (spot.Item1 + 8, spot.Item2)) < 30
+                && email.DockPoint is { } d && distanceBetween(d, (spot.Item1 + 8, spot.Item2)) < 30
                 && app.State.Sidekicks["email"].Placement == "auto";
             email.BeginDrag();
             // 400 left of and 300 above the dock is off its floor, so the sidekick should stay on
@@ -238,9 +238,9 @@ internal static partial class SelfTest
             // The cast assumes the shown picture is a BitmapSource. The pixel comparison also
             // assumes it has the same size as the normal frame.
             var shown = (BitmapSource)email.Shown!;
-            var open = email.Frames("normal")[0];
-            var a = pixelsOf(shown);
-            var b = pixelsOf(open);
+            var standingFrame = email.Frames("normal")[0];
+            var shownPixels = pixelsOf(shown);
+            var standingPixels = pixelsOf(standingFrame);
             int w = shown.PixelWidth;
             // The hip row is the sidekick's Hip fraction times the picture height. For example,
             // Hip 0.55 on 200 rows gives row 110.
@@ -252,7 +252,7 @@ internal static partial class SelfTest
                     // Each pixel takes four bytes, and only the fourth byte is compared, with
                     // differences of 8 or less ignored.
                     int i = (y * w + x) * 4;
-                    if (Math.Abs(a[i + 3] - b[i + 3]) <= 8) continue;
+                    if (Math.Abs(shownPixels[i + 3] - standingPixels[i + 3]) <= 8) continue;
                     // The two rows just above the hip count as below, so small edge changes there
                     // don't fail the "nothing above the hip" rule.
                     if (y < hip - 2) above++; else below++;
@@ -292,28 +292,28 @@ internal static partial class SelfTest
             string? folder = opened.LastOrDefault();
             // Only the folder name's end is compared, ignoring case, so any full Downloads path
             // passes.
-            bool asks = folder is not null && folder.EndsWith("Downloads", StringComparison.OrdinalIgnoreCase);
+            bool opensDownloads = folder is not null && folder.EndsWith("Downloads", StringComparison.OrdinalIgnoreCase);
 
             // The web sidekick, moved to the desktop, has none: a click asks, and what was chosen opens
             // next time.
-            monitor.MoveToDesktop();
+            web.MoveToDesktop();
             // opens is the baseline count that the web clicks are measured against.
             int opens = opened.Count;
 
             choose = null;
-            monitor.Press();
+            web.Press();
             // asked must be exactly 1, because the Email and Files presses had shortcuts and never
             // asked.
             bool offered = asked is 1 && opened.Count == opens;
             choose = "https://example.com/";
-            monitor.Press();
+            web.Press();
             // The second press asks again and stores the choice, but nothing opens on that click.
             bool chosen = asked is 2 && opened.Count == opens;
-            monitor.Press();                              // with one chosen it opens, without asking
+            web.Press();                                  // with one chosen it opens, without asking
             bool opensNow = opened.LastOrDefault() == "https://example.com/";
             check("a click opens a sidekick's shortcut with its click reaction: the Email sidekick the mail "
                 + "app, Files the Downloads folder; one with none asks, and opens what was chosen next time",
-                sends && asks && offered && chosen && opensNow,
+                sends && opensDownloads && offered && chosen && opensNow,
                 $"opened {String.Join(", ", opened)}; asked {asked}");
 
             // Another shortcut type: Gmail, chosen from the menu, which then opens it when the sidekick is
@@ -351,8 +351,8 @@ internal static partial class SelfTest
             // Live, the web sidekick plays its gesture, and the Email sidekick blinks and glances with its
             // own eyes.
             await awaitSettled(0.4);
-            monitor.PerformGesture();
-            bool wiggles = monitor.ActiveMotion == "gesture";
+            web.PerformGesture();
+            bool wiggles = web.ActiveMotion == "gesture";
             await awaitSettled(1.2);
             var standing = pixelsOf(email.Frames("normal")[0]);
             email.Blink();
@@ -362,7 +362,7 @@ internal static partial class SelfTest
                 && !pixelsOf(blinked).SequenceEqual(standing);
             await awaitSettled(0.3);
             email.Glance(true);
-            bool winks = email.ActiveMotion == "glance" && email.Shown is BitmapSource gazing
+            bool glances = email.ActiveMotion == "glance" && email.Shown is BitmapSource gazing
                 && !pixelsOf(gazing).SequenceEqual(standing);
             await awaitSettled(0.3);
             save("232-sidekick-glance", [email]);
@@ -382,8 +382,8 @@ internal static partial class SelfTest
                 .RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
             check("between times a sidekick plays its authored gesture, and the Email sidekick blinks and "
                 + "glances with its own eyes; with Animations off it keeps still",
-                wiggles && blinks && winks && keepsStill,
-                $"gesture {wiggles}, blink {blinks}, glance {winks}, still {keepsStill}");
+                wiggles && blinks && glances && keepsStill,
+                $"gesture {wiggles}, blink {blinks}, glance {glances}, still {keepsStill}");
 
             // Add Companions… from a companion on the dock lists the sidekicks too.
             var own = app.Dock.SeatWindows.First();
@@ -436,21 +436,21 @@ internal static partial class SelfTest
             await awaitSettled(0.3);
             // The email position and files dock point are recorded so the restart can be compared
             // against them.
-            var afterE = (email.Left, email.Top);
-            var afterF = files.DockPoint;
+            var emailSpot = (email.Left, email.Top);
+            var filesPoint = files.DockPoint;
             // Closing every window and calling Start rebuilds the sidekicks from saved state
             // alone, as a restart would.
             host.CloseAll();
             host.Start();
             await awaitSettled(0.8);
-            var eA = host.Window("email");
-            var fA = host.Window("files");
-            var ms = host.Window("web");
+            var emailAfter = host.Window("email");
+            var filesAfter = host.Window("files");
+            var webAfter = host.Window("web");
             // Email must come back within 0.6 of its spot, Files on the same dock point exactly,
             // and web still on the desktop where it was moved earlier.
-            bool kept = eA is { IsVisible: true } && Math.Abs(eA.Left - afterE.Left) < 0.6 && Math.Abs(eA.Top - afterE.Top) < 0.6
-                && fA is { IsVisible: true } && fA.DockedOn == app.Dock && fA.DockPoint == afterF
-                && ms is { IsVisible: true } && ms.DockedOn is null;
+            bool kept = emailAfter is { IsVisible: true } && Math.Abs(emailAfter.Left - emailSpot.Left) < 0.6 && Math.Abs(emailAfter.Top - emailSpot.Top) < 0.6
+                && filesAfter is { IsVisible: true } && filesAfter.DockedOn == app.Dock && filesAfter.DockPoint == filesPoint
+                && webAfter is { IsVisible: true } && webAfter.DockedOn is null;
             // The tray's Desktop Sidekicks entries are read as text, and the first must be the AI
             // Brain one.
             var tray = host.TrayMenu().DropDownItems.OfType<System.Windows.Forms.ToolStripItem>().Select(i => i.Text!).ToList();
@@ -482,8 +482,8 @@ internal static partial class SelfTest
         // A plain pause that gives the windows the given seconds to settle.
         static Task awaitSettled(double seconds) => Wait(seconds);
         // The PNG pictures in a sidekick's sub-folder; a missing folder counts 0.
-        static int awaysCount(string id, string sub) => FrameCount(id, sub);
-        static double awayBetween((double X, double Y) a, (double X, double Y) b) => Distance(a, b);
+        static int pictureCount(string id, string sub) => FrameCount(id, sub);
+        static double distanceBetween((double X, double Y) a, (double X, double Y) b) => Distance(a, b);
         static byte[] pixelsOf(BitmapSource b) => Pixels(b);
         static List<string> headersOf(ContextMenu m) => Headers(m);
     }

@@ -20,16 +20,16 @@ internal static partial class SelfTest
 {
     /// <summary>
     /// The starfall opens with its seven toys in place, each one answering through
-    /// its own shortcut or window, then hides with the dock (CD-009 §4, §5, 8.3).
+    /// its own shortcut or window, then hides with the dock.
     /// </summary>
     private static async Task StarfallTour(App app, SelfTest.Checker check, Action<string, Window[]> save)
     {
-        // S is the live dock settings object; design, teams, music and a copy of the arcade links
+        // dockSettings is the live dock settings object; design, teams, music and a copy of the arcade links
         // are taken before any change so finally can restore them, and ToArray makes that copy so
-        // overwriting S.Arcades[0] below doesn't touch it.
-        var S = app.State.Dock;
-        var design = S.Design; var teams = S.Teams;
-        var music = S.Music; var arcades = S.Arcades.ToArray();
+        // overwriting dockSettings.Arcades[0] below doesn't touch it.
+        var dockSettings = app.State.Dock;
+        var design = dockSettings.Design; var teams = dockSettings.Teams;
+        var music = dockSettings.Music; var arcades = dockSettings.Arcades.ToArray();
         var reduced = app.State.ReducedMotion;
         // Opaque pixels (alpha 26 and up, as FirstOpaqueRow counts them) of a canvas picture w by
         // h inside an area in design units, with the column and row mapping CountDifferences uses.
@@ -58,7 +58,7 @@ internal static partial class SelfTest
             // Names keep Characters.All order; the first two form one team and the next two the
             // other, so with five heroes the fifth sits out and four seats are expected.
             var heroes = Characters.All.Where(c => c.Pack == "Starfall Heroes").Select(c => c.Name).ToArray();
-            S.Teams = [heroes.Take(2).ToArray(), heroes.Skip(2).Take(2).ToArray()];
+            dockSettings.Teams = [heroes.Take(2).ToArray(), heroes.Skip(2).Take(2).ToArray()];
             // false fills the same save flag that finally passes as true when it puts the original
             // design back.
             app.SetDockDesign("anime-battle", false);
@@ -122,7 +122,7 @@ internal static partial class SelfTest
                 inFront.Count == 7 && WindowFromPoint(220, 150) != front && WindowFromPoint(60, 150) != front,
                 $"in front: {string.Join(", ", inFront)}");
 
-            // Each toy does what it does, each exactly once (CD-009 §4.1), driven
+            // Each toy does what it does, each exactly once, driven
             // straight at the dock.
             var opened = new List<string>();
             // The hook records launches until it is set back to null after the check; its second
@@ -131,8 +131,8 @@ internal static partial class SelfTest
             dock.ShortcutOpened = (kind, _) => opened.Add(kind);
             // Links are put in place so the music and arcade toys have something to open; both are
             // restored in finally.
-            S.Music = new DockLink { Target = "https://music.youtube.com", Name = "music.youtube.com" };
-            S.Arcades[0] = new DockLink { Target = "https://www.example.com/game", Name = "example.com" };
+            dockSettings.Music = new DockLink { Target = "https://music.youtube.com", Name = "music.youtube.com" };
+            dockSettings.Arcades[0] = new DockLink { Target = "https://www.example.com/game", Name = "example.com" };
             // Order matters: the check compares opened with arcade, music, mail, voice in exactly
             // this sequence, so reordering this array or a toy firing twice fails it.
             var launchers = new[] { DockRegion.ArcadeLeft, DockRegion.Boombox, DockRegion.Mailbox, DockRegion.Voice };
@@ -151,11 +151,11 @@ internal static partial class SelfTest
             var clipboard = app.ClipboardWindow;
             clipboard?.Close();
             // And the ball: playing a special opens no window, but it lights the caption
-            // with a hero's special, and it never starts a battle (CD-002).
-            var labels = dock.Effects.FlashCount;
+            // with a hero's special, and it never starts a battle.
+            var flashesBefore = dock.Effects.FlashCount;
             dock.ActivateToy(DockRegion.Bag, 2);
             await Pause(0.5);
-            var special = !dock.Dueling && dock.Effects.FlashCount > labels
+            var special = !dock.Dueling && dock.Effects.FlashCount > flashesBefore
                 && heroes.Select(n => ThreeActionCatalog.Shared.AbilityName(n, 2)).Contains(dock.Effects.LastFlash);
             await Pause(1);
             check("each toy does what it does: the game and music open their shortcuts, the mailbox your mail, the robot AI chat, the clock Reminders, the chest Clipboard favorites, and a double-click on the ball plays a hero's special there (CD-002) without starting a battle",
@@ -164,7 +164,7 @@ internal static partial class SelfTest
             dock.ShortcutOpened = null;
 
             // And each toy moves while it's used, only within its own toy, and once it
-            // stops rests exactly as supplied (CD-008 §5, §6).
+            // stops rests exactly as supplied.
             await Pause(5.5);
             shot = dock.CanvasPicture();
             var restPx = Pixels(shot);
@@ -204,7 +204,7 @@ internal static partial class SelfTest
             check("each toy moves as it's used, only within its own toy (the music's glow aside), and is exactly as supplied once it stops",
                 allMove && settled, string.Join("; ", report));
 
-            // With motion off, a toy answers without moving (CD-009 8.3).
+            // With motion off, a toy answers without moving.
             app.State.ReducedMotion = true;
             dock.ShowToy(DockRegion.Mailbox);
             await Pause(0.3);
@@ -221,7 +221,7 @@ internal static partial class SelfTest
             dock.EndDuel();
             await Pause(1);
 
-            // The toys go with the dock when it tucks, and come back with it (CD-009 §5).
+            // The toys go with the dock when it tucks, and come back with it.
             dock.Tuck(TuckSide.Left);
             await Pause(0.4);
             // The property pattern also counts a null FrontToys as hidden; after ToggleTuck the
@@ -235,13 +235,13 @@ internal static partial class SelfTest
         }
         finally
         {
-            S.Teams = teams;
-            S.Music = music;
-            // Links go back slot by slot into the existing S.Arcades list, which must still hold
+            dockSettings.Teams = teams;
+            dockSettings.Music = music;
+            // Links go back slot by slot into the existing dockSettings.Arcades list, which must still hold
             // as many slots as the copy.
             for (int i = 0; i < arcades.Length; i++)
             {
-                S.Arcades[i] = arcades[i];
+                dockSettings.Arcades[i] = arcades[i];
             }
             app.State.ReducedMotion = reduced;
             app.SetDockDesign(design, archived: true);
@@ -252,27 +252,27 @@ internal static partial class SelfTest
     }
 
     /// <summary>
-    /// CD-008: on the candy dock -- its height follows the width, and the hourglass and
+    /// On the candy dock, its height follows the width, and the hourglass and
     /// chest come in front of the companions only inside their traced outlines; on the
     /// Haunted Harvest dock the chest stays behind, the bell in front, and its crew lands.
     /// </summary>
     private static async Task CandyForegroundTour(App app, SelfTest.Checker check, Action<string, Window[]> save)
     {
-        var S = app.State.Dock;
+        var dockSettings = app.State.Dock;
         // Widths is copied into a new dictionary because SetWidth below may change the live one;
         // finally clears and refills it from the copy.
-        var design = S.Design; var teams = S.Teams; var widths = new Dictionary<string, double>(S.Widths);
+        var design = dockSettings.Design; var teams = dockSettings.Teams; var widths = new Dictionary<string, double>(dockSettings.Widths);
         // Clear rows above the art in a canvas picture.
         int ArtGap(System.Windows.Media.Imaging.BitmapSource art) => FirstOpaqueRow(art);
         bool Close(double a, double b, double tolerance) => Near(a, b, tolerance);
         // Where the window under the hourglass and chest disagrees with their traced shapes.
-        List<string> FrontAfield(DockWindow d, nint front, bool middles)
+        List<string> FrontFailures(DockWindow d, nint front, bool middles)
         {
             var probe = new rp { dock = d, front = front };
             return PickFailures(middles, ref probe);
         }
         // The top-level window over the middle of a box on the dock.
-        nint WindowAt(DockWindow d, Box b)
+        nint WindowOverMiddle(DockWindow d, Box b)
         {
             var probe = new rp { haunted = d };
             return WindowOver(b, ref probe);
@@ -281,7 +281,7 @@ internal static partial class SelfTest
         {
             // The teams here are two whole packs; the landing check later expects five Haunted
             // Harvest seats.
-            S.Teams = [Characters.All.Where(c => c.Pack == "Sugar Rush Rebels").Select(c => c.Name).ToArray(),
+            dockSettings.Teams = [Characters.All.Where(c => c.Pack == "Sugar Rush Rebels").Select(c => c.Name).ToArray(),
                 Characters.All.Where(c => c.Pack == "Haunted Harvest").Select(c => c.Name).ToArray()];
             app.SetDockDesign("candy-battle", false);
             app.SetDockEnabled(true);
@@ -301,9 +301,9 @@ internal static partial class SelfTest
                 var art = dock.CanvasPicture();
                 var gap = ArtGap(art);
                 var artTop = dock.Design.UnitHeight - (double)gap * dock.Design.UnitHeight / art.PixelHeight;
-                horn &= Close(((FrameworkElement)dock).Height, width * 0.56, 0.6) && gap > 0
+                horn &= Close(dock.Height, width * 0.56, 0.6) && gap > 0
                     && Close(artTop, 242, 3);
-                sizes.Add($"{width:F0}: {((FrameworkElement)dock).Height:F1} tall, art top {artTop:F1}");
+                sizes.Add($"{width:F0}: {dock.Height:F1} tall, art top {artTop:F1}");
             }
             // Width returns to 440 so the later front checks run at the middle size.
             dock.SetWidth(440);
@@ -312,11 +312,11 @@ internal static partial class SelfTest
                 horn, string.Join("; ", sizes));
 
             // The art comes in front of companions by its traced outline, and not
-            // a pixel more (CD-008 §5).
+            // a pixel more.
             var front = new WindowInteropHelper(dock.FrontToys).Handle;
-            // Each entry FrontAfield returns is counted as a failure; the pass needs an empty list
+            // Each entry FrontFailures returns is counted as a failure; the pass needs an empty list
             // at rest and at every sample while playing.
-            var idle = FrontAfield(dock, front, true);
+            var idle = FrontFailures(dock, front, true);
             save("150-candy-front-idle", []);
             check("at rest the hourglass and chest are in front of companions only inside their traced outlines; their rectangles' clear corners click through",
                 idle.Count == 0, String.Join(", ", idle));
@@ -333,7 +333,7 @@ internal static partial class SelfTest
             foreach (var at in new[] { 0.5, 1.2, 2.4 })
             {
                 while (started.Elapsed.TotalSeconds < at) await Task.Delay(10);
-                var snap = FrontAfield(dock, front, false);
+                var snap = FrontFailures(dock, front, false);
                 playing.AddRange(snap.Select(m => $"{at:F1} s {m}"));
                 parts = Math.Max(parts, dock.MechanismParts);
                 // Comparing with 1.2 exactly works because at comes from the same literal.
@@ -358,17 +358,17 @@ internal static partial class SelfTest
             await Pause(2);
             // app.Dock is read afresh after the switch, and every later probe uses this value.
             var haunted = app.Dock;
-            var front2 = new WindowInteropHelper(haunted.FrontToys).Handle;
+            var hauntedFront = new WindowInteropHelper(haunted.FrontToys).Handle;
             // ToyFrame gives a nullable frame; .Value throws if this design lacks the toy. The
             // chest must miss FrontToys both before and one second into playing, the bell must hit
             // it.
             var chest = haunted.Design.ToyFrame(DockRegion.Clipboard)!.Value;
             var bell = haunted.Design.ToyFrame(DockRegion.Reminder)!.Value;
-            var chestBehind = WindowAt(haunted, chest) != front2;
+            var chestBehind = WindowOverMiddle(haunted, chest) != hauntedFront;
             haunted.PlayUtility(DockRegion.Clipboard);
             await Pause(1);
-            var chestStillBehind = WindowAt(haunted, chest) != front2;
-            var bellFront = WindowAt(haunted, bell) == front2;
+            var chestStillBehind = WindowOverMiddle(haunted, chest) != hauntedFront;
+            var bellFront = WindowOverMiddle(haunted, bell) == hauntedFront;
 
             // Move the dock a little and put it down; its whole crew lands.
             await Pause(2.5);
@@ -390,11 +390,11 @@ internal static partial class SelfTest
         }
         finally
         {
-            S.Teams = teams;
-            S.Widths.Clear();
+            dockSettings.Teams = teams;
+            dockSettings.Widths.Clear();
             foreach (var pair in widths)
             {
-                S.Widths[pair.Key] = pair.Value;
+                dockSettings.Widths[pair.Key] = pair.Value;
             }
             app.SetDockDesign(design, archived: true);
             app.SetDockEnabled(true);
@@ -404,14 +404,14 @@ internal static partial class SelfTest
     }
 
     /// <summary>
-    /// The rebound (CD-007): a companion's landing on the dock sinks it with
+    /// The rebound: a companion's landing on the dock sinks it with
     /// its crew, and the spring brings it back exactly to rest -- and a tuck, a resize
     /// or a drag put it straight back, with motion off it never moves at all.
     /// </summary>
     private static async Task ReboundTour(App app, SelfTest.Checker check)
     {
-        var S = app.State.Dock;
-        var design = S.Design; var reduced = app.State.ReducedMotion;
+        var dockSettings = app.State.Dock;
+        var design = dockSettings.Design; var reduced = app.State.ReducedMotion;
         try
         {
             // Rebounding is a static switch on DockWindow, on for this tour only and off again in
@@ -459,7 +459,7 @@ internal static partial class SelfTest
                 waiting && dock.Surface == DockRebound.Surface.Firm && deepest > 0.8 && deepest <= 4.1 && rode && settled,
                 $"waited {waiting}, deepest {deepest:F2} DIPs, rode {rode}, settled {settled}, surface {dock.Surface}");
 
-            // The rebound has two ways out besides the spring's own end (CD-007 §4.6): a
+            // The rebound has two ways out besides the spring's own end: a
             // tuck, a resize or the dock's own drag puts it straight back.
             var restored = new List<string>();
             // Each round starts a fresh dip, confirms after 0.07 s that Top moved, interrupts, and
@@ -497,14 +497,14 @@ internal static partial class SelfTest
                 interrupted && dock.Top == rest.Top && dock.ReboundOffset == 0,
                 $"{string.Join(", ", restored)}; after repeats {dock.Top - rest.Top:F3}");
 
-            // Putting the dock down gives too, like a desk under a weight (CD-007 §4.5).
+            // Putting the dock down gives too, like a desk under a weight.
             var before = dock.Rebounds;
             dock.FinishDockMove();
             await Pause(0.3);
             var downed = dock.Rebounds == before + 1;
             await Pause(0.6);
 
-            // With motion off, nothing sinks (CD-007 §10.1, 4.1).
+            // With motion off, nothing sinks.
             app.State.ReducedMotion = true;
             // With motion off the drop must add no rebound and leave Top at rest; motion goes back
             // on right after.
@@ -515,7 +515,7 @@ internal static partial class SelfTest
             var still = dock.Rebounds == before && dock.Top == rest.Top;
             app.State.ReducedMotion = false;
 
-            // And the two other kinds of dock, per CD-007 §3.5: Haunted Harvest is soft,
+            // And the two other kinds of dock: Haunted Harvest is soft,
             // Sea Misfits balanced.
             app.SetDockDesign("halloween-pumpkin-brawler-companion", archived: false);
             await Pause(1.3);

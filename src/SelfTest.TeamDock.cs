@@ -38,51 +38,50 @@ internal static partial class SelfTest
         long ProcessMemoryMb() => PrivateMegabytes();
         // Adds the key to missing unless DesignIndex finds it and its "idle" frame is a
         // BitmapSource wider than zero pixels; a key asked for twice and absent is listed twice.
-        void has(string key)
+        void RequireArt(string key)
         {
             var found = DesignIndex.Find(key);
-            // The cast to ImageSource lets the pattern match run; a frame that is some other
-            // ImageSource, or null, counts as missing just like an absent entry.
-            if (found == null || !((System.Windows.Media.ImageSource?)found.Frames.Get("idle") is BitmapSource { PixelWidth: > 0 }))
+            // A null frame counts as missing just like an absent entry.
+            if (found == null || !(found.Frames.Get("idle") is BitmapSource { PixelWidth: > 0 }))
                 missing.Add(key);
         }
         foreach (var design in shared)
         {
-            has(design.Resource);
+            RequireArt(design.Resource);
             // The backing the arcade toys stand on is the one resource the
             // starfall docks read instead of their scene.
-            if (design.Starfall) has(System.IO.Path.GetFileNameWithoutExtension("starfall-toys-backing.png"));
+            if (design.Starfall) RequireArt(System.IO.Path.GetFileNameWithoutExtension("starfall-toys-backing.png"));
             // The decorated battle docks also ship their still and striker art.
             else if (design is { Jurassic: false, Battle: true, Style: not TeamStyle.Starter })
             {
-                has(design.Resource + "-still");
-                has(design.Resource + "-striker");
+                RequireArt(design.Resource + "-still");
+                RequireArt(design.Resource + "-striker");
             }
             // A dock with a cabinet must ship all four of its pieces; designs with a null Cabinet
             // skip this.
             if (design.Cabinet is { } cabinet)
             {
-                has(cabinet.Base);
-                has(cabinet.Left);
-                has(cabinet.Right);
-                has(cabinet.Spring);
+                RequireArt(cabinet.Base);
+                RequireArt(cabinet.Left);
+                RequireArt(cabinet.Right);
+                RequireArt(cabinet.Spring);
             }
         }
         // The moving pieces the dock scenes build themselves each ship packaged.
         foreach (var shipped in new[] { "dock-music-turntable", "dock-striking-toy",
-                                        "dock-astra-solo-mini" }) has(shipped);
+                                        "dock-astra-solo-mini" }) RequireArt(shipped);
         // Only ghost parts belonging to these two dock keys are checked, while every candy part
         // is; each part needs both its own art and a "-patch" companion.
         foreach (var part in ToyMechanics.GhostParts.Where(x =>
             x.Dock is "dock-ghost-pirates-battle" or "dock-halloween-battle"))
         {
-            has(part.Resource);
-            has(part.Resource + "-patch");
+            RequireArt(part.Resource);
+            RequireArt(part.Resource + "-patch");
         }
         foreach (var part in ToyMechanics.CandyParts)
         {
-            has(part.Resource);
-            has(part.Resource + "-patch");
+            RequireArt(part.Resource);
+            RequireArt(part.Resource + "-patch");
         }
         // Passes only with no missing key and exactly 26 shared designs; the detail joins the
         // missing keys with "; ".
@@ -159,10 +158,10 @@ internal static partial class SelfTest
             dock.PlayUtility(DockRegion.Reminder);       // the storage
             dock.PlayUtility(DockRegion.Clipboard);      // the music, lit
             await Wait(1.2);
-            var at = dock.CanvasPicture();
+            var moving = dock.CanvasPicture();
             // Pictures taken before and after firing the bell, storage and music; Changed's result
             // is reported as pixels, and under 150 fails.
-            var swung = Changed(rest, at);
+            var swung = Changed(rest, moving);
             moves.Add($"{d.Key} {swung}");
             if (swung < 150) problems.Add($"{d.Key}: toys changed only {swung} pixels");
             // These nine keys also get a second save showing the toys mid-motion.
@@ -187,10 +186,10 @@ internal static partial class SelfTest
         var sky = app.Dock!;
         // Angles are sampled one second apart while music plays; the delta must lie between 3 and
         // 6, so the 1.5π a second named in the message (about 4.71) passes.
-        var idle0 = sky.WindmillAngle;
+        var musicAngle0 = sky.WindmillAngle;
         sky.ShowMusicEffects();
         await Wait(1.0);
-        var idle1 = sky.WindmillAngle;
+        var musicAngle1 = sky.WindmillAngle;
         save("33-windmill", []);
         // With reduced motion on, two samples half a second apart must match within 1e-9; the flag
         // is cleared before the check so later steps animate again.
@@ -201,8 +200,8 @@ internal static partial class SelfTest
         var held1 = sky.WindmillAngle;
         app.State.ReducedMotion = false;
         check("the cloud dock's windmill turns while music plays (about 1.5π a second) and holds still with reduced motion",
-            idle1 - idle0 > 3.0 && idle1 - idle0 < 6.0 && Near(held0, held1, 1e-9),
-            $"{idle0:F2} → {idle1:F2}; reduced {held0:F2} → {held1:F2}");
+            musicAngle1 - musicAngle0 > 3.0 && musicAngle1 - musicAngle0 < 6.0 && Near(held0, held1, 1e-9),
+            $"{musicAngle0:F2} → {musicAngle1:F2}; reduced {held0:F2} → {held1:F2}");
         await Wait(4.0);
 
         // A battle starts and ends on a scenic dock.
@@ -253,13 +252,13 @@ internal static partial class SelfTest
         companionDock = app.Dock!;
         var knight = companionDock.Resident;
         var standAt = companionDock.ResidentFeet;
-        var megaScale = companionDock.Scale;
+        var dockScale = companionDock.Scale;
         // The knight's body is 200 units tall or 110 wide at the dock's
         // scale, with a tenth's room.
-        var knightHit = knight is null ? 0 : knight.Body.H * knight.Height;
-        var knightHop = knight is null ? 0 : knight.Body.W * knight.Width;
-        var knightFits = knightHit <= 200 * megaScale * 1.1 + 1.5 && knightHop <= 110 * megaScale * 1.1 + 1.5
-            && (Near(knightHit, 200 * megaScale * 1.1, 1.5) || Near(knightHop, 110 * megaScale * 1.1, 1.5));
+        var knightHeight = knight is null ? 0 : knight.Body.H * knight.Height;
+        var knightWidth = knight is null ? 0 : knight.Body.W * knight.Width;
+        var knightFits = knightHeight <= 200 * dockScale * 1.1 + 1.5 && knightWidth <= 110 * dockScale * 1.1 + 1.5
+            && (Near(knightHeight, 200 * dockScale * 1.1, 1.5) || Near(knightWidth, 110 * dockScale * 1.1, 1.5));
         // The flash count before the click; the check needs exactly one more flash, named
         // "Clockwork Cut".
         var flashes = companionDock.Effects.FlashCount;
@@ -273,7 +272,7 @@ internal static partial class SelfTest
             && knightFits && companionDock.Effects.LastFlash == "Clockwork Cut"
             && companionDock.Effects.FlashCount == flashes + 1,
             $"{astra?.Profile.Name} then {knight?.Profile.Name} at {standAt?.X:F1},{standAt?.Y:F1}, "
-            + $"body {knightHop:F0}×{knightHit:F0}, cast {companionDock.Effects.LastFlash}");
+            + $"body {knightWidth:F0}×{knightHeight:F0}, cast {companionDock.Effects.LastFlash}");
         await Wait(2.0);
         app.SetDockMember("Astra", true);
         app.SetDockMember("Windup Knight", false);
@@ -365,7 +364,7 @@ internal static partial class SelfTest
         // The Companion Docks tab: its cards under the crews' headings, the
         // crew filter and search, and the tab chosen remembered.
         await Wait(0.2);
-        // force: true switches tabs; GalleryTab read straight after must be 0, and after the later
+        // remember: true stores the tab; GalleryTab read straight after must be 0, and after the later
         // switch back it must be 1.
         gallery.SetTab(0, remember: true);
         await Wait(0.5);
