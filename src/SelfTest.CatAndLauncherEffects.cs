@@ -32,7 +32,7 @@ static partial class SelfTest
         // through Catalog.HasPose, and each gap is recorded as text so the detail names every one.
         foreach (string color in Catalog.Colors)
         {
-            var check_array = new Profile { Name = "Astra", Color = color };
+            var probe = new Profile { Name = "Astra", Color = color };
             foreach (string role in new[]
             {
                 "attack-1", "attack-2", "attack-left-1", "attack-left-2",
@@ -41,12 +41,12 @@ static partial class SelfTest
             })
             {
                 // Only the file's existence is tested, not whether the image can be loaded.
-                if (!File.Exists(Catalog.Extra(check_array, "astra-cat", role)))
+                if (!File.Exists(Catalog.Extra(probe, "astra-cat", role)))
                     missing.Add(color + " cat " + role);
             }
             foreach (string side in new[] { "-left", "-right" })
             {
-                if (!Catalog.HasPose(check_array, "happy" + side))
+                if (!Catalog.HasPose(probe, "happy" + side))
                     missing.Add(color + " Astra happy" + side);
             }
         }
@@ -199,7 +199,7 @@ static partial class SelfTest
         // Under reduced motion CatPounce must return false. Astra is nudged 60 units left so the
         // cat has a move to follow, and Circling is sampled during that move. Reduced motion is
         // switched off again before the check so a failure does not leave it on.
-        bool still = astra.CatPounce(target);
+        bool pouncedReduced = astra.CatPounce(target);
         astra.Left -= 60;
         await Tour.Sleep(0.4);
         bool stillCircling = cat.Circling;
@@ -207,8 +207,8 @@ static partial class SelfTest
         await Tour.Sleep(0.4);
         app.State.ReducedMotion = false;
         check("reduce motion: no pounce, and the cat follows without circling",
-            !still && !stillCircling && cat.IsVisible,
-            $"pounce {still}, circling {stillCircling}");
+            !pouncedReduced && !stillCircling && cat.IsVisible,
+            $"pounce {pouncedReduced}, circling {stillCircling}");
 
         // A battle takes the cat off the screen; the win puts it back.
         app.SetDockDesign("robot-battle");

@@ -25,9 +25,9 @@ internal static partial class SelfTest
     /// the old settings file.
     /// </summary>
     /// <summary>Visible body height of a companion, the size the dock's formulas give.</summary>
-    static double Width(CompanionWindow c) => FormHeight(c);
+    static double BodyHeight(CompanionWindow c) => FormHeight(c);
     /// <summary>Left, top and width, compared exactly to tell whether a window moved or resized.</summary>
-    static (double X, double Y, double W) Plan(CompanionWindow c) => Geometry(c);
+    static (double X, double Y, double W) Placement(CompanionWindow c) => Geometry(c);
 
     public static async Task CompanionSizesTour(App app, string output, Checker check, Action<string, Window[]> save)
     {
@@ -50,10 +50,10 @@ internal static partial class SelfTest
                   Companions = new[] { new { Name = "Torq", Enabled = true }, new { Name = "Halo", Enabled = true } } }));
         // The current data folder is stashed so it can be restored straight after the one Load
         // call; between the two UseFolder calls Load reads the side folder's settings.json.
-        var shared = Settings.DataFolder;
+        var dataFolder = Settings.DataFolder;
         Settings.UseFolder(oldFolder);
         var loaded = Settings.Load();
-        Settings.UseFolder(shared);
+        Settings.UseFolder(dataFolder);
         // Every character is expected to report copy side 1 because nothing in the old file names
         // a side, and the own-size dictionaries and every profile Size must stay empty or null.
         check("a settings file saved with one On Dock Size (60%) and one desktop size (190) loads with every companion, and a second copy, at 60% on a dock and 190 off it; nobody has a size of their own yet",
@@ -97,50 +97,50 @@ internal static partial class SelfTest
         // carry over the old 190: a second companion on the dock resizes nothing else.
         save("120-sizes-carried-over", []);
         check("on the dock Torq and Comet stand at exactly the old dock-wide 60%, and the robots on the desktop at the old 190: nothing jumps",
-              torq.Dock == dockWindow && comet.Dock == dockWindow && Near(Width(torq), OldSize(torq, 0.6), 0.5)
-                  && Near(Width(comet), OldSize(comet, 0.6), 0.5) && desk.Count == 3
+              torq.Dock == dockWindow && comet.Dock == dockWindow && Near(BodyHeight(torq), OldSize(torq, 0.6), 0.5)
+                  && Near(BodyHeight(comet), OldSize(comet, 0.6), 0.5) && desk.Count == 3
                   && desk.All(c => Near(c.Width, 190, 0.5)),
-              $"Torq {Width(torq):F1} (old {OldSize(torq, 0.6):F1}), Comet {Width(comet):F1} (old {OldSize(comet, 0.6):F1}); desktop {string.Join(", ", desk.Select(c => $"{c.Profile.Name} {c.Width:F0}"))}");
+              $"Torq {BodyHeight(torq):F1} (old {OldSize(torq, 0.6):F1}), Comet {BodyHeight(comet):F1} (old {OldSize(comet, 0.6):F1}); desktop {string.Join(", ", desk.Select(c => $"{c.Profile.Name} {c.Width:F0}"))}");
         // Choosing Small on Torq's own menu takes only Torq down, his feet where they were;
         // Comet keeps his size and spot, and the saved dock-wide value stays where it was.
         var torqMenu = Open(torq);
-        var cometBefore = Plan(comet);
+        var cometBefore = Placement(comet);
         var feetBefore = dockWindow.FeetOf(torq);
-        double torqBefore = Width(torq);
+        double torqBefore = BodyHeight(torq);
         MenuItem? small = torqMenu?.Items.OfType<MenuItem>().FirstOrDefault(i => i.Header as string == "Small");
         ClickItem(small);
         await Wait(0.5);
-        double torqAfter = Width(torq);
+        double torqAfter = BodyHeight(torq);
         save("121-torq-small-comet-medium", []);
         // Presets map to Small 0.4, Medium 0.6 and Large 1, so a Torq 150 DIP wide at 60% should
         // end near 150 × 40 / 60 = 100 DIP, within 1 DIP.
         check("Torq's own menu, Change Companion Size › On Dock Size · Torq › Small (40%): only Torq shrinks, feet where they were; Comet doesn't move or change size; the old saved value stays",
               SubHeaders(torqMenu) is ["On Dock Size · Torq", "Small", "Medium", "Large", "Adjust On Dock Size…"] && Ticked(torqMenu) is ["Medium"]
                   && Near(torqAfter, torqBefore * 40 / 60, 1) && AtSpot(feetBefore, dockWindow.FeetOf(torq), 0.6)
-                  && Plan(comet) == cometBefore && dock.SizeFor("Torq") == 0.4 && dock.SizeFor("Comet") == 0.6
+                  && Placement(comet) == cometBefore && dock.SizeFor("Torq") == 0.4 && dock.SizeFor("Comet") == 0.6
                   && dock.CompanionScale == 0.6,
-              $"Torq {torqBefore:F1} → {torqAfter:F1} DIP, feet {feetBefore} → {dockWindow.FeetOf(torq)}; Comet {cometBefore} → {Plan(comet)}");
+              $"Torq {torqBefore:F1} → {torqAfter:F1} DIP, feet {feetBefore} → {dockWindow.FeetOf(torq)}; Comet {cometBefore} → {Placement(comet)}");
         // Each menu checks its own companion's size, and the dock's menu lists each companion
         // with its own presets.
-        var torqPresets = Item(dockWindow.DockMenu(), "Change Companion Size")?.Items.OfType<MenuItem>().ToList() ?? [];
+        var dockEntries = Item(dockWindow.DockMenu(), "Change Companion Size")?.Items.OfType<MenuItem>().ToList() ?? [];
         check("each menu checks its own companion's size, and the dock's menu has each companion with its own presets",
               Ticked(Open(torq)) is ["Small"] && Ticked(Open(comet)) is ["Medium"]
-                  && torqPresets.Select(i => i.Header as string).SequenceEqual(["Torq", "Comet"])
-                  && SubHeaders(torqPresets[0]).First() == "On Dock Size · Torq"
-                  && Ticked(torqPresets[0]) is ["Small"] && Ticked(torqPresets[1]) is ["Medium"],
-              string.Join("; ", torqPresets.Select(i => $"{i.Header}: {string.Join(",", Ticked(i))}")));
+                  && dockEntries.Select(i => i.Header as string).SequenceEqual(["Torq", "Comet"])
+                  && SubHeaders(dockEntries[0]).First() == "On Dock Size · Torq"
+                  && Ticked(dockEntries[0]) is ["Small"] && Ticked(dockEntries[1]) is ["Medium"],
+              string.Join("; ", dockEntries.Select(i => $"{i.Header}: {string.Join(",", Ticked(i))}")));
         // Visit the boombox so one companion is out of his pod: resizing the other leaves the
         // visit alone, resizing the visitor ends the visit.
         dockWindow.VisitToy(DockRegion.Boombox, () => { });
         await Wait(0.3);
         var visitor = dockWindow.Visit?.Actor.Window;
-        var towork = visitor == torq ? comet : torq;
+        var other = visitor == torq ? comet : torq;
         // The new scale always differs from the current one: Torq at 0.4 goes to 0.5, and Comet at
         // 0.6 goes to 0.75, so the resize really happens.
-        app.SetDockSize(towork.Profile.Name, false, dock.SizeFor(towork.Profile.Name) == 0.4 ? 0.5 : 0.75);
+        app.SetDockSize(other.Profile.Name, false, dock.SizeFor(other.Profile.Name) == 0.4 ? 0.5 : 0.75);
         await Wait(0.2);
         bool still = dockWindow.Visit?.Actor.Window == visitor;
-        app.SetDockSize(towork.Profile.Name, false, towork == torq ? 0.4 : 0.6);  // back so the next lines test one thing
+        app.SetDockSize(other.Profile.Name, false, other == torq ? 0.4 : 0.6);  // back so the next lines test one thing
         // The visitor also gets a scale different from his current one, 0.5 for Torq or 0.7 for
         // Comet, so ending the visit is caused by a real change.
         app.SetDockSize(visitor?.Profile.Name ?? "", false, visitor == torq ? 0.5 : 0.7);
@@ -188,7 +188,7 @@ internal static partial class SelfTest
         dockPicker.BringIntoView();
         await Wait(0.3);
         save("125-settings-on-dock-size", [dockSettings]);
-        double cometBeforeDockChange = Width(comet);
+        double cometBeforeDockChange = BodyHeight(comet);
         Pick(dockPicker, "Large");
         await Wait(0.4);
         // Comet goes from Medium to Large, so his width should grow by 100 / 60; at 90 DIP he
@@ -196,7 +196,7 @@ internal static partial class SelfTest
         check("Adjust On Dock Size… from Comet's menu opens Settings on Comet, the dock's companions listed; it shows his Medium, and Large (100%) changes only him",
               beforeSizing.who == "Comet" && listed.SequenceEqual(["Torq", "Comet"]) && beforeSizing.size == "Medium"
                   && dock.SizeFor("Comet") == 1 && dock.SizeFor("Torq") == 0.4
-                  && Near(Width(comet), cometBeforeDockChange * 100 / 60, 1) && Near(Width(torq), torqAfter, 0.5)
+                  && Near(BodyHeight(comet), cometBeforeDockChange * 100 / 60, 1) && Near(BodyHeight(torq), torqAfter, 0.5)
                   && AutomationProperties.GetName(dockPicker) == "On Dock Size, selected companion"
                   && AutomationProperties.GetName(dockSizes) == "Companion to resize on the dock",
               $"shown {beforeSizing}; listed {string.Join(", ", listed)}; Comet {dock.SizeFor("Comet")}, Torq {dock.SizeFor("Torq")}");
@@ -219,7 +219,7 @@ internal static partial class SelfTest
         await Wait(0.3);
         // A desktop companion's own menu sizes only that companion, about his feet; the old
         // shared desktop size isn't written.
-        var novaBefore = Plan(nova);
+        var novaBefore = Placement(nova);
         // Halo's desktop feet position is the anchor the resize must keep, compared within 1 DIP
         // after Large and again after Small.
         var haloFeet = BodyBase(halo);
@@ -234,10 +234,10 @@ internal static partial class SelfTest
         check("a desktop companion's menu has its own Off-dock Size, Small, Medium and Large (CD-020): Halo at Large grows about his feet; Nova and the docked companions stay as they were, and the old shared size isn't written",
               SubHeaders(haloMenu) is ["Off-dock Size · this companion", "Small", "Medium", "Large", "Adjust Size…"] && Ticked(haloMenu) is []
                   && Near(halo.Width, CompanionSize.DesktopSize(100), 0.5) && AtSpot(haloFeet, BodyBase(halo), 1)
-                  && Plan(nova) == novaBefore && Near(Width(torq), torqAfter, 0.5)
+                  && Placement(nova) == novaBefore && Near(BodyHeight(torq), torqAfter, 0.5)
                   && haloProfile.Size == CompanionSize.DesktopSize(100) && app.State.Size == 190 && dock.SizeFor("Halo") == 0.6
                   && Ticked(Open(halo)) is ["Large"],
-              $"Halo {halo.Width:F1} DIP, feet {haloFeet} → {BodyBase(halo)}; Nova {novaBefore} → {Plan(nova)}");
+              $"Halo {halo.Width:F1} DIP, feet {haloFeet} → {BodyBase(halo)}; Nova {novaBefore} → {Placement(nova)}");
         // Adjust Size… opens Settings on that companion's off-dock size.
         ClickItem(Item(Open(halo), "Adjust Size…"));
         await Wait(0.8);
@@ -255,14 +255,14 @@ internal static partial class SelfTest
         // they were after the change.
         check("Adjust Size… opens Settings on Halo at Large; Small there resizes only him, feet where they were",
               shownDesk.who == "Halo" && shownDesk.size == "Large" && Near(halo.Width, CompanionSize.DesktopSize(25), 0.5)
-                  && AtSpot(haloFeet, BodyBase(halo), 1) && Plan(nova) == novaBefore
+                  && AtSpot(haloFeet, BodyBase(halo), 1) && Placement(nova) == novaBefore
                   && AutomationProperties.GetName(deskPicker) == "Off-dock size, this companion",
               $"shown {shownDesk}; Halo {halo.Width:F1}");
         // Choosing Medium for Comet while he is on the dock leaves him as he is there.
         deskSizes.SelectedItem = deskSizes.Items.OfType<ComboBoxItem>().First(i => i.Content as string == "Comet");
         await Wait(0.2);
         string cometShown = Picked(deskPicker);
-        double cometOnDock = Width(comet);
+        double cometOnDock = BodyHeight(comet);
         // The dropdown is opened around the pick so the choice goes through the open list, then
         // closed before measuring.
         deskPicker.IsDropDownOpen = true;
@@ -271,7 +271,7 @@ internal static partial class SelfTest
         deskPicker.IsDropDownOpen = false;
         await Wait(0.4);
         // Comet is still docked here, so his off-dock pick must leave his dock width unchanged.
-        bool cometStays = Near(Width(comet), cometOnDock, 0.5);
+        bool cometStays = Near(BodyHeight(comet), cometOnDock, 0.5);
         dockSettings.Close();
         await Wait(0.3);
         // Taking Comet off the dock is what shows the off-dock pick: he should come out at
@@ -290,14 +290,14 @@ internal static partial class SelfTest
         // Compares a seat's current placement against a captured one, found by name in the arena's
         // seat windows.
         bool SameSeatAfter((string Name, (double, double, double) Now) seat) =>
-            Plan(arena.SeatWindows.First(w => w.Profile.Name == seat.Name)) == seat.Now;
+            Placement(arena.SeatWindows.First(w => w.Profile.Name == seat.Name)) == seat.Now;
         var astra = app.Companion("Astra")!;
-        // SeatOf's last argument is the side: 0 for left and 1 for right, as the menu headers in
+        // SeatWindow's last argument is the side: 0 for left and 1 for right, as the menu headers in
         // the check confirm.
         var astraLeft = SeatWindow(arena, "Astra", 0)!;
         var astraRight = SeatWindow(arena, "Astra", 1)!;
-        var leftBefore = Width(astraLeft);
-        var rightBefore = Width(astraRight);
+        var leftBefore = BodyHeight(astraLeft);
+        var rightBefore = BodyHeight(astraRight);
         var rightMenu = Open(astraRight);
         var leftMenu = Open(astraLeft);
         check("Astra on both teams: her own window on the left as herself, a dock-only guest on the right as her second copy, both at the old 60% to begin with",
@@ -308,7 +308,7 @@ internal static partial class SelfTest
               $"left {leftBefore:F1}, right {rightBefore:F1} DIP");
         // The other seats keep their sizes and spots.
         var restBefore = arena.SeatWindows.Where(w => w.Profile.Name != "Astra")
-            .Select(w => (w.Profile.Name, Now: Plan(w))).ToList();
+            .Select(w => (w.Profile.Name, Now: Placement(w))).ToList();
         // The right copy's menu is searched for Small by header; both copies start at Medium, 0.6.
         ClickItem(rightMenu != null ? rightMenu.Items.OfType<MenuItem>().FirstOrDefault(i => i.Header as string == "Small") : null);
         await Wait(0.5);
@@ -316,12 +316,12 @@ internal static partial class SelfTest
         // The copy's size lives apart from Astra's own: SizeFor with true should read 0.4, with
         // false still 0.6, and every other seat must match its captured placement.
         check("the right Astra's menu at Small (40%): only that copy shrinks; the left Astra, Torq and Comet keep their sizes and spots",
-              Near(Width(astraRight), rightBefore * 40 / 60, 1) && Near(Width(astraLeft), leftBefore, 0.5)
+              Near(BodyHeight(astraRight), rightBefore * 40 / 60, 1) && Near(BodyHeight(astraLeft), leftBefore, 0.5)
                   && dock.SizeFor("Astra", true) == 0.4 && dock.SizeFor("Astra", false) == 0.6
                   && restBefore.All(SameSeatAfter),
-              $"right {rightBefore:F1} → {Width(astraRight):F1}, left {Width(astraLeft):F1} DIP");
+              $"right {rightBefore:F1} → {BodyHeight(astraRight):F1}, left {BodyHeight(astraLeft):F1} DIP");
         // Swap sides (drop one where the other is): each keeps its own size.
-        double leftSize = Width(astraLeft), rightSize = Width(astraRight);
+        double leftSize = BodyHeight(astraLeft), rightSize = BodyHeight(astraRight);
         // Simulates a drag by hand: start it, move the window to where the design's team spot
         // would put it, then end it at that position.
         arena.BeginResidentDrag(astraLeft);
@@ -337,9 +337,9 @@ internal static partial class SelfTest
         // side and the copy's menu header must both follow the swap.
         check("dropped on the right half, Astra trades sides with her copy and each keeps its size: she is still 60%, the copy (now on the left) still 40%",
               arena.SideOf(astraLeft) == 1 && arena.SideOf(astraRight) == 0
-                  && Near(Width(astraLeft), leftSize, 0.5) && Near(Width(astraRight), rightSize, 0.5)
+                  && Near(BodyHeight(astraLeft), leftSize, 0.5) && Near(BodyHeight(astraRight), rightSize, 0.5)
                   && dock.CopySide("Astra") == 0 && SubHeaders(Open(astraRight)).First() == "On Dock Size · Astra · Left",
-              $"sides {arena.SideOf(astraLeft)}/{arena.SideOf(astraRight)}; {Width(astraLeft):F1} and {Width(astraRight):F1} DIP");
+              $"sides {arena.SideOf(astraLeft)}/{arena.SideOf(astraRight)}; {BodyHeight(astraLeft):F1} and {BodyHeight(astraRight):F1} DIP");
         // Close the dock and open it again: sides and sizes are kept.
         app.SetDockEnabled(false);
         await Wait(0.5);
@@ -354,8 +354,8 @@ internal static partial class SelfTest
         // Widths are compared crosswise: the guest now on the left should keep the copy's earlier
         // width, and Astra on the right her own.
         check("after the dock closes and reopens, the small copy is still on the left (a guest) and Astra herself on the right, each at its own size",
-              arena.IsGuest(left2) && right2 == astra && Near(Width(left2), rightSize, 0.5) && Near(Width(right2), leftSize, 0.5),
-              $"left {Width(left2):F1} guest {arena.IsGuest(left2)}, right {Width(right2):F1}");
+              arena.IsGuest(left2) && right2 == astra && Near(BodyHeight(left2), rightSize, 0.5) && Near(BodyHeight(right2), leftSize, 0.5),
+              $"left {BodyHeight(left2):F1} guest {arena.IsGuest(left2)}, right {BodyHeight(right2):F1}");
         // A battle freezes every size choice: the presets grey out and Settings' picker is
         // disabled, so nothing changes a size.
         arena.StartDuel();
@@ -367,7 +367,7 @@ internal static partial class SelfTest
             .Concat(Item(arena.DockMenu(), "Change Companion Size")?.Items.OfType<MenuItem>() ?? Enumerable.Empty<MenuItem>())
             .SelectMany(i => new[] { i }.Concat(i.Items.OfType<MenuItem>()))
             .Where(i => i.Header as string is "Small" or "Medium" or "Large").ToList();
-        double rightBeforeDuel = Width(right2);
+        double rightBeforeDuel = BodyHeight(right2);
         // During the duel this request must be refused, so Astra's own size should still read 0.6
         // and the right seat's width stay the same.
         app.SetDockSize("Astra", false, 1);  // would make her big — refused while the duel is on
@@ -377,12 +377,12 @@ internal static partial class SelfTest
         app.ShowSettings(null);
         await Wait(0.8);
         var openSettings = app.Windows.OfType<SettingsWindow>().First();
-        bool picker = !openSettings.DockSizePickerForTest!.IsEnabled;
+        bool pickerLocked = !openSettings.DockSizePickerForTest!.IsEnabled;
         openSettings.Close();
         check("during a battle every size choice is off, Settings' picker too, and nothing changes a size",
-              arena.Dueling && sizes.Count >= 12 && sizes.All(i => !i.IsEnabled) && picker && dock.SizeFor("Astra") == 0.6
-                  && Near(Width(right2), rightBeforeDuel, 0.5),
-              $"{sizes.Count} presets, {sizes.Count(i => i.IsEnabled)} on; picker locked {picker}; Astra {dock.SizeFor("Astra")}");
+              arena.Dueling && sizes.Count >= 12 && sizes.All(i => !i.IsEnabled) && pickerLocked && dock.SizeFor("Astra") == 0.6
+                  && Near(BodyHeight(right2), rightBeforeDuel, 0.5),
+              $"{sizes.Count} presets, {sizes.Count(i => i.IsEnabled)} on; picker locked {pickerLocked}; Astra {dock.SizeFor("Astra")}");
         // The duel is ended before the team change so the change is not refused like the size
         // request.
         arena.EndDuel();
@@ -394,9 +394,9 @@ internal static partial class SelfTest
         // The expected width uses the same team-size formula the arena uses, fed Astra's own 0.6
         // and the count of other home seats, and scaled by her body height.
         check("back on one team, there is one Astra, herself, at her own 60%",
-              astras.Count == 1 && astras[0] == astra && Near(Width(astra), DockDesign.TeamResidentSize(
+              astras.Count == 1 && astras[0] == astra && Near(BodyHeight(astra), DockDesign.TeamResidentSize(
                   arena.Scale, 0.6, astra.Body, arena.SeatWindows.Count(w => w.Profile.Name != "Astra" && arena.IsHome(w.Profile.Name, true)), "Astra") * astra.Body.H, 0.5),
-              $"{astras.Count} Astra(s), {Width(astra):F1} DIP");
+              $"{astras.Count} Astra(s), {BodyHeight(astra):F1} DIP");
         // Back to the default sizes for whatever the rest of the app does afterwards.
         dock.Sizes.Clear();
         dock.CopySizes.Clear();
@@ -415,7 +415,7 @@ internal static partial class SelfTest
         // Torq should be the only seat, at the default dock size worked out by the design's
         // formula at scale 1, and every desktop companion at the restored shared size.
         check("back on Torq's dock, everyone at the default sizes",
-              app.Dock?.Resident?.Profile.Name == "Torq" && app.Dock!.SeatWindows.Count == 1 && Near(Width(app.Dock.Resident), DockDesign.ResidentSize(app.Dock.Scale, 1, app.Dock.Resident.Body, "Torq", false) * app.Dock.Resident.Body.H, 0.5)
+              app.Dock?.Resident?.Profile.Name == "Torq" && app.Dock!.SeatWindows.Count == 1 && Near(BodyHeight(app.Dock.Resident), DockDesign.ResidentSize(app.Dock.Scale, 1, app.Dock.Resident.Body, "Torq", false) * app.Dock.Resident.Body.H, 0.5)
                   && app.Companions.Where(c => c.Dock == null).All(c => Near(c.Width, sharedSize, 0.5)),
               "");
     }

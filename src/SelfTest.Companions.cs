@@ -88,16 +88,16 @@ internal static partial class SelfTest
 
         // Jewel Beasts are re-framed as on the Mac: their art fills 90% of the window and
         // stands at 95% down, centred
-        var expected = crew.Where(c => c.Kind == CharacterKind.Jewel)
+        var jewelBodies = crew.Where(c => c.Kind == CharacterKind.Jewel)
             .Select(c => Catalog.Body(profiles[c.Name], "neutral-right")).ToList();
         // Body values are fractions of the window, each within 0.01: bottom at 0.95, horizontal
         // centre at 0.5, and the larger of width and height at 0.9. A body 0.9 wide and 0.6 tall
         // passes on its width.
         check("Jewel Beasts are re-framed as on the Mac: filling 90% of the window, " +
               "feet 5% above its bottom",
-            expected.All(b => Math.Abs(b.MaxY - 0.95) < 0.01 &&
+            jewelBodies.All(b => Math.Abs(b.MaxY - 0.95) < 0.01 &&
                               Math.Abs(Math.Max(b.W, b.H) - 0.9) < 0.01 && Math.Abs(b.MidX - 0.5) < 0.01),
-            string.Join(" ", expected.Select(b => $"{b.W:F2}x{b.H:F2}")));
+            string.Join(" ", jewelBodies.Select(b => $"{b.W:F2}x{b.H:F2}")));
 
         // Every profile is enabled before the rebuild so all companions exist at once; the pause
         // gives their windows time to show before visibility is read.
@@ -152,20 +152,20 @@ internal static partial class SelfTest
             // 1440.
             int cx = (int)((area.Left + area.Width / 2) * dpi.DpiScaleX);
             int cy = (int)((area.Top + area.Height / 2) * dpi.DpiScaleY);
-            var w2 = new AbilityWindow(owner, cx, cy);
-            w2.Show();
+            var ability = new AbilityWindow(owner, cx, cy);
+            ability.Show();
             // Samples mid-move: the ability window must be visible and the owner fully transparent
             // at this moment.
             await Pause(0.45);
             // While the move plays the companion has stepped out of its own window
-            bool live = w2.IsVisible && owner.Opacity == 0;
+            bool live = ability.IsVisible && owner.Opacity == 0;
             if (live) played.Add(owner.Profile.Name);
             // The capture is taken while the move is still playing, between the two pauses.
-            save("14-double-click-" + kind.ToString().ToLowerInvariant(), [w2]);
+            save("14-double-click-" + kind.ToString().ToLowerInvariant(), [ability]);
             await Pause(0.5);
             // After the second pause, a window still open or an owner not back at opacity 1
             // removes the name again, so a move counts only if it both plays and ends.
-            if (w2.IsVisible || owner.Opacity != 1) played.Remove(owner.Profile.Name);
+            if (ability.IsVisible || owner.Opacity != 1) played.Remove(owner.Profile.Name);
         }
         check("a double-click plays each pack's move at the click: the companion steps out, " +
               "strikes, and comes back",
@@ -213,10 +213,10 @@ internal static partial class SelfTest
                 // Adds action images 1 and 2 only; action image 0 is left off the sheet. A
                 // companion without a double-click set keeps just its four poses, and the row
                 // comes up short.
-                if (Catalog.DoubleClick(p, size) is (var frs, var act))
+                if (Catalog.DoubleClick(p, size) is (var clickFrames, var actionImages))
                 {
-                    poses.AddRange(frs);
-                    poses.AddRange([act[1], act[2]]);
+                    poses.AddRange(clickFrames);
+                    poses.AddRange([actionImages[1], actionImages[2]]);
                 }
                 // A null pose leaves its cell empty and is not counted, so it fails the total
                 // below.
@@ -351,7 +351,7 @@ internal static partial class SelfTest
         var icons = Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Assets",
             "Resources", "Icons")).Where(f => f.EndsWith(".svg", StringComparison.Ordinal) ||
             f.EndsWith(".png", StringComparison.Ordinal)).Select(Path.GetFileNameWithoutExtension)
-            .Distinct().OrderBy(r => r, StringComparer.Ordinal!).ToList();
+            .Distinct().OrderBy(r => r, StringComparer.Ordinal).ToList();
         // Colours are packed as 0xRRGGBB and split by shifting, with the byte cast keeping the low
         // eight bits: 0x3366CC gives 0x33, 0x66 and 0xCC. Names without an entry use the Label
         // colour. The nine symbols follow, their names marked with a leading "◦".

@@ -80,7 +80,7 @@ internal static partial class SelfTest
         var moved = dock.FeetOf(torq)!.Value;
         // The placement is stored under "design.Name" as a two-element array whose first value
         // should match the new x.
-        var resident = app.State.Dock.Placements.GetValueOrDefault("torq-companion.Torq");
+        var placement = app.State.Dock.Placements.GetValueOrDefault("torq-companion.Torq");
         // Eighty presses go far past the floor's left end, to show the move is clamped rather than
         // leaving the floor.
         for (var step = 0; step < 80; step++)
@@ -101,8 +101,8 @@ internal static partial class SelfTest
         check(
             "on his dock, arrow keys move Torq along the floor, remembered as a drag is and "
             + "kept on the floor",
-            Near(moved.Item1, spot.Item1 - 20 / dock.Scale, 0.6) && resident is { Length: 2 }
-            && Near(resident[0], moved.Item1, 0.6)
+            Near(moved.Item1, spot.Item1 - 20 / dock.Scale, 0.6) && placement is { Length: 2 }
+            && Near(placement[0], moved.Item1, 0.6)
             && edge && pinned.Item1 < moved.Item1,
             $"{spot.Item1:F1} → {moved.Item1:F1} → {pinned.Item1:F1},{pinned.Item2:F1} "
             + "(the standing outline's left end is 68)");
@@ -131,7 +131,7 @@ internal static partial class SelfTest
         // From 0, Right gives 1; Left twice gives 0 and then wraps to the last index, for example
         // 0 → 1 → 0 → 4 with five toys.
         Press(System.Windows.Input.Key.Right);
-        var counter = dock.ToyFocus;
+        var afterRight = dock.ToyFocus;
         Press(System.Windows.Input.Key.Left);
         Press(System.Windows.Input.Key.Left);
         var last = dock.ToyFocus;
@@ -141,9 +141,9 @@ internal static partial class SelfTest
             "Tab reaches the dock among the companions; it shows its first toy chosen, and the "
             + "arrow keys move along its toys, wrapping",
             reached && granted == 0 && shown
-            && counter == 1 && last == toys.Count - 1,
+            && afterRight == 1 && last == toys.Count - 1,
             $"reached {reached}; {string.Join(", ", toys.Select(t => DockDesign.ToyName(t.Item1)))}; "
-            + $"chosen {granted} → {counter} → {last}");
+            + $"chosen {granted} → {afterRight} → {last}");
 
         // Enter strikes the chosen toy as its click does, and the chosen toy's
         // own menu opens — the music one here.
@@ -158,7 +158,7 @@ internal static partial class SelfTest
         var flashes = dock.Effects.FlashCount;
         Press(System.Windows.Input.Key.Enter);
         await Wait(0.3);
-        var basic = dock.Visit == null && dock.Effects.FlashCount > flashes
+        var struck = dock.Visit == null && dock.Effects.FlashCount > flashes
                     && dock.Effects.LastFlash == "Heavy Punch" && torq.IsReacting
                     && dock.ToyAge(DockRegion.Bag) != null;
         // Lets the strike and Torq's reaction finish before the menu test.
@@ -184,8 +184,8 @@ internal static partial class SelfTest
         check("Enter uses the chosen toy as a click does (at the striking toy, Torq's Heavy "
               + "Punch at once), the menu key opens the chosen toy's own menu, and Tab moves on "
               + "to a companion",
-            basic && opened && returned,
-            $"basic {basic} ({dock.Effects.LastFlash}, {torq.CurrentPose}); music menu {opened}; Tab "
+            struck && opened && returned,
+            $"basic {struck} ({dock.Effects.LastFlash}, {torq.CurrentPose}); music menu {opened}; Tab "
             + $"to a companion {returned}");
 
         // The dock, readable: a named pane for assistive technology, named
@@ -222,13 +222,13 @@ internal static partial class SelfTest
                       && app.SettingsCompanion == astra;
         // AutoClose is turned off around the launcher's open and close, then restored. held
         // records whether closing the launcher left Astra engaged while Settings was still open.
-        var closeLauncher = LauncherWindow.AutoClose;
+        var autoClose = LauncherWindow.AutoClose;
         LauncherWindow.AutoClose = false;
         app.OpenLauncher(astra, false);
         await Wait(0.5);
         app.CloseLauncher();
         await Wait(0.5);
-        LauncherWindow.AutoClose = closeLauncher;
+        LauncherWindow.AutoClose = autoClose;
         var held = astra.Engaged;
         // Closing Settings should release the engagement and clear SettingsCompanion.
         settings.Close();

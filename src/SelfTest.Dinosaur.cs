@@ -91,7 +91,7 @@ internal static partial class SelfTest
             "gaps: " + string.Join("; ", gaps) + "; held: " + string.Join(", ", held));
 
         // The user's battle speed is saved here and written back once the duel check is done.
-        double tourSpeed = app.State.Dock.BattleSpeed;
+        double savedSpeed = app.State.Dock.BattleSpeed;
         app.State.Dock.BattleSpeed = 3;
         app.SetDockDesign("robot-battle", false);
         await Wait(1.5);
@@ -143,7 +143,7 @@ internal static partial class SelfTest
             && labels.Overlaps(dinoWords) && art.Contains("still"),
             $"{title}, {events} events; art {string.Join(",", art)}; dinosaur labels " +
             $"{string.Join(",", labels.Intersect(dinoWords))}");
-        app.State.Dock.BattleSpeed = tourSpeed;
+        app.State.Dock.BattleSpeed = savedSpeed;
         // Back to a one-against-one team setup before the dock design is switched.
         app.State.Dock.Teams = [["Astra"], ["Comet"]];
         await Wait(3);
@@ -163,12 +163,12 @@ internal static partial class SelfTest
         dock.ShortcutOpened = (name, target) => opened.Add((name, target));
 
         // The dock is centred horizontally near the top of the work area.
-        Rect clear = SystemParameters.WorkArea;
+        Rect workArea = SystemParameters.WorkArea;
         // MoveBy takes offsets, so each argument is the target minus the current position; with a
         // work area starting at 0 and 1920 wide and a dock 600 wide at Left 100, the horizontal
         // offset is (1920 − 600) / 2 − 100 = 560.
-        dock.MoveBy(clear.Left + (clear.Width - dock.Width) / 2 - dock.Left,
-                    clear.Top + 60 - dock.Top);
+        dock.MoveBy(workArea.Left + (workArea.Width - dock.Width) / 2 - dock.Left,
+                    workArea.Top + 60 - dock.Top);
         await Wait(0.5);
         CompanionWindow trex =
             dock.SeatWindows.First(w => w.Profile.Name == "T-Rex");
@@ -202,7 +202,7 @@ internal static partial class SelfTest
         // Hit tests below are compared with this handle to tell whether a point lands on the
         // front-toy strip.
         nint stripHandle = new System.Windows.Interop.WindowInteropHelper(dock.FrontToys).Handle;
-        var gaps2 = new List<string>();
+        var hitGaps = new List<string>();
         foreach (DockRegion front in revised.ForegroundKinds)
         {
             (double, double)[] outline = revised.Outline(front);
@@ -217,13 +217,13 @@ internal static partial class SelfTest
                 .First(p => !RevisedDock.Inside(outline, p.Item1, p.Item2));
             // The middle must hit the strip and the clear corner must not, so the strip catches
             // clicks only within the toy's shape.
-            if (HitWindow(px, py) != stripHandle) gaps2.Add(front + " middle");
+            if (HitWindow(px, py) != stripHandle) hitGaps.Add(front + " middle");
             if (HitWindow(outside.Item1, outside.Item2) == stripHandle)
-                gaps2.Add(front + " corner");
+                hitGaps.Add(front + " corner");
         }
         check("the game, alarm clock and striking toy are clicked in front of companions " +
                 "only inside their outlines; their rectangles' clear corners click through",
-            gaps2.Count == 0, string.Join(", ", gaps2));
+            hitGaps.Count == 0, string.Join(", ", hitGaps));
 
         // A companion standing behind the toy is picked up by its exposed body.
         Box bag = revised.Frame(DockRegion.Bag).Value;
@@ -316,11 +316,11 @@ internal static partial class SelfTest
         await Wait(0.3);
         dock.ClickToy(DockRegion.Reminder);
         CompanionWindow third = dock.Visit?.Actor.Window;
-        bool raptorHome2 = dock.FeetOf(raptor) is var rf && rf.HasValue
+        bool raptorSentBack = dock.FeetOf(raptor) is var rf && rf.HasValue
             && Near(rf.Value.Item1, raptorHome.Item1, 1.5);
         check("the companions take turns: the next click goes to the Raptor, and a click " +
                 "while it walks hands the turn on, the Raptor going straight back to its spot",
-            second == raptor && third == trex && raptorHome2 && opened.Count == 1,
+            second == raptor && third == trex && raptorSentBack && opened.Count == 1,
             $"second {second?.Profile.Name}, third {third?.Profile.Name}; Raptor at " +
             $"{dock.FeetOf(raptor)}");
         await Wait(() => dock.Visit?.Phase == ToyRoute.Phase.Interacting, 3);
@@ -460,7 +460,7 @@ internal static partial class SelfTest
 
         // Every dinosaur's revised dock: each toy has a frame, a keyboard stop and a route
         // from three spots on its floor.
-        var docks = new List<string>();
+        var problems = new List<string>();
         int routes = 0;
         // Covers every design with a revised layout whose companion is a dinosaur, not only the
         // T-Rex's.
@@ -471,9 +471,9 @@ internal static partial class SelfTest
             foreach (DockRegion kind in RevisedDock.HitOrder)
             {
                 // A kind with no frame is recorded and skipped, since its routes can't be planned.
-                if (rv.Frame(kind) is not Box area) { docks.Add($"{design.Key} {kind}"); continue; }
+                if (rv.Frame(kind) is not Box area) { problems.Add($"{design.Key} {kind}"); continue; }
                 if (!design.Toys().Any(t => t.Item1 == kind))
-                    docks.Add($"{design.Key} keyboard {kind}");
+                    problems.Add($"{design.Key} keyboard {kind}");
                 // Routes are planned from three floor spots out to the toy and back to the same
                 // spot; the bag route is flagged as touching high.
                 foreach ((double, double) spot in new[] { design.Home, design.MemberSpot(0, 3, null),
@@ -486,37 +486,37 @@ internal static partial class SelfTest
                     // A route fails if its destination is off the standing floor or the round trip
                     // takes more than 6.31 s.
                     if (!RevisedDock.Inside(RevisedDock.StandingFloor, gx, gy) || leg.Seconds > 6.31)
-                        docks.Add($"{design.Key} {kind} from {spot}");
+                        problems.Add($"{design.Key} {kind} from {spot}");
                 }
             }
         }
         // Poster of every dinosaur revised dock drawn at twice size: one row per design, left
         // column with no toy moving, right column with all toys at 0.9.
         var motion = new DrawingVisual();
-        var sized = DockDesign.All.Where(d => d.Revised != null
+        var dinosaurDocks = DockDesign.All.Where(d => d.Revised != null
             && Characters.Find(d.Companion)?.Kind == CharacterKind.Dinosaur).ToList();
         using (var painter = motion.RenderOpen())
         {
             painter.DrawRectangle(new System.Windows.Media.SolidColorBrush(
                 System.Windows.Media.Color.FromRgb(40, 40, 46)), null,
-                new Rect(0, 0, 880 * 2, 732.0 * sized.Count));
-            for (int r = 0; r < sized.Count; r++)
+                new Rect(0, 0, 880 * 2, 732.0 * dinosaurDocks.Count));
+            for (int r = 0; r < dinosaurDocks.Count; r++)
             for (int c = 0; c < 2; c++)
             {
                 // The same value is returned for every toy kind, so a column is either fully at
                 // rest or fully in motion.
-                double? gap = c == 0 ? null : 0.9;
+                double? progress = c == 0 ? null : 0.9;
                 painter.PushTransform(
                     new System.Windows.Media.TranslateTransform(880 * c, 732.0 * r));
                 painter.PushTransform(new System.Windows.Media.ScaleTransform(2, 2));
-                RevisedPaint.Back(painter, motion, sized[r].Revised, _ => gap, false, 880);
-                RevisedPaint.Front(painter, motion, sized[r].Revised, _ => gap, false, 880);
+                RevisedPaint.Back(painter, motion, dinosaurDocks[r].Revised, _ => progress, false, 880);
+                RevisedPaint.Front(painter, motion, dinosaurDocks[r].Revised, _ => progress, false, 880);
                 painter.Pop();
                 painter.Pop();
             }
         }
         var poster = new System.Windows.Media.Imaging.RenderTargetBitmap(
-            880 * 2, 732 * sized.Count, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
+            880 * 2, 732 * dinosaurDocks.Count, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
         poster.Render(motion);
         SaveImage(poster, "91-dinosaur-docks");
 
@@ -532,8 +532,8 @@ internal static partial class SelfTest
         }
         fullFrame.Render(fullMotion);
         // Pbgra32 uses four bytes per pixel, so a row is 880 × 4 bytes.
-        var base28 = new byte[880 * 732 * 4];
-        fullFrame.CopyPixels(base28, 880 * 4, 0);
+        var restPixels = new byte[880 * 732 * 4];
+        fullFrame.CopyPixels(restPixels, 880 * 4, 0);
         var measures = new List<string>();
         // Each toy kind in turn is painted moving at 0.9 while all others stay at rest.
         foreach (DockRegion kind in RevisedDock.HitOrder)
@@ -558,28 +558,28 @@ internal static partial class SelfTest
             for (int x = 0; x < 880; x += 2)
             {
                 int i = (y * 880 + x) * 4;
-                if (Math.Abs(bytes[i] - base28[i]) + Math.Abs(bytes[i + 1] - base28[i + 1])
-                    + Math.Abs(bytes[i + 2] - base28[i + 2]) < 40) continue;
+                if (Math.Abs(bytes[i] - restPixels[i]) + Math.Abs(bytes[i + 1] - restPixels[i + 1])
+                    + Math.Abs(bytes[i + 2] - restPixels[i + 2]) < 40) continue;
                 // Changes inside the toy's frame passed through Inset(-45, -45) count as near, all
                 // others as far.
                 var accepted = band.Inset(-45, -45);
                 // Halving undoes the 2× scale and the y axis is flipped; pixel (200, 100) maps to
                 // (100, 265.2).
-                double worldX = x / 2.0, worldY = 365.2 - y / 2.0;
+                double worldX = x / 2.0, worldY = DockDesign.Height - y / 2.0;
                 if (accepted.Contains(worldX, worldY)) near++; else far++;
             }
             measures.Add($"{kind} {near}/{far}");
             // A toy fails with fewer than 30 near changes, or with more far than a quarter of near
             // (integer division), so 100 near allows up to 25 far.
-            if (near < 30 || far > near / 4) docks.Add($"{kind} motion {near} near, {far} elsewhere");
+            if (near < 30 || far > near / 4) problems.Add($"{kind} motion {near} near, {far} elsewhere");
         }
         // 105 routes means five dinosaur designs, seven kinds and three spots each; any other
         // count fails even with no recorded problems.
         check("every dinosaur dock's seven toys are reachable by click, keyboard and a visit " +
                 "from each spot on its floor; each toy's motion stays at that toy",
-            docks.Count == 0 && routes == 5 * 7 * 3,
+            problems.Count == 0 && routes == 5 * 7 * 3,
             $"{routes} routes; motion {string.Join(", ", measures)}; problems: "
-            + string.Join("; ", docks));
+            + string.Join("; ", problems));
 
         // Reset: the shortcut callback, the Raptor, the game and music links and the dock design
         // are undone, and only robot companions are left enabled before rebuilding.

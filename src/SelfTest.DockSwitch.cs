@@ -4,7 +4,7 @@
  * switches to Halo's design and back, and turns the dock off and on. Last, it resets the settings
  * to the robot-only starting state. Each phase waits a fixed time, then reads window and profile
  * state and hands a label, a condition and a detail string to `check`. The dock settings are
- * changed in place through `S`, so later phases see earlier edits.
+ * changed in place through `dockSettings`, so later phases see earlier edits.
  */
 using System.IO.Compression;
 using System.Text.Json;
@@ -27,7 +27,7 @@ internal static partial class SelfTest
     /// where the person put her.</summary>
     private static async Task DockSwitchTour(App app, Checker check, Action<string, Window[]> save)
     {
-        DockSettings S = app.State.Dock;
+        DockSettings dockSettings = app.State.Dock;
         DockDesign torqDesign = DockDesign.Find("torq-companion");
         DockDesign haloDesign = DockDesign.Find("halo-companion");
         app.SetDockDesign(torqDesign.Key, false);
@@ -36,10 +36,10 @@ internal static partial class SelfTest
         foreach (Profile p in app.State.Companions) { p.Enabled = Characters.Find(p.Name).Robot; }
         // Clearing both designs' members and every placement means the seats come only from the
         // four names added next, so the exact lists checked below can hold.
-        S.Members.Remove(torqDesign.Key); S.Members.Remove(haloDesign.Key); S.Placements.Clear();
+        dockSettings.Members.Remove(torqDesign.Key); dockSettings.Members.Remove(haloDesign.Key); dockSettings.Placements.Clear();
         // Torq isn't listed here, yet the first check expects him seated as the design's own
         // companion.
-        foreach (string name in new[] { "Comet", "Halo", "Astra", "Jewel Dragon" }) { S.SetMember(torqDesign, name, true); }
+        foreach (string name in new[] { "Comet", "Halo", "Astra", "Jewel Dragon" }) { dockSettings.SetMember(torqDesign, name, true); }
         app.RebuildCompanions();
         // The fixed waits let windows settle before their state is read; shorter ones can make
         // checks read positions from before the change.
@@ -122,7 +122,7 @@ internal static partial class SelfTest
         await Wait(1.2);
         // Repeats the setup reset after re-enabling the dock, so the next test starts from the
         // same state.
-        S.Members.Remove(torqDesign.Key); S.Members.Remove(haloDesign.Key); S.Placements.Clear();
+        dockSettings.Members.Remove(torqDesign.Key); dockSettings.Members.Remove(haloDesign.Key); dockSettings.Placements.Clear();
         app.SetDockDesign(torqDesign.Key, false);
         foreach (Profile p in app.State.Companions) { p.Enabled = Characters.Find(p.Name).Robot; }
         app.RebuildCompanions();

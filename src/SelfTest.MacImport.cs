@@ -42,16 +42,16 @@ internal static partial class SelfTest
         File.WriteAllText(macShortcuts, "{\"schemaVersion\":2,\"shortcuts\":[{\"id\":\"youtube\",\"label\":\"YouTube\",\"kind\":\"web\",\"destination\":\"https://www.youtube.com/\",\"note\":\"Watch later\",\"isActive\":true},{\"id\":\"documents\",\"label\":\"Documents\",\"kind\":\"folder\",\"destination\":\"/Users/alex/Documents\",\"note\":\"\",\"isActive\":true},{\"id\":\"studio\",\"label\":\"My Studio\",\"kind\":\"web\",\"destination\":\"https://example.com/\",\"note\":\"\",\"icon\":\"" + pictureKey + "\",\"isActive\":true},{\"id\":\"notion-site\",\"label\":\"Notion\",\"kind\":\"web\",\"destination\":\"https://www.notion.so/\",\"note\":\"\",\"isActive\":true}],\"bookmarks\":{}}");
         // Places YouTube on the first wide slot of page 0. Its other slots are removed first so
         // that it occupies only one slot, which the launcher check later expects to show.
-        var imports = LauncherGrid.Standard(1);
-        var drawn = new List<Shortcut> { new() { Id = "youtube", Label = "YouTube", Kind = ShortcutKind.Web, Destination = "https://www.youtube.com/", Note = "" } };
-        var labels = new LauncherAssignmentStore(folder, drawn, imports);
-        var draft = labels.Value.Clone();
-        var wide = LauncherSlot.Visible(0, imports).First(s => s.Wide);
+        var grid = LauncherGrid.Standard(1);
+        var seedShortcuts = new List<Shortcut> { new() { Id = "youtube", Label = "YouTube", Kind = ShortcutKind.Web, Destination = "https://www.youtube.com/", Note = "" } };
+        var positionStore = new LauncherAssignmentStore(folder, seedShortcuts, grid);
+        var draft = positionStore.Value.Clone();
+        var wide = LauncherSlot.Visible(0, grid).First(s => s.Wide);
         foreach (var key in draft.Slots.Where(p => p.Value == "youtube").Select(p => p.Key).ToList()) draft.Slots.Remove(key);
         draft.Slots[wide.Key] = "youtube";
-        labels.Save(draft);
-        var imported = app.Speaker();
-        var list = app.ShortcutsFor(imported);
+        positionStore.Save(draft);
+        var companion = app.Speaker();
+        var list = app.ShortcutsFor(companion);
         // Snapshot of the shortcut ids before the import, compared again after the backup is
         // restored.
         var before = list.Shortcuts.Select(s => s.Id).ToList();
@@ -92,14 +92,14 @@ internal static partial class SelfTest
         // once the launcher is closed.
         var autoClose = LauncherWindow.AutoClose;
         LauncherWindow.AutoClose = false;
-        app.OpenLauncher(imported, false);
+        app.OpenLauncher(companion, false);
         await Pump(0.8);
         var launcher = app.Launcher!;
         var firstWide = launcher.Buttons.Where(b => b.Wide).Select(b => b.Label).FirstOrDefault();
         var studio = launcher.Buttons.FirstOrDefault(b => b.Item?.Id == "studio");
-        save("80-mac-import-launcher", new Window[] { imported, launcher });
+        save("80-mac-import-launcher", new Window[] { companion, launcher });
         check("its launcher is titled Mac shortcuts, with YouTube on its first large button as on the Mac and My Studio showing its picture",
-              launcher.Heading == imported.Profile.Name + " · Mac shortcuts" && firstWide == "YouTube" && studio is not null && LauncherArt.Describe(studio.Item!, list.Images) == "custom",
+              launcher.Heading == companion.Profile.Name + " · Mac shortcuts" && firstWide == "YouTube" && studio is not null && LauncherArt.Describe(studio.Item!, list.Images) == "custom",
               $"'{launcher.Heading}'; first large button {firstWide}; My Studio {(studio == null ? "missing" : LauncherArt.Describe(studio.Item!, list.Images))}");
 
         // Whatever import happens, the companion can step back to what it had.

@@ -36,7 +36,7 @@ internal static partial class SelfTest
         var party = app.Party;
         // Both dock values are kept so the cleanup after the last check can restore them.
         var dockWasOn = app.State.Dock.Enabled;
-        var designWasOn = app.State.Dock.Design;
+        var designBefore = app.State.Dock.Design;
         app.SetDockEnabled(false);
         foreach (var companion in app.State.Companions)
         {
@@ -58,7 +58,7 @@ internal static partial class SelfTest
         check(
             "with Party Movement on, the robots walk as one party: Torq leads into the left half of the screen, and Comet, Astra, Halo and Nova line up behind him, feet level, holding their own strolls",
             party.Running && left.Select(c => c.Profile.Name).SequenceEqual(["Torq", "Comet", "Astra", "Halo", "Nova"])
-                && left.All(c => Asleep(c, 1)) && XAligned(left) && left.Skip(1).All(c => c.PartyHeld && !c.IsFollowing)
+                && left.All(c => InHalf(c, 1)) && FeetLevel(left) && left.Skip(1).All(c => c.PartyHeld && !c.IsFollowing)
                 && left[0].PartyHeld is false,
             PartyLine(left));
 
@@ -97,7 +97,7 @@ internal static partial class SelfTest
         var gaps = xs.Zip(xs.Skip(1), (a, b) => b - a).ToList();
         check(
             "when the leader strolls, the others walk after him and line up on the side he came from, 0.82 of a width apart once there's room",
-            strolls > 0 && sawFollowing && torq.Facing < 0 && XAligned(left) && left.All(c => Asleep(c, 1))
+            strolls > 0 && sawFollowing && torq.Facing < 0 && FeetLevel(left) && left.All(c => InHalf(c, 1))
                 && gaps.All(Gap),
             $"{strolls} strolls{(heldReason.Length > 0 ? $" (then held: {heldReason})" : "")}; {PartyLine(left)}; gaps {string.Join(", ", gaps.Select(g => g.ToString("F0")))}");
 
@@ -129,9 +129,9 @@ internal static partial class SelfTest
             "Party / Team › Team Right sends Halo, then Nova, to the right half: Halo leads, Nova follows, and a screen reader says so",
             entries?.Contains(("Team Left", true)) == true && entries.Contains(("Team Right", false))
                 && entries.Contains(("Party Movement", true))
-                && right.Select(c => c.Profile.Name).SequenceEqual(["Halo", "Nova"]) && right.All(c => Asleep(c, 2)) && XAligned(right)
+                && right.Select(c => c.Profile.Name).SequenceEqual(["Halo", "Nova"]) && right.All(c => InHalf(c, 2)) && FeetLevel(right)
                 && left.Select(c => c.Profile.Name).SequenceEqual(["Torq", "Comet", "Astra"])
-                && XAligned(left) && app.State.PartyTeams.Count == 2 && haloState == "on the desktop, Team Right, leading"
+                && FeetLevel(left) && app.State.PartyTeams.Count == 2 && haloState == "on the desktop, Team Right, leading"
                 && followerState == "on the desktop, Team Right, following Halo",
             $"{PartyLine(right)} | {PartyLine(left)}; '{haloState}', '{followerState}'");
 
@@ -146,7 +146,7 @@ internal static partial class SelfTest
         left = party.Team(1);
         check(
             "dropping Comet on the right half of the screen puts him on Team Right, which he now leads",
-            right.Select(c => c.Profile.Name).SequenceEqual(["Comet", "Halo", "Nova"]) && right.All(c => Asleep(c, 2)) && XAligned(right)
+            right.Select(c => c.Profile.Name).SequenceEqual(["Comet", "Halo", "Nova"]) && right.All(c => InHalf(c, 2)) && FeetLevel(right)
                 && left.Select(c => c.Profile.Name).SequenceEqual(["Torq", "Astra"]),
             $"{PartyLine(right)} | {PartyLine(left)}");
 
@@ -230,7 +230,7 @@ internal static partial class SelfTest
         app.State.PartyTeams.Clear();
         app.State.PartyMovement = false;
         app.MovementChanged();
-        app.State.Dock.Design = designWasOn;
+        app.State.Dock.Design = designBefore;
         // Enabling the dock is used when it was on; otherwise the companions are rebuilt directly.
         if (dockWasOn) app.SetDockEnabled(true); else app.RebuildCompanions();
         await Wait(1.2);
@@ -247,15 +247,15 @@ internal static partial class SelfTest
         bool EveryonePresent() => left.All(c => c.Profile is { Enabled: true });
         // The companion's visible body, Body.X to Body.MaxX of its width, lies within its team's
         // half of the work area, allowing one unit either side.
-        bool Asleep(CompanionWindow c, int team)
+        bool InHalf(CompanionWindow c, int team)
         {
-            var (open, far) = c.WorkArea();
-            var half = Parties.Half(open, far, team);
+            var (areaLeft, areaRight) = c.WorkArea();
+            var half = Parties.Half(areaLeft, areaRight, team);
             return c.Left + c.Body.X * c.Width >= half.Left - 1 && c.Left + c.Body.MaxX * c.Width <= half.Right + 1;
         }
         // Feet level: every member's feet line (top plus the body's bottom fraction of its height)
         // within 2.5 units of the leader's.
-        bool XAligned(List<CompanionWindow> g) =>
+        bool FeetLevel(List<CompanionWindow> g) =>
             g.All(c => Near(c.Top + c.Body.MaxY * c.Height, g[0].Top + g[0].Body.MaxY * g[0].Height, 2.5));
         string PartyLine(List<CompanionWindow> g) => DescribeLefts(g);
         void Press(Key key) => PressKey(key);

@@ -48,10 +48,10 @@ internal static partial class SelfTest
         foreach (var info in reviewed)
         {
             var profile = app.Profile(info.Name);
-            var b = PosePresentation.Profiles[info.Folder];
+            var presentation = PosePresentation.Profiles[info.Folder];
             // Positions are fractions of the canvas with y growing downward, so a Bottom of 0.08
             // puts the floor at 0.92.
-            var floor = 1 - b.Bottom;
+            var floor = 1 - presentation.Bottom;
             foreach (var pose in poses)
             {
                 var source = Catalog.CharacterPath(profile, pose);
@@ -72,8 +72,8 @@ internal static partial class SelfTest
                 if (pose == "neutral-right") heights.Add($"{info.Name} {body.H:F3}");
                 // A standing body may be shorter than the profile Height, but not more than 0.006
                 // taller.
-                if (pose == "neutral-right" && body.H > b.Height + 0.006)
-                    registration.Add($"{info.Name}: standing {body.H:F3} taller than {b.Height}");
+                if (pose == "neutral-right" && body.H > presentation.Height + 0.006)
+                    registration.Add($"{info.Name}: standing {body.H:F3} taller than {presentation.Height}");
             }
             // And their walks: one height, one floor, nothing clipped.
             var walk = Catalog.WalkFrames(profile, 320);
@@ -98,25 +98,25 @@ internal static partial class SelfTest
             // canvas and stand on the standing pose's floor.
             var design = DockDesign.For(info.Name);
             // Three basic moves, indices 0 to 2, plus the design's power and special abilities.
-            var serve = new[]
+            var moves = new[]
             {
                 PackMoves.Basic(info, 0), PackMoves.Basic(info, 1), PackMoves.Basic(info, 2),
                 PackMoves.For(info, design.PowerAbility, 1, 0),
                 PackMoves.For(info, design.SpecialAbility, 2, 0)
             };
-            foreach (var move in serve)
-                foreach (var dy in new[] { 1, -1 })
+            foreach (var move in moves)
+                foreach (var facing in new[] { 1, -1 })
                 {
                     // A null move, or frames other than exactly three, is reported as missing;
                     // move?.Move leaves the name blank for a null move.
-                    if (move is null || Catalog.MoveFrames(profile, move, dy, 320) is not { Length: 3 } frames)
+                    if (move is null || Catalog.MoveFrames(profile, move, facing, 320) is not { Length: 3 } frames)
                     {
-                        battle.Add($"{info.Name} {move?.Move} {dy}: missing");
+                        battle.Add($"{info.Name} {move?.Move} {facing}: missing");
                         continue;
                     }
                     // Each direction is compared with the standing pose facing the same way: the
-                    // left pose when dy is negative.
-                    var standingFloor = Catalog.Body(profile, dy < 0 ? "neutral-left" : "neutral-right").MaxY;
+                    // left pose when facing is negative.
+                    var standingFloor = Catalog.Body(profile, facing < 0 ? "neutral-left" : "neutral-right").MaxY;
                     // Each frame carries a lift added to its measured bottom, so the lifted feet
                     // must land within 0.015 of the standing floor. The clipping margin here is
                     // 0.001, tighter than the walk's 0.01.
@@ -124,9 +124,9 @@ internal static partial class SelfTest
                     {
                         var box = Catalog.CanvasBounds(image);
                         if (box.X <= .001 || box.MaxX >= .999 || box.Y <= .001 || box.MaxY >= .999)
-                            battle.Add($"{info.Name} {move.Move} {dy}: clipped {box}");
+                            battle.Add($"{info.Name} {move.Move} {facing}: clipped {box}");
                         if (Math.Abs(box.MaxY + lift - standingFloor) > .015)
-                            battle.Add($"{info.Name} {move.Move} {dy}: feet {box.MaxY + lift:F3} against {standingFloor:F3}");
+                            battle.Add($"{info.Name} {move.Move} {facing}: feet {box.MaxY + lift:F3} against {standingFloor:F3}");
                     }
                 }
         }
@@ -141,7 +141,7 @@ internal static partial class SelfTest
         // The contact sheet: each pose as drawn beside it as shown, with the
         // reviewed floor drawn across the shown one.
         var cell = 150;
-        var spans = new[]
+        var sheetPoses = new[]
         {
             ("neutral-right", "standing"), ("action-music", "dance"), ("being-dragged", "dragged"), ("flight-right", "flight")
         };
@@ -153,7 +153,7 @@ internal static partial class SelfTest
             // Width allows one slot per span plus one for the walk, each slot two cells wide: 150
             // × 5 × 2 = 1500. Each row is the cell plus 18 for its label.
             c.DrawRectangle(new SolidColorBrush(Color.FromRgb(30, 30, 30)), null,
-                new Rect(0, 0, cell * (spans.Length + 1) * 2, sheetCharacters.Count * (cell + 18)));
+                new Rect(0, 0, cell * (sheetPoses.Length + 1) * 2, sheetCharacters.Count * (cell + 18)));
             var type = new Typeface("Segoe UI");
             for (var i = 0; i < sheetCharacters.Count; i++)
             {
@@ -167,7 +167,7 @@ internal static partial class SelfTest
                 var walkPose = RestingPoses.WalkFrames(info).FirstOrDefault();
                 var walkFrames = Catalog.WalkFrames(profile, cell);
                 var walk = walkFrames?.FirstOrDefault();
-                var pictures = spans.Select<(string, string), (BitmapSource, BitmapSource)>(x =>
+                var pictures = sheetPoses.Select<(string, string), (BitmapSource, BitmapSource)>(x =>
                     (Catalog.Picture(Catalog.CharacterPath(profile, x.Item1), cell), Catalog.Pose(profile, x.Item1, cell).Item1)).ToList();
                 if (walkPose is not null && walk is not null)
                     pictures.Add((Catalog.Picture(PackAssets.Resolve($"Characters/{info.Folder}/movement/{walkPose}.png"), cell), walk));
@@ -180,17 +180,17 @@ internal static partial class SelfTest
                     c.DrawImage(pictures[k].Item2, new Rect(x + cell, y + 16, cell, cell));
                     // Characters without a profile get a Bottom of 0, so their line lies on the
                     // bottom edge of the cell.
-                    var b = PosePresentation.Profiles.TryGetValue(info.Folder, out var value) ? value.Bottom : 0.0;
+                    var bottom = PosePresentation.Profiles.TryGetValue(info.Folder, out var value) ? value.Bottom : 0.0;
                     // The floor line crosses only the shown half, at the same fraction from the
                     // top used by the floor check.
                     c.DrawLine(new Pen(new SolidColorBrush(Color.FromRgb(0, 170, 170)), 1),
-                        new Point(x + cell, y + 16 + cell * (1 - b)), new Point(x + 2 * cell, y + 16 + cell * (1 - b)));
+                        new Point(x + cell, y + 16 + cell * (1 - bottom)), new Point(x + 2 * cell, y + 16 + cell * (1 - bottom)));
                 }
             }
         }
         // At 96 dpi one drawing unit is one pixel, so the bitmap matches the background rectangle
         // exactly.
-        var bitmap = new RenderTargetBitmap(cell * (spans.Length + 1) * 2, sheetCharacters.Count * (cell + 18), 96, 96, PixelFormats.Pbgra32);
+        var bitmap = new RenderTargetBitmap(cell * (sheetPoses.Length + 1) * 2, sheetCharacters.Count * (cell + 18), 96, 96, PixelFormats.Pbgra32);
         bitmap.Render(sheet);
         using var stream = File.Create(Path.Combine(output, "160-pose-registration.png"));
         var encoder = new PngBitmapEncoder(); encoder.Frames.Add(BitmapFrame.Create(bitmap)); encoder.Save(stream);
@@ -200,8 +200,8 @@ internal static partial class SelfTest
     {
         // Design, teams, music and reduced motion are saved here and put back in the finally
         // block.
-        var S = app.State.Dock;
-        var design = S.Design; var teams = S.Teams; var music = S.Music;
+        var dockSettings = app.State.Dock;
+        var design = dockSettings.Design; var teams = dockSettings.Teams; var music = dockSettings.Music;
         var reduced = app.State.ReducedMotion;
         try
         {
@@ -209,7 +209,7 @@ internal static partial class SelfTest
             var dinos = Characters.All.Where(c => c.Kind == CharacterKind.Dinosaur).Select(c => c.Name).ToArray();
             // First two dinosaurs form one team and the next two the other; the check below
             // expects five dinosaurs, so one sits out.
-            S.Teams = new[] { dinos.Take(2).ToArray(), dinos.Skip(2).Take(2).ToArray() };
+            dockSettings.Teams = new[] { dinos.Take(2).ToArray(), dinos.Skip(2).Take(2).ToArray() };
             app.SetDockDesign("dinosaur-battle", false);
             app.SetDockEnabled(true);
             await Wait(2);
@@ -217,15 +217,15 @@ internal static partial class SelfTest
             var key = dock.Design.Key;
             // A seat stands within its own side's playable area of the field (mirrored for the
             // right side), which also keeps it on its own half.
-            bool WithinItsBlend(CompanionWindow w) => dock.FeetOf(w) is { } f && dock.SideOf(w) is { } side
-                && DockDesign.SideAt(f.X) == side && BattleFormation.For(key).Contains(side == 0 ? f.X : 440 - f.X, f.Y);
+            bool OnOwnSide(CompanionWindow w) => dock.FeetOf(w) is { } f && dock.SideOf(w) is { } side
+                && DockDesign.SideAt(f.X) == side && BattleFormation.For(key).Contains(side == 0 ? f.X : DockDesign.Units - f.X, f.Y);
             // Name, side and feet of a seat, for the report.
             string Mark(CompanionWindow w) => $"{w.Profile.Name} side {dock.SideOf(w)} at {dock.FeetOf(w)}";
             // The middle of an outline, as the mean of its points.
             (double X, double Y) Centre((double X, double Y)[] outline) => Centroid(outline);
             check("the Jurassic Rascals Battle Dock opens with two dinosaurs a side, each standing on its own floor on its own half",
                 dock.Design.Jurassic && dock.Design.GalleryTitle == "Jurassic Rascals Battle Dock"
-                && dock.SeatWindows.Count == 4 && dock.SeatWindows.All(WithinItsBlend) && dinos.Length == 5,
+                && dock.SeatWindows.Count == 4 && dock.SeatWindows.All(OnOwnSide) && dinos.Length == 5,
                 string.Join(", ", dock.SeatWindows.Select(Mark)));
             // Saves a picture of the dock, its front toy window and all four seat windows.
             save("200-jurassic-dock", new Window[] { dock, dock.FrontToys }.Concat(dock.SeatWindows).ToArray());
@@ -246,7 +246,7 @@ internal static partial class SelfTest
             var restPx = Pixels(rest);
             int W = rest.PixelWidth, H = rest.PixelHeight;
             // Flash count before the strike, so a new flash shows the strike played a move.
-            var labels = dock.Effects.FlashCount;
+            var flashesBefore = dock.Effects.FlashCount;
             dock.ActivateToy(DockRegion.Bag, 1);
             // Polls up to 60 times, waiting 0.02 each time, until the horizontal offset reaches 2
             // in either direction.
@@ -269,7 +269,7 @@ internal static partial class SelfTest
                     if (Math.Abs(strikePx[i + 3] - restPx[i + 3]) + Math.Abs(strikePx[i] - restPx[i]) < 30) continue;
                     // Maps the pixel to art coordinates: x scaled to a 440 width, y flipped to
                     // grow upward to UnitHeight. With W = 880, px = 440 gives tx = 220.
-                    var tx = px * 440.0 / W;
+                    var tx = px * DockDesign.Units / W;
                     var ty = dock.Design.UnitHeight - py * dock.Design.UnitHeight / H;
                     if (outline.Contains(tx, ty)) near++; else far++;
                 }
@@ -277,7 +277,7 @@ internal static partial class SelfTest
             // After the wait the canvas must match the rest picture byte for byte.
             var settled = Pixels(dock.CanvasPicture()).SequenceEqual(restPx);
             check("a click on the striking toy plays a dinosaur's basic there and the target leans on its spring, only within its own outline, then stands exactly as supplied",
-                dock.Effects.FlashCount > labels && near > 20 && far == 0 && settled,
+                dock.Effects.FlashCount > flashesBefore && near > 20 && far == 0 && settled,
                 $"label {dock.Effects.LastFlash}, lean {lean:F2}, {near} pixels at the target, {far} elsewhere, settled {settled}");
 
             // Its modular toys go through the same controller, with its own behaviors:
@@ -289,7 +289,7 @@ internal static partial class SelfTest
             // open their windows without reporting a shortcut.
             dock.ShortcutOpened = (id, _) => opened.Add(id);
             // Gives the drums a link to open.
-            S.Music = new DockLink { Target = "https://music.youtube.com", Name = "music.youtube.com" };
+            dockSettings.Music = new DockLink { Target = "https://music.youtube.com", Name = "music.youtube.com" };
             dock.ActivateToy(DockRegion.Boombox, 1);
             dock.ActivateToy(DockRegion.Reminder, 1);
             await Wait(0.4);
@@ -311,11 +311,11 @@ internal static partial class SelfTest
             // Counts as hidden when the front toy window is missing or not visible.
             var hidden = dock.FrontToys is not { IsVisible: true };
             // Toggling brings the dock back, and the check then requires its front toys visible
-            // again and every seat within its blend.
+            // again and every seat on its own side.
             dock.ToggleTuck(); await Wait(0.6);
             check("its drums open the music, the fossil tablet Reminders and the pack Clipboard favorites; a battle runs on it; hidden, it takes its front toys along, back with it",
                 opened.SequenceEqual(new[] { "music" }) && reminders is not null && clipboard is not null && fought && hidden
-                && dock.FrontToys is { IsVisible: true } && dock.SeatWindows.All(WithinItsBlend),
+                && dock.FrontToys is { IsVisible: true } && dock.SeatWindows.All(OnOwnSide),
                 $"opened {string.Join(", ", opened)}; reminders {reminders is not null}, clipboard {clipboard is not null}, battle {fought}, hidden {hidden}");
         }
         finally
@@ -323,7 +323,7 @@ internal static partial class SelfTest
             // Restored in finally, so later tours start from the saved state even when a step
             // above throws.
             app.State.ReducedMotion = reduced;
-            S.Teams = teams; S.Music = music;
+            dockSettings.Teams = teams; dockSettings.Music = music;
             app.SetDockDesign(design, false);
             await Wait(1.2);
         }

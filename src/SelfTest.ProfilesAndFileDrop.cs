@@ -163,13 +163,13 @@ internal static partial class SelfTest
             var companionDir = Path.Combine(realCopy, "Companions", "Windup Knight");
             // The companion store is seeded from a function that returns `with { }` copies of the
             // shared records. Changes to the companion's records then cannot reach realShared's.
-            var profile = new ShortcutStore(new ShortcutRepository(companionDir), () => realShared.Shortcuts.Select(s => s with { }).ToList());
+            var companionStore = new ShortcutStore(new ShortcutRepository(companionDir), () => realShared.Shortcuts.Select(s => s with { }).ToList());
             var grid = LauncherGrid.Standard(app.State.LauncherScale);
-            var positions = new LauncherAssignmentStore(companionDir, profile.Shortcuts, grid);
+            var positions = new LauncherAssignmentStore(companionDir, companionStore.Shortcuts, grid);
             string? copyError = null;
             // Catalog and IO failures are caught so their message appears in the check's detail.
             // Any other exception ends the tour.
-            try { App.CopyShared(realShared, profile, positions, grid); }
+            try { App.CopyShared(realShared, companionStore, positions, grid); }
             catch (Exception ex) when (ex is CatalogException or IOException) { copyError = ex.Message; }
             // Each visible button on every page must hold the same id as in this PC's Shortcuts folder.
             var sharedLayout = LauncherAssignmentStore.Read(realCopyShared, realShared.Shortcuts, grid);
@@ -177,16 +177,16 @@ internal static partial class SelfTest
             // PageCount of 3 compares every visible slot on pages 0, 1 and 2.
             bool matched = Enumerable.Range(0, Math.Max(1, sharedLayout.PageCount(realShared.Shortcuts)))
                 .SelectMany(page => LauncherSlot.Visible(page, grid))
-                .All(slot => sharedLayout.IdAt(slot, realShared.Shortcuts) == positions.Value.IdAt(slot, profile.Shortcuts));
+                .All(slot => sharedLayout.IdAt(slot, realShared.Shortcuts) == positions.Value.IdAt(slot, companionStore.Shortcuts));
             // Only string icons that produce a digest count as pictures, and duplicates collapse.
             // Every one must be present in the companion's images.
             var realImages = realShared.Shortcuts.Select(i => i.Icon).OfType<string>().Where(r => ShortcutImageStore.Digest(r) != null).Distinct().ToList();
             int realSetups = ShortcutSetupLibrary.Saved(realCopyShared).Count, copySetups = ShortcutSetupLibrary.Saved(companionDir).Count;
             check("the first-run copy, made from a read-only copy of this PC's real shortcuts: every shortcut, edit, picture, button position and saved setup comes along, and the real files are untouched",
-                copyError == null && profile.Shortcuts.SequenceEqual(realShared.Shortcuts) && realImages.All(profile.Images.Contains)
+                copyError == null && companionStore.Shortcuts.SequenceEqual(realShared.Shortcuts) && realImages.All(companionStore.Images.Contains)
                 && matched && copySetups == realSetups && SameFiles(realFiles, Snapshot(currentDir)),
-                $"{realShared.Shortcuts.Count} shortcuts ({realShared.Active.Count()} active), {realImages.Count} pictures, {realSetups} saved setups; same shortcuts {profile.Shortcuts.SequenceEqual(realShared.Shortcuts)} ({profile.Shortcuts.Count}), pictures {realImages.All(profile.Images.Contains)}, positions match {matched}, real files unchanged {SameFiles(realFiles, Snapshot(currentDir))}"
-                + (profile.Shortcuts.Zip(realShared.Shortcuts).FirstOrDefault(z => z.First != z.Second) is ({ } a, { } b) ? $"; first difference {a.Id}: {a.Label}/{a.IsActive}/{a.Destination} vs {b.Label}/{b.IsActive}/{b.Destination}" : "")
+                $"{realShared.Shortcuts.Count} shortcuts ({realShared.Active.Count()} active), {realImages.Count} pictures, {realSetups} saved setups; same shortcuts {companionStore.Shortcuts.SequenceEqual(realShared.Shortcuts)} ({companionStore.Shortcuts.Count}), pictures {realImages.All(companionStore.Images.Contains)}, positions match {matched}, real files unchanged {SameFiles(realFiles, Snapshot(currentDir))}"
+                + (companionStore.Shortcuts.Zip(realShared.Shortcuts).FirstOrDefault(z => z.First != z.Second) is ({ } a, { } b) ? $"; first difference {a.Id}: {a.Label}/{a.IsActive}/{a.Destination} vs {b.Label}/{b.IsActive}/{b.Destination}" : "")
                     + (copyError != null ? "; " + copyError : ""));
             // This delete runs only when the check completes. A copy left by an exception is
             // removed by the delete at the start of the next run.
@@ -254,11 +254,11 @@ internal static partial class SelfTest
         save("60-drop-surface", surface == null ? [astra] : [astra, surface]);
         // BeginWalk returns false while the companion is held, and the check requires it to be
         // held while receiving.
-        bool placedWhileWalking = !astra.BeginWalk(0.1);
+        bool heldInPlace = !astra.BeginWalk(0.1);
         check("files dragged over a companion: a cyan outline, its travel pose, and a larger \"Drop files here\" area 48 around it",
             astra.ReceivingFiles && receivingPose.StartsWith("flight-") && surface is { IsVisible: true }
             && Math.Abs(surface.Left - expected.Left) < 1 && Math.Abs(surface.Width - expected.Width) < 1 && Math.Abs(surface.Height - expected.Height) < 1
-            && surface.Width > astra.Width && placedWhileWalking,
+            && surface.Width > astra.Width && heldInPlace,
             $"{receivingPose}; surface {(surface == null ? "none" : $"{surface.Left:F0},{surface.Top:F0} {surface.Width:F0}x{surface.Height:F0}")}");
         // Only the surface is closed here. The next check expects that alone to clear
         // ReceivingFiles and end the travel pose.

@@ -15,7 +15,7 @@ using System.Windows.Controls;
 namespace CompanionDock;
 
 /// <summary>
-/// The dock's own rehearsal of CD-020: pick an On Dock Size for a companion from
+/// The dock's own rehearsal: pick an On Dock Size for a companion from
 /// its menu, from the dock's and from Settings, and see the companion, its feet
 /// and the choice change in place; then check battle accents and drag motion.
 /// Saves screenshots for review.
@@ -53,12 +53,12 @@ internal static partial class SelfTest
         // The menu is refilled so the check marks reflect the new size rather than the state when
         // it was first built.
         torq.FillMenuForTest();
-        var cap = SizeMenu(torq.Menu);
-        var ticked = cap?.Items.OfType<MenuItem>().Where(i => i.IsChecked)
+        var sizesAfter = SizeMenu(torq.Menu);
+        var ticked = sizesAfter?.Items.OfType<MenuItem>().Where(i => i.IsChecked)
                         .Select(i => i.Header as string).ToList();
         save("103-dock-size-medium", []);
-        var dockItem = SizeMenu(dock.DockMenu());
-        var dockItems = dockItem?.Items.OfType<MenuItem>().ToList();
+        var dockSizes = SizeMenu(dock.DockMenu());
+        var dockItems = dockSizes?.Items.OfType<MenuItem>().ToList();
         // Worked tolerances: a 200 DIP body must become 120 ± 1.5 DIP, and each foot coordinate
         // may move at most 0.6. The dock menu pattern needs exactly one item, headed Torq.
         check("Change Companion Size, in the companion's menu and (for each companion) the dock's, offers "
@@ -98,7 +98,7 @@ internal static partial class SelfTest
         app.SetDockDesign("robot-battle", false);
         await Pause(1.5);
 
-        // CD-020: a battle is an occasion — no size presets, and while it runs
+        // A battle is an occasion — no size presets, and while it runs
         // nothing changes the size; afterwards the dock plays its music and bell
         dock = app.Dock;
         dock.StartDuel();
@@ -111,11 +111,11 @@ internal static partial class SelfTest
                .Where(i => (i.Header as string)?.EndsWith("%") == true
                            || (i.Header as string)?.Contains("Default") == true)
                .All(i => i.IsEnabled is false);
-        var capAstra = app.State.Dock.SizeFor("Astra");
+        var astraSizeBefore = app.State.Dock.SizeFor("Astra");
         // Attempts to set Astra to 0.5 mid-duel; passing requires the stored size to match the
         // value read just before.
         app.SetDockSize("Astra", false, 0.5);
-        var unchanged = app.State.Dock.SizeFor("Astra") == capAstra;
+        var unchanged = app.State.Dock.SizeFor("Astra") == astraSizeBefore;
         dock.EndDuel();
         await Pause(1);
         dock.ShowMusicEffects();

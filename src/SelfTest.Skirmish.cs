@@ -49,34 +49,34 @@ internal static partial class SelfTest
             // Gives the rebuilt dock time to seat its companions before any window is looked up.
             await Pause(2.0);
 
-            var w = app.Dock;
-            var witch = Find(w, "Mushroom Witch");
-            var racer = Find(w, "Raptor");
+            var dockWindow = app.Dock;
+            var witch = Find(dockWindow, "Mushroom Witch");
+            var raptor = Find(dockWindow, "Raptor");
             // Records each seated companion's feet before any fight. The ! assumes each of them
             // has feet. These spots are the reference for measuring lunges and the return home.
-            var homes = w.SeatWindows.ToDictionary(c => c.Profile.Name, c => w.FeetOf(c)!.Value);
+            var homes = dockWindow.SeatWindows.ToDictionary(c => c.Profile.Name, c => dockWindow.FeetOf(c)!.Value);
             // Starts a reaction first, so the menu is tested while the Raptor is busy.
-            racer.React("action-music");
-            var reacting = racer.IsReacting;
-            racer.FillMenuForTest();
-            var offer = FindItem(racer.Menu, "Start Skirmish");
+            raptor.React("action-music");
+            var reacting = raptor.IsReacting;
+            raptor.FillMenuForTest();
+            var offer = FindItem(raptor.Menu, "Start Skirmish");
             var offered = offer != null && offer.IsEnabled;
             Click(offer);
             // Passes only once the battle clock is past 1.0 s, and this must happen within 1.5 s
             // of real time.
-            var started = await Wait(() => w.Skirmish != null && w.Skirmish.Battle.Time > 1.0, 1.5);
-            var group = w.Skirmish;
+            var started = await Wait(() => dockWindow.Skirmish != null && dockWindow.Skirmish.Battle.Time > 1.0, 1.5);
+            var skirmish = dockWindow.Skirmish;
 
             // A real fight: the one pace, between the races' own margins, on the floor, and each
             // companion facing the one it would have met.
-            var bothFighters = w.Skirmishers.Count == 2 && w.Skirmishers.Contains(witch)
-                                                        && w.Skirmishers.Contains(racer);
+            var bothFighters = dockWindow.Skirmishers.Count == 2 && dockWindow.Skirmishers.Contains(witch)
+                                                        && dockWindow.Skirmishers.Contains(raptor);
             check("with the Raptor mid-reaction beside the Mushroom Witch, the Raptor's own menu " +
                     "offers Start Skirmish, and it starts with both of them",
                 reacting && offered && started && bothFighters
-                       && witch.BattleHealthShown && racer.BattleHealthShown,
+                       && witch.BattleHealthShown && raptor.BattleHealthShown,
                 $"reacting {reacting}, offered {offered}, started {started}, fighters "
-                + string.Join(", ", w.Skirmishers.Select(c => c.Profile.Name)));
+                + string.Join(", ", dockWindow.Skirmishers.Select(c => c.Profile.Name)));
 
             var travelled = 0.0;
             var offFloor = false;
@@ -84,13 +84,13 @@ internal static partial class SelfTest
             // Samples for up to 4 s while the same fight is still running. travelled keeps the
             // largest horizontal distance from home of either fighter. The floor test applies only
             // when the design has a Revised layout.
-            while (timer.Elapsed.TotalSeconds < 4 && w.Skirmish == group && group != null)
+            while (timer.Elapsed.TotalSeconds < 4 && dockWindow.Skirmish == skirmish && skirmish != null)
             {
-                foreach (var c in new[] { witch, racer })
-                if (w.FeetOf(c) is { } feet)
+                foreach (var c in new[] { witch, raptor })
+                if (dockWindow.FeetOf(c) is { } feet)
                 {
                     travelled = Math.Max(travelled, Math.Abs(feet.X - homes[c.Profile.Name].X));
-                    if (w.Design.Revised != null
+                    if (dockWindow.Design.Revised != null
                         && !RevisedDock.Inside(RevisedDock.StandingFloor, feet.X, feet.Y))
                     {
                         offFloor = true;
@@ -105,30 +105,30 @@ internal static partial class SelfTest
             // which shows real movement.
             check("it's a real fight at the one pace: attacks within seconds, the title strip says " +
                     "so, and each lunges toward the other by at most 12 points, staying on the floor",
-                group != null && group.Attacks >= 2 && w.Phase == "Skirmish · Free for All"
-                             && travelled > 1.0 && travelled <= 12.0 / w.Scale + 0.5 && !offFloor,
-                $"{group?.Attacks} attacks in 4 s; furthest lunge {travelled:F1} units (12 points is " +
-                $"{12.0 / w.Scale:F1}); strip '{w.Phase}'");
+                skirmish != null && skirmish.Attacks >= 2 && dockWindow.Phase == "Skirmish · Free for All"
+                             && travelled > 1.0 && travelled <= 12.0 / dockWindow.Scale + 0.5 && !offFloor,
+                $"{skirmish?.Attacks} attacks in 4 s; furthest lunge {travelled:F1} units (12 points is " +
+                $"{12.0 / dockWindow.Scale:F1}); strip '{dockWindow.Phase}'");
 
             // End it, watch it decide one way, then watch it all go away.
-            if (group != null)
+            if (skirmish != null)
             {
                 // Triples the battle speed so a decision arrives within the 120 s wait.
-                group.Speedup = 3.0;
+                skirmish.Speedup = 3.0;
             }
-            var decided = await Wait(() => group?.Result != null, 120);
-            var ended = System.Diagnostics.Stopwatch.StartNew();
-            var winner = group?.Result;
-            var strip = w.Phase;
+            var decided = await Wait(() => skirmish?.Result != null, 120);
+            var sinceDecision = System.Diagnostics.Stopwatch.StartNew();
+            var winner = skirmish?.Result;
+            var strip = dockWindow.Phase;
             // holding waits up to 3 s for the result to clear. held is timed from the decision and
             // must fall between 1.0 and 1.8 s, around the 1.2 s display.
-            var holding = await Wait(() => group?.Result == null, 3);
-            var held = ended.Elapsed.TotalSeconds;
+            var holding = await Wait(() => skirmish?.Result == null, 3);
+            var held = sinceDecision.Elapsed.TotalSeconds;
             await Pause(0.3);
             // Both companions must be within 0.5 units of their recorded spot on each axis and
             // have no health bar.
-            var restored = new[] { witch, racer }.All(c
-                => w.FeetOf(c) is { } feet
+            var restored = new[] { witch, raptor }.All(c
+                => dockWindow.FeetOf(c) is { } feet
                    && Math.Abs(feet.X - homes[c.Profile.Name].X) < 0.5
                    && Math.Abs(feet.Y - homes[c.Profile.Name].Y) < 0.5
                    && !c.BattleHealthShown);
@@ -138,8 +138,8 @@ internal static partial class SelfTest
                     "are back on their spots, health bars gone",
                 decided && winner is "Mushroom Witch wins!" or "Raptor wins!" && strip == winner
                         && holding && held > 1.0 && held < 1.8 && restored
-                        && group!.Battle.Fighters.Count(f => f.Alive) == 1,
-                $"{winner} after {group?.Battle.Time:F1} battle s; strip '{strip}'; shown {held:F2} s; " +
+                        && skirmish!.Battle.Fighters.Count(f => f.Alive) == 1,
+                $"{winner} after {skirmish?.Battle.Time:F1} battle s; strip '{strip}'; shown {held:F2} s; " +
                 $"restored {restored}");
 
             // The dock's own menu starts it too, here with five fighters.
@@ -185,43 +185,43 @@ internal static partial class SelfTest
             app.SetDockDesign(mushroom.Key);
             await Pause(2.0);
 
-            // The lambda captures the variable w, not its value, so after w is reassigned the
+            // The lambda captures the variable dockWindow, not its value, so after dockWindow is reassigned the
             // helper uses the new dock window.
             Task<bool> StartSkirmish()
             {
-                Click(FindItem(w.DockMenu(), "Start Skirmish"));
-                return Wait(() => w.Skirmish != null, 1.5);
+                Click(FindItem(dockWindow.DockMenu(), "Start Skirmish"));
+                return Wait(() => dockWindow.Skirmish != null, 1.5);
             }
 
             // Dragging a fighter and hiding the dock each end it.
-            w = app.Dock;
-            witch = Find(w, "Mushroom Witch");
-            racer = Find(w, "Raptor");
+            dockWindow = app.Dock;
+            witch = Find(dockWindow, "Mushroom Witch");
+            raptor = Find(dockWindow, "Raptor");
             // The DPI scale turns WPF units into device pixels for the integer DragEnded expects.
-            var scale = VisualTreeHelper.GetDpi(racer).DpiScaleX;
+            var scale = VisualTreeHelper.GetDpi(raptor).DpiScaleX;
             var started2 = await StartSkirmish();
-            racer.BeginDrag();
+            raptor.BeginDrag();
             await Pause(0.1);
             // Read while the drag is still in progress, so the fight must end as soon as the drag
             // begins.
-            var stopped = w.Skirmish == null && !witch.BattleHealthShown;
-            racer.FinishDrag();
+            var stopped = dockWindow.Skirmish == null && !witch.BattleHealthShown;
+            raptor.FinishDrag();
             // Drops the Raptor at its own horizontal centre, so it should stay in place.
-            racer.DragEnded((int)Math.Round((racer.Left + racer.Width / 2) * scale));
+            raptor.DragEnded((int)Math.Round((raptor.Left + raptor.Width / 2) * scale));
             await Pause(1.2);
             var resumed = await StartSkirmish();
 
             // Tucking hides the dock, and ToggleTuck brings it back before the next start.
-            w.Tuck(TuckSide.Left);
+            dockWindow.Tuck(TuckSide.Left);
             await Pause(0.3);
-            var ready = w.Skirmish == null;
-            w.ToggleTuck();
+            var ready = dockWindow.Skirmish == null;
+            dockWindow.ToggleTuck();
             await Pause(0.8);
             var back = await StartSkirmish();
 
             // Clicking a fighter ends it, and its own shortcuts still open.
             app.OpenLauncher(witch, false);
-            var clicked = await Wait(() => w.Skirmish == null, 1.0);
+            var clicked = await Wait(() => dockWindow.Skirmish == null, 1.0);
             var shortcuts = app.Launcher is { } launcher && !launcher.Dismissed
                             && launcher.Companion == witch;
             app.CloseLauncher();
@@ -230,28 +230,28 @@ internal static partial class SelfTest
 
             // Reduced motion ends it and offers no Start Skirmish.
             app.State.ReducedMotion = true;
-            var reduced = await Wait(() => w.Skirmish == null, 1.0);
-            var offeredNow = w.CanStartSkirmish;
+            var reduced = await Wait(() => dockWindow.Skirmish == null, 1.0);
+            var offeredNow = dockWindow.CanStartSkirmish;
             app.State.ReducedMotion = false;
             var restarted = await StartSkirmish();
 
             // Choosing another dock ends it, and so does resizing the dock.
-            var after = w;
+            var previousDock = dockWindow;
             app.SetDockDesign(candy.Key);
             await Pause(1.5);
-            var byDockChange = after.Skirmish == null;
+            var byDockChange = previousDock.Skirmish == null;
             app.SetDockDesign(mushroom.Key);
             await Pause(2.0);
-            w = app.Dock;
-            witch = Find(w, "Mushroom Witch");
-            racer = Find(w, "Raptor");
+            dockWindow = app.Dock;
+            witch = Find(dockWindow, "Mushroom Witch");
+            raptor = Find(dockWindow, "Raptor");
             var resizeStarted = await StartSkirmish();
-            var width = w.Width;
+            var width = dockWindow.Width;
             // blocked is read right after the resize drag, before any pause. SetWidth then
             // restores the original width.
-            w.Resizer.DragForTest(20, 0);
-            var blocked = w.Skirmish == null && !witch.BattleHealthShown;
-            w.SetWidth(width);
+            dockWindow.Resizer.DragForTest(20, 0);
+            var blocked = dockWindow.Skirmish == null && !witch.BattleHealthShown;
+            dockWindow.SetWidth(width);
             await Pause(0.5);
             check("dragging a fighter, hiding the dock, clicking a fighter for its shortcuts (which " +
                     "still open), reduced motion, choosing another dock and resizing the dock each end it",
@@ -262,8 +262,8 @@ internal static partial class SelfTest
 
             // Five in a row on the same floor, each starting and each ending: nothing stays behind.
             var failures = new List<string>();
-            // Homes are taken again because w is now a new dock window.
-            homes = w.SeatWindows.ToDictionary(c => c.Profile.Name, c => w.FeetOf(c)!.Value);
+            // Homes are taken again because dockWindow is now a new dock window.
+            homes = dockWindow.SeatWindows.ToDictionary(c => c.Profile.Name, c => dockWindow.FeetOf(c)!.Value);
             for (var i = 0; i < 5; i++)
             {
                 if (!await StartSkirmish())
@@ -273,25 +273,25 @@ internal static partial class SelfTest
                     continue;
                 }
                 await Pause(0.6);
-                var end = FindItem(w.DockMenu(), "End Skirmish");
+                var end = FindItem(dockWindow.DockMenu(), "End Skirmish");
                 if (end == null)
                 {
                     failures.Add($"{i} no End Skirmish");
                 }
                 Click(end);
                 await Pause(0.2);
-                if (w.Skirmish != null)
+                if (dockWindow.Skirmish != null)
                 {
                     failures.Add($"{i} still running");
                 }
-                if (w.SeatWindows.Any(c => c.BattleHealthShown))
+                if (dockWindow.SeatWindows.Any(c => c.BattleHealthShown))
                 {
                     failures.Add($"{i} health bars");
                 }
                 // Companions missing from homes are skipped. A shift of more than 0.5 units on
                 // either axis counts as off the spot.
-                if (w.SeatWindows.Any(c => homes.TryGetValue(c.Profile.Name, out var home)
-                                           && w.FeetOf(c) is { } now
+                if (dockWindow.SeatWindows.Any(c => homes.TryGetValue(c.Profile.Name, out var home)
+                                           && dockWindow.FeetOf(c) is { } now
                                            && (Math.Abs(now.X - home.X) > 0.5
                                                || Math.Abs(now.Y - home.Y) > 0.5)))
                 {
@@ -300,7 +300,7 @@ internal static partial class SelfTest
             }
             await Pause(1.5);
             // Effects must have stopped 1.5 s after the last fight ended.
-            if (w.Effects.Active)
+            if (dockWindow.Effects.Active)
             {
                 failures.Add("effects still playing");
             }
@@ -311,9 +311,9 @@ internal static partial class SelfTest
             // One fighter is not a skirmish, and a battle dock has its own button.
             dock.Members[mushroom.Key] = ["Mushroom Witch"];
             // The menu is read after Acquire and a pause, so it reflects the one-member list.
-            w.Acquire();
+            dockWindow.Acquire();
             await Pause(0.5);
-            var lone = FindItem(w.DockMenu(), "Start Skirmish");
+            var lone = FindItem(dockWindow.DockMenu(), "Start Skirmish");
             // With one member the item must be present but disabled. A missing item fails this
             // check.
             var alone = lone != null && !lone.IsEnabled;

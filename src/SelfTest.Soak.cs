@@ -179,7 +179,7 @@ internal static partial class SelfTest
                 await Delay(0.3);
                 process.Refresh();
                 var (gdiAfter, userAfter) = Native.GuiObjects();
-                var round_gaps = gaps.Skip(firstGap).ToList();
+                var roundGaps = gaps.Skip(firstGap).ToList();
                 // Bytes to MiB; integer division drops the remainder.
                 privates.Add(process.PrivateMemorySize64 / 1048576);
                 gdis.Add(gdiAfter);
@@ -200,7 +200,7 @@ internal static partial class SelfTest
                     events,
                     wallSeconds = Math.Round(wall.Elapsed.TotalSeconds, 1),
                     cpuPercent = Math.Round(cpuPercent, 2),
-                    frameP95Ms = Math.Round(Percentile(round_gaps, 0.95), 1),
+                    frameP95Ms = Math.Round(Percentile(roundGaps, 0.95), 1),
                     privateMB = privates[^1],
                     managedMB = GC.GetTotalMemory(false) / 1048576,
                     handles = handles[^1],
@@ -399,7 +399,7 @@ internal static partial class SelfTest
     /// True when no test file could be made, when the import succeeded, or when the refusal message
     /// mentions "Image Extension".
     /// </summary>
-    internal static bool Word(string? path) =>
+    internal static bool ImportOkOrExplained(string? path) =>
         path is null || ImportedSize(path) is not null || (RefusalReason(path)?.Contains("Image Extension") ?? false);
 
     internal static string PeerName(UIElement e) => UIElementAutomationPeer.CreatePeerForElement(e).GetName();

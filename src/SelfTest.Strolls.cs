@@ -121,16 +121,16 @@ internal static partial class SelfTest
         // reset to BesideDock right after the two reports.
         app.State.Movement = MovementMode.EntireBottom;
 
-        var pace = await Report(-1, "46-walking-left");
-        var right = await Report(1, "47-walking-right");
+        var leftWalks = await Report(-1, "46-walking-left");
+        var rightWalks = await Report(1, "47-walking-right");
         app.State.Movement = MovementMode.BesideDock;
         // Every sampled entry needs Item1 of at least 6 and Item2 true, the left and right runs
         // together must show exactly two distinct Item3 values, and each pack companion must have
         // finished two walks, one per report.
         check("Guardians, Jewel Beasts, Toy Box Renegades and Ghost Pirates walk in their six-frame cycles, mirrored only when walking left",
-            pace.Concat(right).All(kv => kv.Value.Item1 >= 6 && kv.Value.Item2) && pace.Concat(right).Select(v => v.Value.Item3).Distinct().Count() == 2
+            leftWalks.Concat(rightWalks).All(kv => kv.Value.Item1 >= 6 && kv.Value.Item2) && leftWalks.Concat(rightWalks).Select(v => v.Value.Item3).Distinct().Count() == 2
                   && packs.All(c => c.CompletedWalks == 2),
-            string.Join("; ", pace.Select(PaceLine)));
+            string.Join("; ", leftWalks.Select(PaceLine)));
 
         // — Beside the Dock, a companion stops at the Dock's edge and strolls back.
         screen = System.Windows.Forms.Screen.FromHandle(new System.Windows.Interop.WindowInteropHelper(dock).Handle).WorkingArea;
@@ -170,39 +170,39 @@ internal static partial class SelfTest
         app.State.Movement = MovementMode.Stationary;
         app.MovementChanged();
         // In Stationary mode BeginWalk must refuse and return false.
-        var staying = astra.BeginWalk(0.9, stroll);
+        var walkedStationary = astra.BeginWalk(0.9, stroll);
         // Passing means the wide walk ends more than 0.4 body lengths beyond the edge, in the
         // walking direction.
         check("on the entire bottom it walks on past the dock; stationary companions never stroll",
-            (wide.to - edge) * stroll > BodyLength(astra) * 0.4 && !staying,
-            $"{wide.from:F0} → {wide.to:F0}; stationary started {staying}");
+            (wide.to - edge) * stroll > BodyLength(astra) * 0.4 && !walkedStationary,
+            $"{wide.from:F0} → {wide.to:F0}; stationary started {walkedStationary}");
         app.State.Movement = MovementMode.BesideDock;
         app.MovementChanged();
         save("48-beside-the-dock", Array.Empty<Window>());
 
         // — An open launcher holds a companion still, and so does the dock.
-        var keepOpen = LauncherWindow.AutoClose;
+        var autoClose = LauncherWindow.AutoClose;
         // AutoClose is saved and turned off so the launcher stays open during the wait; the saved
         // value is restored afterwards.
         LauncherWindow.AutoClose = false;
         app.OpenLauncher(astra);
         await Watch(0.5);
-        var held = astra.BeginWalk(0.1, 1);   // its launcher open: it stays still
+        var walkedWithLauncher = astra.BeginWalk(0.1, 1);   // its launcher open: it stays still
         app.CloseLauncher();
         await Watch(0.3);
-        LauncherWindow.AutoClose = keepOpen;
+        LauncherWindow.AutoClose = autoClose;
         // Torq is the docked companion, and the check expects the dock to refuse its walk just as
         // an open launcher does.
-        var waiting = torq.BeginWalk(0.1, 1);
+        var walkedDocked = torq.BeginWalk(0.1, 1);
         check("its open launcher and the dock hold a companion still",
-            !held && !waiting && torq.Dock == dock, $"with launcher {held}, docked Torq {waiting}");
+            !walkedWithLauncher && !walkedDocked && torq.Dock == dock, $"with launcher {walkedWithLauncher}, docked Torq {walkedDocked}");
 
         // Puts each undocked companion back at its saved home; a null coordinate keeps the current
         // one.
         foreach (var d in undocked) { d.Left = homes[d.Profile.Name].X ?? d.Left; d.Top = homes[d.Profile.Name].Y ?? d.Top; }
-        // Only companions selected by StrollsNow are watched for passing behind the dock, while
+        // Only companions selected by LevelWithDock are watched for passing behind the dock, while
         // every undocked companion is watched for leaving its screen.
-        var robots = undocked.Where(StrollsNow).ToList();
+        var besideDock = undocked.Where(LevelWithDock).ToList();
         var completedBefore = undocked.Sum(c => c.CompletedWalks);
         var posesBefore = undocked.ToDictionary(c => c.Profile.Name, c => c.RestingPosesShown);
         // The first 80 steps run strolls only, with poses off, and the remaining 70 run poses
@@ -225,7 +225,7 @@ internal static partial class SelfTest
                 app.MovementChanged();
             }
             await Watch(0.1);
-            foreach (var d in robots.Where(PassesBehindDock)) behindTheDock.Add(d.Profile.Name);
+            foreach (var d in besideDock.Where(PassesBehindDock)) behindTheDock.Add(d.Profile.Name);
             foreach (var d in undocked)
             {
                 var area = System.Windows.Forms.Screen.FromHandle(new System.Windows.Interop.WindowInteropHelper(d).Handle).WorkingArea;
@@ -313,10 +313,10 @@ internal static partial class SelfTest
         await Watch(0.3);
         // Up to three pack companions that have a peace pose for their current facing are tried,
         // and the check fails outright if fewer than two qualify.
-        var checks = packs.Where(c => Catalog.HasPose(c.Profile, "peace" + (c.Facing < 0 ? "-left" : "-right"))).Take(3).ToList();
+        var withPeace = packs.Where(c => Catalog.HasPose(c.Profile, "peace" + (c.Facing < 0 ? "-left" : "-right"))).Take(3).ToList();
         var found = new List<string>();
-        var sawAll = checks.Count >= 2;
-        foreach (var d in checks)
+        var sawAll = withPeace.Count >= 2;
+        foreach (var d in withPeace)
         {
             // Waits for any blink to finish, bounded at 40 polls of 0.02 s, so the forced peace
             // pose is not mixed with a blink.
@@ -329,14 +329,14 @@ internal static partial class SelfTest
             // samples and be gone by the third, which brackets the 0.55 s named in the check.
             var quick = d.QuickPose && d.RestRole == "peace";
             await Watch(0.3);
-            var balloon = d.RestRole == "peace";
+            var peaceHeld = d.RestRole == "peace";
             await Watch(0.5);
             var restored = !d.QuickPose && d.RestRole != "peace";
-            found.Add($"{d.Profile.Name} {quick}/{balloon}/{d.RestRole}");
-            sawAll &= quick && balloon && restored;
+            found.Add($"{d.Profile.Name} {quick}/{peaceHeld}/{d.RestRole}");
+            sawAll &= quick && peaceHeld && restored;
         }
         // Dragging a companion drops its peace sign for good.
-        var grabbed = checks.FirstOrDefault();
+        var grabbed = withPeace.FirstOrDefault();
         var dropped = false;
         if (grabbed != null)
         {
@@ -432,13 +432,13 @@ internal static partial class SelfTest
 
         // Whether the companion's body overlaps the shown dock vertically, so that the dock is in
         // its way when it strolls beside it now.
-        bool StrollsNow(CompanionWindow c) =>
+        bool LevelWithDock(CompanionWindow c) =>
             dock is { IsVisible: true } && !dock.IsTucked
             && c.Top + c.Body.MaxY * c.Height > dock.Top && c.Top + c.Body.Y * c.Height < dock.Top + dock.Height;
 
         // Whether the companion's body is over the dock's span, side to side as well as up and down.
         bool PassesBehindDock(CompanionWindow c) =>
-            StrollsNow(c) && Bounds(c).Item1 < dock.Left + dock.Width && Bounds(c).Item2 > dock.Left;
+            LevelWithDock(c) && Bounds(c).Item1 < dock.Left + dock.Width && Bounds(c).Item2 > dock.Left;
 
         // Walks the four pack companions the given way at once and samples each while it walks: the
         // frames it shows, whether it is mirrored as its art's facing asks for that way, and the

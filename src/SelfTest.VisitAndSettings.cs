@@ -273,20 +273,20 @@ internal static partial class SelfTest
         // Drops either side of the dock's middle land on that side's floor where they
         // were let go, with no jump, and change the fighter's side.
         List<string> jumps = [];
-        // Despite its name, scale here is the drop's x position: two spots either side of 220.
-        foreach (var scale in new[] {200d, 215, 225, 240}) {
-            var spot = (scale, 100d);
+        // The drop's x position: two spots either side of 220.
+        foreach (var dropX in new[] {200d, 215, 225, 240}) {
+            var spot = (dropX, 100d);
             await DropOn(middle, astra, spot);
             // Astra's seat window is looked up again after each drop rather than reused.
             astra = middle.SeatWindows.First(w => Equals(w.Profile.Name, "Astra"));
             var at = middle.FeetOf(astra);
             // The expected spot is clamped into slot 0 below x 220 and slot 1 from 220 up; for
             // example 215 gives slot 0 and 225 gives slot 1.
-            var expected = BattleFormation.Clamp("robot-battle", spot, scale < 220 ? 0 : 1);
+            var expected = BattleFormation.Clamp("robot-battle", spot, dropX < 220 ? 0 : 1);
             var side = middle.Lineup.First(l => Equals(l.Name, "Astra")).Side;
             if (!(at is {X: var lx, Y: var ly} && Near(lx, expected.Item1) && Near(ly, expected.Item2)
-                  && side == (scale < 220 ? 0 : 1)))
-                jumps.Add($"at {scale}: {at} (expected {expected}), side {side}");
+                  && side == (dropX < 220 ? 0 : 1)))
+                jumps.Add($"at {dropX}: {at} (expected {expected}), side {side}");
 
             // The drop lands near the screen's centre, in device pixels.
             var dpi = VisualTreeHelper.GetDpi(middle).DpiScaleX;
@@ -295,7 +295,7 @@ internal static partial class SelfTest
             var x = (middle.Left + (at?.X ?? 0) * middle.Scale) * dpi;
             // A tolerance of 60 dock units either side of the work area's centre, in device pixels
             // too.
-            if (Math.Abs(x - (area.Left + area.Width / 2) * dpi) > 60 * middle.Scale * dpi) jumps.Add($"at {scale}: {x:F0} px, far from the screen's centre");
+            if (Math.Abs(x - (area.Left + area.Width / 2) * dpi) > 60 * middle.Scale * dpi) jumps.Add($"at {dropX}: {x:F0} px, far from the screen's centre");
         }
         save("100-screen-centre-drop", []);
 

@@ -59,8 +59,7 @@ internal static partial class SelfTest
     /// </summary>
     internal static (double X, double Bottom) Foot(CompanionWindow w)
     {
-        double s = w.Width;
-        return (w.Left + (w.Body.X + w.Body.W / 2) * s, w.Top + (w.Body.Y + w.Body.H) * w.Height);
+        return (w.Left + (w.Body.X + w.Body.W / 2) * w.Width, w.Top + (w.Body.Y + w.Body.H) * w.Height);
     }
 
     internal static Task Delay0(double seconds) => Task.Delay(TimeSpan.FromSeconds(seconds));
@@ -310,7 +309,7 @@ internal static partial class SelfTest
     /// Yields two entries per character in the pack, power then special, following the order of
     /// Characters.All.
     /// </summary>
-    internal static string[] Mechanisms(string pack) =>
+    internal static string[] PackAbilities(string pack) =>
         Characters.All.Where(c => c.Pack == pack)
             .Select(c => DockDesign.For(c.Name))
             .SelectMany(d => new[] { d.PowerAbility, d.SpecialAbility })
@@ -342,7 +341,7 @@ internal static partial class SelfTest
 
     /// <summary>
     /// Draws at twice scale into an 880x732 bitmap, which is 440x366 units doubled, the size
-    /// PaintedWhite assumes. Freezing makes the bitmap readable from other threads.
+    /// RedPixelsAround assumes. Freezing makes the bitmap readable from other threads.
     /// </summary>
     internal static System.Windows.Media.Imaging.RenderTargetBitmap Frame(DockDesign d, MechanismPaint.Clock clock, double phantomAge)
     {
@@ -367,7 +366,7 @@ internal static partial class SelfTest
     /// </summary>
     private static void Save(BitmapSource image, string name, Int32Rect? crop, string output)
     {
-        var cut = crop is { } r ? new CroppedBitmap(image, r) : (BitmapSource)image;
+        var cut = crop is { } r ? new CroppedBitmap(image, r) : image;
         using var f = System.IO.File.Create(System.IO.Path.Combine(output, name + ".png"));
         var e = new System.Windows.Media.Imaging.PngBitmapEncoder();
         e.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(cut));
@@ -380,17 +379,17 @@ internal static partial class SelfTest
     /// from 365.2. For example, rect X 10 to MaxX 20 scans device columns 8 to 51. Each pixel is
     /// counted when red exceeds green by more than 40 and blue by more than 70.
     /// </summary>
-    internal static int PaintedWhite(BitmapSource image, Box rect)
+    internal static int RedPixelsAround(BitmapSource image, Box rect)
     {
         const int scale = 2, w = 440 * scale, h = 366 * scale;
         var px = new byte[w * h * 4];
         image.CopyPixels(px, w * 4, 0);
         int hits = 0;
         for (int x = (int)((rect.X - 6) * scale); x < (int)((rect.MaxX + 6) * scale); x++)
-            for (int y = (int)((365.2 - rect.MaxY - 6) * scale); y < (int)((365.2 - rect.Y + 6) * scale); y++)
+            for (int y = (int)((DockDesign.Height - rect.MaxY - 6) * scale); y < (int)((DockDesign.Height - rect.Y + 6) * scale); y++)
             {
                 if (x < 0 || y < 0 || x >= w || y >= h) continue;
-                double dx = x / (double)scale, dy = 365.2 - y / (double)scale;
+                double dx = x / (double)scale, dy = DockDesign.Height - y / (double)scale;
                 if (dx >= rect.X - 1 && dx <= rect.MaxX + 1 && dy >= rect.Y - 1 && dy <= rect.MaxY + 1)
                     continue;
                 int i = (y * w + x) * 4;
