@@ -17,7 +17,7 @@ internal static class BattlePaint {
     private static readonly Color Gold = Color.FromRgb(255,194,64);
     private static readonly Color BrassColor = Color.FromRgb(214,156,71);
     /// <summary>
-    /// Rotor outline in the coordinates that ccl in Cloud converts into artwork space.
+    /// Rotor outline in the coordinates that CloudToDock in Cloud converts into artwork space.
     /// </summary>
     private static readonly (double x, double y)[] Rotor = new[]{(924.0,8.0),(980,94),(1042,20),(1100,80),(1000,119),(1081,195),(1026,229),(978,139),(909,213),(853,155),(956,116),(866,62)};
     private static readonly Brush Roof = DockPaint.Brush(Color.FromRgb(115,64,23), 1);
@@ -49,7 +49,7 @@ internal static class BattlePaint {
         // Unless motion is reduced, collects the animated pieces of the reminder and clipboard regions,
         // each aged by the time since that region's UtilityAt entry.
         if (!reduced) for (int i = 0; i < 2; i++) pieces.AddRange(d.UtilityPieces(i == 0 ? DockRegion.Reminder : DockRegion.Clipboard, now - dock.UtilityAt[i]));
-        double fixedY = d.UnitHeight - 365.2;
+        double fixedY = d.UnitHeight - DockDesign.Height;
         var mechanism = dock.Mechanisms;
         var clips = MechanismPaint.Cutouts(d.Resource, mechanism, reduced);
         // Distinct matters because the cutter uses the even-odd rule: the same hole added twice
@@ -104,25 +104,25 @@ internal static class BattlePaint {
         if (design.Starfall) return StarfallArt.Artwork;
         if (design.Jurassic) return JurassicArt.Artwork;
         if (!design.Scenery) return DockDesign.BattleArtworkRect;
-        string url = PackAssets.Resolve(design.Resource + ".png");
-        var bounds = Catalog.VisibleBounds(url, 26);
+        string path = PackAssets.Resolve(design.Resource + ".png");
+        var bounds = Catalog.VisibleBounds(path, 26);
         // Scenery designs size their artwork from the image's visible bounds: the ratio passed on
         // is visible height over visible width times the image's aspect.
-        return design.TeamArtworkRect(bounds.H / (bounds.W * Catalog.AspectOf(url)));
+        return design.TeamArtworkRect(bounds.H / (bounds.W * Catalog.AspectOf(path)));
     }
 
     public static void Cloud(DrawingContext dc, DockWindow dock, Visual visual) {
         Box rect = ArtworkRect(dock.Design);
-        (double x, double y) ccl((double x, double y) p) => (p.x / 1942 * 440, rect.MaxY - p.y / 809 * rect.H);
-        var rotor = DockPaint.Polygon(Rotor.Select(ccl).ToArray());
-        (double x, double y) = ccl((980.0, 116.0));
+        (double x, double y) CloudToDock((double x, double y) p) => (p.x / 1942 * DockDesign.Units, rect.MaxY - p.y / 809 * rect.H);
+        var rotor = DockPaint.Polygon(Rotor.Select(CloudToDock).ToArray());
+        (double x, double y) = CloudToDock((980.0, 116.0));
         var pivot = DockPaint.P(x, y);
         var mask = Geometry.Combine(new RectangleGeometry(new Rect(-100, -100, 640, 600)), rotor, GeometryCombineMode.Exclude, null);
         // Outside the rotor the normal surface is drawn; inside it a fixed roof triangle goes down
         // first, then the rotated blades over it.
         dc.PushClip(mask); Surface(dc, dock, visual); dc.Pop();
         dc.PushClip(rotor);
-        dc.DrawGeometry(Roof, null, DockPaint.Polygon(ccl((908.0, 193.0)), ccl((980.0, 103.0)), ccl((1050.0, 193.0))));
+        dc.DrawGeometry(Roof, null, DockPaint.Polygon(CloudToDock((908.0, 193.0)), CloudToDock((980.0, 103.0)), CloudToDock((1050.0, 193.0))));
         dc.Pop();
         // The angle is in radians, converted to degrees and negated; the rotor clip is pushed
         // after the rotation, so the blade outline turns with the artwork it cuts out.
@@ -268,6 +268,6 @@ internal static class BattlePaint {
         dc.PushClip(candyVisible);
         Base(dc, dock, Math.Abs(dock.Offset.X) > 0.05);
         dc.Pop();
-        MechanismPaint.Draw(dc, d.Resource, m, reduced, dock.Scale, dock.PixelsPerUnit, d.UnitHeight - 365.2, true);
+        MechanismPaint.Draw(dc, d.Resource, m, reduced, dock.Scale, dock.PixelsPerUnit, d.UnitHeight - DockDesign.Height, true);
     }
 }

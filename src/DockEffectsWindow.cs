@@ -33,7 +33,7 @@ internal sealed class DockEffectsWindow : Window, ILayered
     /// What each doing did, at the dock — a bubble where you clicked;
     /// <c>color</c> is the ring color, <c>until</c> is when it goes.
     /// </summary>
-    private readonly List<(double X, double Y, double Size, string File, Color Color, double Until)> flashes = new();
+    private readonly List<(double X, double Y, double Size, string Text, Color Color, double Until)> flashes = new();
     /// <summary>
     /// Not readonly: SetShields swaps in the caller's list whole. Shields have no expiry of their
     /// own, so they stay until they are replaced or cleared.
@@ -264,7 +264,7 @@ internal sealed class DockEffectsWindow : Window, ILayered
     /// <summary>Every flash so far — "last" hides a second click's flash behind the next.</summary>
     public int FlashCount { get; private set; }
     /// <summary>The texts of the flashes still showing right now (unlike <see cref="LastFlash"/>, which outlives them).</summary>
-    public IReadOnlyList<string> FlashTexts => flashes.Where(f => f.Until > dock.Now).Select(f => f.File).ToList();
+    public IReadOnlyList<string> FlashTexts => flashes.Where(f => f.Until > dock.Now).Select(f => f.Text).ToList();
 
     /// <summary>A ring of <paramref name="radius"/> at (<paramref name="x"/>, <paramref name="y"/>) with <paramref name="text"/> as its caption, shown for <paramref name="duration"/> seconds.</summary>
     public void Flash(double x, double y, double radius, string text, Color? color = null, double duration = 0.7)
@@ -448,11 +448,11 @@ internal sealed class DockEffectsWindow : Window, ILayered
                 // that age into an index into Frames.
                 var age = (now - f.Start) * f.Rate;
                 if (age < 0 || age >= f.Fx.Duration) continue;
-                var hp = Map(f.At);
+                var corner = Map(f.At);
                 // Half the size is added back to the anchored corner stored by Impact before
                 // drawing.
                 DockPaint.Sprite(dc, f.Frames[f.Fx.FrameAt(age)],
-                    new Point(hp.X + f.Size / 2, hp.Y + f.Size / 2), f.Size, f.Size, 0, 1, 1);
+                    new Point(corner.X + f.Size / 2, corner.Y + f.Size / 2), f.Size, f.Size, 0, 1, 1);
             }
             // The arrow drawn live along its arc, head at the landing point: outline 3px @25%,
             // a yellow coat of 2.5px, a white head and the fletching.

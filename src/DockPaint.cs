@@ -43,10 +43,10 @@ internal static class DockPaint
         // becomes (10, 15, 30, 5), then Rect(10, 345.2, 30, 5).
         if (b.W < 0) b = new(b.X + b.W, b.Y, -b.W, b.H);
         if (b.H < 0) b = new(b.X, b.Y + b.H, b.W, -b.H);
-        return new(b.X, 365.2 - b.Y - b.H, b.W, b.H);
+        return new(b.X, DockDesign.Height - b.Y - b.H, b.W, b.H);
     }
 
-    public static Point P(double x, double y) => new(x, 365.2 - y);
+    public static Point P(double x, double y) => new(x, DockDesign.Height - y);
 
     /// <summary>
     /// Pixels per dip come from the visual's DPI, and an explicit weight overrides the bold flag.
@@ -59,10 +59,10 @@ internal static class DockPaint
     /// <summary>Places text by its bottom edge in the dock's bottom-up coordinates.</summary>
     public static void Text(DrawingContext dc, Visual visual, string text, double x, double y, double size, bool bold, Brush brush, FontWeight? weight = null)
     {
-        var fact = Format(visual, text, size, bold, brush, weight);
+        var formatted = Format(visual, text, size, bold, brush, weight);
         // The y given is the text's bottom edge, so the measured height is subtracted after
         // mirroring.
-        dc.DrawText(fact, new(x, 365.2 - y - fact.Height));
+        dc.DrawText(formatted, new(x, DockDesign.Height - y - formatted.Height));
     }
 
     public static void Oval(DrawingContext dc, Brush? fill, Pen? pen, Box b)
@@ -132,10 +132,10 @@ internal static class DockPaint
         buffer.Freeze();
         // Example: a 200-pixel image drawn at 100 gives r = 2, margin 20, a 240 by 240 buffer, and
         // a returned ratio of 1.2.
-        var tipWeight = Math.Max(width / image.PixelWidth, height / image.PixelHeight);
+        var sizeRatio = Math.Max(width / image.PixelWidth, height / image.PixelHeight);
         Glows++;
-        glows.AddOrUpdate(image, Tuple.Create<BitmapSource, double>(buffer, tipWeight));
-        return (buffer, tipWeight);
+        glows.AddOrUpdate(image, Tuple.Create<BitmapSource, double>(buffer, sizeRatio));
+        return (buffer, sizeRatio);
     }
 
     internal static int Silhouettes { get; private set; }

@@ -29,7 +29,7 @@ namespace CompanionDock;
 public sealed class DockWindow : Window, ILayered
 {
     /// <summary>
-    /// Owning application; dock settings are read through S (app.State.Dock), and changes made here
+    /// Owning application; dock settings are read through DockSettings (app.State.Dock), and changes made here
     /// are persisted with app.Save().
     /// </summary>
     readonly App app;
@@ -294,7 +294,7 @@ public sealed class DockWindow : Window, ILayered
         Layering.Track(this);
         // Width stays between 180 and 1400 DIPs and height follows the design aspect; for example
         // width 440 with aspect 0.5 gives height 220 and Scale 1.
-        Width = Math.Clamp(S.WidthFor(design), 180, 1400);
+        Width = Math.Clamp(DockSettings.WidthFor(design), 180, 1400);
         Height = Width * design.DesignAspect;
         canvas = new(this);
         Content = canvas;
@@ -358,12 +358,12 @@ public sealed class DockWindow : Window, ILayered
     /// </summary>
     internal double Now => clock.Elapsed.TotalSeconds;
     internal double MusicUntil { get; private set; }
-    DockSettings S => app.State.Dock;
+    DockSettings DockSettings => app.State.Dock;
     /// <summary>
     /// The design is laid out 440 units wide, so Width 660 gives Scale 1.5 and every design unit is
     /// 1.5 DIPs.
     /// </summary>
-    public double Scale => Width / 440;
+    public double Scale => Width / DockDesign.Units;
     /// <summary>
     /// Motion is reduced when the user setting asks for it or when Windows turns off client-area
     /// animation.
@@ -410,7 +410,7 @@ public sealed class DockWindow : Window, ILayered
     {
         // The stored position is checked against currently-attached screens; if the monitor arrangement changed
         // enough to make it unreachable, recover by restoring the default taskbar-adjacent location.
-        if (S.Left is { } l && S.Top is { } t && l + Width > SystemParameters.VirtualScreenLeft - 0 && l < SystemParameters.VirtualScreenLeft + SystemParameters.VirtualScreenWidth && t + Height > SystemParameters.VirtualScreenTop && t < SystemParameters.VirtualScreenTop + SystemParameters.VirtualScreenHeight)
+        if (DockSettings.Left is { } l && DockSettings.Top is { } t && l + Width > SystemParameters.VirtualScreenLeft - 0 && l < SystemParameters.VirtualScreenLeft + SystemParameters.VirtualScreenWidth && t + Height > SystemParameters.VirtualScreenTop && t < SystemParameters.VirtualScreenTop + SystemParameters.VirtualScreenHeight)
         { Left = l; Top = t; return; }
         // Reached when no position is stored or the saved rectangle does not overlap the virtual
         // screen at all; even a small overlap keeps the saved spot.
@@ -430,7 +430,7 @@ public sealed class DockWindow : Window, ILayered
     /// Width is remembered per design, and also as the shared width for non-battle designs, so a
     /// battle dock's size does not change other designs.
     /// </summary>
-    void SavePosition() { S.Left = Left; S.Top = Top; S.Widths[Design.Key] = Width; if (!Design.Battle) S.Width = Width; app.Save(); }
+    void SavePosition() { DockSettings.Left = Left; DockSettings.Top = Top; DockSettings.Widths[Design.Key] = Width; if (!Design.Battle) DockSettings.Width = Width; app.Save(); }
     /// <summary>
     /// Untucks first so RestorePosition works on the real dock, then recalls every seat, including
     /// ones dragged onto the desktop.
@@ -440,7 +440,7 @@ public sealed class DockWindow : Window, ILayered
     /// Revised designs follow their per-design toy-play switch and wait 35 to 75 s; the others
     /// follow AutoTrain and wait 20 s.
     /// </summary>
-    public void UpdateIdle() { idle.IsEnabled = Design.Revised is not null ? S.ToyPlayFor(Design) : S.AutoTrain; nextIdle = Now + (Design.Revised is null ? 20 : RandomIdle()); }
+    public void UpdateIdle() { idle.IsEnabled = Design.Revised is not null ? DockSettings.ToyPlayFor(Design) : DockSettings.AutoTrain; nextIdle = Now + (Design.Revised is null ? 20 : RandomIdle()); }
     /// <summary>
     /// Uniform between 35 and 75 seconds.
     /// </summary>
@@ -459,11 +459,11 @@ public sealed class DockWindow : Window, ILayered
         // Battle designs list both teams in formation order as (side, name); other designs put all
         // members on side 0; names not available in the collection are dropped.
         var wanted = (Design.Battle
-            ? Enumerable.Range(0, 2).SelectMany(side => DockDesign.FormationOrder(S.Teams[side]).Select(name => (side, name))).ToList()
-            : S.MembersFor(Design).Select(name => (side: 0, name)).ToList())
+            ? Enumerable.Range(0, 2).SelectMany(side => DockDesign.FormationOrder(DockSettings.Teams[side]).Select(name => (side, name))).ToList()
+            : DockSettings.MembersFor(Design).Select(name => (side: 0, name)).ToList())
             .Where(w => app.Collection.Available(w.name)).ToList();
         // A companion listed on both teams keeps its copy on the side opposite the original seat.
-        if (Design.Battle) foreach (var name in S.Teams[0].Intersect(S.Teams[1])) if (seats.Where(s => s.Name == name).ToList() is [var original] && S.CopySide(name) != 1 - original.Side) { S.CopySides[name] = 1 - original.Side; app.Save(); }
+        if (Design.Battle) foreach (var name in DockSettings.Teams[0].Intersect(DockSettings.Teams[1])) if (seats.Where(s => s.Name == name).ToList() is [var original] && DockSettings.CopySide(name) != 1 - original.Side) { DockSettings.CopySides[name] = 1 - original.Side; app.Save(); }
 
         // Reuse pass: each wanted entry takes an existing seat with the same side and name,
         // otherwise one with the same name whose current (side, name) is no longer wanted, so a
@@ -491,7 +491,7 @@ public sealed class DockWindow : Window, ILayered
             if (next[i] is not null) continue;
             var (side, name) = wanted[i];
             // The desktop companion joins unless it is the copy or already seated; otherwise a dock guest is created.
-            if (app.Companion(name) is { } original && (!Design.Battle || !S.IsCopy(name, side)) && !next.Any(s => s?.Window == original))
+            if (app.Companion(name) is { } original && (!Design.Battle || !DockSettings.IsCopy(name, side)) && !next.Any(s => s?.Window == original))
                 next[i] = new() { Window = original, Name = name, Side = side };
             else next[i] = NewGuest(side, name);
         }
@@ -564,17 +564,17 @@ public sealed class DockWindow : Window, ILayered
     /// elsewhere, so a companion on both teams keeps two placements.
     /// </summary>
     string PlacementKey(Seat s) => Design.Battle ? $"{Design.Key}.{s.Side}.{s.Name}" : $"{Design.Key}.{s.Name}";
-    (double X, double Y) Home(Seat s) { var saved = S.Placements.TryGetValue(PlacementKey(s), out var p) ? p : null;
+    (double X, double Y) Home(Seat s) { var saved = DockSettings.Placements.TryGetValue(PlacementKey(s), out var p) ? p : null;
         if (!Design.Battle) { var side = seats.Where(x => x.Side == s.Side).ToList(); return Design.MemberSpot(Math.Max(0, side.IndexOf(s)), side.Count, saved); }
         var members = seats.Where(x => x.Side == s.Side).ToList(); return Design.TeamSpot(s.Side, members.IndexOf(s), members.Count, saved); }
     /// <summary>
     /// True for the second instance of a companion that is on both battle teams.
     /// </summary>
-    bool IsCopy(Seat s) => Design.Battle && S.IsCopy(s.Name, s.Side);
+    bool IsCopy(Seat s) => Design.Battle && DockSettings.IsCopy(s.Name, s.Side);
     /// <summary>
     /// Per-companion size choice, kept separately for the copy.
     /// </summary>
-    double ScaleOf(Seat s) => S.SizeFor(s.Name, IsCopy(s));
+    double ScaleOf(Seat s) => DockSettings.SizeFor(s.Name, IsCopy(s));
     /// <summary>
     /// Battle sizes also depend on how many seats share the side, so Fit is repeated for the whole
     /// team when its roster changes.
@@ -599,7 +599,7 @@ public sealed class DockWindow : Window, ILayered
     /// </summary>
     public void SetCompanionScale(string name, bool copy, double value)
     {
-        if (duel != null || !S.SetSize(name, copy, value)) return;
+        if (duel != null || !DockSettings.SetSize(name, copy, value)) return;
         EndSkirmish();
         app.Save();
         var s = seats.FirstOrDefault(s => s.Name == name && IsCopy(s) == copy);
@@ -616,7 +616,7 @@ public sealed class DockWindow : Window, ILayered
     {
         if (SeatOf(w) is not { } s) return null;
         var copy = IsCopy(s);
-        var choice = S.SizeChoices(Design).FirstOrDefault(c => c.Name == s.Name && c.Copy == copy);
+        var choice = DockSettings.SizeChoices(Design).FirstOrDefault(c => c.Name == s.Name && c.Copy == copy);
         return choice.Name is null ? (s.Name, copy, s.Name) : choice;
     }
     /// <summary>
@@ -708,8 +708,8 @@ public sealed class DockWindow : Window, ILayered
         if (handle is not null) stack.Add(handle);
         stack.Add(this);
         if (springToy is not null) stack.Add(springToy);
-        stack.AddRange(seats.Where(s => !s.Outside).OrderByDescending(Depth).Select(s => s.Window as Window));
-        stack.AddRange(seats.Where(s => s.Outside).Select(s => s.Window as Window));
+        stack.AddRange(seats.Where(s => !s.Outside).OrderByDescending(Depth).Select(s => s.Window));
+        stack.AddRange(seats.Where(s => s.Outside).Select(s => s.Window));
         stack.AddRange(app.Sidekicks?.DockedOn(this) ?? []);
         if (frontToys is not null) stack.Add(frontToys);
         stack.Add(effects);
@@ -751,7 +751,7 @@ public sealed class DockWindow : Window, ILayered
     /// Usable area for the current layer, from the full screen bounds and the work area of this
     /// dock's screen.
     /// </summary>
-    Box Reach() => Layers.Reach(Layering.Current, B(ScreenDip(false)), B(ScreenDip(true)));
+    Box Reach() => Layers.Reach(Layering.Current, ToBox(ScreenDip(false)), ToBox(ScreenDip(true)));
 
     Seat? SeatOf(CompanionWindow w) => seats.FirstOrDefault(s => s.Window == w);
     Seat? SeatById(string id) => seats.FirstOrDefault(s => s.Id == id);
@@ -773,7 +773,7 @@ public sealed class DockWindow : Window, ILayered
             // On battle docks, dropping a companion past the middle onto the other team's side
             // moves it to that team.
             if (Design.Battle && DockDesign.SideAt(f.X) is { } side && side != s.Side) MoveToSide(s, side);
-            S.Placements[PlacementKey(s)] = new[] { home.X, home.Y }; s.Outside = false; app.Save();
+            DockSettings.Placements[PlacementKey(s)] = new[] { home.X, home.Y }; s.Outside = false; app.Save();
             // Battle docks run Acquire again because team lists or copy sides may have changed and
             // every team size depends on its count.
             if (Design.Battle) Acquire(); else { Fit(s); Place(s); r.Face(Toward(s), "neutral"); }
@@ -791,8 +791,8 @@ public sealed class DockWindow : Window, ILayered
     {
         var from = s.Side;
         if (seats.FirstOrDefault(o => o != s && o.Side == side && o.Name == s.Name) is { } twin)
-        { twin.Side = from; S.CopySides[s.Name] = 1 - S.CopySide(s.Name); }
-        else { S.Teams[from] = S.Teams[from].Where(n => n != s.Name).ToArray(); S.Teams[side] = S.Teams[side].Append(s.Name).ToArray(); }
+        { twin.Side = from; DockSettings.CopySides[s.Name] = 1 - DockSettings.CopySide(s.Name); }
+        else { DockSettings.Teams[from] = DockSettings.Teams[from].Where(n => n != s.Name).ToArray(); DockSettings.Teams[side] = DockSettings.Teams[side].Append(s.Name).ToArray(); }
         s.Side = side; app.TeamsChanged();
     }
     public void Recall(CompanionWindow r)
@@ -826,10 +826,10 @@ public sealed class DockWindow : Window, ILayered
         // Screen DIPs become design units by dividing by Scale, and dy is subtracted because
         // design Y grows upward; with Scale 2, pressing down by 10 DIPs lowers the feet by 5
         // units.
-        var f = Feet(s); S.Placements[PlacementKey(s)] = new[] { f.X + dx / Scale, f.Y - dy / Scale };
+        var f = Feet(s); DockSettings.Placements[PlacementKey(s)] = new[] { f.X + dx / Scale, f.Y - dy / Scale };
         // After Place the stored placement is rewritten from the companion's actual feet, so the
         // saved value matches where it really ended up.
-        Place(s); S.Placements[PlacementKey(s)] = new[] { Feet(s).X, Feet(s).Y }; app.Save(); Restack();
+        Place(s); DockSettings.Placements[PlacementKey(s)] = new[] { Feet(s).X, Feet(s).Y }; app.Save(); Restack();
     }
     internal int ToyFocus => toyFocus;
     internal IReadOnlyList<(DockRegion Kind, Box Rect)> Toys => Design.Toys();
@@ -920,7 +920,7 @@ public sealed class DockWindow : Window, ILayered
     /// <summary>
     /// Team lists are normalised by DockSettings.Team, then the seats are rebuilt.
     /// </summary>
-    internal void SetTeam(int side, IEnumerable<string> names) { S.Teams[side] = DockSettings.Team(names); app.TeamsChanged(); Acquire(); }
+    internal void SetTeam(int side, IEnumerable<string> names) { DockSettings.Teams[side] = DockSettings.Team(names); app.TeamsChanged(); Acquire(); }
     /// <summary>
     /// Fills one team with every available character of a pack; nothing happens if the pack has
     /// none.
@@ -930,7 +930,7 @@ public sealed class DockWindow : Window, ILayered
         var names = Characters.All.Where(c => c.Pack == pack && app.Collection.Available(c)).Select(c => c.Name).ToList();
         if (names.Count == 0) return;
         // Clear only the replaced side's placements so its new roster starts in a default formation.
-        foreach (var old in S.Placements.Keys.Where(k => k.StartsWith($"{Design.Key}.{side}.", StringComparison.Ordinal)).ToList()) S.Placements.Remove(old);
+        foreach (var old in DockSettings.Placements.Keys.Where(k => k.StartsWith($"{Design.Key}.{side}.", StringComparison.Ordinal)).ToList()) DockSettings.Placements.Remove(old);
         SetTeam(side, names);
     }
     internal bool Dueling => duel is not null;
@@ -965,7 +965,7 @@ public sealed class DockWindow : Window, ILayered
         var fighters = Fighters;
         foreach (var s in fighters) { s.Window.StopAction(); s.Window.Opacity = 1; Fit(s); Place(s); }
         CancelVisit(true);
-        duel = new(ThreeActionCatalog.Shared, Roster(fighters), OnBattleEvent) { Speedup = S.BattleSpeed };
+        duel = new(ThreeActionCatalog.Shared, Roster(fighters), OnBattleEvent) { Speedup = DockSettings.BattleSpeed };
         // The windmill spins for the first 5 s of a battle.
         windmillUntil = Now + 5; SyncHealth(fighters); Animate(); canvas.InvalidateVisual(); PlaceArrows(); app.BattleChanged();
     }
@@ -1087,13 +1087,13 @@ public sealed class DockWindow : Window, ILayered
         // and the shared path then skips artwork.
         int slot = ThreeActionCatalog.Shared.SlotOf(actor.Name, ability);
         // Pack companions play their own cast animations; the others use the shared action artwork.
-        if (Characters.Find(actor.Name) is { Robot: false } copy)
+        if (Characters.Find(actor.Name) is { Robot: false })
         {
-            var actorAlive = seats.Where(s => ActiveBattle.Fighters.FirstOrDefault(f => f.Id == s.Id) is { Alive: true }).ToList();
-            var friendlies = actorAlive.Where(s => BattleSide(s) == BattleSide(actor)).Select(Center).ToList();
+            var living = seats.Where(s => ActiveBattle.Fighters.FirstOrDefault(f => f.Id == s.Id) is { Alive: true }).ToList();
+            var friendlies = living.Where(s => BattleSide(s) == BattleSide(actor)).Select(Center).ToList();
             // The struck target is always first in the opponent list, followed by the other living
             // opponents.
-            var opponents = new List<Point> { to }; opponents.AddRange(actorAlive.Where(s => BattleSide(s) != BattleSide(actor) && s != target).Select(Center));
+            var opponents = new List<Point> { to }; opponents.AddRange(living.Where(s => BattleSide(s) != BattleSide(actor) && s != target).Select(Center));
             PlayPack(actor, ability, Math.Max(0, slot), from, to, target, friendlies, opponents, rate);
             return;
         }
@@ -1124,7 +1124,7 @@ public sealed class DockWindow : Window, ILayered
         if (slot == 0) attackCounts[info.Name] = occurrence + 1;
         // For the character kinds listed here, pack effect frames are cast with the pack layout
         // and the whole frame set is passed along; fx[1] is the image shown.
-        if ((int)info.Kind is 3 or 4 or (>= 7 and <= 10))
+        if (info.Kind is CharacterKind.Toybox or CharacterKind.Ghost or CharacterKind.Haunted or CharacterKind.Dinosaur or CharacterKind.Culinary or CharacterKind.Sea)
         {
             if (Catalog.PackEffect(info, slot, size * 1.5, occurrence, toward) is { } fx)
                 foreach (var (mode, relative, seconds, max, rest, priority, _) in CastArtwork.Expand(CastArtwork.ForPack(info.Kind, ability, slot), from, to, allies, enemies))
@@ -1134,7 +1134,7 @@ public sealed class DockWindow : Window, ILayered
         {
             // Two other kinds use frame 1 of the pack effect, and the remaining kinds use the
             // shared action art.
-            var art = (int)info.Kind is 5 or 6 ? Catalog.PackEffect(info, slot, size * 1.5, occurrence, toward)?[1] : Catalog.ActionArt(info.Name, slot);
+            var art = info.Kind is CharacterKind.Anime or CharacterKind.Candy ? Catalog.PackEffect(info, slot, size * 1.5, occurrence, toward)?[1] : Catalog.ActionArt(info.Name, slot);
             if (art is not null)
                 foreach (var (mode, relative, seconds, max, rest, priority, when) in CastArtwork.Expand(CastArtwork.For(ability, slot), from, to, allies, enemies))
                     effects.Cast(art, mode, from, new(relative.X + when * size, relative.Y), Math.Min(size * max, 420), Now + seconds / rate, rest / rate, priority);
@@ -1470,8 +1470,8 @@ public sealed class DockWindow : Window, ILayered
         if (region is not (DockRegion.ArcadeLeft or DockRegion.ArcadeRight or DockRegion.Boombox)) return false;
         var target = Design.ToyTarget(region);
         // Astra is preferred when available; otherwise the first available seat acts.
-        var actor = seats.FirstOrDefault(s => Available(s) && s.Name == "Astra") is { } choirmistress
-            ? choirmistress : seats.FirstOrDefault(Available);
+        var actor = seats.FirstOrDefault(s => Available(s) && s.Name == "Astra") is { } astra
+            ? astra : seats.FirstOrDefault(Available);
         if (actor is null) return false;
         CancelTraining();
         var window = actor.Window;
@@ -1655,7 +1655,7 @@ public sealed class DockWindow : Window, ILayered
     internal bool BeginIdleVisit()
     {
         nextIdle = Now + RandomIdle();
-        if (!S.WalksOn(Design) || visit != null || TrainingStart >= 0 || duel != null || skirmish != null || Mouse.LeftButton == MouseButtonState.Pressed) return false;
+        if (!DockSettings.WalksOn(Design) || visit != null || TrainingStart >= 0 || duel != null || skirmish != null || Mouse.LeftButton == MouseButtonState.Pressed) return false;
         // Candidate toys follow the revised hit order, minus the previous idle toy and toys
         // without a frame.
         var toys = RevisedDock.HitOrder.Where(k => k != lastIdleToy && Design.ToyFrame(k) is not null).ToArray();
@@ -1675,7 +1675,7 @@ public sealed class DockWindow : Window, ILayered
     {
         if (Now < nextWalk) return;
         nextWalk = Now + 8 + Random.Shared.NextDouble() * 8;
-        if (!Wandering || Design.Battle || !S.WalksOn(Design) || Reduced || !IsVisible || IsTucked || preview is not null || duel != null || skirmish != null || visit != null || TrainingStart >= 0
+        if (!Wandering || Design.Battle || !DockSettings.WalksOn(Design) || Reduced || !IsVisible || IsTucked || preview is not null || duel != null || skirmish != null || visit != null || TrainingStart >= 0
             || Mouse.LeftButton == MouseButtonState.Pressed || seats.Any(s => s.Window.IsMouseOver || s.Window.IsReacting)) return;
         Wander();
     }
@@ -1710,7 +1710,7 @@ public sealed class DockWindow : Window, ILayered
     /// </summary>
     internal void SetWalking(bool on)
     {
-        S.IdleMovement[Design.Key] = on; app.Save();
+        DockSettings.IdleMovement[Design.Key] = on; app.Save();
         if (!on && visit is { Idle: true }) CancelVisit(true);
         nextWalk = Now + 8 + Random.Shared.NextDouble() * 8;
     }
@@ -1740,7 +1740,7 @@ public sealed class DockWindow : Window, ILayered
         if (IsTucked || duel != null || !seats.Contains(actor) || actor.Outside || carried.Contains(actor) || !actor.Window.IsVisible || actor.Window.Fainted) { CancelVisit(false); return; }
         // && binds tighter than ||, so automatic visits stop when walks are off, and wanders also
         // stop on reduced motion, a held button, hover or loss of dock readiness.
-        if (current.Idle && !S.WalksOn(Design) || current.Wander && (Reduced || Mouse.LeftButton == MouseButtonState.Pressed || actor.Window.IsMouseOver || !actor.Window.DockReady)) { CancelVisit(true); return; }
+        if (current.Idle && !DockSettings.WalksOn(Design) || current.Wander && (Reduced || Mouse.LeftButton == MouseButtonState.Pressed || actor.Window.IsMouseOver || !actor.Window.DockReady)) { CancelVisit(true); return; }
         // On the first frame at or after the walk time, Started is shifted back so the sample
         // lands exactly at the end of the approach.
         var arrived = !current.Interacted && Now - current.Started >= current.Route.WalkSeconds;
@@ -1812,7 +1812,7 @@ public sealed class DockWindow : Window, ILayered
     {
         var now = Now;
         foreach (var play in toyPlays.AsEnumerable().Reverse())
-            if (play.Kind == kind && now >= play.At && now - play.At < 2.7) return now - play.At;
+            if (play.Kind == kind && now >= play.At && now - play.At < RevisedDock.PlaySeconds) return now - play.At;
         return null;
     }
     internal int ToyPlays => toyPlays.Count;
@@ -1882,9 +1882,9 @@ public sealed class DockWindow : Window, ILayered
         // The frame timer stops once nothing on the dock is still moving.
         var now = Now;
         // Anything still animating, scheduled or running keeps the timer alive.
-        var busy = visit is not null || ToyDrag is not null || toyPlays.Any(p => now - p.At < 2.7) || spring.Moving(now, Reduced) || MusicUntil > now
+        var busy = visit is not null || ToyDrag is not null || toyPlays.Any(p => now - p.At < RevisedDock.PlaySeconds) || spring.Moving(now, Reduced) || MusicUntil > now
             || ArcadeUntil[0] > now || ArcadeUntil[1] > now || now - UtilityAt[0] < 3 || now - UtilityAt[1] < 3 || now < windmillUntil
-            || Design.Phantom && now - spring.HitAt < 1.6
+            || Design.Phantom && now - spring.HitAt < ToyMechanics.PhantomSeconds
             || TrainingStart >= 0 || effects.Active || gestures.Queue.Count > 0 || catHits.Count > 0 || duel is not null || skirmish is not null
             || fireworks is { Playing: true } || visitor?.Started is not null;
         if (!busy)
@@ -2004,7 +2004,7 @@ public sealed class DockWindow : Window, ILayered
     /// </summary>
     internal IReadOnlyList<CompanionBrowserWindow.Choice> CompanionChoices()
     {
-        var members = S.MembersFor(Design);
+        var members = DockSettings.MembersFor(Design);
         return app.Collection.ByCrew.SelectMany(pack => pack).Select(c =>
         {
             var name = c.Name; var on = members.Contains(name);
@@ -2029,7 +2029,7 @@ public sealed class DockWindow : Window, ILayered
     /// The visitor only appears while the dock is idle, visible and untucked, with no move, resize,
     /// music, drag or dip under way.
     /// </summary>
-    internal bool VisitorAllowed => HasVisitor && S.SurprisesFor(Design) && IsVisible && !IsTucked && duel == null && skirmish == null && !moving && preview is null
+    internal bool VisitorAllowed => HasVisitor && DockSettings.SurprisesFor(Design) && IsVisible && !IsTucked && duel == null && skirmish == null && !moving && preview is null
         && TrainingStart < 0 && MusicUntil <= Now && ToyDrag is null && ReboundOffset == 0 && !Reduced;
     internal (Box, double)? VisitorPlace
     {
@@ -2053,7 +2053,7 @@ public sealed class DockWindow : Window, ILayered
         if (visitor.Started is not null) { Animate(); return; }
         if (wasShowing) canvas.InvalidateVisual();
     }
-    internal void SetSurprises(bool on) { S.Surprises[Design.Key] = on; app.Save(); visitor?.Cancel(Now); canvas.InvalidateVisual(); }
+    internal void SetSurprises(bool on) { DockSettings.Surprises[Design.Key] = on; app.Save(); visitor?.Cancel(Now); canvas.InvalidateVisual(); }
     /// <summary>
     /// Shows the visitor after 0.3 s unless another visitor event changed the generation in the
     /// meantime.
@@ -2081,7 +2081,7 @@ public sealed class DockWindow : Window, ILayered
     internal DockRebound.Surface Surface => DockRebound.For(Design.Key, Design.Kind == DockKind.Personal ? Characters.Find(Design.Companion)?.Kind : null);
     bool ReboundAllowed => Rebounding && !Design.Retired && IsVisible && !IsTucked && duel == null && skirmish == null && !Reduced;
     // The dock dips briefly after something lands on it.
-    internal void ReactToLanding(double delay = .18)
+    internal void ReactToLanding(double delay = DockRebound.ContactDelay)
     {
         CancelRebound();
         if (!ReboundAllowed) return;
@@ -2168,12 +2168,12 @@ public sealed class DockWindow : Window, ILayered
             case DockRegion.Reminder or DockRegion.Clipboard: OpenUtility(region); break;
             case DockRegion.Boombox:
                 ShowMusicEffects();
-                OpenLink(S.Music, "music", "boombox", () => { MusicUntil = Now + 5; Animate(); });
+                OpenLink(DockSettings.Music, "music", "boombox", () => { MusicUntil = Now + 5; Animate(); });
                 break;
             case DockRegion.ArcadeLeft or DockRegion.ArcadeRight:
                 var i = region == DockRegion.ArcadeLeft ? 0 : 1;
                 ShowArcadeEffects(i);
-                OpenLink(S.Arcades[i], "arcade", "arcade machine", () => { ArcadeUntil[i] = Now + 5; Animate(); });
+                OpenLink(DockSettings.Arcades[i], "arcade", "arcade machine", () => { ArcadeUntil[i] = Now + 5; Animate(); });
                 break;
         }
     }
@@ -2206,11 +2206,11 @@ public sealed class DockWindow : Window, ILayered
             case DockRegion.Clipboard: app.ShowClipboard(null); break;
             case DockRegion.Boombox:
                 ShowMusicEffects();
-                OpenLink(S.Music, "music", "music toy", () => { MusicUntil = Now + 5; Animate(); });
+                OpenLink(DockSettings.Music, "music", "music toy", () => { MusicUntil = Now + 5; Animate(); });
                 break;
             case DockRegion.ArcadeLeft:
                 ShowArcadeEffects(0);
-                OpenLink(S.Arcades[0], "arcade", "game", () => { ArcadeUntil[0] = Now + 5; Animate(); });
+                OpenLink(DockSettings.Arcades[0], "arcade", "game", () => { ArcadeUntil[0] = Now + 5; Animate(); });
                 break;
         }
     }
@@ -2233,13 +2233,13 @@ public sealed class DockWindow : Window, ILayered
         else if (region == DockRegion.Boombox)
         {
             ShowMusicEffects();
-            OpenLink(S.Music, "music", "boombox", () => { MusicUntil = Now + 5; Animate(); });
+            OpenLink(DockSettings.Music, "music", "boombox", () => { MusicUntil = Now + 5; Animate(); });
         }
         else if (region is DockRegion.ArcadeLeft or DockRegion.ArcadeRight)
         {
             var i = region == DockRegion.ArcadeLeft ? 0 : 1;
             ShowArcadeEffects(i);
-            OpenLink(S.Arcades[i], "arcade", "arcade machine", () => { ArcadeUntil[i] = Now + 5; Animate(); });
+            OpenLink(DockSettings.Arcades[i], "arcade", "arcade machine", () => { ArcadeUntil[i] = Now + 5; Animate(); });
         }
     }
     /// <summary>
@@ -2308,7 +2308,7 @@ public sealed class DockWindow : Window, ILayered
         Used();
         var shown = new List<Window> { this };
         // Seats are ordered by their bottom edge for the preview.
-        shown.AddRange(seats.Where(s => !s.Outside && s.Window.IsVisible).OrderBy(s => s.Window.Top + s.Window.Height).Select(s => (Window)s.Window));
+        shown.AddRange(seats.Where(s => !s.Outside && s.Window.IsVisible).OrderBy(s => s.Window.Top + s.Window.Height).Select(s => s.Window));
         if (frontToys is { IsVisible: true }) shown.Add(frontToys);
         // The preview gets the scale factor for the maximum width of 1400 DIPs.
         preview = DockResizePreview.Open(this, shown, new Point(Left, Top + Height), 1400 / Width, ScreenDip(false));
@@ -2354,7 +2354,7 @@ public sealed class DockWindow : Window, ILayered
         CancelRebound(); EndSkirmish(); CancelVisit(true);
         var bottom = Top + Height;
         Width = Math.Clamp(requested, 180, 1400); Height = Width * Design.DesignAspect; Top = bottom - Height;
-        S.Widths[Design.Key] = Width; if (!Design.Battle) S.Width = Width;
+        DockSettings.Widths[Design.Key] = Width; if (!Design.Battle) DockSettings.Width = Width;
         foreach (var s in seats) if (!s.Outside) { Fit(s); Place(s); }
         springToy?.Follow(); springToy?.Render(); frontToys?.Follow(); frontToys?.Render(); effects.Follow(); fireworks?.Follow();
         PlaceArrows(); canvas.InvalidateVisual();
@@ -2386,7 +2386,7 @@ public sealed class DockWindow : Window, ILayered
         Add(menu, "Choose Dock…", app.ShowDockGallery, duel == null);
         if (HasVisitor)
         {
-            var on = S.SurprisesFor(Design);
+            var on = DockSettings.SurprisesFor(Design);
             Add(menu, "Occasional Dock Surprises", () => SetSurprises(!on), isChecked: on);
             Add(menu, "Preview Little Ghost", PreviewVisitor, on && duel == null && !IsTucked);
         }
@@ -2400,7 +2400,7 @@ public sealed class DockWindow : Window, ILayered
         {
             const string tip = "Controls automatic walks and toy visits on this dock. Toys you click still work.";
             var movement = Add(menu, "Companion Movement", null);
-            var walks = S.WalksOn(Design);
+            var walks = DockSettings.WalksOn(Design);
             Add(movement, "Walk occasionally", () => SetWalking(true), isChecked: walks, tip: tip);
             Add(movement, "Don't move", () => SetWalking(false), isChecked: !walks, tip: tip);
             Add(menu, "Add Companions…", () => app.ShowCompanionBrowser(CompanionChoices));
@@ -2419,7 +2419,7 @@ public sealed class DockWindow : Window, ILayered
                     Add(team, "Use Entire Pack — Replace This Team", () => UseEntirePack(slot, packName), duel == null);
                     foreach (var character in pack)
                     {
-                        var member = character.Name; var on = S.Teams[slot].Contains(member);
+                        var member = character.Name; var on = DockSettings.Teams[slot].Contains(member);
                         Add(team, member, () => app.SetTeamMember(slot, member, !on), duel == null, on);
                     }
                 }
@@ -2453,9 +2453,9 @@ public sealed class DockWindow : Window, ILayered
         {
             Add(menu, "Train with Striking Toy", Train, seats.Any(Available));
             if (Design.Revised is not null)
-                Add(menu, "Occasional toy interactions", () => { S.SetToyPlay(Design, !S.ToyPlayFor(Design)); app.Save(); UpdateIdle(); }, isChecked: S.ToyPlayFor(Design));
+                Add(menu, "Occasional toy interactions", () => { DockSettings.SetToyPlay(Design, !DockSettings.ToyPlayFor(Design)); app.Save(); UpdateIdle(); }, isChecked: DockSettings.ToyPlayFor(Design));
             else
-                Add(menu, "Automatic Striking Toy training", () => { S.AutoTrain = !S.AutoTrain; app.Save(); UpdateIdle(); }, isChecked: S.AutoTrain);
+                Add(menu, "Automatic Striking Toy training", () => { DockSettings.AutoTrain = !DockSettings.AutoTrain; app.Save(); UpdateIdle(); }, isChecked: DockSettings.AutoTrain);
         }
         menu.Items.Add(new Separator());
         Add(menu, "Dock Settings…", () => app.ShowSettings(Resident));
@@ -2464,35 +2464,35 @@ public sealed class DockWindow : Window, ILayered
     public ContextMenu MusicMenu()
     {
         var menu = new ContextMenu();
-        if (S.Music is { } music)
+        if (DockSettings.Music is { } music)
         {
-            Add(menu, $"Open {music.Name}", () => OpenLink(S.Music, "music", "boombox", () => { MusicUntil = Now + 5; Animate(); }));
+            Add(menu, $"Open {music.Name}", () => OpenLink(DockSettings.Music, "music", "boombox", () => { MusicUntil = Now + 5; Animate(); }));
             menu.Items.Add(new Separator());
         }
-        Add(menu, "Set music app…", () => { if (ChooseApp("Choose your music app") is { } link) { S.Music = link; app.Save(); } });
+        Add(menu, "Set music app…", () => { if (ChooseApp("Choose your music app") is { } link) { DockSettings.Music = link; app.Save(); } });
         Add(menu, "Set music website…", () =>
         {
-            if (ChooseWebsite("Music website", "Enter the address of your music site, such as music.youtube.com or open.spotify.com.", S.Music) is { } link) { S.Music = link; app.Save(); }
+            if (ChooseWebsite("Music website", "Enter the address of your music site, such as music.youtube.com or open.spotify.com.", DockSettings.Music) is { } link) { DockSettings.Music = link; app.Save(); }
         });
         // Toggles the record player effects for 5 s.
         Add(menu, "Record player effects", () => { MusicUntil = MusicUntil > Now ? 0 : Now + 5; Animate(); canvas.InvalidateVisual(); }, isChecked: MusicUntil > Now);
-        if (S.Music is not null) Add(menu, "Remove music shortcut", () => { S.Music = null; app.Save(); });
+        if (DockSettings.Music is not null) Add(menu, "Remove music shortcut", () => { DockSettings.Music = null; app.Save(); });
         return menu;
     }
     ContextMenu ArcadeMenu(int i)
     {
         var menu = new ContextMenu();
-        if (S.Arcades[i] is { } arcade)
+        if (DockSettings.Arcades[i] is { } arcade)
         {
-            Add(menu, $"Open {arcade.Name}", () => OpenLink(S.Arcades[i], "arcade", "arcade machine", () => { ArcadeUntil[i] = Now + 5; Animate(); }));
+            Add(menu, $"Open {arcade.Name}", () => OpenLink(DockSettings.Arcades[i], "arcade", "arcade machine", () => { ArcadeUntil[i] = Now + 5; Animate(); }));
             menu.Items.Add(new Separator());
         }
-        Add(menu, "Set arcade app…", () => { if (ChooseApp("Choose an app or game") is { } link) { S.Arcades[i] = link; app.Save(); } });
+        Add(menu, "Set arcade app…", () => { if (ChooseApp("Choose an app or game") is { } link) { DockSettings.Arcades[i] = link; app.Save(); } });
         Add(menu, "Set arcade website…", () =>
         {
-            if (ChooseWebsite("Arcade website", "Enter the address of your arcade site, such as your favorite game or any other website.", S.Arcades[i]) is { } link) { S.Arcades[i] = link; app.Save(); }
+            if (ChooseWebsite("Arcade website", "Enter the address of your arcade site, such as your favorite game or any other website.", DockSettings.Arcades[i]) is { } link) { DockSettings.Arcades[i] = link; app.Save(); }
         });
-        if (S.Arcades[i] is not null) Add(menu, "Remove arcade shortcut", () => { S.Arcades[i] = null; app.Save(); });
+        if (DockSettings.Arcades[i] is not null) Add(menu, "Remove arcade shortcut", () => { DockSettings.Arcades[i] = null; app.Save(); });
         return menu;
     }
     internal ContextMenu MailVoiceMenu(bool voice)
@@ -2519,8 +2519,8 @@ public sealed class DockWindow : Window, ILayered
         }
         return menu;
     }
-    DockLink? MailVoiceLink(bool voice) => voice ? S.Voice : S.Mail;
-    void SetMailVoice(bool voice, DockLink? link) { if (voice) S.Voice = link; else S.Mail = link; app.Save(); }
+    DockLink? MailVoiceLink(bool voice) => voice ? DockSettings.Voice : DockSettings.Mail;
+    void SetMailVoice(bool voice, DockLink? link) { if (voice) DockSettings.Voice = link; else DockSettings.Mail = link; app.Save(); }
     /// <summary>
     /// Without a stored link, voice opens a default chat website and mail the bare mailto: scheme.
     /// </summary>
@@ -2618,7 +2618,7 @@ public sealed class DockWindow : Window, ILayered
         // handle.
         if (IsTucked || duel != null || !IsVisible) return;
         CancelRebound(); EndSkirmish(); CancelTraining(); CancelVisit(false); toyPlays.Clear(); fireworks?.Stop();
-        var screen = B(ScreenDip(false)); var reach = Reach(); var art = new Box(Left, Top, Width, Height);
+        var screen = ToBox(ScreenDip(false)); var reach = Reach(); var art = new Box(Left, Top, Width, Height);
         // The origin is pulled back on screen horizontally.
         tuckedOrigin = new Point(Math.Max(screen.X, Math.Min(Left, screen.MaxX - Width)), Top);
         tuckedSide = side; bottomCollapsed = false;
@@ -2649,7 +2649,7 @@ public sealed class DockWindow : Window, ILayered
         if (tuckedOrigin is not { } origin || tuckedSide is not { } side || handle is null) return;
         if (side == TuckSide.Bottom) { AdjustTucked(dx, dy); return; }
         var from = handle.Bounds;
-        var to = TuckArrows.Slide(side, from, dx, dy, B(ScreenDip(false)), Reach());
+        var to = TuckArrows.Slide(side, from, dx, dy, ToBox(ScreenDip(false)), Reach());
         handle.Left = to.X; handle.Top = to.Y;
         // The origin moves with the handle.
         tuckedOrigin = new Point(origin.X + to.X - from.X, origin.Y + to.Y - from.Y);
@@ -2662,7 +2662,7 @@ public sealed class DockWindow : Window, ILayered
     {
         if (tuckedOrigin is not { } origin || !StripHolds || handle is null) return;
         var from = handle.Bounds; var reach = Reach();
-        var (to, collapsed) = TuckArrows.AdjustBottom(from, bottomCollapsed, dx, dy, TuckArrows.MaxExposure(Height, reach), B(ScreenDip(false)), reach);
+        var (to, collapsed) = TuckArrows.AdjustBottom(from, bottomCollapsed, dx, dy, TuckArrows.MaxExposure(Height, reach), ToBox(ScreenDip(false)), reach);
         bottomCollapsed = collapsed;
         handle.Expose(to, collapsed);
         // Only sideways movement changes the return position.
@@ -2728,14 +2728,14 @@ public sealed class DockWindow : Window, ILayered
         // The return position sits 20 DIPs above the work-area bottom.
         var rest = new Point(origin.X, work.Bottom - 20 - Height);
         tuckedOrigin = rest; Left = rest.X; Top = rest.Y;
-        S.Left = rest.X; S.Top = rest.Y; app.Save();
+        DockSettings.Left = rest.X; DockSettings.Top = rest.Y; app.Save();
         foreach (var s in seats) if (!s.Outside && !carried.Contains(s)) s.Window.PlayLanding();
         return true;
     }
     /// <summary>
     /// Rect to Box conversion.
     /// </summary>
-    static Box B(Rect r) => new(r.X, r.Y, r.Width, r.Height);
+    static Box ToBox(Rect r) => new(r.X, r.Y, r.Width, r.Height);
     internal Box ArtBox() => ArtBox(new Box(Left, Top, Width, Height));
     // The opaque artwork bounds are measured once per design and kept as fractions of the dock.
     Box ArtBox(Box dock)
@@ -2745,7 +2745,7 @@ public sealed class DockWindow : Window, ILayered
         if (!artFractions.TryGetValue(Design.Key, out var f))
         {
             if (canvas.ActualWidth < 1 || canvas.ActualHeight < 1 || EdgeHandleWindow.SolidBounds(canvas.Snapshot()) is not { } solid)
-                return new(dock.X, dock.Y, dock.W, dock.H - DockDesign.TitleBar.H * dock.W / 440);
+                return new(dock.X, dock.Y, dock.W, dock.H - DockDesign.TitleBar.H * dock.W / DockDesign.Units);
             artFractions[Design.Key] = f = solid;
         }
         // Fractions 0.1, 0.2, 0.9, 1 on a 440-wide dock give X + 44 and width 352.

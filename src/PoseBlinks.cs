@@ -201,10 +201,8 @@ public static class PoseBlinks
         {
             for (var x = 0; x < w; x++)
             {
-                var a = x + .5;
-                var b = y + .5;
-                var dx = (a / w) * 2 - 1;
-                var dy = (b / h) * 2 - 1;
+                var dx = ((x + .5) / w) * 2 - 1;
+                var dy = ((y + .5) / h) * 2 - 1;
                 var r = Math.Clamp((1 - Math.Sqrt(dx * dx + dy * dy)) / .2, 0, 1);
 
                 for (var ch = 0; ch < 4; ch++)

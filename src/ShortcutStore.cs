@@ -177,8 +177,8 @@ public sealed class ShortcutStore
             throw CatalogException.Unavailable(positions.Error);
         // The 128 cap applies to Prepare's result, not to the setup's own list.
         var replacement = ShortcutSetupLibrary.Prepare(catalog, setup.Catalog);
-        if (replacement.Shortcuts.Count > 128)
-            throw CatalogException.Invalid($"With the permanent shortcuts added back, this setup needs room for {replacement.Shortcuts.Count} shortcuts, but a catalog holds {128}. It wasn't restored.");
+        if (replacement.Shortcuts.Count > ShortcutCatalog.Capacity)
+            throw CatalogException.Invalid($"With the permanent shortcuts added back, this setup needs room for {replacement.Shortcuts.Count} shortcuts, but a catalog holds {ShortcutCatalog.Capacity}. It wasn't restored.");
         replacement.Validate();
         // The positions are cloned before validation, so the caller's setup is never altered.
         var arrangement = setup.Positions.Clone();
@@ -257,9 +257,8 @@ public sealed class ShortcutStore
         {
             // WebUrl yields null for an unusable destination; a valid one is returned in its
             // absolute form.
-            var url = ShortcutCatalog.WebUrl(item.Destination)?.AbsoluteUri
+            return ShortcutCatalog.WebUrl(item.Destination)?.AbsoluteUri
                 ?? throw CatalogException.Invalid(item.Label + " needs a valid website URL. Open Settings to configure it.");
-            return url;
         }
         // An empty destination gets its own message before the existence check runs.
         if (item.Destination.Length == 0)

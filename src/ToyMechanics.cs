@@ -156,14 +156,14 @@ public static class ToyMechanics
             var path = GhostPartsPath;
             if (path is null) return Array.Empty<GhostPart>();
             // A second catalogue named haunted-mechanisms.json is looked for beside the main file.
-            var context = Path.Combine(Path.GetDirectoryName(path) ?? "", "haunted-mechanisms.json");
+            var hauntedPath = Path.Combine(Path.GetDirectoryName(path) ?? "", "haunted-mechanisms.json");
             // A missing main file yields no base parts; the main file's parts are kept whatever
             // their dock.
             var baseParts = File.Exists(path) ? ParseGhostParts(File.ReadAllText(path)) : Array.Empty<GhostPart>();
             // From the second catalogue only parts for the Halloween battle dock are kept, and
             // each one is marked InFrame.
-            var framed = File.Exists(context)
-                ? ParseGhostParts(File.ReadAllText(context), inFrame: true).Where(p => p.Dock == "dock-halloween-battle")
+            var framed = File.Exists(hauntedPath)
+                ? ParseGhostParts(File.ReadAllText(hauntedPath), inFrame: true).Where(p => p.Dock == "dock-halloween-battle")
                 : Array.Empty<GhostPart>();
             // Base parts come first, followed by the framed ones, and the combined array is
             // cached.
@@ -497,11 +497,11 @@ public static class ToyMechanics
         PhantomVapour(double age, int index)
     {
         // The first value starts at 386 + 10 per index and drops by 12 per second of age.
-        var y = 386 + index * 10 - age * 12;
+        var x = 386 + index * 10 - age * 12;
         // The second value starts at 217, or 229 for odd indices, and grows by 19 per second; the
         // other puffs are fixed offsets from this pair.
-        var x = 217 + index % 2 * 12 + age * 19;
-        return ((y, x), (y - 12, x + 13), (y + 8, x + 28), (y - 5, x + 40));
+        var y = 217 + index % 2 * 12 + age * 19;
+        return ((x, y), (x - 12, y + 13), (x + 8, y + 28), (x - 5, y + 40));
     }
 
     /// <summary>
