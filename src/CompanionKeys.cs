@@ -290,18 +290,18 @@ public static class Landing
 	/// at or below the profile's floor, stretches the rest to full alpha,
 	/// turns pixels near the profile's source hue to <paramref name="target"/>
 	/// and, if the profile asks, discards small fragments at the edge.
-	public static void Clean(byte[] p, int width, int height, LandingProfile profile, double target = 0, bool nova = false, bool blueCloak = false)
+	public static void Clean(byte[] bgra, int width, int height, LandingProfile profile, double target = 0, bool nova = false, bool blueCloak = false)
 	{
 		// Only saturated pixels close to the source hue are recoloured,
 		// keeping their saturation and value.
 		var floor = Math.Min(96, Math.Max(0, profile.AlphaFloor));
 		// The floor is limited to 0 through 96. A trailing partial pixel is skipped.
-		for (var i = 0; i + 3 < p.Length; i += 4)
+		for (var i = 0; i + 3 < bgra.Length; i += 4)
 		{
-			double a = p[i + 3];
+			double a = bgra[i + 3];
 			if (a <= floor)
 			{
-				p[i] = p[i + 1] = p[i + 2] = p[i + 3] = 0;
+				bgra[i] = bgra[i + 1] = bgra[i + 2] = bgra[i + 3] = 0;
 				continue;
 			}
 			// Stretches alpha above the floor. With a floor of 40, alpha 254 becomes 255 and 147
@@ -309,9 +309,9 @@ public static class Landing
 			var alpha = Math.Min(255.0, (a - floor) * 255 / (254 - floor));
 			// Un-premultiplies by the original alpha, capped at 1. The result is premultiplied
 			// again by the new alpha at the end.
-			double red = Math.Min(1, p[i + 2] / a),
-				green = Math.Min(1, p[i + 1] / a),
-				blue = Math.Min(1, p[i] / a);
+			double red = Math.Min(1, bgra[i + 2] / a),
+				green = Math.Min(1, bgra[i + 1] / a),
+				blue = Math.Min(1, bgra[i] / a);
 			if (profile.SourceHue is { } source)
 			{
 				var max = Math.Max(red, Math.Max(green, blue));
@@ -358,10 +358,10 @@ public static class Landing
 					}
 				}
 			}
-			p[i] = Byte(blue * alpha);
-			p[i + 1] = Byte(green * alpha);
-			p[i + 2] = Byte(red * alpha);
-			p[i + 3] = Byte(alpha);
+			bgra[i] = Byte(blue * alpha);
+			bgra[i + 1] = Byte(green * alpha);
+			bgra[i + 2] = Byte(red * alpha);
+			bgra[i + 3] = Byte(alpha);
 		}
 		if (!profile.DiscardDetachedEdgeFragments)
 			return;
@@ -378,9 +378,9 @@ public static class Landing
 			assigned[start] = true;
 			// Each pixel is a start at most once, and a fill never claims a pixel below 6. So
 			// every faint pixel is zeroed here.
-			if (p[start * 4 + 3] < 6)
+			if (bgra[start * 4 + 3] < 6)
 			{
-				p[start * 4] = p[start * 4 + 1] = p[start * 4 + 2] = p[start * 4 + 3] = 0;
+				bgra[start * 4] = bgra[start * 4 + 1] = bgra[start * 4 + 2] = bgra[start * 4 + 3] = 0;
 				continue;
 			}
 			var found = new List<int> { start };
@@ -399,7 +399,7 @@ public static class Landing
 					if (nx < 0 || nx >= width || ny < 0 || ny >= height)
 						continue;
 					var neighbour = ny * width + nx;
-					if (assigned[neighbour] || p[neighbour * 4 + 3] < 6)
+					if (assigned[neighbour] || bgra[neighbour * 4 + 3] < 6)
 						continue;
 					assigned[neighbour] = true;
 					found.Add(neighbour);
@@ -417,13 +417,13 @@ public static class Landing
 			if (!edge || found.Count >= Math.Max(1, largest / 20))
 				continue;
 			foreach (var index in found)
-				p[index * 4] = p[index * 4 + 1] = p[index * 4 + 2] = p[index * 4 + 3] = 0;
+				bgra[index * 4] = bgra[index * 4 + 1] = bgra[index * 4 + 2] = bgra[index * 4 + 3] = 0;
 		}
 	}
 
 	/// Bounds of the pixels with alpha at least <paramref name="threshold"/>,
 	/// as normalised left/top/width/height; all zero if there are none.
-	public static Box VisibleBounds(byte[] p, int width, int height, byte threshold = 6)
+	public static Box VisibleBounds(byte[] bgra, int width, int height, byte threshold = 6)
 	{
 		var x0 = width;
 		var y0 = height;
@@ -433,7 +433,7 @@ public static class Landing
 		{
 			for (var x = 0; x < width; x++)
 			{
-				if (p[(y * width + x) * 4 + 3] < threshold)
+				if (bgra[(y * width + x) * 4 + 3] < threshold)
 					continue;
 				x0 = Math.Min(x0, x);
 				x1 = Math.Max(x1, x);
@@ -496,12 +496,12 @@ public readonly record struct LauncherGrid(int Columns, int Rows, double Scale)
 	{
 		// With zero rows only the fixed height remains: header, footer and both wide rows, 226 at
 		// scale 1. The column count does not affect it.
-		var header = new LauncherGrid(2, 0, scale).Size.Height;
+		var fixedHeight = new LauncherGrid(2, 0, scale).Size.Height;
 		var standard = Standard(scale);
 		// Adding one gap to the width gives n columns when the width holds n cells and n-1 gaps.
 		// An area 500 wide gives 472 / 236 = 2.
 		var columns = Math.Max(1, (int)Math.Floor((area.Width - 2 * standard.Margin + standard.Gap.Width) / (standard.WideCell.Width + standard.Gap.Width)));
-		var rows = Math.Max(1, (int)Math.Floor((area.Height - header) / (standard.Cell.Height + standard.Gap.Height)));
+		var rows = Math.Max(1, (int)Math.Floor((area.Height - fixedHeight) / (standard.Cell.Height + standard.Gap.Height)));
 		return new(columns, rows, scale);
 	}
 

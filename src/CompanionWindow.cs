@@ -1053,7 +1053,7 @@ public sealed class CompanionWindow : Window, ILayered
         // plays for .6 s with stage 2 from .15 s.
         double rate = Math.Max(.1, speed);
         return Catalog.HasPose(Profile, "shield-special-1-right") && PlayFrames(direction, 1.2 / rate, t =>
-            "shield-special-" + (t * rate < .3 ? 1 : t * rate < .6 ? 2 : 3), then: null!);
+            "shield-special-" + (t * rate < .3 ? 1 : t * rate < .6 ? 2 : 3));
     }
 
     internal int DockStrikes => strikes;
@@ -1117,10 +1117,10 @@ public sealed class CompanionWindow : Window, ILayered
         if (progress >= 1 || dragging) { hop.Stop(); if (!dragging) Top = hopBase; return; }
         double eased = progress * progress * (3 - 2 * progress);
         // Two bounces, the first higher, each returning to the base.
-        double[] settle = [0, 3, 0, 1, 0];
+        double[] heights = [0, 3, 0, 1, 0];
         double scaled = eased * 4;
         int segment = Math.Min(3, (int)scaled);
-        Top = hopTop = hopBase - (settle[segment] + (settle[segment + 1] - settle[segment]) * (scaled - segment));
+        Top = hopTop = hopBase - (heights[segment] + (heights[segment + 1] - heights[segment]) * (scaled - segment));
     }
 
     internal string? Reaction { get; private set; }
@@ -1397,18 +1397,18 @@ public sealed class CompanionWindow : Window, ILayered
         BoostersMoving = moving;
         double time = boosterClock.Elapsed.TotalSeconds;
         // Anchors are measured against the picture as it is fitted into the window.
-        double scale = look.Width / Math.Max(1e-6, look.Height);
-        double side = Math.Min(width, height * scale), drop = side / scale;
-        double x0 = (width - side) / 2, y0 = (height - drop) / 2;
-        var (plumeWidth, plumeHeight) = Boosters.Size(Profile.Name, moving, side, drop);
+        double aspect = look.Width / Math.Max(1e-6, look.Height);
+        double fittedWidth = Math.Min(width, height * aspect), fittedHeight = fittedWidth / aspect;
+        double x0 = (width - fittedWidth) / 2, y0 = (height - fittedHeight) / 2;
+        var (plumeWidth, plumeHeight) = Boosters.Size(Profile.Name, moving, fittedWidth, fittedHeight);
         double turn = -Boosters.Angle(Profile.Name, key, away) * 180 / Math.PI;
-        var pulse = new Pen(new SolidColorBrush(PulseColor), Math.Max(1, side * .006));
+        var pulse = new Pen(new SolidColorBrush(PulseColor), Math.Max(1, fittedWidth * .006));
         pulse.Freeze();
         var brightGlow = Glow();
         for (int i = 0; i < anchors.Count; i++)
         {
             var (fx, fy) = anchors[i];
-            double x = x0 + fx * side, y = y0 + fy * drop;
+            double x = x0 + fx * fittedWidth, y = y0 + fy * fittedHeight;
             // Three pushes here (translate, turn, pulse opacity) are matched by the three pops
             // after the rings; the stretch push is popped right after the plume.
             dc.PushTransform(new TranslateTransform(x, y));
@@ -1636,12 +1636,12 @@ public sealed class CompanionWindow : Window, ILayered
         // Only robots offer colors; "original" is checked under its default color name.
         if (Characters.Find(Profile.Name) is { Robot: true })
         {
-            var color = AddMenuItem(menu, "Change Color", null);
+            var colorMenu = AddMenuItem(menu, "Change Color", null);
             var current = Profile.Color == "original" ? Catalog.DefaultColor(Profile.Name) : Profile.Color;
             foreach (string c in Catalog.Colors)
             {
                 string value = c;
-                AddMenuItem(color, CompanionKeys.ColorTitle(value), () => app.SetCompanionColor(Profile.Name, value), true, value == current);
+                AddMenuItem(colorMenu, CompanionKeys.ColorTitle(value), () => app.SetCompanionColor(Profile.Name, value), true, value == current);
             }
         }
         menu.Items.Add(new Separator());
@@ -2253,12 +2253,12 @@ public sealed class CompanionWindow : Window, ILayered
         // A character that sleeps falls asleep after 90 seconds of unbroken rest, but not
         // mid-blink or during the peace pose.
         if (BlinkStage == 0 && !QuickPose && Characters.Find(Profile.Name) is { } info && Everyday.Sleeps(info.Folder)
-            && (now - restedSince.Value).TotalSeconds >= 90 && Catalog.Everyday(Profile, "sleep", Width) is { } frames)
+            && (now - restedSince.Value).TotalSeconds >= Everyday.SleepAfter && Catalog.Everyday(Profile, "sleep", Width) is { } frames)
         { FallAsleep(frames); return; }
         // A slow breath, anchored at the body's feet.
         breath.CenterY = Body.MaxY * Height - Height / 2;
         // The breath stretches the height by at most about .6 percent of Everyday.Breath's value.
-        breath.ScaleY = 1 + .006 * Everyday.Breath(breathClock.Elapsed.TotalSeconds);
+        breath.ScaleY = 1 + Everyday.BreathRise * Everyday.Breath(breathClock.Elapsed.TotalSeconds);
     }
 
     private void FallAsleep(BitmapSource[] frames)
@@ -2277,7 +2277,7 @@ public sealed class CompanionWindow : Window, ILayered
         image.Source = sleepShown = frames[0];
         sleepClock.Restart();
         Naps++;
-        fadeImage.BeginAnimation(OpacityProperty, new DoubleAnimation(1, 0, TimeSpan.FromSeconds(.25)));
+        fadeImage.BeginAnimation(OpacityProperty, new DoubleAnimation(1, 0, TimeSpan.FromSeconds(Everyday.SleepFade)));
     }
 
     internal void WakeEveryday()

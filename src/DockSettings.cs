@@ -347,14 +347,14 @@ public sealed class DockSettings
         Arcades = Arcades is { Length: 2 } ? Arcades : new DockLink[2];
         // Music, Mail, Voice and each Arcade slot are dropped when their Target or Name is null or
         // whitespace.
-        if (Music is { } m && (string.IsNullOrWhiteSpace(m.Target) || string.IsNullOrWhiteSpace(m.Name)))
+        if (Music is { } music && (string.IsNullOrWhiteSpace(music.Target) || string.IsNullOrWhiteSpace(music.Name)))
             Music = null;
         for (int i = 0; i < 2; i++)
-            if (Arcades[i] is { } kit
-                && (string.IsNullOrWhiteSpace(kit.Target) || string.IsNullOrWhiteSpace(kit.Name)))
+            if (Arcades[i] is { } arcade
+                && (string.IsNullOrWhiteSpace(arcade.Target) || string.IsNullOrWhiteSpace(arcade.Name)))
                 Arcades[i] = null;
-        if (Mail is { } newMail && (string.IsNullOrWhiteSpace(newMail.Target)
-            || string.IsNullOrWhiteSpace(newMail.Name)))
+        if (Mail is { } mail && (string.IsNullOrWhiteSpace(mail.Target)
+            || string.IsNullOrWhiteSpace(mail.Name)))
             Mail = null;
         if (Voice is { } voice && (string.IsNullOrWhiteSpace(voice.Target)
             || string.IsNullOrWhiteSpace(voice.Name)))

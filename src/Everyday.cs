@@ -98,10 +98,10 @@ public static class Everyday
     public static Box? Place(Box anchor, IReadOnlyList<Box> group, Box rest, double? offset)
     {
         if (anchor.H <= 0) return null;
-        var anchorAoi = Quad(rest);
+        var restQuad = Quad(rest);
         var feet = Quad(anchor);
         // the silhouette across the whole group, flipped unit space
-        var sil = group.Select(Quad)
+        var silhouette = group.Select(Quad)
             .Aggregate(feet, (x, g) => (Math.Min(x.X, g.X), Math.Min(x.Y, g.Y),
                              Math.Max(x.Right, g.Right), Math.Max(x.Bottom, g.Bottom)));
         // Starts from rest height over anchor height, then caps the size so the silhouette spans
@@ -109,27 +109,27 @@ public static class Everyday
         // for a 0.9-wide silhouette since 0.97 / 0.9 ≈ 1.08.
         double size = rest.H / anchor.H;
         size = Math.Min(size, Math.Min(
-            .97 / Math.Max(.001, sil.Right - sil.X), .97 / Math.Max(.001, sil.Bottom - sil.Y)));
+            .97 / Math.Max(.001, silhouette.Right - silhouette.X), .97 / Math.Max(.001, silhouette.Bottom - silhouette.Y)));
         double offsetUnit = offset ?? 0;
-        double headroom = Math.Min(.015, anchorAoi.Y / 4);   // breathing air above the feet
+        double headroom = Math.Min(.015, restQuad.Y / 4);   // breathing air above the feet
         double dx, dy;
         if (offset is double offsetFrac)
         {
             // The ground line sits offsetFrac above the anchor's flipped top. The silhouette below
             // that line must fit between the rest box's top and 0.985, and any part above it must
             // fit under the rest box's top less the headroom.
-            double groundAoi = feet.Y - offsetFrac;
-            size = Math.Min(size, (.985 - anchorAoi.Y) / Math.Max(.001, sil.Bottom - groundAoi));
-            if (groundAoi > sil.Y)
+            double groundY = feet.Y - offsetFrac;
+            size = Math.Min(size, (.985 - restQuad.Y) / Math.Max(.001, silhouette.Bottom - groundY));
+            if (groundY > silhouette.Y)
                 size = Math.Min(size,
-                    Math.Max(.001, anchorAoi.Y - headroom) / (groundAoi - sil.Y));
+                    Math.Max(.001, restQuad.Y - headroom) / (groundY - silhouette.Y));
         }
         // stay horizontally centred; slide only as far as the silhouette allows
-        dx = Math.Min(.985 - sil.Right * size, Math.Max(.015 - sil.X * size, (anchorAoi.X + anchorAoi.Right) / 2 - (feet.X + feet.Right) / 2 * size));
+        dx = Math.Min(.985 - silhouette.Right * size, Math.Max(.015 - silhouette.X * size, (restQuad.X + restQuad.Right) / 2 - (feet.X + feet.Right) / 2 * size));
         // Vertically, the scaled anchor top is aligned with the rest box's top and shifted by the
         // scaled offset, then clamped between the headroom and 0.985; when both bounds conflict,
         // the outer Min wins.
-        dy = Math.Min(.985 - sil.Bottom * size, Math.Max(headroom - sil.Y * size, anchorAoi.Y - feet.Y * size + offsetUnit * size));
+        dy = Math.Min(.985 - silhouette.Bottom * size, Math.Max(headroom - silhouette.Y * size, restQuad.Y - feet.Y * size + offsetUnit * size));
         // dy is measured in flipped space, so the box's Y converts back as 1 - dy - size.
         return new Box(dx, 1 - dy - size, size, size);
     }

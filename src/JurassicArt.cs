@@ -9,21 +9,21 @@ namespace CompanionDock;
 public static class JurassicArt
  {
      public const string Key = "dinosaur-battle";
-     // Native image coordinates map to canvas pixels scaled by S, from
+     // Native image coordinates map to canvas pixels multiplied by Scale, from
      // a 107px origin with a 22px offset. y grows down in image space
      // and up on screen, hence the flip.
-     const double S = 0.3323262839879154;
+     const double Scale = 0.3323262839879154;
      /// <summary>
-     /// For example, Point(165, 654) gives (58·S, 22 + 122·S), which is about (19.27, 62.54).
+     /// For example, Point(165, 654) gives (58·Scale, 22 + 122·Scale), which is about (19.27, 62.54).
      /// </summary>
      public static (double X, double Y) Point(double x, double y) =>
-         ((x - 107) * S, 22 + (776 - y) * S);
+         ((x - 107) * Scale, 22 + (776 - y) * Scale);
      /// <summary>
      /// Passes the image's bottom edge, y + h, which the flip turns into the box's smallest canvas
      /// y. Music thus starts at about (19.27, 62.54) with a size of about 94.71 × 49.18.
      /// </summary>
      public static Box Rect(double x, double y, double w, double h)
-     { var (px, py) = Point(x, y + h); return new(px, py, w * S, h * S); }
+     { var (px, py) = Point(x, y + h); return new(px, py, w * Scale, h * Scale); }
      static (double X, double Y)[] P(params (double X, double Y)[] xy) =>
          [.. xy.Select(p => Point(p.X, p.Y))];
      // The target shears with the sway between native y 640 and 500,
@@ -32,7 +32,7 @@ public static class JurassicArt
      {
          double top = Point(1365, 640).Y, bottom = Point(1365, 500).Y;
          double ox = Math.Clamp(offsetX, -7, 7);
-         // The two rows sit about 46.53 canvas units apart (140·S), so at the ±7 clamp the shear
+         // The two rows sit about 46.53 canvas units apart (140·Scale), so at the ±7 clamp the shear
          // factor is about 0.15. A zero offset returns Identity directly.
          return ox == 0 ? Affine.Identity
              : new(1, 0, ox / (bottom - top), 1, -top * ox / (bottom - top), 0);

@@ -22,7 +22,7 @@ internal static class JurassicPaint {
         }
         dc.DrawImage(image, destination);
         dc.Pop();
-        var (m11, m12, m21, m22, offsetX, offsetY) = StarfallArt.Canvas(JurassicArt.Sway(dock.Reduced ? 0 : dock.Offset.X), 365.2);
+        var (m11, m12, m21, m22, offsetX, offsetY) = StarfallArt.Canvas(JurassicArt.Sway(dock.Reduced ? 0 : dock.Offset.X), DockDesign.Height);
         dc.PushTransform(new MatrixTransform(m11, m12, m21, m22, offsetX, offsetY));
         // The clip follows the sway transform, so the target moves as one piece.
         dc.PushClip(hide);

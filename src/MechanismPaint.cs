@@ -117,8 +117,8 @@ static class MechanismPaint
         // Example with pixelsPerUnit 2: 10.3 becomes round(20.6) = 21, divided by 2 gives 10.5.
         // Width and height come from the snapped edges, so rects that share an edge still share it
         // after snapping. Max(0) keeps a tiny rect from getting a negative size.
-        double f(double v) => Math.Round(v * pixelsPerUnit) / pixelsPerUnit;
-        return new WpfRect(f(r.X), f(r.Y), Math.Max(0, f(r.Right) - f(r.X)), Math.Max(0, f(r.Bottom) - f(r.Y)));
+        double OnGrid(double v) => Math.Round(v * pixelsPerUnit) / pixelsPerUnit;
+        return new WpfRect(OnGrid(r.X), OnGrid(r.Y), Math.Max(0, OnGrid(r.Right) - OnGrid(r.X)), Math.Max(0, OnGrid(r.Bottom) - OnGrid(r.Y)));
     }
 
     /// <summary>Draws all visible parts and returns the part count.</summary>
@@ -309,10 +309,10 @@ static class MechanismPaint
             piece("bellsPatch");
             for (var i = 0; i < 3; i++)
             {
-                var @bell = Mage["bell" + i];
+                var bell = Mage["bell" + i];
                 // Each bell pivots one unit above the bottom edge of its rect, at its horizontal
                 // middle.
-                piece("bell" + i, About(@bell.MidX, @bell.MaxY - 1, t => t.Rotate(ToyMechanics.MageBellAngle(age, i))));
+                piece("bell" + i, About(bell.MidX, bell.MaxY - 1, t => t.Rotate(ToyMechanics.MageBellAngle(age, i))));
             }
         }
         if (Controls(c))
@@ -351,11 +351,11 @@ static class MechanismPaint
         {
             for (var i = 0; i < 2; i++)
             {
-                var @rec = Rabbit["record" + i];
-                var ratio = @rec.H / @rec.W;
+                var recordBox = Rabbit["record" + i];
+                var ratio = recordBox.H / recordBox.W;
                 // The record is scaled by its height-to-width ratio around its centre before and
                 // after rotation, so it spins along its own elliptical outline.
-                p.Image("rabbit-mechanism-record" + i, rec, About(rec.MidX, rec.MidY, t =>
+                p.Image("rabbit-mechanism-record" + i, recordBox, About(recordBox.MidX, recordBox.MidY, t =>
                     t.Scale(1, ratio).Rotate(ToyMechanics.CrankAngle(c.Music)).Scale(1, 1 / ratio)));
             }
         }
@@ -452,9 +452,9 @@ static class MechanismPaint
         foreach (var trigger in (string[])["music", "chest", "reminder"])
         {
             var found = parts.FirstOrDefault(a => a.Item1.Trigger == trigger);
-            if (found.Item1 is { } pp)
-                CandyAccents(p, (pp.Frame.MidX, pp.Frame.MaxY), found.Item2,
-                    pp.Duration, music: trigger == "music");
+            if (found.Item1 is { } part)
+                CandyAccents(p, (part.Frame.MidX, part.Frame.MaxY), found.Item2,
+                    part.Duration, music: trigger == "music");
         }
         // The strike burst lasts 0.85 s. With t = 0.5, the particles sit 19.5 units from the
         // striker at alpha 0.25.
@@ -524,7 +524,7 @@ static class MechanismPaint
         // An hourglass: the outline must be set for sand parts, since it is used as the clip.
         var env = ToyMechanics.CandyEnvelope(age, part.Duration);
         var r = part.Frame;
-        var piv = part.Pivot;
+        var pivot = part.Pivot;
         // Filling completes after 2.1 s. At age 1.05, fill is 0.5.
         var fill = Math.Clamp(age / 2.1, 0, 1);
         dc.PushClip(DockPaint.Polygon(part.Outline!));
@@ -532,45 +532,45 @@ static class MechanismPaint
         // The lower pile is a triangle from a surface line down to the pivot. The surface moves by
         // up to 20% of the frame height as fill grows.
         var surface = r.MaxY - 2 - fill * r.H * 0.2;
-        dc.DrawGeometry(sand, null, DockPaint.Polygon([(r.X + 3, surface), (r.MaxX - 3, surface), piv]));
+        dc.DrawGeometry(sand, null, DockPaint.Polygon([(r.X + 3, surface), (r.MaxX - 3, surface), pivot]));
         // The upper sand is a triangle from the frame's r.Y edge to a drain point that moves by up
         // to 28% of the height toward the pivot.
         var drain = r.Y + 3 + fill * r.H * 0.28;
-        dc.DrawGeometry(sand, null, DockPaint.Polygon([(r.X + 2, r.Y + 2), (r.MaxX - 2, r.Y + 2), (piv.X, drain)]));
+        dc.DrawGeometry(sand, null, DockPaint.Polygon([(r.X + 2, r.Y + 2), (r.MaxX - 2, r.Y + 2), (pivot.X, drain)]));
         var drop = DockPaint.Brush(Colors.White, env * 0.8);
         for (var j = 0; j < 8; j++)
         {
             // Eight grains cycle at 1.4 per second from the pivot toward r.Y + 3, alternating by
             // 0.3 units in x.
             var t = (age * 1.4 + j / 8.0) % 1;
-            var y = piv.Y - t * (piv.Y - r.Y - 3);
-            DockPaint.Oval(dc, drop, null, new Box(piv.X - 0.45 + j % 2 * 0.3, y, 0.7, 1.2));
+            var y = pivot.Y - t * (pivot.Y - r.Y - 3);
+            DockPaint.Oval(dc, drop, null, new Box(pivot.X - 0.45 + j % 2 * 0.3, y, 0.7, 1.2));
         }
         dc.Pop();
     }
 
-    static void HingedLid(Painter p, ToyMechanics.CandyPart part, double o, Box mouth)
+    static void HingedLid(Painter p, ToyMechanics.CandyPart part, double opening, Box mouth)
     {
         var dc = p.Context;
         var hinge = (X: mouth.MidX, Y: mouth.MaxY - 2);
-        // centre is a smoothstep of o/0.7, so the crossfade from closed lid to open flap finishes
-        // when o reaches 0.7.
-        var centre = Math.Clamp(o / .7, 0, 1);
+        // centre is a smoothstep of opening/0.7, so the crossfade from closed lid to open flap finishes
+        // when opening reaches 0.7.
+        var centre = Math.Clamp(opening / .7, 0, 1);
         centre *= centre * (3 - 2 * centre);
         // The closed lid is squashed toward the hinge by up to 70% and fades out as centre rises.
         // Once centre reaches 1 it is no longer drawn.
         if (centre < 1)
         {
-            var closed = Affine.Identity.Translate(hinge.X, hinge.Y).Scale(1, 1 - o * .7)
+            var closed = Affine.Identity.Translate(hinge.X, hinge.Y).Scale(1, 1 - opening * .7)
                 .Translate(-hinge.X, -hinge.Y);
             dc.PushOpacity(1 - centre);
             p.Image(part.Resource, part.Frame, closed);
             dc.Pop();
         }
         if (centre <= 0) return;
-        // The flap grows with sin(o·π/2) toward at least 8 units, or 0.8 of the frame height if
+        // The flap grows with sin(opening·π/2) toward at least 8 units, or 0.8 of the frame height if
         // larger.
-        var h = Math.Max(8, part.Frame.H * .8) * Math.Sin(o * Math.PI / 2);
+        var h = Math.Max(8, part.Frame.H * .8) * Math.Sin(opening * Math.PI / 2);
         var flap = new Box(mouth.X + 2, hinge.Y, mouth.W - 4, h);
         // The flap and its trim are tilted about the hinge by 0.35 of the part's Axis in degrees.
         // The final Pop at the end of this method removes this transform.
@@ -594,7 +594,7 @@ static class MechanismPaint
         var source = p.Picture("candy-interior-shared", flap.W);
         // The crop is given as fractions of a 384×160 layout, so it scales with the loaded
         // bitmap's pixel size. At a pixel width of 768, x = round(125/384·768) = 250.
-        var source_cut = new CroppedBitmap(source, new Int32Rect(
+        var crop = new CroppedBitmap(source, new Int32Rect(
             (int)Math.Round(125.0 / 384 * source.PixelWidth),
             (int)Math.Round(29.0 / 160 * source.PixelHeight),
             (int)Math.Round(140.0 / 384 * source.PixelWidth),
@@ -605,7 +605,7 @@ static class MechanismPaint
         if (artwork.W > 0 && artwork.H > 0)
         {
             dc.PushOpacity(centre * .5);
-            dc.DrawImage(source_cut, DockPaint.R(artwork));
+            dc.DrawImage(crop, DockPaint.R(artwork));
             dc.Pop();
         }
         // This Pop removes the flap clip. The outline and tabs are then drawn unclipped, still
@@ -668,7 +668,7 @@ static class MechanismPaint
     /// </summary>
     public static Matrix ToWpf(Affine a)
     {
-        const double page = 365.2;
+        const double page = DockDesign.Height;
         return new Matrix(a.M11, -a.M12, -a.M21, a.M22, page * a.M21 + a.Dx, page - page * a.M22 - a.Dy);
     }
 

@@ -55,7 +55,7 @@ internal sealed class SidekickWindow : Window, ILayered
     /// DockPoint and recomputes it.
     /// </summary>
     private string? dockDesign;
-    private SidekickSettings S => host.SettingsFor(Kind.Id);
+    private SidekickSettings Saved => host.SettingsFor(Kind.Id);
     internal DockWindow? DockedOn { get; private set; }
     internal (double X, double Y)? DockPoint { get; private set; }
     internal string ActiveMotion { get; private set; }="none";
@@ -70,7 +70,7 @@ internal sealed class SidekickWindow : Window, ILayered
     internal static System.Func<string,bool>? OpenHook;
     internal static System.Func<string?>? ChooseHook;
     internal ImageSource? Shown => image.Source;
-    internal double Size => DesktopSidekicks.Size(S.Size);
+    internal double Size => DesktopSidekicks.Size(Saved.Size);
     internal void HoldForTest(bool on) => held = on;
 
     public SidekickWindow(App app, SidekickHost host, DesktopSidekicks.Kind kind)
@@ -86,10 +86,10 @@ internal sealed class SidekickWindow : Window, ILayered
         Content = new Border { Background = Brushes.Transparent, Child = image };
         Height = Width = Size; ShowRest();
         // Before the window has a handle, WorkArea falls back to the primary work area.
-        var a = WorkArea();
-        (double x, double y) point = S.X is { } sx && S.Y is { } sy ? (sx, sy)
+        var area = WorkArea();
+        (double x, double y) point = Saved.X is { } sx && Saved.Y is { } sy ? (sx, sy)
                                     : DesktopSidekicks.DesktopSpot(DesktopSidekicks.PlacementIndex(kind.Id),
-                                                                   Size, a);
+                                                                   Size, area);
         // Saved coordinates are used only when both X and Y exist; otherwise a default spot is
         // chosen from the kind's placement index. Either way the result is clamped on screen.
         Left = point.x; Top = point.y; Clamp();
@@ -122,7 +122,7 @@ internal sealed class SidekickWindow : Window, ILayered
 
     private void ShowRest() => image.Source = Normal(0);
     private bool Reduced => app.State.ReducedMotion || !SystemParameters.ClientAreaAnimation;
-    private bool CanAnimate => S.Animations && !Reduced && IsVisible
+    private bool CanAnimate => Saved.Animations && !Reduced && IsVisible
         && !dockSuspended && !held && !MenuOpen;
     /// <summary>
     /// PointToScreen yields device pixels, and dividing by the DPI scale converts them to window
@@ -206,7 +206,7 @@ internal sealed class SidekickWindow : Window, ILayered
     {
         // Visibility is saved before SyncDock, so SyncDock can seat and show the window on the
         // dock.
-        S.Visible = true;
+        Saved.Visible = true;
         app.Save();
         SyncDock(app.Dock);
         // A dock-suspended companion stays hidden here; SyncDock shows it again once the dock can
@@ -221,10 +221,10 @@ internal sealed class SidekickWindow : Window, ILayered
         Stop();
         idle.Stop();
         Hide();
-        // S.Visible becomes false next, so later SyncDock calls return early and cannot show the
+        // Saved.Visible becomes false next, so later SyncDock calls return early and cannot show the
         // window again.
         dockSuspended = false;
-        S.Visible = false;
+        Saved.Visible = false;
         app.Save();
     }
 
@@ -241,12 +241,12 @@ internal sealed class SidekickWindow : Window, ILayered
     internal void MoveToDesktop()
     {
         ClearAssignment();
-        S.Placement = "desktop";
+        Saved.Placement = "desktop";
         Detach();
         dockSuspended = false;
         SetSize(Size);
         Clamp();
-        if (S.Visible) Show();
+        if (Saved.Visible) Show();
         SavePosition();
         ScheduleIdle();
     }
@@ -257,7 +257,7 @@ internal sealed class SidekickWindow : Window, ILayered
     /// </summary>
     internal void MoveToDock()
     {
-        S.Placement = "auto";
+        Saved.Placement = "auto";
         ClearAssignment();
         DockPoint = null;
         dockDesign = null;
@@ -267,8 +267,8 @@ internal sealed class SidekickWindow : Window, ILayered
 
     private void ClearAssignment()
     {
-        S.DockDesign = null;
-        S.DockX = S.DockY = null;
+        Saved.DockDesign = null;
+        Saved.DockX = Saved.DockY = null;
     }
 
     private void Detach()
@@ -292,16 +292,16 @@ internal sealed class SidekickWindow : Window, ILayered
     /// when the dock cannot host them. An "auto" companion sitting on the desktop stays where it
     /// is.
     /// </summary>
-    private bool Belongs => S.DockDesign != null || DockedOn != null || dockSuspended;
+    private bool Belongs => Saved.DockDesign != null || DockedOn != null || dockSuspended;
 
     internal void SyncDock(DockWindow? dock)
     {
         // Skipped while the companion is held, hidden by the user, or pinned to the desktop.
-        if (held || !S.Visible || S.Placement == "desktop") return;
+        if (held || !Saved.Visible || Saved.Placement == "desktop") return;
         if (dock is null || !dock.IsLoaded) { if (Belongs) Suspend(); return; }
         string key = dock.Design.Key;
         // A companion assigned to a different dock design is always suspended.
-        if (S.DockDesign != null && S.DockDesign != key) { Suspend(); return; }
+        if (Saved.DockDesign != null && Saved.DockDesign != key) { Suspend(); return; }
         if (dock.IsTucked || dock.Dueling || dock.Skirmish != null || !dock.IsVisible)
         { if (Belongs) Suspend(); return; }
         // When the design changes, a saved point for this design is restored, snapped to its
@@ -310,18 +310,18 @@ internal sealed class SidekickWindow : Window, ILayered
         {
             DockPoint = null;
             dockDesign = key;
-            if (S.DockDesign == key && S.DockX is { } sx && S.DockY is { } sy)
+            if (Saved.DockDesign == key && Saved.DockX is { } sx && Saved.DockY is { } sy)
                 DockPoint = dock.Design.Floored(sx, sy);
         }
         // With no saved point, DockSpot picks one on the floor line (a fixed 125 on battle
         // designs), taking the feet seat and other companions' spots into account.
-        DockPoint ??= DockPoint = DesktopSidekicks.DockSpot(Kind.Id == "email",
+        DockPoint ??= DesktopSidekicks.DockSpot(Kind.Id == "email",
             dock.Design.Battle ? 125 : dock.Design.Floor.MidY,
             p => dock.Design.Floored(p.X, p.Y), dock.SeatFeet(), host.Spots(dock, this));
         if (DockPoint is not { } point) { if (Belongs) Suspend(); return; }
         // Settings are written only when the assignment actually changed, not on every sync.
-        if (S.DockDesign != key || S.DockX != point.X || S.DockY != point.Y)
-        { S.DockDesign = key; S.DockX = point.X; S.DockY = point.Y; app.Save(); }
+        if (Saved.DockDesign != key || Saved.DockX != point.X || Saved.DockY != point.Y)
+        { Saved.DockDesign = key; Saved.DockX = point.X; Saved.DockY = point.Y; app.Save(); }
         DockedOn = dock;
         Follow();
         // A window that was suspended or hidden reappears and restarts its idle schedule.
@@ -360,7 +360,7 @@ internal sealed class SidekickWindow : Window, ILayered
         // While docked, the position is derived from the dock, so no desktop coordinates are
         // saved.
         if (DockedOn != null) return;
-        Clamp(); S.X = Left; S.Y = Top; app.Save();
+        Clamp(); Saved.X = Left; Saved.Y = Top; app.Save();
     }
 
     private void Drag()
@@ -382,7 +382,7 @@ internal sealed class SidekickWindow : Window, ILayered
 
     private void StartKick()
     {
-        if (!S.Animations || Reduced || !IsVisible ||
+        if (!Saved.Animations || Reduced || !IsVisible ||
             Normal(0) is not { } body) return;
         kicks = SidekickArt.KickFrames(Kind, body);
         KickFrame = 0; ActiveMotion = "drag-kick";
@@ -395,7 +395,7 @@ internal sealed class SidekickWindow : Window, ILayered
     /// </summary>
     private void StepKick()
     {
-        if (kicks == null || !held || !S.Animations || !IsVisible || Reduced)
+        if (kicks == null || !held || !Saved.Animations || !IsVisible || Reduced)
         { kick.Stop(); Stop(); return; }
         KickFrame = (KickFrame + 1) % kicks.Length;
         image.Source = kicks[KickFrame];
@@ -419,7 +419,7 @@ internal sealed class SidekickWindow : Window, ILayered
             var point = dock.Design.Floored(feet.X, feet.Y);
             if (DesktopSidekicks.OnFloor(feet, point))
             {
-                S.Placement = "auto";
+                Saved.Placement = "auto";
                 ClearAssignment();
                 // Setting dockDesign to the current key keeps SyncDock from discarding this point,
                 // and SyncDock then saves it as the assignment.
@@ -444,7 +444,7 @@ internal sealed class SidekickWindow : Window, ILayered
         // Settle frames continue from the kick phase captured before the drag ended, played at
         // 0.045 s per frame.
         RunMotion(DesktopSidekicks.Settle.Select(s =>
-            SidekickArt.KickFrame(Kind, body, phase, s)).ToArray(), .045,
+            SidekickArt.KickFrame(Kind, body, phase, s)).ToArray(), DesktopSidekicks.SettleFrame,
             "drag-settle");
         ScheduleIdle();
     }
@@ -475,7 +475,7 @@ internal sealed class SidekickWindow : Window, ILayered
         image.Source = playing[frameIndex];
     }
 
-    internal void Play(string folder) => RunMotion(Frames(folder), .14, folder);
+    internal void Play(string folder) => RunMotion(Frames(folder), DesktopSidekicks.ClickFrame, folder);
 
     /// <summary>
     /// Acts as a one-shot timer: Fidget stops it on each tick and calls this again with a new
@@ -484,7 +484,7 @@ internal sealed class SidekickWindow : Window, ILayered
     internal void ScheduleIdle()
     {
         idle.Stop();
-        if (!S.Animations || !IsVisible || dockSuspended) return;
+        if (!Saved.Animations || !IsVisible || dockSuspended) return;
         idle.Interval = TimeSpan.FromSeconds(DesktopSidekicks.IdleWait(random.NextDouble()));
         idle.Start();
     }
@@ -517,18 +517,18 @@ internal sealed class SidekickWindow : Window, ILayered
     {
         if (!DesktopSidekicks.FaceMotion(Kind.Id))
         {
-            RunMotion(Frames("click/" + Kind.Click), .22, "gesture");
+            RunMotion(Frames("click/" + Kind.Click), DesktopSidekicks.GestureFrame, "gesture");
             return;
         }
         if (random.Next(2) == 0)
         {
-            RunMotion(Frames(DesktopSidekicks.Peek(Kind.Id)), .22, "peek");
+            RunMotion(Frames(DesktopSidekicks.Peek(Kind.Id)), DesktopSidekicks.GestureFrame, "peek");
             return;
         }
         var normal = Frames("normal");
         // The greeting indexes into the normal frames and runs only when exactly five exist.
         if (normal.Length != 5) return;
-        RunMotion(DesktopSidekicks.Greeting(Kind.Id).Select(i => normal[i]).ToArray(), .24, "greeting");
+        RunMotion(DesktopSidekicks.Greeting(Kind.Id).Select(i => normal[i]).ToArray(), DesktopSidekicks.GreetingFrame, "greeting");
     }
 
     internal void Blink()
@@ -537,7 +537,7 @@ internal sealed class SidekickWindow : Window, ILayered
             || Frames("face").FirstOrDefault() is not { } lids) return;
         var blink = SidekickArt.Blink(Kind.Id, body, lids);
         // The same closed-lid frame is used twice, so the lids stay shut for two ticks.
-        RunMotion([blink, blink], .075, "blink");
+        RunMotion([blink, blink], DesktopSidekicks.BlinkFrame, "blink");
     }
 
     internal void Glance(bool right)
@@ -545,13 +545,13 @@ internal sealed class SidekickWindow : Window, ILayered
         if (DesktopSidekicks.FaceMotion(Kind.Id) is false ||
             Normal(0) is not { } body) return;
         RunMotion(DesktopSidekicks.Glance.Select(a =>
-            SidekickArt.Gaze(Kind.Id, body, a * (right ? 1 : -1))).ToArray(), .14, "glance");
+            SidekickArt.Gaze(Kind.Id, body, a * (right ? 1 : -1))).ToArray(), DesktopSidekicks.GlanceFrame, "glance");
     }
 
     private void HoverAttention()
     {
         // Reacts at most once every 5 seconds and never interrupts a running animation.
-        if (Playing || (DateTime.UtcNow - lastHover).TotalSeconds <= 5 || !CanAnimate) return;
+        if (Playing || (DateTime.UtcNow - lastHover).TotalSeconds <= DesktopSidekicks.HoverCooldown || !CanAnimate) return;
         lastHover = DateTime.UtcNow;
         if (DesktopSidekicks.FaceMotion(Kind.Id))
         {
@@ -570,7 +570,7 @@ internal sealed class SidekickWindow : Window, ILayered
     /// </summary>
     internal string? Destination()
     {
-        if (!string.IsNullOrEmpty(S.Destination)) return S.Destination;
+        if (!string.IsNullOrEmpty(Saved.Destination)) return Saved.Destination;
         if (Kind.Id == "files") return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
         string? link = DesktopSidekicks.DefaultLink(Kind.Id);
         return link != null && Registered(link) ? link : null;
@@ -614,7 +614,7 @@ internal sealed class SidekickWindow : Window, ILayered
 
     private void SetDestination(string? target)
     {
-        S.Destination = target;
+        Saved.Destination = target;
         app.Save();
         UpdateTooltip();
     }
@@ -656,7 +656,7 @@ internal sealed class SidekickWindow : Window, ILayered
             {
                 // The website prompt is prefilled only when the current destination is a web
                 // address.
-                string current = S.Destination?.StartsWith("http", StringComparison.OrdinalIgnoreCase) == true ? S.Destination! : "";
+                string current = Saved.Destination?.StartsWith("http", StringComparison.OrdinalIgnoreCase) == true ? Saved.Destination! : "";
                 if (LinkPrompt.Ask(this, "Website for the " + Kind.Title,
                         "Enter the page you want this sidekick to open.", current) is { } website)
                     SetDestination(website);
@@ -694,8 +694,8 @@ internal sealed class SidekickWindow : Window, ILayered
         }
         menu.Items.Add(new Separator());
         Item("Play a Dance", () => Play("dance/" + Kind.Dance));
-        Item("Animations", () => { S.Animations = !S.Animations; app.Save(); Stop(); ScheduleIdle(); },
-            S.Animations);
+        Item("Animations", () => { Saved.Animations = !Saved.Animations; app.Save(); Stop(); ScheduleIdle(); },
+            Saved.Animations);
         menu.Items.Add(new Separator());
         Item("Hide Sidekick", () => host.Remove(Kind.Id));
     }
@@ -704,7 +704,7 @@ internal sealed class SidekickWindow : Window, ILayered
     {
         // The stored size is clamped to the range 70 to 240. Both frame caches are dropped so art
         // is rebuilt at the new size.
-        S.Size = Math.Clamp(size, 70, 240);
+        Saved.Size = Math.Clamp(size, DesktopSidekicks.MinSize, DesktopSidekicks.MaxSize);
         app.Save();
         frames.Clear();
         kicks = null;
