@@ -45,10 +45,10 @@ public static class Catalog
     static readonly Dictionary<string, Box> Bounds = new();
     /// <summary>
     /// Robots whose battle roles have transparent art: the sheet folder under TransparentBattle,
-    /// the bare action names that have it, and Blue, which limits that art to the robot's default
-    /// paint (see CleanBattle).
+    /// the bare action names that have it, and DefaultPaintOnly, which limits that art to the
+    /// robot's default paint (see CleanBattle).
     /// </summary>
-    static readonly Dictionary<string, (string Sheet, string[] Order, bool Blue)> Clean = new()
+    static readonly Dictionary<string, (string Sheet, string[] Actions, bool DefaultPaintOnly)> Clean = new()
     {
         ["Torq"] = ("torq", new[] { "shield-special-1", "shield-special-2", "shield-special-3" }, false),
         ["Nova"] = ("nova", new[] { "cast-stage-1", "cast-stage-2", "cast-stage-3" }, false),
@@ -109,15 +109,15 @@ public static class Catalog
     static (string Sheet, bool Left)? CleanBattle(Profile profile, string role)
     {
         // Example: Torq and 'shield-special-2-left' strip to 'shield-special-2', which Torq's
-        // order lists, giving TransparentBattle/torq/shield-special-2.png with Left true. Null
-        // when the robot has no entry, the action isn't listed, or Blue is set and the paint is
-        // neither 'original' nor the default, so Halo only uses it in green.
+        // actions list, giving TransparentBattle/torq/shield-special-2.png with Left true. Null
+        // when the robot has no entry, the action isn't listed, or DefaultPaintOnly is set and the
+        // paint is neither 'original' nor the default, so Halo only uses it in green.
         if (!Clean.TryGetValue(profile.Name, out var source)) return null;
         // Replace removes every '-left' and '-right', so both facings share one file and the
         // facing survives only in the Left flag.
         var action = role.Replace("-left", "").Replace("-right", "");
-        if (!source.Order.Contains(action)) return null;
-        if (source.Blue && profile.Color != "original" && profile.Color != DefaultColor(profile.Name)) return null;
+        if (!source.Actions.Contains(action)) return null;
+        if (source.DefaultPaintOnly && profile.Color != "original" && profile.Color != DefaultColor(profile.Name)) return null;
         return (PackAssets.Resolve($"TransparentBattle/{source.Sheet}/{action}.png"),
             role.EndsWith("-left", System.StringComparison.Ordinal));
     }
@@ -164,7 +164,7 @@ public static class Catalog
         Resource($"Characters/astra-birds/{color}-{role}.png", displayDip);
 
     /// <summary>Packed action sheets: one row per character, one column per action slot.</summary>
-    static readonly (string Sheet, string[] Colors, double[] Columns, double[] Rows)[] Sheets =
+    static readonly (string Sheet, string[] Names, double[] Columns, double[] Rows)[] Sheets =
     {
         ("robots", new[] { "Astra", "Comet", "Torq", "Halo", "Nova" },
          new[] { 0d, .29, .615, 1d }, new[] { 0d, .198, .380, .579, .777, 1d }),
@@ -188,10 +188,10 @@ public static class Catalog
     /// </summary>
     public static BitmapSource ActionArt(string name, int slot)
     {
-        var sheet = System.Array.FindIndex(Sheets, group => System.Array.IndexOf(group.Colors, name) >= 0);
+        var sheet = System.Array.FindIndex(Sheets, group => System.Array.IndexOf(group.Names, name) >= 0);
         if (sheet < 0 || slot < 0 || slot > 2) return null;
-        var (file, colors, columns, rows) = Sheets[sheet];
-        var color = System.Array.IndexOf(colors, name);
+        var (file, names, columns, rows) = Sheets[sheet];
+        var row = System.Array.IndexOf(names, name);
         var key = name + "/" + slot;
         if (ActionCells.TryGetValue(key, out var cached)) return cached;
         // Halo reads its own halo-green sheet rather than the robots sheet, though its row index
@@ -202,12 +202,12 @@ public static class Catalog
         source.BeginInit(); source.UriSource = new System.Uri(path);
         source.CacheOption = BitmapCacheOption.OnLoad;
         source.CreateOptions = BitmapCreateOptions.IgnoreImageCache; source.EndInit();
-        var decoded = source.PixelWidth;
+        var width = source.PixelWidth;
         var height = source.PixelHeight;
-        var left = (int)System.Math.Floor(columns[slot] * decoded);
-        var top = (int)System.Math.Floor(rows[color] * height);
-        var right = System.Math.Min(decoded, (int)System.Math.Ceiling(columns[slot + 1] * decoded));
-        var bottom = System.Math.Min(height, (int)System.Math.Ceiling(rows[color + 1] * height));
+        var left = (int)System.Math.Floor(columns[slot] * width);
+        var top = (int)System.Math.Floor(rows[row] * height);
+        var right = System.Math.Min(width, (int)System.Math.Ceiling(columns[slot + 1] * width));
+        var bottom = System.Math.Min(height, (int)System.Math.Ceiling(rows[row + 1] * height));
         var cell = new FormatConvertedBitmap(new CroppedBitmap(source, new System.Windows.Int32Rect(
             left, top, right - left, bottom - top)), PixelFormats.Pbgra32, null, 0);
         // The cell is copied into its own buffer so the cached result is a standalone bitmap
@@ -241,10 +241,10 @@ public static class Catalog
         {
             // A hold state with no artwork of its own is filled in from the
             // pose it stands in.
-            var lifted = PackMove.HoldMissing(paths.Select(path =>
+            var filled = PackMove.HoldMissing(paths.Select(path =>
                 File.Exists(path) ? path : null).ToArray(), CharacterPath(profile,
                 direction < 0 ? "neutral-left" : "neutral-right"));
-            if (lifted != null) paths = lifted;
+            if (filled != null) paths = filled;
         }
         // One missing file makes the whole move unavailable rather than playing with a gap.
         if (!paths.All(File.Exists)) return null;
@@ -284,17 +284,17 @@ public static class Catalog
             {
                 var bounds = VisibleBounds(path, threshold);
                 var frame = VisibleBounds(path, 6);
-                Box one;
+                Box placement;
                 // BattlePlacement decides from the frame's bounds, the idle bounds, the safe
                 // height and the profile's bottom; when it gives null the frame falls back to a
                 // plain decode lifted against the raw standing line.
-                if (PosePresentation.BattlePlacement(frame, idle, safe, presentation.Bottom) is { } hold)
-                    one = hold;
+                if (PosePresentation.BattlePlacement(frame, idle, safe, presentation.Bottom) is { } placed)
+                    placement = placed;
                 else
                     return ((BitmapSource)Load(path, displayDip), standing - bounds.MaxY);
                 // Moved maps the threshold bounds into the placed rectangle, so both sides of the
                 // lift are canvas positions.
-                return (Registered(path, one, displayDip), floor - PosePresentation.Moved(bounds, one).MaxY);
+                return (Registered(path, placement, displayDip), floor - PosePresentation.Moved(bounds, placement).MaxY);
             }).ToArray();
         }
         return paths.Select(path =>
@@ -778,7 +778,7 @@ public static class Catalog
     static double SafeHeight(CharacterInfo c, PosePresentation.Profile profile)
     {
         if (SafeHeights.TryGetValue(c.Folder, out var hit)) return hit;
-        var files = new System.Collections.Generic.List<Box>();
+        var boxes = new System.Collections.Generic.List<Box>();
         // Both static and movement are scanned; each directory comes from a pose.png path under
         // it, which needs no file of that name. Only names Eligible accepts are measured, at
         // threshold 6.
@@ -789,9 +789,9 @@ public static class Catalog
             if (directory == null || !System.IO.Directory.Exists(directory)) continue;
             foreach (var file in System.IO.Directory.EnumerateFiles(directory, "*.png"))
                 if (PosePresentation.Eligible($"{set}/{System.IO.Path.GetFileNameWithoutExtension(file)}"))
-                    files.Add(VisibleBounds(file));
+                    boxes.Add(VisibleBounds(file));
         }
-        return SafeHeights[c.Folder] = PosePresentation.SafeHeight(profile, files);
+        return SafeHeights[c.Folder] = PosePresentation.SafeHeight(profile, boxes);
     }
 
     /// <summary>Where a pose sits when the character is drawn: its standing
@@ -861,12 +861,12 @@ public static class Catalog
         // between the two locks, so two callers can compose the same role at once and the later
         // store wins. A null result is stored too, so a pose with no blink source isn't tried
         // again for that body.
-        var per = BlinkCache.GetOrCreateValue(body);
-        lock (per)
-            if (per.TryGetValue(role, out var hit)) return hit;
+        var byRole = BlinkCache.GetOrCreateValue(body);
+        lock (byRole)
+            if (byRole.TryGetValue(role, out var hit)) return hit;
         var frames = ComposeBlinks(c, role, body);
-        lock (per)
-            per[role] = frames;
+        lock (byRole)
+            byRole[role] = frames;
         return frames;
     }
 
@@ -923,13 +923,13 @@ public static class Catalog
                         // TrexPatch gives a patch centre and half extents for the near or far eye;
                         // the patch is drawn centred on its own origin so the eye's rotation and
                         // scale turn about that centre.
-                        var (ox, oy, half, shelf) = PoseBlinks.TrexPatch(eye.Far);
-                        var patch = Tile(tile, ox - half, oy - shelf, half * 2, shelf * 2);
+                        var (centerX, centerY, halfWidth, halfHeight) = PoseBlinks.TrexPatch(eye.Far);
+                        var patch = Tile(tile, centerX - halfWidth, centerY - halfHeight, halfWidth * 2, halfHeight * 2);
                         if (patch == null) return null;
                         context.PushTransform(new TranslateTransform(eye.X, eye.Y));
                         context.PushTransform(new RotateTransform(eye.Angle));
                         context.PushTransform(new ScaleTransform(eye.Sx, eye.Sy));
-                        context.DrawImage(patch, new System.Windows.Rect(-half, -shelf, half * 2, shelf * 2));
+                        context.DrawImage(patch, new System.Windows.Rect(-halfWidth, -halfHeight, halfWidth * 2, halfHeight * 2));
                         // Three pops undo this eye's translate, rotate and scale before the next
                         // eye; the two outer transforms are popped after the branch.
                         context.Pop();

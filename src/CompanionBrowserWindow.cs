@@ -217,8 +217,7 @@ internal sealed class CompanionBrowserWindow : Window
 		layout.Children.Add(add);
 		// The handler passes only the name; Choose looks it up again in a fresh list from the
 		// delegate when clicked.
-		var title2 = choice.Name;
-		add.Click += (_, _) => Choose(title2);
+		add.Click += (_, _) => Choose(choice.Name);
 		buttons.Add(add);
 		return tile;
 	}

@@ -183,7 +183,7 @@ internal sealed class DockGalleryWindow : Window
         battleTab.Checked += Battle_Checked;
         category.SelectionChanged += Category_SelectionChanged;
         search.TextChanged += Search_TextChanged;
-        Loaded += Clear_Click;
+        Loaded += Window_Loaded;
         SetTab(app.State.Dock.GalleryTab ?? 1, remember: false);
     }
     internal int Tab { get; private set; }
@@ -253,8 +253,7 @@ internal sealed class DockGalleryWindow : Window
             var wrap = new WrapPanel();
             foreach (var d in designs)
             {
-                var fav = favorites.Contains(d.Key);
-                var card = Card(d, d.Key == current, fav, locked, app.Collection.DockAvailable(d));
+                var card = Card(d, d.Key == current, favorites.Contains(d.Key), locked, app.Collection.DockAvailable(d));
                 cards.Add(card);
                 wrap.Children.Add(card);
             }
@@ -315,5 +314,5 @@ internal sealed class DockGalleryWindow : Window
     /// Keeps the current query and category, re-runs Refresh, then moves keyboard focus to the tab
     /// that is showing.
     /// </summary>
-    private void Clear_Click(object sender, RoutedEventArgs e) { Refresh(); (Tab == 0 ? (UIElement)companionsTab : battleTab).Focus(); }
+    private void Window_Loaded(object sender, RoutedEventArgs e) { Refresh(); (Tab == 0 ? (UIElement)companionsTab : battleTab).Focus(); }
 }

@@ -190,15 +190,14 @@ internal static class Native
         // Without a position to restore, no input is sent and false is returned.
         if (!GetCursorPos(out var p))
             return false;
-        // Flags 1 is the same bit as MouseEvent.Move, and without MouseEvent.Absolute, Dx is a
-        // relative move of one unit to the right.
-        var one = new[] { new Input
+        // Without MouseEvent.Absolute, Dx is a relative move of one unit to the right.
+        var inputs = new[] { new Input
         {
             Type = 0,
-            Mouse = new MouseInput { Dx = 1, Flags = 1 }
+            Mouse = new MouseInput { Dx = 1, Flags = MouseEvent.Move }
         }};
         var sent = SendInput(1,
-            one, Marshal.SizeOf<Input>()) == 1;
+            inputs, Marshal.SizeOf<Input>()) == 1;
         // The cursor is put back whether or not SendInput succeeded; the result reports only
         // whether the move was inserted.
         SetCursorPos(p.X, p.Y);
@@ -397,10 +396,10 @@ internal static class Native
         // Offsets are truncated while sizes round up, so a fractional pixel is added to the size
         // rather than lost.
         SetWindowPos(h, (IntPtr)(-1),
-            x - (int)(((FrameworkElement)w).Width * scale * anchorX),
-            y - (int)(((FrameworkElement)w).Height * scale * anchorY),
-            (int)Math.Ceiling(((FrameworkElement)w).Width * scale),
-            (int)Math.Ceiling(((FrameworkElement)w).Height * scale),
+            x - (int)(w.Width * scale * anchorX),
+            y - (int)(w.Height * scale * anchorY),
+            (int)Math.Ceiling(w.Width * scale),
+            (int)Math.Ceiling(w.Height * scale),
             Swp.NoActivate | order);
     }
 

@@ -17,7 +17,7 @@ public static class PackMoves
     /// Gates the Moves lookup in Basic and EffectFiles: Knight, Archer and every sided kind pass,
     /// while the eight kinds For handles by folder do not.
     /// </summary>
-    private static bool Framed(CharacterInfo c) =>
+    private static bool UsesMoves(CharacterInfo c) =>
         c.Kind is CharacterKind.Knight or CharacterKind.Archer || Sided(c);
 
     /// <summary>
@@ -138,13 +138,12 @@ public static class PackMoves
             {
                 // A folder missing from Moves yields no move rather than an exception.
                 if (!Moves.TryGetValue(c.Folder, out var set)) return null;
-                var art = PackMoves.Art(c); var folder = c.Folder;
                 // Slot 2 plays the kit move, slot 1 the support move, any other slot a basic by count.
-                int slotOffset = slot == 2 ? 3 : slot == 1 ? 4 : (count % 3 + 3) % 3;
+                int index = slot == 2 ? 3 : slot == 1 ? 4 : (count % 3 + 3) % 3;
                 // The double modulo keeps the basic index in 0 to 2 even for a negative count:
                 // count -1 gives (-1 + 3) % 3 = 2, and count 4 gives 1. Only slot 1 gets the
                 // longer support cast.
-                return Framed(art, folder, set[slotOffset], slot == 1);
+                return Framed(Art(c), c.Folder, set[index], slot == 1);
             }
 
             // A jewel name not in Beasts skips this case and reaches the null at the end; slot and
@@ -201,7 +200,7 @@ public static class PackMoves
                     JewelPhases[0], JewelPhases[0] + JewelPhases[1], JewelPhases.Sum());
         }
         // Count 5 picks index 2, and a negative count wraps the same way, so -2 gives 1.
-        if (Framed(c) && Moves.TryGetValue(c.Folder, out var set))
+        if (UsesMoves(c) && Moves.TryGetValue(c.Folder, out var set))
             return PackMoves.Framed(PackMoves.Art(c), c.Folder, set[(count % 3 + 3) % 3], false);
         return null;
     }
@@ -217,7 +216,7 @@ public static class PackMoves
     public static string[]? EffectFiles(CharacterInfo c, int slot, int count = 0, int direction = 1)
     {
         // Guardians and jewel beasts fail this gate and get no effect files.
-        if (!Framed(c) || !Moves.TryGetValue(c.Folder, out var set)) return null;
+        if (!UsesMoves(c) || !Moves.TryGetValue(c.Folder, out var set)) return null;
         // Slot 1 takes the support move and slot 0 a basic by count. Unlike For, every other slot,
         // not only slot 2, takes the kit move.
         string move = set[slot == 1 ? 4 : slot == 0 ? (count % 3 + 3) % 3 : 3];

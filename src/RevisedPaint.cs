@@ -540,32 +540,32 @@ namespace CompanionDock
             foreach (DockRegion kind in dock.ForegroundKinds)
             {
                 Geometry isolated = DockPaint.Polygon(dock.Outline(kind));
-                double? age0 = age(kind);
+                double? toyAge = age(kind);
                 if (knight)
                 {
-                    if (kind == DockRegion.Bag) RevisedKnight.StrikerForeground(dc, age0, reduced, image);
+                    if (kind == DockRegion.Bag) RevisedKnight.StrikerForeground(dc, toyAge, reduced, image);
                     else
                     {
                         dc.PushClip(isolated); dc.DrawImage(image, Art);
                         // The knight animation is drawn inside the region clip, so its effects
                         // stay within that region's outline.
-                        if (age0 is not null) RevisedKnight.Draw(dc, visual, dock, age, reduced, image, Image("knight-toys-clean-plate", displayDip), kind);
+                        if (toyAge is not null) RevisedKnight.Draw(dc, visual, dock, age, reduced, image, Image("knight-toys-clean-plate", displayDip), kind);
                         dc.Pop();
                     }
                     continue;
                 }
                 // Only Reminder and Bag can be dragged; a drag is ignored for every other region.
-                bool lift = !reduced && (kind is DockRegion.Reminder or DockRegion.Bag);
-                ToyDragMotion? motion = lift ? drag : null;
+                bool draggable = !reduced && (kind is DockRegion.Reminder or DockRegion.Bag);
+                ToyDragMotion? motion = draggable ? drag : null;
                 // Both layers cut this artwork to one region's own silhouette.
-                Geometry clip = (age0 is not null || motion is not null) && !reduced
+                Geometry clip = (toyAge is not null || motion is not null) && !reduced
                     && l is not null && l.Parts(kind).Count > 0
                     ? PlayingClip(dock, l, kind) : isolated;
                 dc.PushClip(clip);
                 dc.DrawImage(image, Art);
                 dc.Pop();
                 if (motion is { } held && l is not null) Drag(dc, l, kind, held, true, image, plate!);
-                else if (age0 is { } a && l is not null) Action(dc, visual, dock, l, kind, a, true, reduced, image, plate!);
+                else if (toyAge is { } a && l is not null) Action(dc, visual, dock, l, kind, a, true, reduced, image, plate!);
             }
         }
         /// <summary>
@@ -582,14 +582,14 @@ namespace CompanionDock
             double e = RevisedDock.Opening(age);
             // The frame is read with !, which relies on the region having a frame; Back only
             // passes regions whose frame exists.
-            Box f = dock.Frame(kind)!.Value, r = f; double cx = r.MidX, cy = r.MidY;
+            Box frame = dock.Frame(kind)!.Value; double cx = frame.MidX, cy = frame.MidY;
             if (reduced) { Glint(dc, cx, cy, 3, e); return; }
             if (kind == DockRegion.Clipboard && RevisedDock.ClosedChests.TryGetValue(l.Key, out var closedChest))
             {
                 if (!foreground) ClosedChest(dc, image, plate, closedChest, age);
                 return;
             }
-            bool clear = false;
+            bool pulsePushed = false;
             if (kind == DockRegion.Boombox)
             {
                 // Shakes the boombox about its centre, sideways by sin(10 age) × 2.4e, in y by
@@ -600,7 +600,7 @@ namespace CompanionDock
                     .Rotate(Math.Sin(age * 10) * .035 * e)
                     .Translate(-cx, -cy);
                 dc.PushTransform(new MatrixTransform(MechanismPaint.ToWpf(boomboxPulse)));
-                clear = true;
+                pulsePushed = true;
                 for (int i = 0; i < l.Discs.Count; i++)
                 {
                     Box d = l.Discs[i];
@@ -743,9 +743,9 @@ namespace CompanionDock
                     // glint sits at the box's middle x.
                     if (l.Screen.Count >= 3)
                     {
-                        Geometry isolated = DockPaint.Polygon(l.Screen.ToArray());
-                        dc.PushClip(isolated);
-                        dc.DrawGeometry(Fill(Cyan, e * .13), null, isolated);
+                        Geometry screenShape = DockPaint.Polygon(l.Screen.ToArray());
+                        dc.PushClip(screenShape);
+                        dc.DrawGeometry(Fill(Cyan, e * .13), null, screenShape);
                         double x0 = l.Screen.Min(p => p.X), x1 = l.Screen.Max(p => p.X);
                         double y0 = l.Screen.Min(p => p.Y), y1 = l.Screen.Max(p => p.Y);
                         double phase = age % 1.3 / 1.3;
@@ -803,7 +803,7 @@ namespace CompanionDock
                     }
                     // Three notes 12 apart start 12 above the frame's bottom edge and move 9 units
                     // in y per unit of age.
-                    for (int i = 0; i < 3; i++) Note(dc, visual, cx - 12 + i * 12, r.MaxY - 12 + age * 9, 10, Yellow, e * .85);
+                    for (int i = 0; i < 3; i++) Note(dc, visual, cx - 12 + i * 12, frame.MaxY - 12 + age * 9, 10, Yellow, e * .85);
                     break;
             }
             {
@@ -812,7 +812,7 @@ namespace CompanionDock
                 if (l.Theme is { } t) Accent(dc, t, kind, cx, cy, age, e);
             }
             }
-            finally { if (clear) dc.Pop(); }
+            finally { if (pulsePushed) dc.Pop(); }
         }
         /// <summary>
         /// Animation for layouts with jewel, robot or candy speakers. It returns true when it has

@@ -105,9 +105,9 @@ public static class ShortcutSetupLibrary
             Directory.CreateDirectory(folder);
             // The temporary name ends in ".tmp-" plus hex, not ".json", so Saved's "*.json" search
             // does not list it.
-            var destination1 = destination + ".tmp-" + Guid.NewGuid().ToString("N");
-            File.WriteAllBytes(destination1, System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(record, Json));
-            AtomicFile.Replace(destination1, destination);
+            var temporary = destination + ".tmp-" + Guid.NewGuid().ToString("N");
+            File.WriteAllBytes(temporary, System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(record, Json));
+            AtomicFile.Replace(temporary, destination);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -158,15 +158,15 @@ public static class ShortcutSetupLibrary
                     hit = (info.Length, info.LastWriteTimeUtc, header);
                     headers[path] = hit;
                 }
-                var header1 = hit.Header;
+                var cached = hit.Header;
                 // Records without a usable name are skipped, not listed under a placeholder.
-                if (header1?.Name is not { } named || string.IsNullOrWhiteSpace(named)) continue;
-                var automatic = header1.Automatic == true || named.StartsWith(ShortcutSetupLibrary.BeforeSwitch, StringComparison.Ordinal) ||
+                if (cached?.Name is not { } named || string.IsNullOrWhiteSpace(named)) continue;
+                var automatic = cached.Automatic == true || named.StartsWith(ShortcutSetupLibrary.BeforeSwitch, StringComparison.Ordinal) ||
                                 named.StartsWith(BeforeRestore, StringComparison.Ordinal);
                 // A valid kit made before dates were recorded (or from another tool) still
                 // lists dated by the file itself instead of pretending the current time.
                 found.Add(new ShortcutSetupEntry(named, path, automatic,
-                    header1.SavedAt ?? new DateTimeOffset(info.LastWriteTimeUtc), null));
+                    cached.SavedAt ?? new DateTimeOffset(info.LastWriteTimeUtc), null));
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         }

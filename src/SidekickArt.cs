@@ -52,20 +52,20 @@ internal static class SidekickArt
     /// </summary>
     static readonly System.Runtime.CompilerServices.ConditionalWeakTable<BitmapSource, BitmapSource[]> Kicks = new();
     internal static BitmapSource[] KickFrames(DesktopSidekicks.Kind kind, BitmapSource body) => Kicks.GetValue(body, b =>
-        Enumerable.Range(0, 24).Select(i => KickFrame(kind, b, DesktopSidekicks.Phase(i), 1)).ToArray());
+        Enumerable.Range(0, DesktopSidekicks.KickFrames).Select(i => KickFrame(kind, b, DesktopSidekicks.Phase(i), 1)).ToArray());
     internal static BitmapSource KickFrame(DesktopSidekicks.Kind kind, BitmapSource body, double phase, double strength)
     {
         int w = body.PixelWidth, h = body.PixelHeight;
-        // lock1 is the hip line in pixels, and split is the x that separates the left leg from the
+        // hip is the hip line in pixels, and split is the x that separates the left leg from the
         // right.
-        double lock1 = kind.Hip * h, split = kind.Split * w;
+        double hip = kind.Hip * h, split = kind.Split * w;
         var whole = new Rect(0, 0, w, h);
         var composed = new DrawingVisual();
         RenderOptions.SetBitmapScalingMode(composed, BitmapScalingMode.HighQuality);
         using (var c = composed.RenderOpen())
         {
             // The body above the hip is drawn unchanged.
-            c.PushClip(new RectangleGeometry(new Rect(0, 0, w, lock1)));
+            c.PushClip(new RectangleGeometry(new Rect(0, 0, w, hip)));
             c.DrawImage(body, whole); c.Pop();
             for (int leg = 0; leg < 2; leg++)
             {
@@ -74,11 +74,11 @@ internal static class SidekickArt
                 // 200 lands at y 190, shifted 10 px right.
                 var (scale, shear) = DesktopSidekicks.Leg(DesktopSidekicks.Wave(phase, leg, strength), leg);
                 // Shear around the shared hip, then scale vertically below it.
-                c.PushTransform(new MatrixTransform(1, 0, shear, scale, -shear * lock1, lock1 * (1 - scale)));
+                c.PushTransform(new MatrixTransform(1, 0, shear, scale, -shear * hip, hip * (1 - scale)));
                 // Pushed after the transform, the clip moves with the leg. It starts half a pixel
                 // above the hip, so the leg overlaps the upper body slightly.
-                c.PushClip(new RectangleGeometry(leg == 0 ? new Rect(0, lock1 - .5, split, h - lock1 + .5)
-                                                          : new Rect(split, lock1 - .5, w - split, h - lock1 + .5)));
+                c.PushClip(new RectangleGeometry(leg == 0 ? new Rect(0, hip - .5, split, h - hip + .5)
+                                                          : new Rect(split, hip - .5, w - split, h - hip + .5)));
                 // The two pops remove the clip and the transform before the next leg.
                 c.DrawImage(body, whole); c.Pop(); c.Pop();
             }
@@ -105,10 +105,10 @@ internal static class SidekickArt
         => Face(id, body, null, amount);
     static BitmapSource Face(string id, BitmapSource body, BitmapSource? donor, double gaze)
     {
-        int full = body.PixelWidth, height = body.PixelHeight;
+        int width = body.PixelWidth, height = body.PixelHeight;
         // The key holds the id, the width, and either the gaze rounded to three decimals or
         // "blink". The donor bitmap is not part of it.
-        string key = $"{id}@{full}|" + (donor == null ? "gaze" + gaze.ToString("F3") : "blink");
+        string key = $"{id}@{width}|" + (donor == null ? "gaze" + gaze.ToString("F3") : "blink");
         // The face is built outside the lock, so two threads may build the same face, and the
         // later store wins.
         lock (Faces) if (Faces.TryGetValue(key, out var ready)) return ready;
@@ -118,40 +118,40 @@ internal static class SidekickArt
         var pixels = (byte[])source.Clone();
         // A donor of another size yields null, and the blink then returns an unchanged copy of the
         // body.
-        var dry = donor != null && donor.PixelWidth == full && donor.PixelHeight == height ? Pixels(donor) : null;
+        var donorPixels = donor != null && donor.PixelWidth == width && donor.PixelHeight == height ? Pixels(donor) : null;
         // Eye coordinates use a width of 1254. For a 300 px body, scale is about 0.239, so an eye
         // at x 627 lands near pixel 150.
-        double scale = full / 1254d;
+        double scale = width / 1254d;
         foreach (var (centerX, centerY, rx, ry) in DesktopSidekicks.Eyes(id))
             for (int y = Math.Max(0, (int)((centerY - ry) * scale)); y < Math.Min(height, (int)((centerY + ry) * scale) + 1); y++)
-                for (int x = Math.Max(0, (int)((centerX - rx) * scale)); x < Math.Min(full, (int)((centerX + rx) * scale) + 1); x++)
+                for (int x = Math.Max(0, (int)((centerX - rx) * scale)); x < Math.Min(width, (int)((centerX + rx) * scale) + 1); x++)
                 {
                     // distance is 0 at the eye centre and 1 on the ellipse outline; only pixels
                     // strictly inside are changed.
                     double dx = (x / scale - centerX) / rx, dy = (y / scale - centerY) / ry, distance = Math.Sqrt(dx * dx + dy * dy);
                     if (distance >= 1) continue;
-                    int offset = (y * full + x) * 4;
+                    int offset = (y * width + x) * 4;
                     if (donor != null)
                     {
-                        if (dry is null) continue;
+                        if (donorPixels is null) continue;
                         double weight = DesktopSidekicks.BlinkWeight(distance);
                         // Only the three colour channels are blended, weighted by BlinkWeight;
                         // alpha keeps the body's value.
-                        for (int i = 0; i < 3; i++) pixels[offset + i] = (byte)Math.Round(pixels[offset + i] * (1 - weight) + dry[offset + i] * weight);
+                        for (int i = 0; i < 3; i++) pixels[offset + i] = (byte)Math.Round(pixels[offset + i] * (1 - weight) + donorPixels[offset + i] * weight);
                         continue;
                     }
                     // Shift the eye ink inside the eye outline.
-                    double sourceX = Math.Clamp(x - DesktopSidekicks.GazeShift(gaze, scale, distance), 0, full - 1);
+                    double sourceX = Math.Clamp(x - DesktopSidekicks.GazeShift(gaze, scale, distance), 0, width - 1);
                     // Interpolates between two neighbours on the same row. A shift of 2.3 at x 100
                     // gives sourceX 97.7, which takes 30% of pixel 97 and 70% of pixel 98.
-                    int x0 = (int)sourceX, x1 = Math.Min(full - 1, x0 + 1); double frac = sourceX - x0;
+                    int x0 = (int)sourceX, x1 = Math.Min(width - 1, x0 + 1); double frac = sourceX - x0;
                     for (int i = 0; i < 3; i++)
                     {
-                        double a = source[(y * full + x0) * 4 + i], b = source[(y * full + x1) * 4 + i];
+                        double a = source[(y * width + x0) * 4 + i], b = source[(y * width + x1) * 4 + i];
                         pixels[offset + i] = (byte)Math.Round(a + (b - a) * frac);
                     }
                 }
-        var result = BitmapSource.Create(full, height, 96, 96, PixelFormats.Pbgra32, null, pixels, full * 4);
+        var result = BitmapSource.Create(width, height, 96, 96, PixelFormats.Pbgra32, null, pixels, width * 4);
         result.Freeze(); lock (Faces) { if (Faces.Count > 64) Faces.Clear(); Faces[key] = result; }
         return result;
     }

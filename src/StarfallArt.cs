@@ -16,24 +16,24 @@ namespace CompanionDock
  public static class StarfallArt
  {
   public const string Key="anime-battle";public const string Plate="torronix-backing.png";
-  const double S=0.26634382566585957;
+  const double Scale=0.26634382566585957;
   public static readonly Box Artwork=new Box(0,22,440,179.24939467312348),Picture=new Box(-2.929782082324455,-17.685230024213077,445.3268765133172,250.62953995157386);
   /// <summary>
   /// The dock's own canvas in design units: 440 wide at the scenic battle docks' 0.48 aspect.
   /// </summary>
   public static readonly System.Windows.Size Slot=new System.Windows.Size(DockDesign.Units,DockDesign.Units*0.48);
   /// <summary>
-  /// Shifts x left by 11 and flips y about 792 before scaling by S, so a larger source y gives a
+  /// Shifts x left by 11 and flips y about 792 before scaling by Scale, so a larger source y gives a
   /// smaller dock y; for example (11,792) maps to (0,22), the corner of the Artwork box.
   /// </summary>
-  public static (double X,double Y) Point(double x,double y)=>((x-11)*S,22+(792-y)*S);
+  public static (double X,double Y) Point(double x,double y)=>((x-11)*Scale,22+(792-y)*Scale);
   static (double,double)[] P(params (double,double)[] xy)=>xy.Select(p=>Point(p.Item1,p.Item2)).ToArray();
   /// <summary>
   /// Builds an axis-aligned box from the smallest and largest coordinates; an empty list makes
   /// LINQ's Min throw.
   /// </summary>
   public static Box Bounds(IReadOnlyList<(double X,double Y)> points)
-   {var a=points.Min(p=>p.X);var b=points.Min(p=>p.Y);return new Box(a,b,points.Max(p=>p.X)-a,points.Max(p=>p.Y)-b);}
+   {var minX=points.Min(p=>p.X);var minY=points.Min(p=>p.Y);return new Box(minX,minY,points.Max(p=>p.X)-minX,points.Max(p=>p.Y)-minY);}
   /// <summary>
   /// Sets hit-test priority: neighbouring outlines share edges, such as Reminder and Mailbox at
   /// source x 1169, so where outlines touch, the earlier entry wins.
@@ -82,41 +82,42 @@ namespace CompanionDock
    // Reduced motion, a negative age or an age at or past Duration all yield Identity, as does a
    // kind with no piece.
    if(!Moving(kind,age,reduced)||!Pieces.ContainsKey(kind))return Affine.Identity;
-   var a=Bounds(Pieces[kind]);
+   var piece=Bounds(Pieces[kind]);
    // The envelope is a quarter-sine rise over the first 0.12 of age, times a squared fall to zero
-   // at Duration; for Bag at age 0.06, sin(π/4)≈0.707 times (1-0.06/1.6)²≈0.926 gives b≈0.655.
-   double b=Math.Sin(Math.Min(1,age/0.12)*Math.PI/2)*Math.Pow(Math.Max(0,1-age/Duration(kind)),2);
+   // at Duration; for Bag at age 0.06, sin(π/4)≈0.707 times (1-0.06/1.6)²≈0.926 gives
+   // envelope≈0.655.
+   double envelope=Math.Sin(Math.Min(1,age/0.12)*Math.PI/2)*Math.Pow(Math.Max(0,1-age/Duration(kind)),2);
    // Oscillates at rate 36 for Reminder, 23 for ArcadeLeft and 13 otherwise, scaled by the
    // envelope so it starts and ends at zero.
-   double c=Math.Sin(age*(kind==DockRegion.Reminder?36:kind==DockRegion.ArcadeLeft?23:13))*b;
-   // Strength is clamped to 0.3..1.5 and is used only for ArcadeLeft; a strength of 2 gives d=1.5,
-   // so f reaches at most 10.5.
-   double d=Math.Min(1.5,Math.Max(0.3,strength));
-   if(kind==DockRegion.ArcadeLeft){double f=c*7*d;return new Affine(1,0,f/a.H,1,-a.Y*f/a.H,0);}
-   // Every other kind is moved to the pivot (a.MidX, a.Y), transformed, and moved back at the
-   // return, so its motion centres on the midpoint of the piece box's minimum-y edge.
-   var e=Affine.Identity.Translate(a.MidX,a.Y);
-   // Clipboard's stretch follows b and so fades without reversing, Voice's Abs(c) shift only goes
-   // one way, Boombox scales both axes with c, and Bag takes the default arm.
-   e=kind switch
+   double swing=Math.Sin(age*(kind==DockRegion.Reminder?36:kind==DockRegion.ArcadeLeft?23:13))*envelope;
+   // Strength is clamped to 0.3..1.5 and is used only for ArcadeLeft; a strength of 2 gives force=1.5,
+   // so shear reaches at most 10.5.
+   double force=Math.Min(1.5,Math.Max(0.3,strength));
+   if(kind==DockRegion.ArcadeLeft){double shear=swing*7*force;return new Affine(1,0,shear/piece.H,1,-piece.Y*shear/piece.H,0);}
+   // Every other kind is moved to the pivot (piece.MidX, piece.Y), transformed, and moved back at
+   // the return, so its motion centres on the midpoint of the piece box's minimum-y edge.
+   var transform=Affine.Identity.Translate(piece.MidX,piece.Y);
+   // Clipboard's stretch follows envelope and so fades without reversing, Voice's Abs(swing) shift
+   // only goes one way, Boombox scales both axes with swing, and Bag takes the default arm.
+   transform=kind switch
    {
-    DockRegion.Reminder=>e.RotateDegrees(c*5),
-    DockRegion.Mailbox=>e.RotateDegrees(c*3.5),
-    DockRegion.Clipboard=>e.RotateDegrees(c*3).Scale(1,1+b*0.035),
-    DockRegion.Voice=>e.Translate(0,Math.Abs(c)*2).RotateDegrees(c*3),
-    DockRegion.Boombox=>e.Scale(1+c*0.025,1+c*0.035),
-    _=>e.RotateDegrees(c*2).Scale(1,1+b*0.025)
+    DockRegion.Reminder=>transform.RotateDegrees(swing*5),
+    DockRegion.Mailbox=>transform.RotateDegrees(swing*3.5),
+    DockRegion.Clipboard=>transform.RotateDegrees(swing*3).Scale(1,1+envelope*0.035),
+    DockRegion.Voice=>transform.Translate(0,Math.Abs(swing)*2).RotateDegrees(swing*3),
+    DockRegion.Boombox=>transform.Scale(1+swing*0.025,1+swing*0.035),
+    _=>transform.RotateDegrees(swing*2).Scale(1,1+envelope*0.025)
    };
-   return e.Translate(-a.MidX,-a.Y);
+   return transform.Translate(-piece.MidX,-piece.Y);
   }
-  public static (double X,double Y,double CX,double CY,double SX,double SY) Canvas(Affine t,double height)
+  public static (double M11,double M12,double M21,double M22,double OffsetX,double OffsetY) Canvas(Affine t,double height)
   {
    // Flips y to height-y before applying t and flips the result back.
-   Func<double,double,(double X,double Y)> r=(x,y)=>{var p=t.Apply(x,height-y);return (p.Item1,height-p.Item2);};
+   Func<double,double,(double X,double Y)> flipped=(x,y)=>{var p=t.Apply(x,height-y);return (p.Item1,height-p.Item2);};
    // Mapping the origin and the two unit points gives the linear part as differences from the
    // origin and the translation as the origin's image.
-   var o=r(0,0);var xb=r(1,0);var yb=r(0,1);
-   return (xb.X-o.X,xb.Y-o.Y,yb.X-o.X,yb.Y-o.Y,o.X,o.Y);
+   var origin=flipped(0,0);var unitX=flipped(1,0);var unitY=flipped(0,1);
+   return (unitX.X-origin.X,unitX.Y-origin.Y,unitY.X-origin.X,unitY.Y-origin.Y,origin.X,origin.Y);
   }
   public static DockRegion? Hit(double x,double y,Func<DockRegion,double> age,double strength,bool reduced)
   {

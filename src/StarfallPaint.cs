@@ -19,25 +19,25 @@ internal static class StarfallPaint {
         // Without a backing image no piece counts as moving, so the picture is drawn whole.
         BitmapSource backing = File.Exists(PackAssets.Resolve("starfall-toys-backing.png")) ?
             DockPaint.Image("starfall-toys-backing.png", width) : null;
-        var angled = backing == null ? new List<DockRegion>() : StarfallArt.Order
+        var moving = backing == null ? new List<DockRegion>() : StarfallArt.Order
             .Where(k => StarfallArt.Moving(k, dock.StarfallAge(k), dock.Reduced)).ToList();
         if (foreground) {
-            var build = new GeometryGroup { FillRule = FillRule.Nonzero };
-            foreach (var k in StarfallArt.Order) build.Children.Add(DockPaint.Polygon(StarfallArt.Outlines[k]));
-            dc.PushClip(build);
+            var outlines = new GeometryGroup { FillRule = FillRule.Nonzero };
+            foreach (var k in StarfallArt.Order) outlines.Children.Add(DockPaint.Polygon(StarfallArt.Outlines[k]));
+            dc.PushClip(outlines);
         }
         var cutout = new GeometryGroup { FillRule = FillRule.EvenOdd };
         cutout.Children.Add(new RectangleGeometry(new Rect(-100, -100, 640, 600)));
         // Under even-odd, each moving piece's polygon becomes a hole in the full-canvas rectangle.
-        foreach (var k in angled) cutout.Children.Add(DockPaint.Polygon(StarfallArt.Pieces[k]));
+        foreach (var k in moving) cutout.Children.Add(DockPaint.Polygon(StarfallArt.Pieces[k]));
         dc.PushClip(cutout);
         dc.DrawImage(image, destination);
         dc.Pop();
         if (foreground) dc.Pop();
-        foreach (var k in angled) {
+        foreach (var k in moving) {
             var clip = DockPaint.Polygon(StarfallArt.Pieces[k]);
             if (!foreground) { dc.PushClip(clip); dc.DrawImage(backing, destination); dc.Pop(); }
-            var (m11, m12, m21, m22, offsetX, offsetY) = StarfallArt.Canvas(StarfallArt.Motion(k, dock.StarfallAge(k), dock.StrikeStrength, dock.Reduced), 365.2);
+            var (m11, m12, m21, m22, offsetX, offsetY) = StarfallArt.Canvas(StarfallArt.Motion(k, dock.StarfallAge(k), dock.StrikeStrength, dock.Reduced), DockDesign.Height);
             dc.PushTransform(new MatrixTransform(m11, m12, m21, m22, offsetX, offsetY));
             // The clip follows the transform, so the cut-out piece travels with its motion.
             dc.PushClip(clip);

@@ -322,13 +322,12 @@ public static class Svg
         if (width <= 0) return null;
         if (Paint(props.GetValueOrDefault("stroke"), Number(props.GetValueOrDefault("stroke-opacity"), 1), doc) is not { } brush) return null;
         PenLineCap Cap(string? value) => value switch { "round" => PenLineCap.Round, "square" => PenLineCap.Square, _ => PenLineCap.Flat };
-        var pen = new Pen(brush, width)
+        return new Pen(brush, width)
         {
             StartLineCap = Cap(props.GetValueOrDefault("stroke-linecap")), EndLineCap = Cap(props.GetValueOrDefault("stroke-linecap")), DashCap = Cap(props.GetValueOrDefault("stroke-linecap")),
             LineJoin = props.GetValueOrDefault("stroke-linejoin") switch { "round" => PenLineJoin.Round, "bevel" => PenLineJoin.Bevel, _ => PenLineJoin.Miter },
             MiterLimit = Number(props.GetValueOrDefault("stroke-miterlimit"), 4)
         };
-        return pen;
     }
 
     /// <summary>
@@ -341,8 +340,7 @@ public static class Svg
         if (Reference(value) is { } id)
             return doc.Ids.TryGetValue(id, out var gradient) ? Gradient(gradient, doc, opacity) : null;
         if (ParseColor(value) is not { } color) return null;
-        var brush = new SolidColorBrush(color) { Opacity = Math.Clamp(opacity, 0, 1) };
-        return brush;
+        return new SolidColorBrush(color) { Opacity = Math.Clamp(opacity, 0, 1) };
     }
 
     /// <summary>
@@ -504,8 +502,8 @@ public static class Svg
         var control = new Point();
         var command = ' ';
         var previousCommand = ' ';
-        // This local Number skips whitespace and commas between tokens; it doesn't read a number.
-        void Number()
+        // Skips whitespace and commas between tokens.
+        void SkipSeparators()
         {
             while (i < d.Length && (char.IsWhiteSpace(d[i]) || d[i] == ',')) i++;
         }
@@ -514,7 +512,7 @@ public static class Svg
         // dot or sign ends the token, so "1.5.5" reads as 1.5 and .5, and "-1-2" as -1 and -2.
         bool Value(out double value)
         {
-            Number();
+            SkipSeparators();
             value = 0;
             var begin = i;
             if (i < d.Length && (d[i] == '+' || d[i] == '-')) i++;
@@ -535,7 +533,7 @@ public static class Svg
         // and the end point (10,10).
         bool Flag(out bool value)
         {
-            Number(); value = false;
+            SkipSeparators(); value = false;
             if (i < d.Length && d[i] is '0' or '1') { value = d[i++] == '1'; return true; }
             return false;
         }
@@ -548,7 +546,7 @@ public static class Svg
         }
         while (true)
         {
-            Number();
+            SkipSeparators();
             if (i >= d.Length) break;
             // A letter sets the command, except e and E, which belong to exponents. Otherwise the
             // previous command repeats with new numbers, and data that starts with numbers stops

@@ -68,11 +68,11 @@ public static class ToyAccents
                 break;
             case DockRegion.Voice:
                 double speak = Fade(age, .65);
-                double hold = reduced ? .5 : Frac(age * 2.8);
+                double pulse = reduced ? .5 : Frac(age * 2.8);
                 foreach (double direction in new[] { -1.0, 1.0 })
-                    for (int i = 0; i < 3; i++) result.Add(new(AccentShape.Wave, x + direction * (25 + i * 7 + hold * 5), y + 24, 12, i % 2 == 0 ? 1 : 2, speak * (.9 - hold * .35), 0, "", direction));
-                double label = reduced ? 0 : Math.Sin(age * 25) * 3;
-                result.Add(new(AccentShape.Text, x + label, y + 49 + (reduced ? 0 : Math.Min(age, 1) * 12), 13, 2, speak, reduced ? 0 : Math.Sin(age * 16) * .06, "RING!"));
+                    for (int i = 0; i < 3; i++) result.Add(new(AccentShape.Wave, x + direction * (25 + i * 7 + pulse * 5), y + 24, 12, i % 2 == 0 ? 1 : 2, speak * (.9 - pulse * .35), 0, "", direction));
+                double shake = reduced ? 0 : Math.Sin(age * 25) * 3;
+                result.Add(new(AccentShape.Text, x + shake, y + 49 + (reduced ? 0 : Math.Min(age, 1) * 12), 13, Yellow, speak, reduced ? 0 : Math.Sin(age * 16) * .06, "RING!"));
                 break;
             case DockRegion.ArcadeLeft:
             case DockRegion.ArcadeRight:
@@ -90,7 +90,7 @@ public static class ToyAccents
                 double alert = Fade(age, .7);
                 // Size feeds the outward shift of the clock's arcs, and the tilt shakes with
                 // sin(24 * age) while decaying by exp(-.45 * age).
-                result.Add(new(AccentShape.Clock, x, y + 35 + (reduced ? 0 : Math.Min(age, 1) * 12), reduced ? 0 : Frac(age * 2) * 5, 2, alert, reduced ? 0 : Math.Sin(age * 24) * .12 * Math.Exp(-age * .45)));
+                result.Add(new(AccentShape.Clock, x, y + 35 + (reduced ? 0 : Math.Min(age, 1) * 12), reduced ? 0 : Frac(age * 2) * 5, Yellow, alert, reduced ? 0 : Math.Sin(age * 24) * .12 * Math.Exp(-age * .45)));
                 break;
         }
         return result;
