@@ -32,7 +32,7 @@ public sealed class AbilityWindow:Window, ILayered
     readonly BitmapSource[] frames;readonly double duration;readonly string name;readonly BitmapSource[]? effects;
     public AbilityWindow(CompanionWindow owner,int x,int y)
     {
-        this.owner=owner;name=owner.Profile.Name;WindowStyle=WindowStyle.None;AllowsTransparency=true;Background=Brushes.Transparent;Topmost=Layering.Front;ShowInTaskbar=false;ShowActivated=false;ResizeMode=ResizeMode.NoResize;IsHitTestVisible=false;Layering.Track(this);Canvas c=new();Content=c;
+        this.owner=owner;name=owner.Profile.Name;WindowStyle=WindowStyle.None;AllowsTransparency=true;Background=Brushes.Transparent;Topmost=Layering.Front;ShowInTaskbar=false;ShowActivated=false;ResizeMode=ResizeMode.NoResize;IsHitTestVisible=false;Layering.Track(this);Canvas canvas=new();Content=canvas;
         var character=Characters.Find(name);
         if(character is not null && !character.Robot)
         {
@@ -46,13 +46,13 @@ public sealed class AbilityWindow:Window, ILayered
             // A left offset of .25 centres the sprite in the 1.5-wide window, and a top offset of
             // .85 puts its bottom on the window's 1.85 bottom edge.
             sprite.Width=sprite.Height=activation;Canvas.SetLeft(sprite,activation*.25);Canvas.SetTop(sprite,activation*.85);
-            burst.Width=activation*1.5;burst.Height=activation*1.2;c.Children.Add(sprite);c.Children.Add(burst);
+            burst.Width=activation*1.5;burst.Height=activation*1.2;canvas.Children.Add(sprite);canvas.Children.Add(burst);
             sprite.Source=frames[0];sprite.Opacity=0;burst.Opacity=0;SourceInitialized+=(_,_)=>Native.Overlay(this,x,y,0.50,2.0/3.0,Layering.Front);Loaded+=(_,_)=>{owner.Opacity=0;owner.IsHitTestVisible=false;clock.Start();timer.Start();};timer.Tick+=(_,_)=>Tick();Closed+=(_,_)=>{timer.Stop();owner.Opacity=1;owner.IsHitTestVisible=true;};
             return;
         }
         // Halo's window is a quarter taller than it is wide.
         Width=Math.Max(100,owner.Width*1.3);Height=Width*(name=="Halo"?1.25:1);
-        foreach(var i in new[] { sprite,burst,ring }) { i.Width=i.Height=Width;c.Children.Add(i); }
+        foreach(var i in new[] { sprite,burst,ring }) { i.Width=i.Height=Width;canvas.Children.Add(i); }
         burst.Opacity=ring.Opacity=0;
         var p=owner.Profile;
         var files=name switch { "Halo"=>new[] { "action-double-heart-v2-1","action-double-heart-v2-2","action-double-heart-v2-3","action-double-heart-v2-4","action-double-heart-v2-5" },"Nova"=>new[] { "action-double-teleport-1","action-double-teleport-2","action-double-teleport-3","action-double-teleport-4" },"Comet"=>new[] { "summon-double-wind-up-right","summon-double-attack-right","summon-double-follow-through-right" },"Torq"=>new[] { "action-double-stomp-right" },_=>new[] { "attack-1","attack-2" } };
@@ -108,8 +108,7 @@ public sealed class AbilityWindow:Window, ILayered
         if(effects is not null)
         {
             sprite.Source=frames[Characters.PoseIndex(t)];sprite.Opacity=Characters.PoseOpacity(t);
-            int? effectFrame=Characters.EffectIndex(t);
-            if(effectFrame is int shownEffect) { burst.Source=effects[shownEffect];burst.Opacity=1; } else burst.Opacity=0;
+            if(Characters.EffectIndex(t) is int shownEffect) { burst.Source=effects[shownEffect];burst.Opacity=1; } else burst.Opacity=0;
             return;
         }
         // Thresholds are in seconds, so Halo at t=0.5 shows frame 2. Each index stays below that

@@ -441,10 +441,10 @@ public sealed partial class App : Application
         Box[] obstructions = Dock is { IsVisible: true } resident && !resident.SeatWindows.Contains(speaker)
             ? [new(resident.Left, resident.Top, resident.ActualWidth, resident.ActualHeight)]
             : [];
-        (double space, double place) = LauncherPlacement.UtilityOrigin(
+        (double left, double top) = LauncherPlacement.UtilityOrigin(
             companion, (window.Width, window.Height), LauncherWindow.WorkArea(speaker), obstructions);
         window.WindowStartupLocation = WindowStartupLocation.Manual;
-        window.Left = space; window.Top = place;
+        window.Left = left; window.Top = top;
     }
 
     private FileDropWindow? fileDrop;
@@ -817,9 +817,9 @@ public sealed partial class App : Application
     public void SetPartyTeam(string name, int team)
     {
         if (Characters.Find(name) == null || Parties.Team(State.PartyTeams, name) == team) return;
-        // Only team 2 is stored; any other team removes the entry, so asking for team 1 deletes
-        // it. The early return skips unknown characters and unchanged teams.
-        if (team == 2) State.PartyTeams[name] = 2; else State.PartyTeams.Remove(name);
+        // Only the right team (2) is stored; any other team removes the entry, so asking for team 1
+        // deletes it. The early return skips unknown characters and unchanged teams.
+        if (team == Parties.Right) State.PartyTeams[name] = Parties.Right; else State.PartyTeams.Remove(name);
         Save(); Party.Refresh();
     }
 
@@ -868,10 +868,10 @@ public sealed partial class App : Application
         double current = State.Dock.SizeFor(who.name, who.copy);
         foreach (var preset in CompanionSize.Presets)
         {
-            string label = preset.Item1;
-            // Item3 is the dock percentage; an entry is checked when the current scale is within
+            string label = preset.Name;
+            // DockValue is the dock percentage; an entry is checked when the current scale is within
             // half a percent, so a scale of 0.75 checks the 75 entry.
-            int value = preset.Item3;
+            int value = preset.DockValue;
             double scale = value / 100.0;
             var item = new MenuItem { Header = label, IsCheckable = true, IsChecked = Math.Abs(current * 100 - value) < 0.5, IsEnabled = !locked };
             item.Click += (_, _) => SetDockSize(who.name, who.copy, scale);
@@ -891,10 +891,10 @@ public sealed partial class App : Application
         int current = CompanionSize.DesktopLevel(DesktopSize(companion.Profile));
         foreach (var preset in CompanionSize.Presets)
         {
-            string label = preset.Item1;
-            // Desktop presets use Item2 as a size level, compared exactly with the level of the
-            // companion's current desktop size.
-            int value = preset.Item2;
+            string label = preset.Name;
+            // Desktop presets use DesktopValue as a size level, compared exactly with the level of
+            // the companion's current desktop size.
+            int value = preset.DesktopValue;
             double size = CompanionSize.DesktopSize(value);
             var item = new MenuItem { Header = label, IsCheckable = true, IsChecked = current == value };
             item.Click += (_, _) => SetDesktopSize(companion.Profile.Name, size);

@@ -29,7 +29,7 @@ internal sealed class AstraCatWindow : Window, ILayered
     /// </summary>
     private readonly bool sidekick;
     private readonly Surface surface;
-    private readonly DispatcherTimer timer = new() { Interval = TimeSpan.FromSeconds(0.05) };
+    private readonly DispatcherTimer timer = new() { Interval = TimeSpan.FromSeconds(AstraCat.Tick) };
     /// <summary>
     /// Seconds of animation time, advanced only by Step with stalls capped; movingUntil,
     /// circleStart and nextNuzzle are all measured on this scale.
@@ -50,7 +50,7 @@ internal sealed class AstraCatWindow : Window, ILayered
     /// The first nuzzle comes after 15 idle seconds, and each later one 20 seconds after the
     /// previous attempt.
     /// </summary>
-    private double nextNuzzle = 15;
+    private double nextNuzzle = AstraCat.FirstNuzzle;
     private readonly Stopwatch paw = new();
     /// <summary>
     /// Measures the real time between ticks, which feeds the idle clock.
@@ -126,7 +126,7 @@ internal sealed class AstraCatWindow : Window, ILayered
         if (Pouncing)
         {
             // For the first 0.8 s of a pounce the window stays put and only repaints.
-            if (paw.Elapsed.TotalSeconds < 0.8) { surface.InvalidateVisual(); return; }
+            if (paw.Elapsed.TotalSeconds < AstraCat.PawSeconds) { surface.InvalidateVisual(); return; }
             paw.Reset();
             if (!sidekick) { timer.Stop(); Close(); return; }
         }
@@ -143,14 +143,14 @@ internal sealed class AstraCatWindow : Window, ILayered
         // Timer ticks stall while a modal window (the pin-placement crosshair, say) covers this
         // one; a raw tick count then reads that whole stall as idle time and folds the cat into
         // a nuzzle the moment it reappears -- sideways next to Astra, read as a stationary turn.
-        var dt = clock.IsRunning ? clock.Elapsed.TotalSeconds : 0.05; clock.Restart();
+        var dt = clock.IsRunning ? clock.Elapsed.TotalSeconds : AstraCat.Tick; clock.Restart();
         Resize();
         // A 3 s stall therefore adds only 0.05 to idle.
-        idle += dt > 0.25 ? 0.05 : dt;
+        idle += dt > 0.25 ? AstraCat.Tick : dt;
         var center = astra.Left + astra.Width / 2d;
         // For example, a centre that goes from 500 to 498 sets Facing to -1 and keeps her moving
         // for another 0.15 idle seconds.
-        if (lastX is { } was && Math.Abs(center - was) > 0.2) { Facing = center < was ? -1 : 1; movingUntil = idle + 0.15; }
+        if (lastX is { } was && Math.Abs(center - was) > 0.2) { Facing = center < was ? -1 : 1; movingUntil = idle + AstraCat.MoveHold; }
         lastX = center;
         var moving = idle < movingUntil;
         var live = Animate;
@@ -166,7 +166,7 @@ internal sealed class AstraCatWindow : Window, ILayered
         {
             // t is the fraction of the 2.4 s orbit, so 1.2 s in gives 0.5; once t reaches 1 she
             // faces circleSide, the way she was walking when she stopped.
-            var t = (idle - start) / 2.4;
+            var t = (idle - start) / AstraCat.CircleSeconds;
             if (t >= 1) { circleStart = null; Facing = circleSide; x = Facing; }
             else (x, tilt, Facing) = AstraCat.Circle(t, circleSide, astra.Height);
         }
@@ -179,7 +179,7 @@ internal sealed class AstraCatWindow : Window, ILayered
         Role = AstraCat.WalkRole(Facing, (moving || circleStart != null) && live, idle);
         if (idle >= nextNuzzle && live)
         {
-            nextNuzzle = idle + 20;
+            nextNuzzle = idle + AstraCat.NuzzleEvery;
             // The next attempt is scheduled even when Astra is busy or React refuses, so that
             // nuzzle is skipped and Nuzzles counts only accepted reactions.
             if (!astra.IsReacting && astra.React("happy-right")) Nuzzles++;
@@ -255,9 +255,9 @@ internal sealed class AstraCatWindow : Window, ILayered
             // drawn before the art so it sits behind her.
             if (glow > 0)
             {
-                var ring = Accent;
+                var accent = Accent;
                 dc.DrawEllipse(new RadialGradientBrush(
-                    Color.FromArgb((byte)(200 * glow), ring.R, ring.G, ring.B), Color.FromArgb(0, ring.R, ring.G, ring.B)),
+                    Color.FromArgb((byte)(200 * glow), accent.R, accent.G, accent.B), Color.FromArgb(0, accent.R, accent.G, accent.B)),
                     null, new Point(left + side / 2d, left + side * 0.55), side * 0.58, side * 0.52);
             }
             dc.DrawImage(art, new Rect(left, left, side, side));
@@ -285,11 +285,11 @@ internal sealed class AstraCatWindow : Window, ILayered
         if (!sidekick) return;
         var image = Picture(Role);
         // The idle sway and squash apply only while she is not orbiting and animation is on;
-        // float_ lifts her upward.
+        // lift raises her upward.
         if (circleStart == null && Animate)
         {
-            var (sway, float_, stretch, press) = AstraCat.Idle(idle);
-            dc.PushTransform(new TranslateTransform(sway, -float_));
+            var (sway, lift, stretch, press) = AstraCat.Idle(idle);
+            dc.PushTransform(new TranslateTransform(sway, -lift));
             dc.PushTransform(new ScaleTransform(stretch, press, anchor.X, anchor.Y));
             dc.DrawImage(image, new Rect(left, left, side, side));
             dc.Pop(); dc.Pop();

@@ -226,9 +226,9 @@ internal static class ToyPaint {
                var tail = new System.Windows.Point(
                   c.X - Math.Cos(angle) * p.Length * splat, c.Y + Math.Sin(angle) * p.Length * splat);
                // A wide translucent stroke in the particle's color goes down first, and a narrower
-               // stroke in palette color 6 is drawn over it, giving a core inside a halo.
+               // white stroke is drawn over it, giving a core inside a halo.
                dc.DrawLine(Stroke(p.Color, p.Alpha * 0.55, extent * 2.2), c, tail);
-               dc.DrawLine(Stroke(6, p.Alpha, extent), c, tail);
+               dc.DrawLine(Stroke(ToyEffects.White, p.Alpha, extent), c, tail);
                break;
             }
             case ToyShape.Star:
@@ -268,11 +268,11 @@ internal static class ToyPaint {
             case ToyShape.Coin: {
                // A coin: a rim, a body and a highlight; Squash narrows it as it spins.
                double width = Math.Max(0.6, extent / 2 * p.Squash), height = extent / 2;
-               dc.DrawEllipse(Fill(5, p.Alpha), null, c, width + 0.8 * splat, height + 0.8 * splat);
-               dc.DrawEllipse(Fill(2, p.Alpha), null, c, width, height);
+               dc.DrawEllipse(Fill(ToyEffects.Orange, p.Alpha), null, c, width + 0.8 * splat, height + 0.8 * splat);
+               dc.DrawEllipse(Fill(ToyEffects.Gold, p.Alpha), null, c, width, height);
                // The highlight is left off once the coin turns edge-on past Squash 0.35.
                if (p.Squash > 0.35) {
-                  dc.DrawEllipse(Fill(6, p.Alpha * 0.75), null, new System.Windows.Point(c.X - width * 0.3, c.Y - height * 0.3), width * 0.25, height * 0.25);
+                  dc.DrawEllipse(Fill(ToyEffects.White, p.Alpha * 0.75), null, new System.Windows.Point(c.X - width * 0.3, c.Y - height * 0.3), width * 0.25, height * 0.25);
                }
 
                break;
@@ -285,7 +285,7 @@ internal static class ToyPaint {
                // used by Rotate.
                dc.PushTransform(new System.Windows.Media.RotateTransform(-p.Angle, c.X, c.Y));
                var body = new System.Windows.Rect(c.X - width / 2, c.Y - height / 2, width, height);
-               dc.DrawRoundedRectangle(Fill(6, p.Alpha * 0.95), Stroke(p.Color, p.Alpha, 1.2 * splat),
+               dc.DrawRoundedRectangle(Fill(ToyEffects.White, p.Alpha * 0.95), Stroke(p.Color, p.Alpha, 1.2 * splat),
                   body, 2 * splat, 2 * splat);
                // The header fills the top fifth of the card, inset 0.6 scaled units from each
                // side.
@@ -296,7 +296,7 @@ internal static class ToyPaint {
                if (width > 6 * splat) {
                   for (int line = 0; line < 3; line++) {
                      double y = body.Y + height * (0.42 + line * 0.17);
-                     dc.DrawLine(Stroke(3, p.Alpha * 0.55, 1.1 * splat),
+                     dc.DrawLine(Stroke(ToyEffects.Violet, p.Alpha * 0.55, 1.1 * splat),
                         new System.Windows.Point(body.X + width * 0.18, y), new System.Windows.Point(body.Right - width * (line == 2 ? 0.4 : 0.18), y));
                   }
                }

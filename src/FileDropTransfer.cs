@@ -77,8 +77,8 @@ public static class FileDropTransfer
         var (baseName, extension) = Split(display);
         for (int n = 2; n <= 10000; n++)
         {
-            var suffix = extension.Length == 0 ? $"{baseName} {n}" : $"{baseName} {n}.{extension}";
-            var candidate = Path.Combine(folder, suffix);
+            var numbered = extension.Length == 0 ? $"{baseName} {n}" : $"{baseName} {n}.{extension}";
+            var candidate = Path.Combine(folder, numbered);
             if (!Exists(candidate)) return candidate;
         }
         throw new IOException("Too many files already use this name. Rename the source and try again.");

@@ -117,8 +117,8 @@ internal sealed class MouseHook : IDisposable
 			if ((m.Flags & LLMHF_INJECTED) == 0 &&
 				clicks.Add(m.Point.X, m.Point.Y, m.Time,
 					GetDoubleClickTime(),
-					(int)GetSystemMetrics(SM_CXDOUBLECLK) / 2,
-					(int)GetSystemMetrics(SM_CYDOUBLECLK) / 2))
+					GetSystemMetrics(SM_CXDOUBLECLK) / 2,
+					GetSystemMetrics(SM_CYDOUBLECLK) / 2))
 			{
 				// Raised on the hook thread, so handlers that touch WPF objects must switch to the
 				// UI thread, and a slow handler holds up mouse input.

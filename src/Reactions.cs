@@ -54,7 +54,7 @@ public static class Reactions
 
         // True when any of the label, the last segment or its basename equals one of the listed
         // values exactly.
-        bool Arg(string[] values) => names.Any(values.Contains);
+        bool Named(string[] values) => names.Any(values.Contains);
         // When parsing fails, uri stays null, so the scheme and host are empty and only the name
         // checks can match.
         Uri.TryCreate(destination, UriKind.Absolute, out Uri? uri);
@@ -66,39 +66,39 @@ public static class Reactions
         // The first match wins, so specific services come before broader ones:
         // "studio.youtube.com" also ends with ".youtube.com" and would be taken as plain YouTube
         // if that check came first, and the same holds for the business hosts ahead of Facebook.
-        if (Arg(["downloads"])) return "action-downloads";
-        if (Arg(["images", "pictures", "photos"])) return "action-images";
-        if (Arg(["videos", "movies"])) return "action-videos";
-        if (Arg(["music", "suno", "spotify", "apple music"]) || Host(host, "suno.com", "spotify.com", "music.apple.com"))
+        if (Named(["downloads"])) return "action-downloads";
+        if (Named(["images", "pictures", "photos"])) return "action-images";
+        if (Named(["videos", "movies"])) return "action-videos";
+        if (Named(["music", "suno", "spotify", "apple music"]) || Host(host, "suno.com", "spotify.com", "music.apple.com"))
             return "action-music";
-        if (Arg(["tiktok"]) || Host(host, "tiktok.com")) return "action-tiktok";
-        if (Arg(["youtube studio"]) || Host(host, "studio.youtube.com")) return "action-youtube-studio";
-        if (Arg(["meta business suite", "meta business"]) || Host(host, "business.facebook.com", "business.meta.com"))
+        if (Named(["tiktok"]) || Host(host, "tiktok.com")) return "action-tiktok";
+        if (Named(["youtube studio"]) || Host(host, "studio.youtube.com")) return "action-youtube-studio";
+        if (Named(["meta business suite", "meta business"]) || Host(host, "business.facebook.com", "business.meta.com"))
             return "action-meta";
-        if (Arg(["facebook", "fb"]) || Host(host, "facebook.com", "fb.com")) return "action-facebook";
-        if (Arg(["youtube"]) || Host(host, "youtube.com", "youtu.be")) return "action-youtube";
-        if (Arg(["instagram"]) || Host(host, "instagram.com")) return "action-instagram";
-        if (Arg(["x", "twitter"]) || Host(host, "x.com", "twitter.com")) return "action-x";
-        if (Arg(["pinterest", "pintrest"]) || Host(host, "pinterest.com")) return "action-pinterest";
-        if (Arg(["mallary"]) || Host(host, "mallary.io", "mallary.ai")) return "action-mallary";
-        if (Arg(["discord"]) || Host(host, "discord.com", "discord.gg")) return "action-discord";
-        if (Arg(["twitch"]) || Host(host, "twitch.tv")) return "action-twitch";
-        if (Arg(["snapchat", "snap chat"]) || Host(host, "snapchat.com")) return "action-snapchat";
-        if (Arg(["linkedin"]) || Host(host, "linkedin.com")) return "action-linkedin";
-        if (Arg(["whatsapp"]) || Host(host, "whatsapp.com")) return "action-whatsapp";
-        if (Arg(["canva"]) || Host(host, "canva.com")) return "action-canva";
-        if (Arg(["capcut"]) || Host(host, "capcut.com")) return "action-capcut";
-        if (Arg(["obs", "obs studio"]) || Host(host, "obsproject.com")) return "action-obs";
+        if (Named(["facebook", "fb"]) || Host(host, "facebook.com", "fb.com")) return "action-facebook";
+        if (Named(["youtube"]) || Host(host, "youtube.com", "youtu.be")) return "action-youtube";
+        if (Named(["instagram"]) || Host(host, "instagram.com")) return "action-instagram";
+        if (Named(["x", "twitter"]) || Host(host, "x.com", "twitter.com")) return "action-x";
+        if (Named(["pinterest", "pintrest"]) || Host(host, "pinterest.com")) return "action-pinterest";
+        if (Named(["mallary"]) || Host(host, "mallary.io", "mallary.ai")) return "action-mallary";
+        if (Named(["discord"]) || Host(host, "discord.com", "discord.gg")) return "action-discord";
+        if (Named(["twitch"]) || Host(host, "twitch.tv")) return "action-twitch";
+        if (Named(["snapchat", "snap chat"]) || Host(host, "snapchat.com")) return "action-snapchat";
+        if (Named(["linkedin"]) || Host(host, "linkedin.com")) return "action-linkedin";
+        if (Named(["whatsapp"]) || Host(host, "whatsapp.com")) return "action-whatsapp";
+        if (Named(["canva"]) || Host(host, "canva.com")) return "action-canva";
+        if (Named(["capcut"]) || Host(host, "capcut.com")) return "action-capcut";
+        if (Named(["obs", "obs studio"]) || Host(host, "obsproject.com")) return "action-obs";
         // Mail hosts must match exactly, not as subdomains, unlike the Host checks above.
         if (scheme == "mailto"
-            || Arg(["email", "mail", "gmail", "outlook", "apple mail", "thunderbird", "spark"])
+            || Named(["email", "mail", "gmail", "outlook", "apple mail", "thunderbird", "spark"])
             || new[] { "mail.google.com", "outlook.live.com", "outlook.office.com", "outlook.office365.com",
                        "mail.yahoo.com", "mail.proton.me" }.Contains(host))
             return "action-email";
         // Any web address that no service claimed lands here, so every http or https destination
         // gets at least the browser role.
         if (scheme is "http" or "https"
-            || Arg(["browser", "safari", "google chrome", "chrome", "firefox", "microsoft edge", "edge",
+            || Named(["browser", "safari", "google chrome", "chrome", "firefox", "microsoft edge", "edge",
                     "brave browser", "arc"]))
             return "action-browser";
         // The segment was lowercased, so "Tool.EXE" also counts as an app.
@@ -193,13 +193,13 @@ public static class Reactions
         // An ordinal sorted set drops the repeats that wrapping counters produce and gives a
         // stable order.
         SortedSet<string> poses = new(StringComparer.Ordinal);
-        foreach (string sn in Services)
+        foreach (string service in Services)
         {
             // Fresh counters for each service, so each service starts at variant 1.
             Dictionary<string, int> counters = [];
             // Eight rounds match the largest variant count (instagram), so every variant is
             // reached; services with fewer variants wrap, and the repeats collapse in the set.
-            for (int round = 0; round < 8; round++) poses.Add(RobotPose(name, "action-" + sn, counters));
+            for (int round = 0; round < 8; round++) poses.Add(RobotPose(name, "action-" + service, counters));
         }
         // Torq, Nova and Halo also press a button, in five clicks.
         if (name is "Torq" or "Nova" or "Halo")

@@ -22,12 +22,12 @@ internal static class RevisedKnight
     /// Scales source pixels by 440/1536 horizontally and 303/1024 vertically, mirroring y about
     /// 338; for example, (0,0) maps to (0,338) and (1536,1024) maps to (440,35).
     /// </summary>
-    public static (double X, double Y) Pt(double x, double y) => (x * 440.0 / 1536.0, 338.0 - y * 303.0 / 1024.0);
+    public static (double X, double Y) Pt(double x, double y) => (x * DockDesign.Units / 1536.0, 338.0 - y * 303.0 / 1024.0);
     /// <summary>
     /// Because y is mirrored, the corner at y+h gives the smaller Y, so the box origin is its
     /// minimum corner; for example, Rect(418,76,60,119) gives about (119.7, 280.3, 17.2, 35.2).
     /// </summary>
-    public static Box Rect(double x, double y, double w, double h) => new(Pt(x, y + h).X, Pt(x, y + h).Y, w * 440.0 / 1536, h * 303.0 / 1024);
+    public static Box Rect(double x, double y, double w, double h) => new(Pt(x, y + h).X, Pt(x, y + h).Y, w * DockDesign.Units / 1536, h * 303.0 / 1024);
     private static Geometry Poly(params double[] xy) { var p = new (double X, double Y)[xy.Length / 2]; for (int i = 0; i < p.Length; i++) p[i] = Pt(xy[2 * i], xy[2 * i + 1]); return DockPaint.Polygon(p); }
     private static Geometry Oval(Box b) => new EllipseGeometry(DockPaint.R(b));
     private static Geometry Square(Box b) => new RectangleGeometry(DockPaint.R(b));

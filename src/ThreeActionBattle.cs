@@ -306,8 +306,8 @@ public sealed class ThreeActionBattle
     private List<string> OrderedEnemies(string source, Slot slot)
     {
         int sourceIndex = Index(source); if (sourceIndex < 0) return new();
-        var source0 = fighters[sourceIndex];
-        var all = Enumerable.Range(0, fighters.Count).Where(k => fighters[k].Alive && fighters[k].Side != source0.Side).ToList();
+        var attacker = fighters[sourceIndex];
+        var all = Enumerable.Range(0, fighters.Count).Where(k => fighters[k].Alive && fighters[k].Side != attacker.Side).ToList();
         if (RotatingTargets)
         {
             var counts = targetCounts.GetValueOrDefault(source);
@@ -319,8 +319,8 @@ public sealed class ThreeActionBattle
         }
         else if (slot != Slot.Basic)
             all.Sort((a, b) => {
-                double da = Math.Pow(fighters[a].X - source0.X, 2) + Math.Pow(fighters[a].Y - source0.Y, 2);
-                double db = Math.Pow(fighters[b].X - source0.X, 2) + Math.Pow(fighters[b].Y - source0.Y, 2);
+                double da = Math.Pow(fighters[a].X - attacker.X, 2) + Math.Pow(fighters[a].Y - attacker.Y, 2);
+                double db = Math.Pow(fighters[b].X - attacker.X, 2) + Math.Pow(fighters[b].Y - attacker.Y, 2);
                 return Math.Abs(da - db) < Epsilon ? a.CompareTo(b) : da.CompareTo(db);
             });
         int taunt = all.FindIndex(k => fighters[k].TauntUntil > Time + Epsilon);

@@ -16,15 +16,15 @@ internal static class ToyAccentPaint
 {
     static readonly Typeface Heavy = new(new FontFamily("Segoe UI"), FontStyles.Normal, FontWeights.Heavy, FontStretches.Normal);
     static readonly Typeface Mono = new(new FontFamily("Consolas"), FontStyles.Normal, FontWeights.Bold, FontStretches.Normal);
-    static Color C(int index) => Color.FromRgb(ToyAccents.Colors[index].R, ToyAccents.Colors[index].G, ToyAccents.Colors[index].B);
-    static Brush B(Color c, double alpha) => DockPaint.Brush(c, alpha);
+    static Color PaletteColor(int index) => Color.FromRgb(ToyAccents.Colors[index].R, ToyAccents.Colors[index].G, ToyAccents.Colors[index].B);
+    static Brush Fill(Color c, double alpha) => DockPaint.Brush(c, alpha);
     /// <summary>
     /// Round caps and joins keep the short strokes soft at the ends, and freezing the pen makes it
     /// immutable.
     /// </summary>
-    static Pen P(Color c, double alpha, double width)
+    static Pen Stroke(Color c, double alpha, double width)
     {
-        var pen = new Pen(B(c, alpha), width) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round, LineJoin = PenLineJoin.Round };
+        var pen = new Pen(Fill(c, alpha), width) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round, LineJoin = PenLineJoin.Round };
         pen.Freeze();
         return pen;
     }
@@ -54,14 +54,14 @@ internal static class ToyAccentPaint
                     // so a tilt of .25 turns the text about 14.3 degrees counterclockwise; the
                     // text sits bottom-centred on the point, with its shadow one scale unit lower.
                     dc.PushTransform(new RotateTransform(-item.Tilt * 180 / Math.PI, p.X, p.Y));
-                    var shadow = Text(visual, item.Text, Heavy, item.Size * scale, B(Colors.Black, item.Alpha * .35));
-                    var shape = Text(visual, item.Text, Heavy, item.Size * scale, B(C(item.Color), item.Alpha));
+                    var shadow = Text(visual, item.Text, Heavy, item.Size * scale, Fill(Colors.Black, item.Alpha * .35));
+                    var shape = Text(visual, item.Text, Heavy, item.Size * scale, Fill(PaletteColor(item.Color), item.Alpha));
                     dc.DrawText(shadow, new(p.X - shadow.Width / 2, p.Y - shadow.Height + scale));
                     dc.DrawText(shape, new(p.X - shape.Width / 2, p.Y - shape.Height));
                     dc.Pop();
                     break;
                 case AccentShape.Ring:
-                    dc.DrawEllipse(null, P(C(item.Color), item.Alpha, 2 * scale), p, item.Size * scale, item.Size * scale);
+                    dc.DrawEllipse(null, Stroke(PaletteColor(item.Color), item.Alpha, 2 * scale), p, item.Size * scale, item.Size * scale);
                     break;
                 case AccentShape.Wave:
                     var g = new StreamGeometry();
@@ -75,14 +75,14 @@ internal static class ToyAccentPaint
                         path.BezierTo(map(item.X + item.Side * 8, item.Y - item.Size / 2), map(item.X + item.Side * 8, item.Y + item.Size / 2), map(item.X, item.Y + item.Size), true, true);
                     }
                     g.Freeze();
-                    dc.DrawGeometry(null, P(C(item.Color), item.Alpha, 2.4 * scale), g);
+                    dc.DrawGeometry(null, Stroke(PaletteColor(item.Color), item.Alpha, 2.4 * scale), g);
                     break;
                 case AccentShape.Pill:
-                    var label = Text(visual, item.Text, Mono, item.Size * scale, B(C(item.Color), item.Alpha));
+                    var label = Text(visual, item.Text, Mono, item.Size * scale, Fill(PaletteColor(item.Color), item.Alpha));
                     // The box pads the bottom-centred label by 7 units on each side and 4 above
                     // and below, all scaled.
                     var rect = new Rect(p.X - label.Width / 2 - 7 * scale, p.Y - label.Height - 4 * scale, label.Width + 14 * scale, label.Height + 8 * scale);
-                    dc.DrawRoundedRectangle(B(Color.FromRgb(15, 15, 15), item.Alpha * .88), P(C(item.Color), item.Alpha, 1.2 * scale), rect, 7 * scale, 7 * scale);
+                    dc.DrawRoundedRectangle(Fill(Color.FromRgb(15, 15, 15), item.Alpha * .88), Stroke(PaletteColor(item.Color), item.Alpha, 1.2 * scale), rect, 7 * scale, 7 * scale);
                     dc.DrawText(label, new(p.X - label.Width / 2, p.Y - label.Height));
                     break;
                 case AccentShape.Clock:
@@ -92,17 +92,17 @@ internal static class ToyAccentPaint
                     dc.PushTransform(new TranslateTransform(p.X, p.Y));
                     dc.PushTransform(new RotateTransform(-item.Tilt * 180 / Math.PI));
                     dc.PushTransform(new ScaleTransform(scale, scale));
-                    // The clock always uses palette entries 2 and 5 and ignores the item's Color.
-                    var brass = C(2); var metal = C(5); double a = item.Alpha;
-                    dc.DrawEllipse(B(Color.FromRgb(20, 20, 20), a * .85), P(brass, a, 2), new Point(0, 0), 12, 12);
+                    // The clock always uses the Yellow and Orange palette entries and ignores the item's Color.
+                    var brass = PaletteColor(ToyAccents.Yellow); var metal = PaletteColor(ToyAccents.Orange); double a = item.Alpha;
+                    dc.DrawEllipse(Fill(Color.FromRgb(20, 20, 20), a * .85), Stroke(brass, a, 2), new Point(0, 0), 12, 12);
                     var lanyard = new StreamGeometry();
                     using (var path = lanyard.Open()) { path.BeginFigure(L(0, 8), false, false); path.LineTo(L(0, 0), true, true); path.LineTo(L(6, -3), true, true); }
-                    lanyard.Freeze(); dc.DrawGeometry(null, P(brass, a, 2), lanyard);
+                    lanyard.Freeze(); dc.DrawGeometry(null, Stroke(brass, a, 2), lanyard);
                     foreach (double side in new[] { -1d, 1d })
                     {
                         // After the y flip these two ellipses sit 13 units above the face's
                         // centre, 10 units to each side.
-                        dc.DrawEllipse(B(metal, a), null, L(side * 10, 13), 5, 3);
+                        dc.DrawEllipse(Fill(metal, a), null, L(side * 10, 13), 5, 3);
                         for (int i = 0; i < 2; i++)
                         {
                             // Size pushes the two arcs on each side outward: with Size 2.5 they
@@ -110,10 +110,10 @@ internal static class ToyAccentPaint
                             double x = 18 + i * 6 + item.Size;
                             var wave = new StreamGeometry();
                             using (var path = wave.Open()) { path.BeginFigure(L(side * x, -8), false, false); path.BezierTo(L(side * (x + 5), -4), L(side * (x + 5), 4), L(side * x, 8), true, true); }
-                            wave.Freeze(); dc.DrawGeometry(null, P(brass, a, 2), wave);
+                            wave.Freeze(); dc.DrawGeometry(null, Stroke(brass, a, 2), wave);
                         }
                     }
-                    var bang = Text(visual, "!", Heavy, 17, B(metal, a));
+                    var bang = Text(visual, "!", Heavy, 17, Fill(metal, a));
                     // The exclamation mark is drawn with its bottom 23 units above the face's
                     // centre.
                     dc.DrawText(bang, new(-bang.Width / 2, -23 - bang.Height));

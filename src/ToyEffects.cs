@@ -153,10 +153,10 @@ public static class ToyEffects
         // Strike has no case here, so it shows the glow alone.
         switch (fx)
         {
-            case ToyFx.Music: yield return new ToyParticle(ToyShape.Note, 0, y, 22, e, 0, 0, 0, 1); break;
-            case ToyFx.Arcade: yield return new ToyParticle(ToyShape.Score, 0, y, 12, e, 2, 0, 0, 0); break;
-            case ToyFx.Bell: yield return new ToyParticle(ToyShape.Note, 0, y, 20, e, 2, 0, 0, 2); break;
-            case ToyFx.Drawer: yield return new ToyParticle(ToyShape.Card, 0, y, 22, e, 0, 0, 0, 0); break;
+            case ToyFx.Music: yield return new ToyParticle(ToyShape.Note, 0, y, 22, e, Cyan, 0, 0, 1); break;
+            case ToyFx.Arcade: yield return new ToyParticle(ToyShape.Score, 0, y, 12, e, Gold, 0, 0, 0); break;
+            case ToyFx.Bell: yield return new ToyParticle(ToyShape.Note, 0, y, 20, e, Gold, 0, 0, 2); break;
+            case ToyFx.Drawer: yield return new ToyParticle(ToyShape.Card, 0, y, 22, e, Cyan, 0, 0, 0); break;
         }
     }
 
@@ -522,11 +522,10 @@ public static class ToyEffects
                 double h = 4 + 30 * Level(age - j * 0.1, k) - j * 0.1 * 45;
                 if (h > previous) previous = h;
             }
-            double rise = height;
             // The nine bars sit 7.2 units apart, centered on x = 0 from -28.8 to 28.8.
             double x = (k - 4) * 7.2;
             yield return new ToyParticle(ToyShape.Bar, x, 58, 5, 0.85 * e,
-                k % 3 == 0 ? Cyan : k % 3 == 1 ? Violet : Pink, 0, rise);
+                k % 3 == 0 ? Cyan : k % 3 == 1 ? Violet : Pink, 0, height);
             // The marker rides 2.5 units above the remembered peak, which is never below the
             // current height.
             yield return new ToyParticle(ToyShape.Pixel, x, 58 + previous + 2.5, 4.6, 0.95 * e, White);

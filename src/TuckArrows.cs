@@ -41,12 +41,12 @@ public static class TuckArrows {
       // Top and Bottom share the row: Top takes the first 44-unit slot and Bottom the second,
       // after a 4-unit gap. With art.MidX at 500, the row starts at 439, Bottom starts at 487 and
       // the resize handle at 535, ending at 561.
-      double x2 = art.MidX - Row / 2;   // start of the bottom row
+      double rowLeft = art.MidX - Row / 2;   // start of the bottom row
       var (x, y, w, h) = side switch {
          TuckSide.Left => (art.X - Gap - Short, mid - Long / 2, Short, Long),
          TuckSide.Right => (art.MaxX + Gap, mid - Long / 2, Short, Long),
-         TuckSide.Top => (x2, bottom, Long, Short),
-         _ => (x2 + Long + PairGap, bottom, Long, Short),
+         TuckSide.Top => (rowLeft, bottom, Long, Short),
+         _ => (rowLeft + Long + PairGap, bottom, Long, Short),
       };
       // Fit pins a box larger than reach to reach's top-left corner. The Math.Max upper bounds
       // keep Math.Clamp from throwing when its minimum would exceed its maximum.
