@@ -54,7 +54,7 @@ public sealed class DockDesign {
     /// must stay declared above All; otherwise its empty initializer would run after Build and
     /// overwrite that result.
     /// </summary>
-    public static System.Collections.Generic.IReadOnlyDictionary<string, DockDesign> October15 { get; private set; } = new System.Collections.Generic.Dictionary<string, DockDesign>();
+    public static System.Collections.Generic.IReadOnlyDictionary<string, DockDesign> Archived { get; private set; } = new System.Collections.Generic.Dictionary<string, DockDesign>();
 
 /// <summary>
 /// Indices 0–25 hold the fixed docks. Later entries are personal docks in the order of Build's
@@ -283,7 +283,7 @@ static DockDesign Team(string key,string resource,double anchor,double head,stri
         Pack("ghost-pirates-captain-companion","Ghost Captain","ghost-pirates-captain-companion",141,245,"Ghost Captain Rally","Ghost Broadside",new Box(353,143,87,100)), Pack("ghost-pirates-brute-companion","Reef Brute","ghost-pirates-brute-companion",151,250,"Protective Ward","Reef Bulwark",new Box(350,150,90,110)), Pack("ghost-pirates-trickster-companion","Powder Trickster","ghost-pirates-trickster-companion",155,254,"Smoke Cover","Powderstorm",new Box(368,151,68,110)), Pack("ghost-pirates-witch-companion","Lantern Witch","ghost-pirates-witch-companion",141,248,"Restoration","Ghost Shoal",new Box(357,130,83,120)), Pack("ghost-pirates-duelist-companion","Phantom Duelist","ghost-pirates-duelist-companion",179,292,"Parry Ward","Phantom Flurry",new Box(372,166,66,125))};
         var archived = archivedDocks.ToDictionary(d => d.Key);
         // Publishes the archive even for docks whose revised versions replace them in All.
-        October15 = archived;
+        Archived = archived;
         // Gives the revised dock for the metadata key when one exists, otherwise the archived dock
         // with the same key. The archived lookup throws if that key is absent.
         DockDesign Latest(string key,string metadata,string companion,(string n,ToyCast c) power,(string n,ToyCast c) special,string title = null) => Revise(key, metadata, companion, power, special, title) ?? archived[key];

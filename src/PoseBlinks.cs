@@ -173,9 +173,9 @@ public static class PoseBlinks
     }
 
     /// <summary>
-    /// Picks one of two fixed rectangles by the far flag.
+    /// Picks one of two fixed patches, a centre and half extents, by the far flag.
     /// </summary>
-    public static (int X, int Y, int W, int H) TrexPatch(bool far) =>
+    public static (int CenterX, int CenterY, int HalfWidth, int HalfHeight) TrexPatch(bool far) =>
         far ? (134, 151, 11, 18) : (209, 176, 30, 28);
 
     /// <summary>

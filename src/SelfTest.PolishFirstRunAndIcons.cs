@@ -26,7 +26,7 @@ internal static partial class SelfTest
 {
     private static async Task PolishTour(App app, string output, Checker check)
     {
-        DockDesign rabbit = DockDesign.October15["toybox-rabbit-companion"];
+        DockDesign rabbit = DockDesign.Archived["toybox-rabbit-companion"];
         // DockPaint.Silhouettes is read as a running count, so a tour records it first and
         // compares differences rather than absolute values.
         int silhouettes = DockPaint.Silhouettes;
@@ -83,7 +83,7 @@ internal static partial class SelfTest
             spread > 200 && orange > spread * 0.9 && orangePressed > orangeAtRest,
             $"shadow pixels past the button's edges: {spread}, orange {orange}; orange around it in the dock {orangeAtRest} at rest, {orangePressed} pressed");
 
-        DockDesign phantom = DockDesign.October15["ghost-pirates-duelist-companion"];
+        DockDesign phantom = DockDesign.Archived["ghost-pirates-duelist-companion"];
         silhouettes = DockPaint.Silhouettes;
         // Only the last RenderDesign argument differs between these two renders (0.3 against −1).
         RenderTargetBitmap flared = RenderDesign(phantom, new MechanismPaint.Clock(-1, -100, -100, -1), 0.3);

@@ -23,17 +23,17 @@ namespace CompanionDock;
 internal static partial class SelfTest
 {
     // The locals that the helpers below share with the test that calls them, passed by ref.
-    internal struct rc { public ScrollViewer scroller; public FrameworkElement content; public Window settings; public string output; }
-    internal struct rk { public string output; }
-    internal struct rp { public DockWindow dock; public DockWindow haunted; public nint front; }
-    internal struct rt { public DockWindow dock; public List<(double X, double Y)> feet; }
+    internal struct SettingsView { public ScrollViewer scroller; public FrameworkElement content; public Window settings; public string output; }
+    internal struct PictureFolder { public string output; }
+    internal struct DockProbe { public DockWindow dock; public DockWindow haunted; public nint front; }
+    internal struct DockFeet { public DockWindow dock; public List<(double X, double Y)> feet; }
     /// <summary>
     /// Builds report lines for two cases: visible labels and controls whose right edge passes the
     /// viewport by more than one unit, and NoWrap labels whose text needs more width than their
     /// box. For example, with a viewport of 300, a right edge at 302 is flagged and one at 300.8 is
     /// not.
     /// </summary>
-    private static List<string> Clips(ref SelfTest.rc a)
+    private static List<string> Clips(ref SelfTest.SettingsView a)
     {
         // Every right edge below is in a.content's coordinates and is checked against this one
         // width.
@@ -81,7 +81,7 @@ internal static partial class SelfTest
 
     // A composited capture of one area, so a reviewer can look at what was measured.
     private static void SaveFrame(string name, FrameworkElement visual,
-        Rect area, double scale, ref SelfTest.rc a)
+        Rect area, double scale, ref SelfTest.SettingsView a)
     {
         // The background is painted under the visual so that transparent parts of the capture show
         // that brush rather than empty pixels.
@@ -179,7 +179,7 @@ internal static partial class SelfTest
     /// <summary>
     /// The buffer must match Paint's layout; a shorter one makes BitmapSource.Create throw.
     /// </summary>
-    private static void SavePixels(byte[] px, string name, ref SelfTest.rk a)
+    private static void SavePixels(byte[] px, string name, ref SelfTest.PictureFolder a)
     {
         BitmapSource b = BitmapSource.Create(880, 732, 96, 96,
             PixelFormats.Pbgra32, null, px, 880 * 4);
@@ -265,7 +265,7 @@ internal static partial class SelfTest
     /// which are then truncated. With Scale 2 and UnitHeight 365.2, the point (10, 5) maps to dock
     /// pixels (20, 720.4).
     /// </summary>
-    private static nint WindowAt(double x, double y, ref SelfTest.rp a)
+    private static nint WindowAt(double x, double y, ref SelfTest.DockProbe a)
     {
         Point p = a.dock.PointToScreen(
             new Point(x * a.dock.Scale, (a.dock.Design.UnitHeight - y) * a.dock.Scale));
@@ -274,7 +274,7 @@ internal static partial class SelfTest
 
     // Where the window under a point disagrees with a toy's shape: its middle
     // must hit the front window, corners off its body must not.
-    private static List<string> PickFailures(bool middles, ref SelfTest.rp a)
+    private static List<string> PickFailures(bool middles, ref SelfTest.DockProbe a)
     {
         // ToyFrame(...)!.Value throws if a toy has no frame, so both regions must have one before
         // this runs.
@@ -313,7 +313,7 @@ internal static partial class SelfTest
     }
 
     // The top window at the middle of a box in the haunted dock.
-    private static nint WindowOver(Box b, ref SelfTest.rp a)
+    private static nint WindowOver(Box b, ref SelfTest.DockProbe a)
     {
         // Uses the same flip and scale as WindowAt, but against the haunted dock and at the box's
         // middle.
@@ -372,7 +372,7 @@ internal static partial class SelfTest
     }
 
     // A rider is docked here and visible, clear of every foot, and no wider than its side.
-    private static bool Rides(SidekickWindow w, ref SelfTest.rt a) =>
+    private static bool Rides(SidekickWindow w, ref SelfTest.DockFeet a) =>
         ReferenceEquals(w.DockedOn, a.dock) && w.IsVisible
         && w.DockPoint is var p && p.HasValue
         && a.feet.All(f => Distance(f, p.Value) > 55)

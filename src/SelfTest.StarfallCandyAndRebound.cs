@@ -70,7 +70,7 @@ internal static partial class SelfTest
             // The top-level window under a point of the dock, in design units.
             nint WindowFromPoint(double x, double y)
             {
-                var probe = new rp { dock = dock };
+                var probe = new DockProbe { dock = dock };
                 return WindowAt(x, y, ref probe);
             }
             // Beyond the title, the check needs exactly four visible seat windows and exactly five
@@ -268,13 +268,13 @@ internal static partial class SelfTest
         // Where the window under the hourglass and chest disagrees with their traced shapes.
         List<string> FrontFailures(DockWindow d, nint front, bool middles)
         {
-            var probe = new rp { dock = d, front = front };
+            var probe = new DockProbe { dock = d, front = front };
             return PickFailures(middles, ref probe);
         }
         // The top-level window over the middle of a box on the dock.
         nint WindowOverMiddle(DockWindow d, Box b)
         {
-            var probe = new rp { haunted = d };
+            var probe = new DockProbe { haunted = d };
             return WindowOver(b, ref probe);
         }
         try

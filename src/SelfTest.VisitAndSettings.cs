@@ -342,7 +342,7 @@ internal static partial class SelfTest
         var content = (FrameworkElement) scroller.Content!;
         // The settings window's scroller, content and the output folder, shared with the
         // measuring and capture helpers.
-        var shared = new rc { scroller = scroller, content = content, settings = settings, output = output };
+        var shared = new SettingsView { scroller = scroller, content = content, settings = settings, output = output };
         Task Settle(double seconds) => Pause(seconds);
         List<string> Cut() => Clips(ref shared);
         FrameworkElement Card(string title) => Section(title, content);
