@@ -52,14 +52,16 @@ public static class LauncherArt
     {
         if (Custom(item, images) is not null) return "custom";
         if (item.Kind != ShortcutKind.Web && Exists(item.Destination)) return "shell";
-        if (ShortcutCatalog.ValidID(LauncherIcons.Reference(item))
-            && File.Exists(Path.Combine(Folder, LauncherIcons.Reference(item) + ".png"))) return "png";
-        if (ShortcutCatalog.ValidID(LauncherIcons.Reference(item))
-            && File.Exists(Path.Combine(Folder, LauncherIcons.Reference(item) + ".svg")))
-            return "svg";
+        string reference = LauncherIcons.Reference(item);
+        // As in Brand, a reference that ShortcutCatalog.ValidID rejects is never joined into a path.
+        if (ShortcutCatalog.ValidID(reference))
+        {
+            if (File.Exists(Path.Combine(Folder, reference + ".png"))) return "png";
+            if (File.Exists(Path.Combine(Folder, reference + ".svg"))) return "svg";
+        }
         // The last step reports the fallback name, e.g. "symbol:globe", whether or not that name
         // is a key of Symbols.
-        return "symbol:" + LauncherIcons.Symbol(LauncherIcons.Reference(item));
+        return "symbol:" + LauncherIcons.Symbol(reference);
     }
 
     /// <summary>
