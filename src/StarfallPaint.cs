@@ -33,7 +33,6 @@ internal static class StarfallPaint {
         dc.PushClip(cutout);
         dc.DrawImage(image, destination);
         dc.Pop();
-        if (foreground) dc.Pop();
         foreach (var k in moving) {
             var clip = DockPaint.Polygon(StarfallArt.Pieces[k]);
             if (!foreground) { dc.PushClip(clip); dc.DrawImage(backing, destination); dc.Pop(); }
@@ -44,5 +43,6 @@ internal static class StarfallPaint {
             dc.DrawImage(image, destination);
             dc.Pop(); dc.Pop();
         }
+        if (foreground) dc.Pop();
     }
 }
